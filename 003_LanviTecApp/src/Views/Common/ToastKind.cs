@@ -1,0 +1,4 @@
+namespace LanviTec.App.Views.Common;
+
+/// <summary>Toast'lar için anlam seçer.</summary>
+public enum ToastKind { Info, Success, Error }
