@@ -9,13 +9,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using LanviTec.App.Core;
 using LanviTec.App.Core.Media;
-using LanviTec.App.Integrations.NativePreview;
 using LanviTec.App.Services;
-using LanviTec.Server.Ag;
-using LanviTec.Server.Lisans;
-using LanviTec.Server.Yonetim;
-using LanviTec.Server.Tarayici;
-using LanviTec.Server.Sistem;
 using LanviTec.Server.Veri;
 
 namespace LanviTec.Server.Medya;

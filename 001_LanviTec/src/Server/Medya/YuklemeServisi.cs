@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Net.Http.Headers;
 using LanviTec.App.Core.Media;
 using LanviTec.Server.Altyapi;
-using LanviTec.Server.Ekleme;
 
 /// <summary>
 /// Web arayüzünden dosya yükleme. Yalnızca Gelen Kutusu'na yazar.
