@@ -341,7 +341,7 @@ namespace LanviTec.Server.Altyapi
         private async System.Threading.Tasks.Task IsteAsync(bool yeniden)
         {
             _sonIstek = System.DateTime.UtcNow;
-            LanviTec.App.Core.Remote.ControlResponse sonuc = await _kanal.GonderAsync("onizleme.baslat", new { port = _port, yeniden }, timeout: System.TimeSpan.FromSeconds(10));
+            LanviTec.App.Core.Remote.ControlResponse sonuc = await _kanal.GonderAsync("onizleme.baslat", new { port = _port, yeniden }, zamanAsimi: System.TimeSpan.FromSeconds(10));
             SonHata = sonuc.Ok ? null : sonuc.Hata;
         }
 
@@ -376,7 +376,7 @@ namespace LanviTec.Server.Altyapi
                 if (simdi - sonDurumSorgusu > System.TimeSpan.FromSeconds(10))
                 {
                     sonDurumSorgusu = simdi;
-                    LanviTec.App.Core.Remote.ControlResponse durum = await _kanal.GonderAsync("onizleme.devam", timeout: System.TimeSpan.FromSeconds(5));
+                    LanviTec.App.Core.Remote.ControlResponse durum = await _kanal.GonderAsync("onizleme.devam", zamanAsimi: System.TimeSpan.FromSeconds(5));
                     if (durum.Ok && durum.Veri?["acik"]?.GetValue<bool>() is false)
                         await IsteAsync(true);
                 }
@@ -399,7 +399,7 @@ namespace LanviTec.Server.Altyapi
                 _calisma = null;
                 _sonBaslatma = System.DateTime.MinValue;
                 try { await _alma.WaitAsync(System.TimeSpan.FromSeconds(2)); } catch { }
-                await _kanal.GonderAsync("onizleme.durdur", timeout: System.TimeSpan.FromSeconds(5));
+                await _kanal.GonderAsync("onizleme.durdur", zamanAsimi: System.TimeSpan.FromSeconds(5));
                 LanviTec.App.Core.Logging.AppLog.Info("Canlı izleme: izleyen kalmadı, izleme yayını kapatıldı.");
                 return true;
             }

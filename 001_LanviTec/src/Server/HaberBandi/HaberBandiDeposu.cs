@@ -292,6 +292,23 @@ public sealed class HaberBandiDeposu
         }
     }
 
+    /// Bandın ayarlarını kaydeder; kaynak ayarları KaynakAyariKaydet'teki gibi temizlenir,
+    /// gönderilmeyenler korunur.
+    public void AyarlariKaydet(BantAyarlari a)
+    {
+        lock (_kilit)
+        {
+            var eski = _belge.Ayarlar;
+            a.Doviz ??= eski.Doviz;
+            a.Tekrar ??= eski.Tekrar;
+            a.OtoHaber = TemizHaber(a.OtoHaber, eski.OtoHaber);
+            a.OtoSonDakika = TemizHaber(a.OtoSonDakika, eski.OtoSonDakika);
+            a.OtoYol = TemizYol(a.OtoYol, eski.OtoYol);
+            _belge.Ayarlar = a;
+            Kaydet();
+        }
+    }
+
     /// Bir listenin otomatik kaynak ayarını temizleyip kaydeder.
     public void KaynakAyariKaydet(string liste, OtoHaberAyarlari? haber, OtoYolAyarlari? yol)
     {

@@ -20,6 +20,19 @@ namespace LanviTec.Server.Medya;
 /// </summary>
 public sealed record ProgramKuraliIstegi(string Klasor, string? Ad, List<KjSecimi>? Kjler);
 
+/// <summary>
+/// One caption choice: Kaynak "kart" takes the Playout card KartId, "sablon" builds from the
+/// template SablonId/SablonAdi with the field values in Veri.
+/// </summary>
+public sealed class KjSecimi
+{
+    public string? Kaynak { get; set; }
+    public string? KartId { get; set; }
+    public string? SablonId { get; set; }
+    public string? SablonAdi { get; set; }
+    public Dictionary<string, string> Veri { get; set; } = new();
+}
+
 public sealed record ProgramAdlariIstegi(List<ProgramKuraliIstegi>? Kurallar);
 
 /// <summary>

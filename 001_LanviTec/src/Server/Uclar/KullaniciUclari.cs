@@ -21,8 +21,8 @@ public static class KullaniciUclari
             {
                 k.KullaniciAdi, k.AdSoyad, k.Yetkiler, k.Aktif, k.Olusturuldu, k.Olusturan, k.SonGiris, k.SonGirisIp
             }),
-            yetkiler = Yetkiler.Tumu.Select(y => new { y.anahtar, y.sekme, y.ad }),
-            roller = Yetkiler.HazirRoller.Select(r => new { ad = r.ad, yetkiler = r.yetkiler }),
+            yetkiler = Yetkiler.Tumu.Select(y => new { anahtar = y.Anahtar, ad = y.Ad, aciklama = y.Aciklama }),
+            roller = Yetkiler.HazirRoller.Select(r => new { ad = r.Ad, yetkiler = r.Yetki }),
         })), "yonetici");
 
         OturumYardimcilari.Yetki(g.MapPost("", (HttpContext c, YeniKullanici y, KullaniciDeposu depo, IslemKaydi kayit) =>

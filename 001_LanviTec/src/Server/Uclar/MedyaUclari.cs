@@ -906,6 +906,21 @@ public static partial class MedyaUclari
     }
 
     /// <summary>
+    /// Gelen Kutusu'na (ilk medya kökünün altında) tek dosya yükler; video dosyası yüklendiyse
+    /// Playout'tan medya taraması istenir ki kütüphaneye girsin.
+    /// </summary>
+    private static async Task<IResult> YukleAsync(HttpContext c, MedyaVeritabani db, PlayoutKanali kanal, IslemKaydi kayit)
+    {
+        var kok = (await db.MedyaKokleriAsync()).FirstOrDefault();
+        if (kok is null) return OturumYardimcilari.Hata("Medya klasörü tanımlı değil; önce ayarlardan bir medya klasörü ekleyin.", 409);
+        var sonuc = await YuklemeServisi.YukleAsync(c, Path.Combine(kok, YuklemeServisi.GelenKutusuAdi), c.RequestAborted);
+        kayit.Yaz(c.KullaniciAdi(), c.Ip(), "Medya yükle", $"{sonuc.Ad} ({sonuc.Boyut} bayt)", "Tamam");
+        bool tarandi = sonuc.Kutuphaneye && (await kanal.GonderAsync("medya.yenile", null,
+            c.KullaniciAdi(), c.Ip(), TimeSpan.FromSeconds(10))).Ok;
+        return Results.Json(new { ok = true, ad = sonuc.Ad, boyut = sonuc.Boyut, kutuphaneye = sonuc.Kutuphaneye, tarandi });
+    }
+
+    /// <summary>
     /// Medya değişikliğini Playout'a arka planda bildirir; panel isteği beklemez.
     /// </summary>
     private static void PlayoutaMedyaDegistiBildir(PlayoutKanali kanal, HttpContext c)

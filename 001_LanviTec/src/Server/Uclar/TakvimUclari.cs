@@ -34,9 +34,9 @@ public static class TakvimUclari
                         o.Kayit.Liste,
                         o.Kayit.Kip,
                         o.Kayit.Davranis,
-                        Zaman = o.Zaman,
+                        Zaman = o.Olay,
                         Uygulandi = uygulanan.TryGetValue(o.Kayit.Id, out var t)
-                                    && t >= o.Zaman
+                                    && t >= o.Olay
                     });
 
                 return Results.Json(new { belge.Kayitlar, Listeler = Listeler(ayar), Siradaki = siradaki });

@@ -75,7 +75,7 @@ public static class YedekUclari
             try
             {
                 // Client disconnects cancel the backup through RequestAborted.
-                var (dosya, manifest, sonuc) = await y.YedekAlAsync(c.KullaniciAdi(), cancellationToken: c.RequestAborted);
+                var (dosya, manifest, sonuc) = await y.YedekAlAsync(c.KullaniciAdi(), false, c.RequestAborted);
                 kayit.Yaz(c.KullaniciAdi(), c.Ip(), "Yedek al", Path.GetFileName(dosya), "Tamam");
                 return Results.Json(new { basarili = true, ad = Path.GetFileName(dosya),
                     boyut = new FileInfo(dosya).Length, manifest, sonuc });

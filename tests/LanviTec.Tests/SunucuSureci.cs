@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace LanviTec.Tests;
+
+/// <summary>
+/// Starts LanviTec.Server from its build output as the playout and the Studio do
+/// (--veri DIR --port P --yalniz-yerel) on a fresh data root, and talks to it on P-1.
+/// </summary>
+public sealed class SunucuSureci : IDisposable
+{
+    public string VeriKoku { get; } = Directory.CreateTempSubdirectory("lanvitec-test-").FullName;
+    public int Port { get; }
+    public int YerelPort => Port - 1;
+    readonly Process _surec;
+
+    public SunucuSureci()
+    {
+        Port = BosPortCifti();
+        var dll = Path.Combine(AppContext.BaseDirectory, "LanviTec.Server.dll");
+        var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in new[] { dll, "--veri", VeriKoku, "--port", Port.ToString(), "--yalniz-yerel" })
+            bilgi.ArgumentList.Add(a);
+        _surec = Process.Start(bilgi)!;
+        _surec.OutputDataReceived += (_, _) => { };
+        _surec.ErrorDataReceived += (_, _) => { };
+        _surec.BeginOutputReadLine();
+        _surec.BeginErrorReadLine();
+        using var http = new HttpClient();
+        var son = DateTime.UtcNow.AddSeconds(60);
+        while (DateTime.UtcNow < son)
+        {
+            if (_surec.HasExited) throw new InvalidOperationException("Sunucu kapandı: " + _surec.ExitCode);
+            try
+            {
+                if (http.GetAsync($"http://127.0.0.1:{YerelPort}/api/oturum").Result.IsSuccessStatusCode) return;
+            }
+            catch (AggregateException) { }
+            Thread.Sleep(200);
+        }
+        throw new TimeoutException("Sunucu yanıt vermedi.");
+    }
+
+    /// <summary>Kendi çerez kabı olan, yerel porta giden bir istemci.</summary>
+    public HttpClient Istemci() => new(new HttpClientHandler { CookieContainer = new CookieContainer() })
+    {
+        BaseAddress = new Uri($"http://127.0.0.1:{YerelPort}"),
+    };
+
+    static int BosPortCifti()
+    {
+        for (int deneme = 0; ; deneme++)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int p = ((IPEndPoint)l.LocalEndpoint).Port + 1;
+            l.Stop();
+            try
+            {
+                var a = new TcpListener(IPAddress.Loopback, p); a.Start(); a.Stop();
+                var b = new TcpListener(IPAddress.Loopback, p - 1); b.Start(); b.Stop();
+                return p;
+            }
+            catch (SocketException) when (deneme < 20) { }
+        }
+    }
+
+    public void Dispose()
+    {
+        try { _surec.Kill(true); _surec.WaitForExit(5000); } catch { }
+        try { Directory.Delete(VeriKoku, true); } catch { }
+    }
+}
