@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using LanviTec.App.Core.Logging;
+using LanviTec.App.Core.Notifications;
 using LanviTec.Server.Altyapi;
 using LanviTec.Server.Guvenlik;
 using LanviTec.Server.Uclar;
@@ -10,6 +11,8 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 // Ağa P portunda HTTPS, bu bilgisayara P-1 portunda HTTP ile hizmet verir.
 var ayar = SunucuAyarlari.Oku(args);
 AppLog.Initialize(ayar.SunucuGunlukKlasoru);
+// Otomatik yedeğin bildirimleri (Notifier.Send) veri kökündeki ayarlarla gönderilir.
+Notifier.Initialize(ayar.VeriKoku);
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {

@@ -269,12 +269,14 @@ public sealed class YedekServisi : BackgroundService
         // Walks up to 8 parent folders to find the development source tree's bundled runtime.
         for (int i = 0; i < 8 && d != null; i++, d = d.Parent)
             adaylar.Add(Path.Combine(d.FullName, "src", "LanviTec.App", "runtime", "mysql", "bin"));
+        // Paketle gelen araçlar yoksa PATH'tekiler (Linux'ta uzantısız) kullanılır.
+        adaylar.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries));
         foreach (var a in adaylar)
         {
             try
             {
                 var tam = Path.GetFullPath(a);
-                if (File.Exists(Path.Combine(tam, "mariadb-dump.exe")) || File.Exists(Path.Combine(tam, "mysqldump.exe"))) return tam;
+                if (new[] { "mariadb-dump.exe", "mysqldump.exe", "mariadb-dump", "mysqldump" }.Any(n => File.Exists(Path.Combine(tam, n)))) return tam;
             }
             catch { }
         }
@@ -282,7 +284,7 @@ public sealed class YedekServisi : BackgroundService
     }
 
     private static string Program(string bin, params string[] adlar) =>
-        adlar.Select(a => Path.Combine(bin, a)).FirstOrDefault(File.Exists)
+        adlar.SelectMany(a => new[] { a, Path.GetFileNameWithoutExtension(a) }).Select(a => Path.Combine(bin, a)).FirstOrDefault(File.Exists)
         ?? throw new FileNotFoundException("MariaDB programı bulunamadı: " + adlar[0]);
 
     /// <summary>Veritabanına bir kez bağlanarak etkin portun belirlenmesini sağlar.</summary>
