@@ -110,7 +110,7 @@ public sealed class KjDeposu
                 {
                     if (var.Ad.StartsWith("Calsafen ", StringComparison.Ordinal))
                     {
-                        var.Ad = "selvabex " + var.Ad[5..];
+                        var.Ad = "selvabex " + var.Ad["Calsafen ".Length..];
                         Yaz(var);
                     }
                     return;
