@@ -65,6 +65,8 @@ public class KjTestleri(KjSunucusu f) : IClassFixture<KjSunucusu>
             Assert.True(ozet.ContainsKey(id) && File.Exists(Motor(id + ".html")), id);
         Assert.Contains("video", ozet["ikrapromo"].GetProperty("alanlar").EnumerateArray().Select(a => a.GetProperty("anahtar").GetString()));
         Assert.Contains("Promo", j.GetProperty("alanTurleri").EnumerateArray().Select(x => x.GetString()));
+        using var yabanci = f.Sunucu.Istemci();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await yabanci.GetAsync("/api/kj/sablonlar")).StatusCode);
     }
 
     [Fact]
