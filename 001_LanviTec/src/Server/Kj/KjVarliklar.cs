@@ -118,7 +118,7 @@ public sealed class KjVarliklar
         {
             // With csv=p=0 the output is "codec,pix_fmt" for the first video stream, e.g.
             // "h264,yuv420p".
-            var (_, cikti) = await CalistirAsync(Path.Combine(kok, "ffprobe.exe"),
+            var (_, cikti) = await CalistirAsync(FfmpegKlasoru.Arac(kok, "ffprobe"),
                 new[] { "-v", "error", "-select_streams", "v:0", "-show_entries", "stream=codec_name,pix_fmt", "-of", "csv=p=0", yol },
                 iptal, 60);
             var parcalar = cikti.Trim().Split(',');
@@ -147,7 +147,7 @@ public sealed class KjVarliklar
         };
         AppLog.Info("KJ varlığı: video yayın için WebM'e çevriliyor (" + kodek + (saydam ? ", saydam" : "") + ").");
         // Conversion may take up to 1800 seconds before the process is killed.
-        var (cikis, ffmpegCiktisi) = await CalistirAsync(Path.Combine(kok, "ffmpeg.exe"), arg, iptal, 1800);
+        var (cikis, ffmpegCiktisi) = await CalistirAsync(FfmpegKlasoru.Arac(kok, "ffmpeg"), arg, iptal, 1800);
         // A zero exit code alone is not trusted; a missing or empty output file also counts as
         // failure.
         if (cikis != 0 || !File.Exists(hedef) || new FileInfo(hedef).Length == 0)

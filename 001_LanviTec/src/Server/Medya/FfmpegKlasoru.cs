@@ -3,9 +3,13 @@ namespace LanviTec.Server.Medya;
 /// <summary>
 /// ffmpeg/ffprobe arayan tek yer. Arama yolları uygulama klasöründen türetiliyor —
 /// derlenmiş exe'ler bin\&lt;RID&gt;\&lt;hedef&gt;\ altında geldiği için üst dizinlerde de aranıyor.
+/// Windows dışında PATH'teki klasörlere de bakılır (ör. Debian'ın /usr/bin/ffmpeg'i).
 /// </summary>
 public static class FfmpegKlasoru
 {
+    /// <summary>Klasördeki aracın yolu; Windows'ta .exe uzantılı.</summary>
+    public static string Arac(string klasor, string ad) => Path.Combine(klasor, OperatingSystem.IsWindows() ? ad + ".exe" : ad);
+
     public static string? Bul()
     {
         var adaylar = new List<string>();
@@ -25,13 +29,15 @@ public static class FfmpegKlasoru
         {
             adaylar.Add(Path.Combine(ust.FullName, "src", "LanviTec.App", "runtime", "ffmpeg"));
         }
+        if (!OperatingSystem.IsWindows())
+            adaylar.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries));
         foreach (var aday in adaylar)
         {
             try
             {
                 var tam = Path.GetFullPath(aday);
-                // A folder only counts if both ffmpeg.exe and ffprobe.exe are in it.
-                if (File.Exists(Path.Combine(tam, "ffmpeg.exe")) && File.Exists(Path.Combine(tam, "ffprobe.exe")))
+                // A folder only counts if both ffmpeg and ffprobe are in it.
+                if (File.Exists(Arac(tam, "ffmpeg")) && File.Exists(Arac(tam, "ffprobe")))
                 {
                     return tam;
                 }

@@ -34,8 +34,8 @@ public sealed class OnizlemeVekili
         _klasor = Path.Combine(ayar.WebKlasoru, "onizleme-onbellek");
         Directory.CreateDirectory(_klasor);
         var klasor = FfmpegKlasoru();
-        _ffmpeg = klasor is null ? null : Path.Combine(klasor, "ffmpeg.exe");
-        _ffprobe = klasor is null ? null : Path.Combine(klasor, "ffprobe.exe");
+        _ffmpeg = klasor is null ? null : Medya.FfmpegKlasoru.Arac(klasor, "ffmpeg");
+        _ffprobe = klasor is null ? null : Medya.FfmpegKlasoru.Arac(klasor, "ffprobe");
         if (klasor is null)
         {
             // En onemli algi: onizleme Web (headless sunucu) uzerinde ffmpeg gerektirir.
@@ -43,38 +43,8 @@ public sealed class OnizlemeVekili
         }
     }
 
-    /// <summary>Ortam değişkeninde, uygulama klasöründe ya da repoda bulunan ffmpeg klasörünü arar.</summary>
-    public static string? FfmpegKlasoru()
-    {
-        var adaylar = new List<string?>();
-        var elle = Environment.GetEnvironmentVariable("SELVABEX_FFMPEG_KLASORU");
-        if (!string.IsNullOrWhiteSpace(elle)) adaylar.Add(elle);
-        var baz = AppContext.BaseDirectory;
-        adaylar.Add(Path.Combine(baz, "..", "runtime", "ffmpeg"));
-        adaylar.Add(Path.Combine(baz, "runtime", "ffmpeg"));
-        var d = new DirectoryInfo(baz);
-        // The search walks up to 8 parent levels from the base directory, stopping early at the
-        // root.
-        for (var i = 0; i < 8 && d is not null; i++, d = d.Parent)
-            adaylar.Add(Path.Combine(d.FullName, "src", "LanviTec.App", "runtime", "ffmpeg"));
-        foreach (var aday in adaylar.Where(x => !string.IsNullOrWhiteSpace(x)))
-        {
-            try
-            {
-                var klasor = Path.GetFullPath(aday!);
-                var ff = Path.Combine(klasor, "ffmpeg.exe");
-                var fp = Path.Combine(klasor, "ffprobe.exe");
-                // A folder counts only when both executables exist, because probing and converting
-                // each need their own tool.
-                if (File.Exists(ff) && File.Exists(fp)) return klasor;
-            }
-            catch
-            {
-                /* sonraki */
-            }
-        }
-        return null;
-    }
+    /// <summary>Ortam değişkeninde, uygulama klasöründe, repoda ya da PATH'te bulunan ffmpeg klasörü (FfmpegKlasoru.Bul).</summary>
+    public static string? FfmpegKlasoru() => Medya.FfmpegKlasoru.Bul();
 
     public async Task<Sonuc> HazirlaAsync(string kaynak, CancellationToken iptal)
     {

@@ -165,7 +165,7 @@ public static partial class MedyaUclari
                     {
                         foreach (var koK in kokler)
                             klasorAna.Add(klasorKart(Path.GetFileName(koK) is { Length: > 0 } ko ? ko : koK,
-                                koK, tumu.Where(x => (x.Medya.FilePath ?? "").StartsWith(koK + "\\",
+                                koK, tumu.Where(x => DuzYol(x.Medya.FilePath).StartsWith(koK + "\\",
                                     StringComparison.OrdinalIgnoreCase)).ToList(), adSirasi));
                         // At the root list there are no direct files, so the media list is emptied
                         // and only root cards are returned.
@@ -178,7 +178,7 @@ public static partial class MedyaUclari
                         var dogrudan = new List<MedyaKaydi>();
                         foreach (var m in tumu)
                         {
-                            var yol = m.Medya.FilePath ?? "";
+                            var yol = DuzYol(m.Medya.FilePath);
                             if (!yol.StartsWith(dizin + "\\", StringComparison.OrdinalIgnoreCase)) continue;
                             // Cuts off the folder and its separator. The rest either has no
                             // separator, which makes it a direct file, or its first segment names
@@ -204,7 +204,7 @@ public static partial class MedyaUclari
                 else if (dizin.Length > 0)
                 {
                     var onek = dizin + "\\";
-                    sorgu = sorgu.Where(x => (x.Medya.FilePath ?? "").StartsWith(onek, StringComparison.OrdinalIgnoreCase));
+                    sorgu = sorgu.Where(x => DuzYol(x.Medya.FilePath).StartsWith(onek, StringComparison.OrdinalIgnoreCase));
                 }
                 // Üst yol: aktif kök satırından yukarı gezinilmez.
                 string? ust = null;
@@ -329,7 +329,7 @@ public static partial class MedyaUclari
             var hedef = YolDuzelt(yol ?? "");
             if (hedef.Length == 0)
                 return Results.Json(new { ust = "", buBilgisayar = Array.Empty<object>(),
-                    altKlasorler = kokler.Select(k => new { ad = Path.GetFileName(k) is { Length: > 0 } ko ? ko : k, yol = k, sayi = tumu.Count(x => (x.Medya.FilePath ?? "").StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase)) }),
+                    altKlasorler = kokler.Select(k => new { ad = Path.GetFileName(k) is { Length: > 0 } ko ? ko : k, yol = k, sayi = tumu.Count(x => DuzYol(x.Medya.FilePath).StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase)) }),
                     dosyalar = Array.Empty<object>() });
             var kok = kokler.FirstOrDefault(k =>
                 string.Equals(hedef, k, StringComparison.OrdinalIgnoreCase)
@@ -343,7 +343,7 @@ public static partial class MedyaUclari
             var dogrudan = new List<MedyaKaydi>();
             foreach (var m in tumu)
             {
-                var yol0 = m.Medya.FilePath ?? "";
+                var yol0 = DuzYol(m.Medya.FilePath);
                 if (!yol0.StartsWith(hedef + "\\", StringComparison.OrdinalIgnoreCase)) continue;
                 var kalan = yol0[(hedef.Length + 1)..];
                 var ilkEk = kalan.IndexOf('\\');
@@ -965,7 +965,7 @@ public static partial class MedyaUclari
     {
         // The trailing separator on the root matters for the prefix check below: without it,
         // "C:\thumbs2\x.jpg" would pass a StartsWith test against "C:\thumbs".
-        var kok = Path.GetFullPath(klasor).TrimEnd('\\') + '\\';
+        var kok = Path.GetFullPath(klasor).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var adaylar = new List<string>();
         if (!string.IsNullOrWhiteSpace(m.FilePath))
         {
