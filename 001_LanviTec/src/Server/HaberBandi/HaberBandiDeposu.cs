@@ -293,7 +293,7 @@ public sealed class HaberBandiDeposu
     }
 
     /// Bandın ayarlarını kaydeder; kaynak ayarları KaynakAyariKaydet'teki gibi temizlenir,
-    /// gönderilmeyenler korunur.
+    /// null gönderilenler korunur (hiç gönderilmeyen alan modelin varsayılanını alır).
     public void AyarlariKaydet(BantAyarlari a)
     {
         lock (_kilit)
