@@ -412,7 +412,7 @@ private static double ClampRemote(double v, double min, double max, double fallb
             case "onizleme.baslat":
             case "onizleme.durdur":
             case "onizleme.devam":
-                return await HandleLivePreviewAsync(r, args);
+                return await HandleLivePreviewCommandAsync(r, args);
         }
 
         if (_isAppInitializing)

@@ -47,6 +47,8 @@ s.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie
 UcKayitlari.ServisleriEkle(s);
 
 var app = builder.Build();
+// Masaüstü anahtarı açılışta yazılır: Studio onu sunucu cevap verir vermez dosyadan okur.
+app.Services.GetRequiredService<MasaustuOturumu>();
 app.Use(async (c, next) =>
 {
     // Durum değiştiren istekler yalnızca aynı kökenden (ya da Origin'siz istemcilerden) kabul edilir.

@@ -290,7 +290,7 @@ namespace LanviTec.Server.Altyapi
                 _dagitici.Cikar(izleyici, System.DateTime.UtcNow);
                 string not = izleyici.Atlama > 0 ? $" Yavaş bağlantı: {izleyici.Atlama} kez en yeni görüntüye atlatıldı." : "";
                 LanviTec.App.Core.Logging.AppLog.Info($"Canlı izleme: {kullanici} ayrıldı ({_dagitici.IzleyiciSayisi} izleyici).{not}");
-                try { if (soket.State == System.Net.WebSockets.WebSocketState.Open) await soket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "", System.Threading.CancellationToken.None); } catch { }
+                try { if (soket.State is System.Net.WebSockets.WebSocketState.Open or System.Net.WebSockets.WebSocketState.CloseReceived) await soket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "", System.Threading.CancellationToken.None); } catch { }
             }
         }
 
@@ -377,7 +377,7 @@ namespace LanviTec.Server.Altyapi
                 {
                     sonDurumSorgusu = simdi;
                     LanviTec.App.Core.Remote.ControlResponse durum = await _kanal.GonderAsync("onizleme.devam", zamanAsimi: System.TimeSpan.FromSeconds(5));
-                    if (durum.Ok && durum.Veri?["acik"]?.GetValue<bool>() is false)
+                    if (durum.Ok && durum.Veri?["aktif"]?.GetValue<bool>() is false)
                         await IsteAsync(true);
                 }
                 // Veri kesildiyse ve son istekten beri yeterince geçtiyse akış yeniden istenir.

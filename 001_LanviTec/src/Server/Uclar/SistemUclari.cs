@@ -48,8 +48,8 @@ public static class SistemUclari
                 surecler = olcer.Surecler(),
                 diskler = SistemOlcer.Diskler(ayar.VeriKoku, medyaKokleri),
                 yayinVar = yayin != null,
-                motorBagli = yayin?["motorBagli"]?.GetValue<bool>() ?? false,
-                toparlaniyor = yayin?["toparlaniyor"]?.GetValue<bool>() ?? false,
+                motorBagli = yayin?["engineBagli"]?.GetValue<bool>() ?? false,
+                toparlaniyor = yayin?["yenidenBaglaniyor"]?.GetValue<bool>() ?? false,
                 uyarilar = (yayin?["uyarilar"] as JsonArray)?.Select(x => x?.ToString() ?? "").Take(10).ToList()
                     ?? new List<string>()
             });
@@ -119,7 +119,8 @@ public sealed class SistemOlcer
             double ritimSn = (simdi - _oncekiZaman).TotalSeconds;
 
             // Sistem geneli
-            if (GetSystemTimes(out var idle, out var kernel, out var user))
+            // kernel32 is Windows' own; elsewhere the CPU share stays unmeasured (-1).
+            if (OperatingSystem.IsWindows() && GetSystemTimes(out var idle, out var kernel, out var user))
             {
                 // Windows counts idle time inside kernel time, so kernel plus user is the whole
                 // elapsed CPU time across all cores. Adding idle again would double-count it.
@@ -177,6 +178,7 @@ public sealed class SistemOlcer
     public static (long toplam, long bos) Bellek()
     {
         // The API requires dwLength to hold the struct size before the call.
+        if (!OperatingSystem.IsWindows()) { var gc = GC.GetGCMemoryInfo(); return (gc.TotalAvailableMemoryBytes, gc.TotalAvailableMemoryBytes - gc.MemoryLoadBytes); }
         var mem = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
         // If the call fails, both values are 0, so used memory also reads 0.
         if (!GlobalMemoryStatusEx(ref mem)) return (0, 0);
@@ -255,7 +257,7 @@ public sealed class SistemOlcer
         {
             // Remaining keys are roots such as UNC shares, and they are queried directly. A failed
             // query or a zero size is reported as unreachable and critical.
-            if (GetDiskFreeSpaceEx(unc, out var toplamBos, out var tt, out _) && tt > 0)
+            if (OperatingSystem.IsWindows() && GetDiskFreeSpaceEx(unc, out var toplamBos, out var tt, out _) && tt > 0)
             {
                 double y = 100.0 * toplamBos / tt;
                 sonuc.Add(new

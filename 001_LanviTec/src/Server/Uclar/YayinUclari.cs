@@ -90,7 +90,7 @@ public static class YayinUclari
         {
             var r = await k.GonderAsync("goruntu", null, "", "",
                 TimeSpan.FromSeconds(5), t);
-            var veri = r.Ok ? r.Veri?["jpeg"]?.GetValue<string>() : null;
+            var veri = r.Ok ? r.Veri?["veri"]?.GetValue<string>() : null;
             return string.IsNullOrEmpty(veri)
                 ? Results.NoContent()
                 : Results.File(Convert.FromBase64String(veri), "image/jpeg");

@@ -73,7 +73,10 @@ public sealed class ControlPipeServer : IDisposable
                 // A fresh instance with its own security descriptor is created for every
                 // connection and disposed in the finally block, so one broken client never leaves
                 // a pipe in use.
-                pipe = NamedPipeServerStreamAcl.Create(
+                // Pipe ACLs are Windows' own; elsewhere the pipe is a socket file of this user.
+                pipe = !OperatingSystem.IsWindows()
+                    ? new NamedPipeServerStream(_pipeName, PipeDirection.InOut, MaxInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536)
+                    : NamedPipeServerStreamAcl.Create(
                     _pipeName,
                     PipeDirection.InOut,
                     MaxInstances,
