@@ -61,7 +61,7 @@ public partial class MainWindow
             ogeler = _playlistItems.Select((item, i) => new
             {
                 oge = RemoteItem(item, i),
-                yol = item.FilePath,
+                dosyaYolu = item.FilePath,
                 yayinda = i == currentIndex,
                 oynandi = currentIndex >= 0 && i < currentIndex,
             }).ToList(),

@@ -394,7 +394,7 @@ private static double ClampRemote(double v, double min, double max, double fallb
             case "ortam":
                 return ControlResponse.Basarili(r.Id, new
                 {
-                    engineIcinPort = RuntimeEnvironment.ActiveDbPort,
+                    dbPort = RuntimeEnvironment.ActiveDbPort,
                     mediaRoot = AppPaths.ProgramDataRoot,
                     data = AppPaths.EngineTemplateDirectory,
                     mediaRootFolders = _mediaRootFolders.ToList(),

@@ -376,7 +376,7 @@ public sealed class MedyaKjUygulayici
         if (!yanit.Ok) return (0, yanit.Hata ?? "Playout komutu tamamlayamadı.");
         // A missing or non-integer count in the reply is reported as zero changes, not as a
         // failure.
-        return (yanit.Veri?["sayi"] is JsonValue sj && sj.TryGetValue<int>(out var sayi) ? sayi : 0, null);
+        return (yanit.Veri?["guncellenen"] is JsonValue sj && sj.TryGetValue<int>(out var sayi) ? sayi : 0, null);
     }
 
     /// <summary>Playout kartlarının kullandığı katmanlar (çakışma çözümünde ayrılmış sayılır).</summary>

@@ -269,7 +269,7 @@ public sealed class MedyaVeritabani
         var sonuc = new List<string>();
         // Null or blank entries are dropped. A non-string entry makes GetValue throw, and that is
         // not caught here.
-        if (_ortam?["medyaKokleri"] is JsonArray kokler)
+        if (_ortam?["mediaRootFolders"] is JsonArray kokler)
             sonuc.AddRange(kokler.Select(x => x?.GetValue<string>() ?? "").Where(x => !string.IsNullOrWhiteSpace(x)));
 
         // settings.json is read only when the playout supplied no roots.
