@@ -220,12 +220,12 @@ namespace LanviTec.App
                     AppLog.Warn("Çökme sonrası açılış izni yok; lisans denetleniyor.");
                 }
 
-                if (Lisans.Durum == LisansDurumu.Etkin)
+                if (Lisans.Durum == LisansDurumu.Lisansli)
                 {
                     // An active license gets a short 4 s online check. If the status drops, it
                     // falls through to the second check and then to the window.
                     Task.Run(() => Lisans.AcilisAsync()).Wait(TimeSpan.FromSeconds(4));
-                    if (Lisans.Durum == LisansDurumu.Etkin)
+                    if (Lisans.Durum == LisansDurumu.Lisansli)
                     {
                         _acilisOnayi = "lisans";
                         return true;
@@ -234,7 +234,7 @@ namespace LanviTec.App
                 else
                     Task.Run(() => Lisans.AcilisAsync()).Wait(TimeSpan.FromSeconds(12));
 
-                if (Lisans.Durum == LisansDurumu.Etkin)
+                if (Lisans.Durum == LisansDurumu.Lisansli)
                 {
                     _acilisOnayi = "lisans";
                     return true;
@@ -246,9 +246,9 @@ namespace LanviTec.App
             }
 
             AppLog.Info($"Lisans durumu: {Lisans.Durum}, deneme kalan {Lisans.DenemeKalanGun} gün");
-            var pencere = new LisansWindow(zorunlu: true);
+            var pencere = new LisansWindow(baslangic: true);
             var kabul = pencere.ShowDialog() == true;
-            if (Lisans.Durum == LisansDurumu.Etkin) _acilisOnayi = "lisans";
+            if (Lisans.Durum == LisansDurumu.Lisansli) _acilisOnayi = "lisans";
             // Closing the window with acceptance is not enough: an expired trial still blocks
             // startup.
             return kabul && Lisans.Durum != LisansDurumu.DenemeBitti;

@@ -695,7 +695,7 @@ private bool HasPreparedNextFor(PlaylistItem? current)
         // Only a role change moves the license seat.
         var roleChanged = !_redAppliedConfig.StartsWith(cfg.Role + "|", StringComparison.Ordinal);
         _redAppliedConfig = next;
-        if (roleChanged && Lisans.Durum == Lisans.Sonuc.Gecerli)
+        if (roleChanged && Lisans.Durum == Selvabex.Lisanslama.LisansDurumu.Lisansli)
         {
             try { await Lisans.YenileAsync(true); }
             catch (Exception ex) { AppLog.Warn(ex, "Ana / yedek: lisans yeri güncellenemedi."); }
