@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using LanviTec.App.Converters;
 using LanviTec.App.Core;
 using LanviTec.App.Core.Dil;
 using LanviTec.App.Core.Media;

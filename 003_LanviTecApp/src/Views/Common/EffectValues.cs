@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using LanviTec.App.Converters;
 
 namespace LanviTec.App.Views.Common;
 

@@ -1,0 +1,22 @@
+using LanviTec.App.Core.Runtime;
+
+namespace LanviTec.App.Helpers;
+
+/// <summary>Playout'un veri klasörleri. Web sunucusu aynı kökü (--veri) aynı düzenle okur:
+/// ayarlar, listeler ve günlükler kökün altındaki <c>data</c> klasöründedir.</summary>
+public static class AppPaths
+{
+    /// <summary>Veri kökü: SELVABEX_DATA_ROOT ya da paylaşılan uygulama verisi altında LanviTec.</summary>
+    public static string ProgramDataRoot => RuntimeEnvironment.DataRootOverride ??
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LanviTec");
+
+    public static string DataRoot => Path.Combine(ProgramDataRoot, "data");
+    public static string SettingsFile => Path.Combine(DataRoot, "settings.json");
+    public static string LogsDirectory => Path.Combine(DataRoot, "logs");
+
+    public static void EnsureDefaultFolders()
+    {
+        Directory.CreateDirectory(DataRoot);
+        Directory.CreateDirectory(LogsDirectory);
+    }
+}
