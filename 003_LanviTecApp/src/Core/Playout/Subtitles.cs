@@ -237,7 +237,7 @@ public static class Subtitles
         {
             return cues.OrderBy(c => c.Start).ToList();
         }
-        // Example at 25 fps: "10000000" gives t0 = 3600 s.
+        // Example at 25 fps: "01000000" gives t0 = 3600 s.
         double t0 = (int.Parse(tcp[..2]) * 3600) + (int.Parse(tcp[2..4]) * 60)
             + int.Parse(tcp[4..6]) + (int.Parse(tcp[6..8]) / fps);
         // If any cue starts before t0 all times stay absolute, so a partly offset file is never

@@ -10,20 +10,16 @@ public static class StreamHealth
     public static string MaskUrl(string? url)
     {
         if (string.IsNullOrEmpty(url)) return "";
-        var m = Regex.Match(url, @"^([a-z][a-z0-9+.-]*://)(?:[^@/?#]*@)?([^/?#]*)([^?#]*)(\?[^#]*)?(#.*)?$", RegexOptions.IgnoreCase);
+        var m = Regex.Match(url, @"^([a-z][a-z0-9+.-]*://)([^@/?#]*@)?([^/?#]*)([^?#]*)(\?[^#]*)?(#.*)?$", RegexOptions.IgnoreCase);
         if (!m.Success) return url;
-        var userInfo = url.Length > m.Groups[1].Length && url.IndexOf('@', m.Groups[1].Length) is var at && at >= 0
-            && at < m.Groups[2].Index ? "***@" : "";
-        var path = m.Groups[3].Value;
+        var path = m.Groups[4].Value;
         if (m.Groups[1].Value.StartsWith("rtmp", StringComparison.OrdinalIgnoreCase))
         {
             // rtmp://sunucu/uygulama/anahtar: ilk bölümden sonrası anahtardır.
             var second = path.Length > 1 ? path.IndexOf('/', 1) : -1;
             if (second >= 0 && second < path.Length - 1) path = path[..(second + 1)] + "***";
         }
-        var query = m.Groups[4].Success
-            ? Regex.Replace(m.Groups[4].Value, @"([?&][^=&]*=)[^&]*", "$1***")
-            : "";
-        return m.Groups[1].Value + userInfo + m.Groups[2].Value + path + query + m.Groups[5].Value;
+        var query = Regex.Replace(m.Groups[5].Value, @"([?&][^=&]*=)[^&]*", "$1***");
+        return m.Groups[1].Value + (m.Groups[2].Success ? "***@" : "") + m.Groups[3].Value + path + query + m.Groups[6].Value;
     }
 }
