@@ -19,6 +19,7 @@ using LanviTec.App.Views.Common;
 using Selvabex.Arayuz;
 using Selvabex.Lisanslama;
 using Velopack;
+using RuntimeEnvironment = LanviTec.App.Core.Runtime.RuntimeEnvironment;
 
 namespace LanviTec.App
 {

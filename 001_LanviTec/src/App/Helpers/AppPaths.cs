@@ -13,6 +13,8 @@ public static class AppPaths
     public static string DataRoot => Path.Combine(ProgramDataRoot, "data");
     public static string SettingsFile => Path.Combine(DataRoot, "settings.json");
     public static string LogsDirectory => Path.Combine(DataRoot, "logs");
+    /// <summary>Program günlüğü (selvabex-playout-YYYYMMDD.log); web sunucusu data/logs/app altında okur.</summary>
+    public static string AppLogDirectory => Path.Combine(LogsDirectory, "app");
 
     public static void EnsureDefaultFolders()
     {
