@@ -80,10 +80,10 @@ public static class BackupArchive
         };
 
         // The backup folder, restore leftovers and logs are never archived; a custom backup folder
-        // inside the data root is skipped too.
+        // inside the data root is skipped too. The database's own files (mysql) go in as the dump.
         var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            Path.Combine(root, "yedekler"), RestoreRoot(root), Path.Combine(root, "data", "logs"),
+            Path.Combine(root, "yedekler"), RestoreRoot(root), Path.Combine(root, "data", "logs"), Path.Combine(root, "mysql"),
             Path.TrimEndingDirectorySeparator(Path.GetDirectoryName(target)!),
         };
         if (!options.IncludeThumbnails) skip.Add(Path.Combine(root, "data", "thumbnails"));

@@ -44,6 +44,9 @@ public static class RuntimeEnvironment
     /// <summary>Başlatılan web sunucusu programının yerine kullanılan yol.</summary>
     public static string? WebServerExeOverride => ReadString("SELVABEX_WEB_SERVER_EXE");
 
+    /// <summary>Başlatılan yayın motoru programının yerine kullanılan yol (ör. stubs/Motor).</summary>
+    public static string? EngineExeOverride => ReadString("SELVABEX_ENGINE_EXE");
+
     static string? ReadString(string name)
     {
         var v = Environment.GetEnvironmentVariable(name);
