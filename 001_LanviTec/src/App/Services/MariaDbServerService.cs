@@ -23,7 +23,7 @@ public sealed class MariaDbServerService
     public event Action<int>? UnexpectedExit;
 
     /// <summary>Veri kökünün altındaki sunucu klasörü (yedeğe alınmaz; veritabanı döküm olarak alınır).</summary>
-    public static string Folder => Path.Combine(AppPaths.ProgramDataRoot, "mysql");
+    private static string Folder => Path.Combine(AppPaths.ProgramDataRoot, "mysql");
     private static string DataDir => Path.Combine(Folder, "data");
     private static string PidFile => Path.Combine(Folder, "mariadbd.pid");
     private static string ErrorLog => Path.Combine(Folder, "mariadbd.err");
