@@ -238,7 +238,7 @@ namespace LanviTec.App
                 CategoryFormNameTextBox.Text = category.Name;
                 CategoryFormColorText.Text = string.IsNullOrWhiteSpace(category.Color) ? "#4DBDE8" : category.Color;
                 CategoryFormSaveButton.Content = "Değişikliği Uygula";
-                Icon.SetGlyph(CategoryFormSaveButton, "\uE73E");
+                LanviTec.App.Controls.Icon.SetGlyph(CategoryFormSaveButton, "\uE73E");
                 CategoryFormNewButton.Visibility = Visibility.Visible;
             }
             else
@@ -254,7 +254,7 @@ namespace LanviTec.App
             CategoryFormNameTextBox.Text = "";
             CategoryFormColorText.Text = "#4DBDE8";
             CategoryFormSaveButton.Content = "Kategori Ekle";
-            Icon.SetGlyph(CategoryFormSaveButton, "\uE710");
+            LanviTec.App.Controls.Icon.SetGlyph(CategoryFormSaveButton, "\uE710");
             CategoryFormNewButton.Visibility = Visibility.Collapsed;
         }
 

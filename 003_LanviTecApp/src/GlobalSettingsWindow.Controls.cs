@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 
 namespace LanviTec.App;
 
@@ -62,12 +64,11 @@ public partial class GlobalSettingsWindow : Window
     internal CheckBox SafetyNetworkFillerCheckBox = new();
     internal TextBox SafetyNetworkConfirmChecksTextBox = new();
     /// <summary>
-    /// None of these radio buttons set a GroupName, and WPF then groups radio buttons by their
-    /// parent panel. Mutual exclusion here depends on which panel they end up in. Moving them into
-    /// separate panels or setting GroupName changes which options exclude each other.
+    /// All controls share one parent panel, so each radio pair has its own GroupName; without it
+    /// every radio button on the page would exclude every other.
     /// </summary>
-    internal RadioButton SafetyResumeFromLastFrameRadio = new();
-    internal RadioButton SafetyResumeByScheduleRadio = new();
+    internal RadioButton SafetyResumeFromLastFrameRadio = new() { GroupName = "SafetyResume" };
+    internal RadioButton SafetyResumeByScheduleRadio = new() { GroupName = "SafetyResume" };
     internal CheckBox SafetyHealthMonitorCheckBox = new();
     internal TextBox SafetyBlackAlarmSecondsTextBox = new();
     internal TextBox SafetyFreezeAlarmSecondsTextBox = new();
@@ -243,9 +244,9 @@ public partial class GlobalSettingsWindow : Window
     internal ComboBox SmartSymbolsPositionComboBox = new();
 
     // Yedeklilik (redundancy)
-    internal RadioButton RedRoleNoneRadio = new();
-    internal RadioButton RedRoleMainRadio = new();
-    internal RadioButton RedRoleBackupRadio = new();
+    internal RadioButton RedRoleNoneRadio = new() { GroupName = "RedRole" };
+    internal RadioButton RedRoleMainRadio = new() { GroupName = "RedRole" };
+    internal RadioButton RedRoleBackupRadio = new() { GroupName = "RedRole" };
     internal TextBox RedMainAddressTextBox = new();
     internal TextBox RedPortTextBox = new();
     internal TextBox RedKeyTextBox = new();
@@ -309,6 +310,8 @@ public partial class GlobalSettingsWindow : Window
         Add(StatusTextBlock);
 
         CategoryDataGrid.SelectionChanged += CategoryDataGrid_SelectionChanged;
+        CategoryDataGrid.Columns.Add(ButtonColumn("Renk", PickCategoryColorButton_Click));
+        CategoryDataGrid.Columns.Add(ButtonColumn("Sil", DeleteCategoryButton_Click));
         Add(CategoryDataGrid);
         Add(CategoryFormTitleText);
         CategoryFormNewButton.Click += CategoryFormNewButton_Click;
@@ -328,11 +331,14 @@ public partial class GlobalSettingsWindow : Window
         ExternalDecklinkComboBox.SelectionChanged += ExternalDecklinkComboBox_SelectionChanged;
         Add(ExternalDecklinkComboBox);
         Add(ExternalCardInfoText);
+        ExternalKeyerComboBox.SelectedValuePath = "Tag";
+        Fill(ExternalKeyerComboBox, ("default", "Kanal varsayılanı"), ("internal", "İç keyer"), ("external", "Dış keyer (fill + key)"), ("disabled", "Keyer kapalı"));
         Add(ExternalKeyerComboBox);
         Add(ExternalEmbeddedAudioCheckBox);
         Add(ExternalVancCheckBox);
         Add(ExternalLowLatencyCheckBox);
         Add(ExternalExtraPortsPanel);
+        Fill(ExternalFormatComboBox, ("1080i5000", "1080i5000"), ("1080p5000", "1080p5000"), ("1080p2500", "1080p2500"), ("720p5000", "720p5000"));
         Add(ExternalFormatComboBox);
         Add(NdiOutputNameTextBox);
         Add(NdiAllowFieldsCheckBox);
@@ -362,10 +368,12 @@ public partial class GlobalSettingsWindow : Window
         Add(ClickButton(OpenAppLogFolderButton_Click));
 
         Add(LoudnessNormalizeCheckBox);
+        Fill(LoudnessTargetComboBox, ("-23", "-23 LUFS (EBU R128)"), ("-24", "-24 LUFS (ATSC A/85)"), ("-16", "-16 LUFS"), ("-14", "-14 LUFS"));
         Add(LoudnessTargetComboBox);
         Add(LoudnessMaxTruePeakTextBox);
         Add(LimiterEnabledCheckBox);
         Add(LimiterCeilingTextBox);
+        AnnouncerDeviceComboBox.IsEditable = true;
         Add(AnnouncerDeviceComboBox);
         AnnouncerListButton.Click += AnnouncerListButton_Click;
         Add(AnnouncerListButton);
@@ -375,7 +383,9 @@ public partial class GlobalSettingsWindow : Window
         Add(DuckThresholdTextBox);
         Add(DuckReleaseTextBox);
 
+        Fill(RtukCodecComboBox, Codecs);
         Add(RtukCodecComboBox);
+        Fill(RtukResolutionComboBox, Resolutions);
         Add(RtukResolutionComboBox);
         Add(RtukBitrateTextBox);
         Add(RtukSegmentTextBox);
@@ -397,7 +407,9 @@ public partial class GlobalSettingsWindow : Window
         Add(MulticorderFolderTextBox);
         Add(ClickButton(SelectMulticorderFolderButton_Click));
 
+        Fill(StreamCodecComboBox, Codecs);
         Add(StreamCodecComboBox);
+        Fill(StreamResolutionComboBox, Resolutions);
         Add(StreamResolutionComboBox);
         Add(StreamBitrateTextBox);
         Add(RtmpUrlTextBox);
@@ -406,6 +418,7 @@ public partial class GlobalSettingsWindow : Window
         Add(StreamCheckUrlTextBox);
         Add(StreamRestartDelayTextBox);
         Add(StreamCheckIntervalTextBox);
+        StreamExtraTargetsItemsControl.ItemTemplate = StreamTargetTemplate();
         Add(StreamExtraTargetsItemsControl);
         Add(StreamExtraTargetsEmptyText);
         Add(ClickButton(AddStreamExtraTargetButton_Click));
@@ -413,6 +426,7 @@ public partial class GlobalSettingsWindow : Window
         Add(LiveLogoPathTextBox);
         Add(ClickButton(SelectLiveLogoButton_Click));
         Add(LiveLogoPreviewImage);
+        NewsTickerTemplateComboBox.SelectedValuePath = "Id";
         Add(NewsTickerTemplateComboBox);
         Add(ClickButton(RefreshNewsTickerTemplatesButton_Click));
         Add(NewsTickerSelvabexPanel);
@@ -438,12 +452,14 @@ public partial class GlobalSettingsWindow : Window
         Add(AutoBannerRandomPlayCheckBox);
         Add(AutoBannerPreventSameCheckBox);
         Add(ClickButton(AutoBannerLogsButton_Click));
+        AutoBannerCategoriesListBox.ItemTemplate = CheckListTemplate();
         Add(AutoBannerCategoriesListBox);
 
         Add(PromoEnabledCheckBox);
         Add(PromoBaseMovPathTextBox);
         Add(ClickButton(SelectPromoBaseMovButton_Click));
         Add(ClickButton(ClearPromoBaseMovButton_Click));
+        PromoTemplateComboBox.SelectedValuePath = "Id";
         Add(PromoTemplateComboBox);
         Add(ClickButton(RefreshPromoTemplatesButton_Click));
         Add(PromoBaseMovLayerTextBox);
@@ -460,7 +476,9 @@ public partial class GlobalSettingsWindow : Window
         Add(PromoLookAheadHoursTextBox);
         Add(PromoCacheDeleteDaysTextBox);
         Add(PromoPreventSameDayCheckBox);
+        PromoOnAirCategoriesListBox.ItemTemplate = CheckListTemplate();
         Add(PromoOnAirCategoriesListBox);
+        PromoInVideoCategoriesListBox.ItemTemplate = CheckListTemplate();
         Add(PromoInVideoCategoriesListBox);
 
         Add(RemoteScheduleEnabledCheckBox);
@@ -482,29 +500,36 @@ public partial class GlobalSettingsWindow : Window
 
         Add(UiShowMillisecondsCheckBox);
         UiMainFontScaleSlider.ValueChanged += UiMainFontScaleSlider_ValueChanged;
+        (UiMainFontScaleSlider.Minimum, UiMainFontScaleSlider.Maximum) = (0.8, 1.4);
         Add(UiMainFontScaleSlider);
         Add(UiMainFontScaleText);
         UiMediaCardScaleSlider.ValueChanged += UiMediaCardScaleSlider_ValueChanged;
+        (UiMediaCardScaleSlider.Minimum, UiMediaCardScaleSlider.Maximum) = (0.8, 1.35);
         Add(UiMediaCardScaleSlider);
         Add(UiMediaCardScaleText);
         UiPlaylistRowHeightSlider.ValueChanged += UiPlaylistRowHeightSlider_ValueChanged;
+        (UiPlaylistRowHeightSlider.Maximum, UiPlaylistRowHeightSlider.Minimum) = (72, 36);
         Add(UiPlaylistRowHeightSlider);
         Add(UiPlaylistRowHeightText);
         Add(UiCompactModeCheckBox);
         Add(UiMonitorAudioDelayTextBox);
         Add(DilComboBox);
 
+        Fill(SubtitleModeComboBox, ("kapali", "Gösterme"), ("acik", "Ekrana yaz (açık altyazı)"), ("kapali-altyazi", "Kapalı altyazı (608/708 + teletext)"), ("ikisi", "İkisi birden"));
         Add(SubtitleModeComboBox);
         Add(SubtitleAutoFindCheckBox);
         Add(SubtitleCea608CheckBox);
         Add(SubtitleTeletextCheckBox);
         Add(SubtitleTeletextPageTextBox);
+        Fill(SubtitleNationalComboBox, ("3", "Türkçe"), ("0", "İngilizce"), ("1", "Almanca"), ("4", "Fransızca"));
         Add(SubtitleNationalComboBox);
         Add(SubtitleFontSizeTextBox);
         Add(SubtitleBottomTextBox);
         Add(SpeechCaptionsCheckBox);
+        Fill(SpeechCaptionLangComboBox, Languages);
         Add(SpeechCaptionLangComboBox);
         Add(SpeechDubCheckBox);
+        Fill(SpeechDubLangComboBox, Languages);
         Add(SpeechDubLangComboBox);
         Add(SpeechVoiceComboBox);
         Add(SpeechDuckTextBox);
@@ -514,6 +539,7 @@ public partial class GlobalSettingsWindow : Window
         Add(SmartSymbolsStartTextBox);
         Add(SmartSymbolsReturnTextBox);
         Add(SmartSymbolsLayerTextBox);
+        Fill(SmartSymbolsPositionComboBox, ("sol-ust", "Sol üst"), ("sol-alt", "Sol alt"), ("sag-ust", "Sağ üst"), ("sag-alt", "Sağ alt"));
         Add(SmartSymbolsPositionComboBox);
 
         Add(RedRoleNoneRadio);
@@ -553,5 +579,63 @@ public partial class GlobalSettingsWindow : Window
         Add(ClickButton(CancelButton_Click));
 
         Content = new ScrollViewer { Content = root };
+    }
+
+    private static readonly (string, string)[] Codecs = { ("auto", "auto"), ("h264_nvenc", "h264_nvenc"), ("hevc_nvenc", "hevc_nvenc"), ("libx264", "libx264"), ("libx265", "libx265") };
+    private static readonly (string, string)[] Resolutions = { ("1920x1080", "1920x1080"), ("1280x720", "1280x720"), ("1024x576", "1024x576") };
+    private static readonly (string, string)[] Languages = { ("tr", "Türkçe"), ("en", "İngilizce"), ("de", "Almanca"), ("ar", "Arapça"), ("fr", "Fransızca") };
+
+    // Combo items carry the stored value in Tag; the codec, resolution and format combos are read
+    // by their text, so those items show the value itself.
+    private static void Fill(ComboBox box, params (string Tag, string Text)[] items)
+    {
+        foreach (var (tag, text) in items)
+            box.Items.Add(new ComboBoxItem { Content = text, Tag = tag });
+    }
+
+    private static DataGridTemplateColumn ButtonColumn(string text, RoutedEventHandler click)
+    {
+        var button = new FrameworkElementFactory(typeof(Button));
+        button.SetValue(ContentControl.ContentProperty, text);
+        button.AddHandler(ButtonBase.ClickEvent, click);
+        return new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = button } };
+    }
+
+    // Category check list row: the tick is bound to IsEnabled and read back on save.
+    private static DataTemplate CheckListTemplate()
+    {
+        var check = new FrameworkElementFactory(typeof(CheckBox));
+        check.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsEnabled") { Mode = BindingMode.TwoWay });
+        check.SetBinding(ContentControl.ContentProperty, new Binding("Name"));
+        return new DataTemplate { VisualTree = check };
+    }
+
+    // Extra stream target row: enabled, name, address, key (set by hand, a PasswordBox has no
+    // binding) and remove.
+    private DataTemplate StreamTargetTemplate()
+    {
+        var row = new FrameworkElementFactory(typeof(StackPanel));
+        row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+
+        var enabled = new FrameworkElementFactory(typeof(CheckBox));
+        enabled.SetBinding(ToggleButton.IsCheckedProperty, new Binding("Enabled") { Mode = BindingMode.TwoWay });
+        row.AppendChild(enabled);
+        foreach (var (path, width) in new[] { ("Name", 140.0), ("Url", 320.0) })
+        {
+            var box = new FrameworkElementFactory(typeof(TextBox));
+            box.SetValue(WidthProperty, width);
+            box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+            row.AppendChild(box);
+        }
+        var key = new FrameworkElementFactory(typeof(PasswordBox));
+        key.SetValue(WidthProperty, 160.0);
+        key.AddHandler(LoadedEvent, new RoutedEventHandler(ExtraTargetKey_Loaded));
+        key.AddHandler(PasswordBox.PasswordChangedEvent, new RoutedEventHandler(ExtraTargetKey_PasswordChanged));
+        row.AppendChild(key);
+        var remove = new FrameworkElementFactory(typeof(Button));
+        remove.SetValue(ContentControl.ContentProperty, "Sil");
+        remove.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(RemoveStreamExtraTargetButton_Click));
+        row.AppendChild(remove);
+        return new DataTemplate { VisualTree = row };
     }
 }

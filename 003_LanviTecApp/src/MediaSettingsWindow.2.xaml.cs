@@ -1,8 +1,6 @@
 using LanviTec.App.Core.Logging;
-using LanviTec.App.Core.Paths;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
-using LanviTec.App.Services.Media;
 using Microsoft.Win32;
 using System;
 using System.Globalization;

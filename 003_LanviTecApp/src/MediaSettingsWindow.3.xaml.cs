@@ -1,10 +1,7 @@
-using LanviTec.App.Core.Browser;
 using LanviTec.App.Core.Kj;
 using LanviTec.App.Core.Engine;
 using LanviTec.App.Helpers;
 using LanviTec.App.Services;
-using LanviTec.App.Shell;
-using LanviTec.App.Core.Timecode;
 using LanviTec.App.Models;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Views.Common;

@@ -276,13 +276,16 @@ public partial class MediaSettingsWindow : Window
         VideoNewsTickerCheckBox.Unchecked += VideoSpecialSetting_Changed;
 
         VideoLogoModeComboBox = new ComboBox();
+        foreach (var (tag, text) in new[] { ("auto", "Otomatik"), ("normal", "Normal logo"), ("reklam", "Reklam logosu"), ("none", "Logo yok") })
+            VideoLogoModeComboBox.Items.Add(new ComboBoxItem { Content = text, Tag = tag });
         // SelectionChanged also fires when the selection is set from code, so loading values into
         // this combo box reaches the same handler.
         VideoLogoModeComboBox.SelectionChanged += VideoSpecialSetting_Changed;
 
         VideoKjNoteTextBox = new TextBox();
 
-        VideoVolumeSlider = new Slider();
+        // Volume is shown in percent; the item stores 0..2.
+        VideoVolumeSlider = new Slider { Maximum = 200 };
         VideoVolumeSlider.ValueChanged += VideoVolumeSlider_ValueChanged;
         VideoVolumeText = new TextBlock();
 
@@ -663,7 +666,7 @@ public partial class MediaSettingsWindow : Window
         MediaKjTextLine1TextBox = CreateEditorTextBox();
         MediaKjTextLine2TextBox = CreateEditorTextBox();
 
-        MediaKjTextFontSizeSlider = CreateEditorSlider();
+        MediaKjTextFontSizeSlider = CreateEditorSlider(12, 180);
         // The font size box is built directly rather than through CreateEditorTextBox. Typing does
         // not fire the editor text handler; the value is taken on LostFocus or through
         // PreviewKeyDown.
@@ -672,14 +675,16 @@ public partial class MediaSettingsWindow : Window
         MediaKjTextFontSizeTextBox.PreviewKeyDown += MediaKjTextStyleValueBox_PreviewKeyDown;
 
         MediaKjTextFontFamilyComboBox = new ComboBox();
+        foreach (var font in new[] { "Arial", "Nunito Bold", "Nunito ExtraBold", "Nunito Black" })
+            MediaKjTextFontFamilyComboBox.Items.Add(new ComboBoxItem { Content = font });
         MediaKjTextFontFamilyComboBox.SelectionChanged += MediaKjEditorSettingChanged;
 
         MediaKjTextColorTextBox = CreateEditorTextBox();
         MediaKjTextShadowEnabledCheckBox = CreateEditorCheckBox();
         MediaKjTextShadowColorTextBox = CreateEditorTextBox();
-        MediaKjTextShadowOffsetXSlider = CreateEditorSlider();
-        MediaKjTextShadowOffsetYSlider = CreateEditorSlider();
-        MediaKjTextShadowBlurSlider = CreateEditorSlider();
+        MediaKjTextShadowOffsetXSlider = CreateEditorSlider(-30, 30);
+        MediaKjTextShadowOffsetYSlider = CreateEditorSlider(-30, 30);
+        MediaKjTextShadowBlurSlider = CreateEditorSlider(0, 50);
 
         var content = new StackPanel();
         content.Children.Add(MediaKjTextLine1TextBox);
@@ -702,26 +707,28 @@ public partial class MediaSettingsWindow : Window
 
     private ScrollViewer BuildMediaKjPositionPanel()
     {
-        MediaKjZoomSlider = new Slider();
-        MediaKjZoomValueBox = new TextBox();
-        MediaKjZoomXSlider = new Slider();
-        MediaKjZoomXValueBox = new TextBox();
-        MediaKjZoomYSlider = new Slider();
-        MediaKjZoomYValueBox = new TextBox();
-        MediaKjPanXSlider = new Slider();
-        MediaKjPanXValueBox = new TextBox();
-        MediaKjPanYSlider = new Slider();
-        MediaKjPanYValueBox = new TextBox();
-        MediaKjRotationSlider = new Slider();
-        MediaKjRotationValueBox = new TextBox();
-        MediaKjCropX1Slider = new Slider();
-        MediaKjCropX1ValueBox = new TextBox();
-        MediaKjCropY1Slider = new Slider();
-        MediaKjCropY1ValueBox = new TextBox();
-        MediaKjCropX2Slider = new Slider();
-        MediaKjCropX2ValueBox = new TextBox();
-        MediaKjCropY2Slider = new Slider();
-        MediaKjCropY2ValueBox = new TextBox();
+        // Ranges match the clamps used when the values are read; the value box Tag names the
+        // field for the typed value and the row's reset button.
+        MediaKjZoomSlider = new Slider { Maximum = 3 };
+        MediaKjZoomValueBox = new TextBox { Tag = "Zoom" };
+        MediaKjZoomXSlider = new Slider { Maximum = 3 };
+        MediaKjZoomXValueBox = new TextBox { Tag = "ZoomX" };
+        MediaKjZoomYSlider = new Slider { Maximum = 3 };
+        MediaKjZoomYValueBox = new TextBox { Tag = "ZoomY" };
+        MediaKjPanXSlider = new Slider { Minimum = -1, Maximum = 1 };
+        MediaKjPanXValueBox = new TextBox { Tag = "PanX" };
+        MediaKjPanYSlider = new Slider { Minimum = -1, Maximum = 1 };
+        MediaKjPanYValueBox = new TextBox { Tag = "PanY" };
+        MediaKjRotationSlider = new Slider { Minimum = -360, Maximum = 360 };
+        MediaKjRotationValueBox = new TextBox { Tag = "Rotation" };
+        MediaKjCropX1Slider = new Slider { Maximum = 1 };
+        MediaKjCropX1ValueBox = new TextBox { Tag = "CropX1" };
+        MediaKjCropY1Slider = new Slider { Maximum = 1 };
+        MediaKjCropY1ValueBox = new TextBox { Tag = "CropY1" };
+        MediaKjCropX2Slider = new Slider { Maximum = 1 };
+        MediaKjCropX2ValueBox = new TextBox { Tag = "CropX2" };
+        MediaKjCropY2Slider = new Slider { Maximum = 1 };
+        MediaKjCropY2ValueBox = new TextBox { Tag = "CropY2" };
 
         var content = new StackPanel();
         content.Children.Add(CreatePositionRow(MediaKjZoomSlider, MediaKjZoomValueBox));
@@ -758,6 +765,7 @@ public partial class MediaSettingsWindow : Window
         // Every row's reset button shares one handler, which has to work out from the sender which
         // slider to reset.
         var resetButton = CreateButton(MediaKjResetSinglePositionButton_Click);
+        resetButton.Tag = valueBox.Tag;
 
         var row = new DockPanel();
         DockPanel.SetDock(resetButton, Dock.Right);
@@ -774,12 +782,13 @@ public partial class MediaSettingsWindow : Window
 
         // Alpha follows the same row layout as the position rows, but its value box commits
         // through the colour handlers, not the position ones.
-        MediaKjAlphaSlider = CreateEditorSlider();
-        MediaKjAlphaValueBox = new TextBox();
+        MediaKjAlphaSlider = CreateEditorSlider(0, 255);
+        MediaKjAlphaValueBox = new TextBox { Tag = "Alpha" };
         MediaKjAlphaValueBox.LostFocus += MediaKjColorValueBox_LostFocus;
         MediaKjAlphaValueBox.PreviewKeyDown += MediaKjColorValueBox_PreviewKeyDown;
 
         var resetButton = CreateButton(MediaKjResetSingleColorButton_Click);
+        resetButton.Tag = "Alpha";
 
         var alphaRow = new DockPanel();
         DockPanel.SetDock(resetButton, Dock.Right);
@@ -832,9 +841,9 @@ public partial class MediaSettingsWindow : Window
         return textBox;
     }
 
-    private Slider CreateEditorSlider()
+    private Slider CreateEditorSlider(double minimum, double maximum)
     {
-        var slider = new Slider();
+        var slider = new Slider { Minimum = minimum, Maximum = maximum };
         slider.ValueChanged += MediaKjEditorSettingChanged;
         return slider;
     }

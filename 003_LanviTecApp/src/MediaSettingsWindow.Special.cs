@@ -2,10 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using LanviTec.App.Core.Audio;
-using LanviTec.App.Core.Browser;
 using LanviTec.App.Core.Media;
-using LanviTec.App.Log;
 using LanviTec.App.Models;
 using LanviTec.App.Views.Common;
 

@@ -84,6 +84,8 @@ namespace LanviTec.App
         private bool _isLoadingVideoSpecialSettings;
         private bool _previewWidthFitted;
         private const double TimelineHandleWidth = 12.0;
+        // Which trim marker a drag moves; Undecided while both markers overlap and no direction is seen yet.
+        private enum TrimDragTarget { None, Undecided, Start, End }
         private TrimDragTarget _trimDragTarget;
         private double _trimDragGrabOffset;
         private double _trimDragStartMouseX;
@@ -98,7 +100,6 @@ namespace LanviTec.App
 
         public PlaylistItem EditedItem => _item;
 
-        private bool IsWebItem => LanviTec.App.Core.Media.WebInput.IsWebItem(_item.EngineName);
         private bool IsYouTubeLiveItem => LanviTec.App.Core.Media.YouTubeLive.WatchUrlOf(_item.EngineName) != null;
 
         /// <summary>

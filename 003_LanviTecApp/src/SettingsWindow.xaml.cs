@@ -1,12 +1,7 @@
 using LanviTec.App.Core.Dil;
-using LanviTec.App.Core.MetinGecmisi;
-using LanviTec.App.Core.Stabilite;
-using LanviTec.App.Data;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
-using LanviTec.App.ViewModels;
 using LanviTec.App.Views.Common;
-using LanviTec.App.Views.MediaLibrary;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -53,14 +48,6 @@ public partial class GlobalSettingsWindow : Window
         public string Name { get; set; } = "";
         public override string ToString() => Name;
     }
-
-    private static readonly string[] AllowedStreamTargetPrefixes =
-    {
-        "rtmp://",
-        "rtmps://",
-        "srt://",
-        "udp://"
-    };
 
     private async void DeleteCategoryButton_Click(object sender, RoutedEventArgs e)
     {

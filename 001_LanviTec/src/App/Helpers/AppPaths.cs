@@ -13,6 +13,8 @@ public static class AppPaths
     public static string DataRoot => Path.Combine(ProgramDataRoot, "data");
     public static string SettingsFile => Path.Combine(DataRoot, "settings.json");
     public static string LogsDirectory => Path.Combine(DataRoot, "logs");
+    /// <summary>Akıllı işaret dosyalarının varsayılan klasörü; web sunucusu da aynısını kullanır.</summary>
+    public static string SmartSymbolsDirectory => Core.Playout.SmartSymbols.DefaultFolder(ProgramDataRoot);
 
     public static void EnsureDefaultFolders()
     {
