@@ -15,6 +15,8 @@ public static class AppPaths
     public static string LogsDirectory => Path.Combine(DataRoot, "logs");
     /// <summary>Program günlüğü (selvabex-playout-YYYYMMDD.log); web sunucusu data/logs/app altında okur.</summary>
     public static string AppLogDirectory => Path.Combine(LogsDirectory, "app");
+    /// <summary>Akıllı işaret dosyalarının varsayılan klasörü; web sunucusu da aynısını kullanır.</summary>
+    public static string SmartSymbolsDirectory => Core.Playout.SmartSymbols.DefaultFolder(ProgramDataRoot);
 
     public static void EnsureDefaultFolders()
     {
