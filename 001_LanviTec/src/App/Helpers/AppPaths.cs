@@ -1,3 +1,4 @@
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Core.Runtime;
 
 namespace LanviTec.App.Helpers;
@@ -13,6 +14,30 @@ public static class AppPaths
     public static string DataRoot => Path.Combine(ProgramDataRoot, "data");
     public static string SettingsFile => Path.Combine(DataRoot, "settings.json");
     public static string LogsDirectory => Path.Combine(DataRoot, "logs");
+    /// <summary>Playout günlükleri (selvabex-playout-*.log); web sunucusu logs/app altında okur.</summary>
+    public static string AppLogDirectory => Path.Combine(LogsDirectory, "app");
+    public static string PlaylistsDirectory => Path.Combine(DataRoot, "playlists");
+    public static string ThumbnailsDirectory => Path.Combine(DataRoot, "thumbnails");
+    public static string KjDirectory => Path.Combine(DataRoot, "kj");
+    /// <summary>Motora dosya adresiyle verilen geçici KJ sayfaları.</summary>
+    public static string KjHtmlDirectory => Path.Combine(KjDirectory, "html");
+    public static string KjActionSafeGuidesHtmlFile => Path.Combine(KjHtmlDirectory, "action-safe-guides.html");
+    public static string SessionDirectory => Path.Combine(DataRoot, "session");
+    public static string LastPlayoutSessionFile => Path.Combine(SessionDirectory, "last-playout-session.json");
+    public static string SmartSymbolsDirectory => SmartSymbols.DefaultFolder(ProgramDataRoot);
+
+    /// <summary>Motorun veri klasörü; web sunucusuyla aynı kural: yalnız casparcg varsa o, yoksa SelvabexEngine.</summary>
+    static string EngineDataDirectory =>
+        Directory.Exists(Path.Combine(ProgramDataRoot, "SelvabexEngine")) || !Directory.Exists(Path.Combine(ProgramDataRoot, "casparcg"))
+            ? Path.Combine(ProgramDataRoot, "SelvabexEngine")
+            : Path.Combine(ProgramDataRoot, "casparcg");
+    public static string EngineTemplateDirectory => Path.Combine(EngineDataDirectory, "template");
+    public static string EngineMediaDirectory => Path.Combine(EngineDataDirectory, "media");
+
+    /// <summary>Videonun küçük resmi: web sunucusunun aradığı ad, dosya yolunun URL-temiz Base64'ü + ".jpg".</summary>
+    public static string GetThumbnailPathForVideo(string videoPath) =>
+        Path.Combine(ThumbnailsDirectory, Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(videoPath ?? ""))
+            .Replace("/", "_").Replace("+", "-").Replace("=", "") + ".jpg");
 
     public static void EnsureDefaultFolders()
     {

@@ -23,13 +23,13 @@ public static class AtomicFile
         Locks.GetOrAdd(Path.GetFullPath(path), _ => new SemaphoreSlim(1, 1));
 
     /// <summary>Dosyaya atomik yaz: geçici dosyaya yaz, flush et, eskisiyle değiştir.</summary>
-    public static void WriteAllText(string path, string content, bool keepBackup = true)
+    public static void WriteAllText(string path, string content, bool makeBackup = true)
     {
         var gate = LockFor(path);
         // Blocks the caller; only writes made through this class are serialized, and outside
         // writers are not locked out.
         gate.Wait();
-        try { WriteCore(path, content, keepBackup); }
+        try { WriteCore(path, content, makeBackup); }
         finally { gate.Release(); }
     }
 
