@@ -3,22 +3,11 @@ using AvalonDock.Layout;
 using AvalonDock.Layout.Serialization;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Core.Media;
-using LanviTec.App.Core.Playlist;
 using LanviTec.App.Core.Engine;
 using LanviTec.App.Core.Playout;
-using LanviTec.App.Core.Settings;
-using LanviTec.App.Core.Ticker;
-using LanviTec.App.Core.Tournament;
-using LanviTec.App.Core.Interchange;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
-using LanviTec.App.Services.Sms;
 using LanviTec.App.Views.Playlist;
-using LanviTec.App.Views.Broadcast;
-using LanviTec.App.Views.Tickers;
-using LanviTec.App.Views.Tasks;
-using LanviTec.App.Views.Scoreboard;
-using LanviTec.App.Views.Templates.Editor;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -193,7 +182,7 @@ public partial class MainWindow : Window
 
     internal async Task<List<string>> ListAudioInputDevicesAsync()
     {
-        var ffmpeg = GetRuntimeFfmpegPath();
+        var ffmpeg = GetFfmpegPath();
         var output = await RunCaptureAsync(ffmpeg, new[] { "-hide_banner", "-list_devices", "true", "-f", "dshow", "-i", "dummy" }, StreamStallSeconds, stderr: true);
         return AudioRouting.ParseDshowAudioDevices(output);
     }

@@ -13,7 +13,6 @@ using System.Runtime.InteropServices;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Diagnostics.CodeAnalysis;
-using LanviTec.App.Formatting;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
@@ -797,15 +796,11 @@ namespace LanviTec.App
                     // from the beginning.
                     if (resume > 1)
                     {
-                        ok = await RestoreProgramPlaybackAsync(
-                            item,
-                            resume,
-                            allowSeekFallback: false,
-                            resumeProgramPlayoutElapsedOnly: true);
+                        ok = await RestoreProgramPlaybackAsync(item, resume, false, true);
                     }
                     else
                     {
-                        ok = await PlayPlaylistItemAsync(item, forceRestart: true);
+                        ok = await PlayPlaylistItemAsync(item, true);
                     }
                 });
 

@@ -13,8 +13,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using AvalonDock.Layout.Serialization;
-using LanviTec.App.Core.Branding;
-using LanviTec.App.Core.Database;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
 using Brushes = System.Windows.Media.Brushes;

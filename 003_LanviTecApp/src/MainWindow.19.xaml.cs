@@ -49,7 +49,7 @@ namespace LanviTec.App
         /// katmanı hazırlanır, istenen konuma alınır ve kısa bir gecikmeyle oynatılır.</summary>
         private async System.Threading.Tasks.Task StartVodOnAirAsync(string watchUrl, double startSeconds = 0)
         {
-            await EnsureYouTubeWarmAsync(watchUrl, playImmediately: false, blankFirst: false, pauseAfter: true);
+            await EnsureYouTubeWarmAsync(watchUrl, vod: true);
             int layer = YouTubeLayerFor(watchUrl);
             try
             {
@@ -218,7 +218,7 @@ namespace LanviTec.App
                         await RefreshPageStreamIfExpiredAsync(next);
                         nextYt = YouTubeLive.WatchUrlOf(next?.EngineName);
                         if (nextYt is not null)
-                            await EnsureYouTubeWarmAsync(nextYt, playImmediately: false, blankFirst: false, pauseAfter: YouTubeLive.IsVodItem(next?.EngineName));
+                            await EnsureYouTubeWarmAsync(nextYt, vod: YouTubeLive.IsVodItem(next?.EngineName));
                     }
                 }
 
@@ -248,7 +248,7 @@ namespace LanviTec.App
 
                 // Sıradaki WEB ögesi de aktarımdan önce ısıtılır.
                 if (next is not null && IsWebSourceItem(next))
-                    await EnsureWebItemWarmAsync(next, play: false);
+                    await EnsureWebItemWarmAsync(next, false);
             }
             catch (Exception ex) { AppLog.Debug("Canlı kaynak ısıtma denetimi: " + ex.Message); }
             finally { _liveWarmBusy = false; }

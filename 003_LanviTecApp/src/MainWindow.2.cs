@@ -54,7 +54,7 @@ namespace LanviTec.App
                             s.Faulted = false;
                             s.BackoffSeconds = 5;
                             ShowAlarm($"Yayın hedefi yeniden bağlandı: {s.Target.DisplayName}.", AlarmLevel.Info);
-                            LogAsRun("TOPARLANDI", $"Stream: {s.Target.DisplayName}", notes: "Yeniden bağlandı");
+                            LogAsRun("TOPARLANDI", $"Stream: {s.Target.DisplayName}", note: "Yeniden bağlandı");
                         }
                         s.Stalls = 0;
                         s.LastFrame = frame;
@@ -73,7 +73,7 @@ namespace LanviTec.App
                             {
                                 s.Faulted = true;
                                 ShowAlarm($"Yayın hedefi koptu: {s.Target.DisplayName}. Yeniden bağlanılıyor...", AlarmLevel.Warning);
-                                LogAsRun("ARIZA", $"Stream: {s.Target.DisplayName}", notes: "Bağlantı koptu");
+                                LogAsRun("ARIZA", $"Stream: {s.Target.DisplayName}", note: "Bağlantı koptu");
                             }
                             // Removing the consumer first keeps the restart from adding a second
                             // consumer on the same port. A failed remove is ignored, because the

@@ -1,11 +1,7 @@
 using LanviTec.App.Core.Engine;
-using LanviTec.App.Core.Database;
 using LanviTec.App.Core.Media;
-using LanviTec.App.Core.Performance;
-using LanviTec.App.Core.Serialization;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
-using LanviTec.App.Views.Editors;
 using LanviTec.App.Views.Common;
 using Microsoft.Win32;
 using Serilog;

@@ -3,7 +3,6 @@ using AvalonDock.Layout;
 using AvalonDock.Controls;
 using AvalonDock.Layout.Serialization;
 using LanviTec.App.Models;
-using LanviTec.App.Modals;
 using LanviTec.App.Controls;
 using LanviTec.App.Helpers;
 using LanviTec.App.Services;
@@ -342,7 +341,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            Core.IO.AtomicFile.WriteAllText(DockLayoutFile, SerializeLayout(), makeBackup: true);
+            Core.IO.AtomicFile.WriteAllText(DockLayoutFile, SerializeLayout(), keepBackup: true);
         }
         catch (Exception ex)
         {

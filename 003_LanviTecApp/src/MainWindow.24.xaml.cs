@@ -12,16 +12,15 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using LanviTec.App.Core;
 using LanviTec.App.Core.Logging;
-using LanviTec.App.Core.Models;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
-using LanviTec.App.Windows;
 using Microsoft.Win32;
 using System.Linq;
 using VS = AvalonDock.Themes.VS2013;
@@ -44,6 +43,12 @@ public partial class MainWindow : Window
         {
             var child = VisualTreeHelper.GetChild(parent, i);
 
+            if (child is TextBlock or Control)
+            {
+                if (!_baseFontSizes.TryGetValue(child, out var baseSize))
+                    _baseFontSizes[child] = baseSize = (double)child.GetValue(TextElement.FontSizeProperty);
+                child.SetValue(TextElement.FontSizeProperty, baseSize * scale);
+            }
             if (child is FrameworkElement fe)
             {
                 // Rows that are not loaded yet may not have their visual children. Scaling is
@@ -64,8 +69,6 @@ public partial class MainWindow : Window
             ApplyFontScaleRecursive(child, scale);
         }
     }
-
-    private double _mainFontScale = 100;
 
     /// <summary>Yıldız (*) yükseklikli satırlar kalan alanı oranla paylaşır; yükseklik verilmemişse 1* sayılır.</summary>
     private static double ResolveDockRowHeight(ILayoutElement row, List<ILayoutElement> rows, double rowsSpace, double starSpace, double starSum)

@@ -1,23 +1,9 @@
 #pragma warning disable CA1416
-using LanviTec.App.Core.Animation;
-using LanviTec.App.Core.Data;
-using LanviTec.App.Core.Diagnostics;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Core.Remote;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
-using LanviTec.App.ViewModels;
 using LanviTec.App.Views.Common;
-using LanviTec.App.Views.KjItemEditor;
-using LanviTec.App.Views.GpiSettings;
-using LanviTec.App.Views.LsmEditor;
-using LanviTec.App.Views.LsmSettings;
-using LanviTec.App.Views.PlaylistEditor;
-using LanviTec.App.Views.SavedSettings;
-using LanviTec.App.Views.Settings;
-using LanviTec.App.Views.SlideMaster;
-using LanviTec.App.Views.Timer;
-using LanviTec.App.Views.TransitionSettings;
 using MailMessage = System.Net.Mail.MailMessage;
 using Microsoft.Win32;
 using System;

@@ -7,19 +7,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using LanviTec.App.Core.Config;
-using LanviTec.App.Core.Database;
-using LanviTec.App.Core.History;
 using LanviTec.App.Core.Logging;
-using LanviTec.App.Core.Channels;
 using LanviTec.App.Core.Engine;
-using LanviTec.App.Core.Engine.Parsing;
-using LanviTec.App.Core.Playlist;
 using LanviTec.App.Core.Playout;
-using LanviTec.App.Core.Presets;
 using LanviTec.App.Core.Security;
-using LanviTec.App.Core.Logos;
-using LanviTec.App.Core.NetworkMedia;
 using LanviTec.App.Models;
 
 namespace LanviTec.App;
@@ -83,8 +74,8 @@ public partial class MainWindow : Window
         {
             // The session must exist before the engine connects to the audio port, so this comes
             // before the ADD.
-            await _speech.StartSessionAsync("playout", cfg.AudioPort, sourceLang: "tr",
-                targetLangs: langs, captionLang: cfg.CaptionLanguage);
+            await _speech.StartSessionAsync("playout", cfg.AudioPort, lang: "tr",
+                translations: langs, captionLang: cfg.CaptionLanguage);
         }
         catch (Exception ex)
         {

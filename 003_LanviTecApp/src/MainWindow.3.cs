@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
-using LanviTec.App.Core.Hardware;
 using System.Diagnostics;
 using System.IO;
 using System.Collections.Concurrent;
@@ -64,13 +63,11 @@ using Binding = System.Windows.Data.Binding;
 using Serilog;
 using Desktop = System.Environment.SpecialFolder;
 using LanviTec.App.Core.Runtime;
-using LanviTec.App.Core.Config;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Core.Lisanslama;
 using LanviTec.App.Core.Notifications;
 using LanviTec.App.Helpers;
 using LanviTec.App.Models;
-using LanviTec.App.Runtime;
 using LanviTec.App.Services;
 using LanviTec.App.Views;
 using Clipboard = System.Windows.Clipboard;
@@ -80,7 +77,6 @@ using Application = System.Windows.Application;
 
 using MySqlConnector;
 using LanviTec.App.Views.Common;
-using LanviTec.App.Views.Live;
 
 #nullable disable
 
@@ -90,7 +86,7 @@ public partial class MainWindow
 {
     private void EnsureStudioShortcuts()
     {
-        if (RuntimeEnvironment.IsTestInstance)
+        if (Core.Runtime.RuntimeEnvironment.IsTestInstance)
             return;
 
         string studioExe = Path.Combine(AppContext.BaseDirectory, "SelvabexStudio.exe");
@@ -236,7 +232,7 @@ public partial class MainWindow
             w.RemoteScheduleSendNowRequested += async () =>
             {
                 await ReloadAppSettingsForRemoteScheduleAsync();
-                await SendRemoteScheduleNowAsync(showResult: true);
+                await SendRemoteScheduleNowAsync(force: true);
             };
 
             var installUpdateRequested = false;
@@ -471,7 +467,7 @@ public partial class MainWindow
     private async Task RefreshPlaylistCategoryDefaultsAsync()
     {
         foreach (var item in _playlistItems)
-            await ApplyCategoryDefaultsToPlaylistItemAsync(item, refreshThumbnail: true);
+            await ApplyCategoryDefaultsToPlaylistItemAsync(item, true);
         PlaylistDataGrid.Items.Refresh();
     }
 

@@ -238,12 +238,12 @@ public partial class MainWindow
         _liveColorBusy = true;
         try
         {
-            await _engine.SendAsync("MIXER 1-10 BRIGHTNESS " + bbg((int)item.VideoRed));
-            await _engine.SendAsync("MIXER 1-10 CONTRAST " + bbg((int)item.VideoGreen));
-            await _engine.SendAsync("MIXER 1-10 SATURATION " + bbg((int)item.VideoSaturation));
+            await _engine.SendAsync("MIXER 1-10 BRIGHTNESS " + FormatEngineColorValue((int)item.VideoRed));
+            await _engine.SendAsync("MIXER 1-10 CONTRAST " + FormatEngineColorValue((int)item.VideoGreen));
+            await _engine.SendAsync("MIXER 1-10 SATURATION " + FormatEngineColorValue((int)item.VideoSaturation));
             // Blue is applied through the LEVELS command, while red, green and saturation go
             // through separate MIXER commands. All of them target layer 1-10.
-            await _engine.SendAsync($"MIXER {"1-10"} LEVELS 0 1 {bbg((int)item.VideoBlue)} 0 1");
+            await _engine.SendAsync($"MIXER {"1-10"} LEVELS 0 1 {FormatEngineColorValue((int)item.VideoBlue)} 0 1");
             await SendColorGradeCommandsAsync("1-10", ColorExtras.From(item));
         }
         catch (Exception ex)
@@ -341,7 +341,7 @@ public partial class MainWindow
             try
             {
                 // Öğeye kategori/varsayılan ayarlar uygulanır; bu sırada imleç meşgul gösterilir.
-                await ApplyCategoryDefaultsToPlaylistItemAsync(item, saveItem: false);
+                await ApplyCategoryDefaultsToPlaylistItemAsync(item, false);
             }
             finally
             {
@@ -373,12 +373,12 @@ public partial class MainWindow
             {
             // For a VOD that is not on air, the engine preview is started after warming. It is
             // stopped again on close under the same not-on-air condition.
-            await EnsureYouTubeWarmAsync(openYoutubeWatch, foreground: false, waitProbe: false, forVod: true);
+            await EnsureYouTubeWarmAsync(openYoutubeWatch, waitForFrames: false, vod: true);
                 if (!openVodOnAir)
                     await PreviewVodAsync(openYoutubeWatch, true);
             }
             else if (openYoutubeWatch != null)
-                await EnsureYouTubeWarmAsync(openYoutubeWatch, foreground: false, waitProbe: false);
+                await EnsureYouTubeWarmAsync(openYoutubeWatch, waitForFrames: false);
             _openMediaSettingsAddMode = addToPlaylistMode;
 
             // Web girdisi: önizleme hedefi web katmanıdır ve önizleme ekranına bağlanır.
@@ -388,7 +388,7 @@ public partial class MainWindow
             {
                 if (!addToPlaylistMode)
                 {
-                    await EnsureWebItemWarmAsync(item, foreground: false);
+                    await EnsureWebItemWarmAsync(item, false);
 
                     webTarget = $"{8}-{WebLayerFor(item)}";
                     // Öğe o an yayındaysa düzenleme ayrı bir kopya katmanında yapılır.

@@ -16,18 +16,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Dapper;
-using LanviTec.App.Core.Chat;
-using LanviTec.App.Core.Database;
 using LanviTec.App.Core.Engine;
-using LanviTec.App.Core.Engine.Amcp;
-using LanviTec.App.Core.Journal;
-using LanviTec.App.Core.Live;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Core.Media;
-using LanviTec.App.Core.News;
-using LanviTec.App.Core.Rundown;
-using LanviTec.App.Core.Settings;
-using LanviTec.App.Core.Timing;
 using LanviTec.App.Helpers;
 using LanviTec.App.Models;
 

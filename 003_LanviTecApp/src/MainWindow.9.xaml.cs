@@ -12,13 +12,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using LanviTec.App.AppInfo;
 using Microsoft.Win32;
-using LanviTec.App.ViewModels;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Services;
-using LanviTec.App.Resources.Theming;
-using LanviTec.App.Services.Playout;
 using LanviTec.App.Views.Common;
 using LanviTec.App.Models;
 
@@ -196,7 +192,7 @@ namespace LanviTec.App
             PlaylistTotalTimeText.Text = ToClockText(CalculatePlaylistRemainingTime());
             PlaylistCountText.Text = $"Listedeki Video Sayısı: {_playlistItems.Count}";
 
-            CheckPlaylistMediaAvailabilityAsync();
+            CheckPlaylistMediaAvailabilityAsync(false);
             RequestRemoteScheduleSync(true);
         }
 
@@ -713,7 +709,7 @@ namespace LanviTec.App
             var row = FindVisualParent<DataGridRow>(source);
             if (row?.Item is not PlaylistItem item) return;
             e.Handled = true;
-            await OpenMediaSettingsForItemAsync(item);
+            await OpenMediaSettingsForItemAsync(item, false);
         }
 
         private async void PlaylistBuilderDataGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -724,7 +720,7 @@ namespace LanviTec.App
             var row = FindVisualParent<DataGridRow>(source);
             if (row?.Item is not PlaylistBuilderRow builderRow || builderRow.Item == null) return;
             e.Handled = true;
-            await OpenMediaSettingsForItemAsync(builderRow.Item, alwaysYatayCerceve: true);
+            await OpenMediaSettingsForItemAsync(builderRow.Item, true);
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using LanviTec.App.Core.Json;
 using LanviTec.App.Core.Kj;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Helpers;

@@ -63,11 +63,11 @@ namespace LanviTec.App
 
                 await WriteAutoBannerOverlayLogAsync(filePath);
                 LogAsRun(
-                    allias: "REKLAM BANDI",
+                    "REKLAM BANDI",
                     title: Path.GetFileNameWithoutExtension(filePath),
-                    duration: "Bant reklamı",
-                    mediaDurationSeconds: null,
-                    mediaFile: filePath);
+                    category: "Bant reklamı",
+                    durationSeconds: null,
+                    filePath: filePath);
 
                 double durationSeconds = await GetAutoBannerOverlayDurationSecondsAsync(filePath);
 
@@ -862,16 +862,12 @@ namespace LanviTec.App
                     // This call returns without waiting for that.
                     await _engine.SendAsync($"CG {s.Channel}-{s.KeyLayer} STOP 1");
 
-                    _ = Task.Run(async () =>
-                    {
-                        await Task.Delay(outMs);
-                        await ClearFrostedGlassLayersAsync(s);
-                    });
+                    _ = ClearFrostedGlassAfterOutAsync(s, outMs);
 
                     return;
                 }
 
-                await ClearFrostedGlassLayersAsync(s);
+                await ClearFrostedGlassAfterOutAsync(s, 0);
             }
             catch
             {

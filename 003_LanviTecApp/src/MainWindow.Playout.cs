@@ -110,7 +110,7 @@ public partial class MainWindow
                 }
                 else
                 {
-                    await RunTransportAsync("Otomatik geçiş", () => PlayNextItemCoreAsync(autoAdvance: true));
+                    await RunTransportAsync("Otomatik geçiş", () => PlayNextItemCoreAsync(automatic: true));
                 }
             }
             catch (Exception ex)

@@ -217,7 +217,7 @@ public partial class MainWindow
     {
         // Without 'ac' the call toggles the current state.
         bool on = args["ac"]?.GetValue<bool>() ?? !_speechOn;
-        var result = await SetAutoCaptionAsync(on);
+        var result = await SetSpeechOnAsync(on);
         // The button follows _speechOn, not the requested value, so it shows the real state even
         // if enabling failed.
         SetTopButtonState(AutoCaptionButton, _speechOn);

@@ -147,11 +147,11 @@ public partial class MainWindow
         // when not already on the UI thread.
         if (Dispatcher.CheckAccess())
         {
-            ApplyAlarmStateToUi();
+            ShowAlarmOnUi(stamped, level);
         }
         else
         {
-            Dispatcher.BeginInvoke(new Action(ApplyAlarmStateToUi));
+            Dispatcher.BeginInvoke(new Action(() => ShowAlarmOnUi(stamped, level)));
         }
     }
 
@@ -169,7 +169,7 @@ public partial class MainWindow
             _systemHealth = health;
             _systemHealthText = text ?? "";
             SystemStatusText.Text = "SİSTEM DURUMU:  " + _systemHealthText + "    ·";
-            ApplyAlarmStateToUi();
+            ApplySystemHealth(health, SystemStatusText.Text);
         }
 
         if (Dispatcher.CheckAccess())
@@ -389,7 +389,7 @@ public partial class MainWindow
 
                 if (!restored)
                 {
-                    await PlayNextItemCoreAsync(autoAdvance: true);
+                    await PlayNextItemCoreAsync(automatic: true);
                 }
             }
             else if (!await ResumePlaylistAfterRecoveryAsync())

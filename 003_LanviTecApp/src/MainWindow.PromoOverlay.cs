@@ -531,7 +531,7 @@ namespace LanviTec.App
             if (startSeconds < 0)
                 startSeconds = 0;
 
-            var ffmpegPath = GetRuntimeFfmpegPath();
+            var ffmpegPath = GetFfmpegPath();
 
             // -ss is placed before -i so the seek happens on input. The video is scaled to fit and
             // padded to the exact cache size, with no audio, because only a silent preview is

@@ -1,5 +1,6 @@
 // Otomatik altyazı + dublaj: konuşma servisinden gelen satırları altyazıya koyar;
 // dublajda çeviriyi sese çevirip ayrı katmanda çalar.
+using System.IO;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -36,7 +37,7 @@ public partial class MainWindow
         AutoCaptionButton.IsEnabled = false;
         try
         {
-            var error = await SetAutoCaptionAsync(!_speechOn);
+            var error = await SetSpeechOnAsync(!_speechOn);
             if (error != null) ShowAlarm("Otomatik altyazı: " + error, AlarmLevel.Warning);
         }
         finally

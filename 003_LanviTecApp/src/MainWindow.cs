@@ -298,9 +298,9 @@ public partial class MainWindow
         // Callers that pass false, such as the news ticker stop, return right away while the clear
         // runs in the background after outMs.
         if (waitForOut)
-            await ClearTemplateLayerAfterDelayAsync(channel, item.Layer, generation, outMs);
+            await StopTemplateLayerAfterOutAsync(channel, item, generation, outMs);
         else
-            _ = ClearTemplateLayerAfterDelayAsync(channel, item.Layer, generation, outMs);
+            _ = StopTemplateLayerAfterOutAsync(channel, item, generation, outMs);
     }
 
 

@@ -19,10 +19,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using LanviTec.App.Core.Logging;
-using LanviTec.App.Core.Settings;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
-using LanviTec.App.ViewModels;
 using LanviTec.App.Views.Common;
 
 
@@ -40,7 +38,6 @@ using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 using WpfToolTipService = System.Windows.Controls.ToolTipService;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using MediaBrush = System.Windows.Media.Brush;
-using MediaCharacterCasing = System.Windows.Media.TextFormatting.CharacterCasing;
 using MediaColor = System.Windows.Media.Color;
 using MediaColors = System.Windows.Media.Colors;
 using MediaImage = System.Windows.Controls.Image;

@@ -637,8 +637,8 @@ DateTime targetStartTime)
             {
                 var visible = GetIgnoreCase(layer, "gorunur");
                 if (visible != null && !visible.GetValue<bool>()) continue;
-                latestIn = Math.Max(latestIn, ReadSeconds(GetIgnoreCase(layer, "giris")));
-                latestOut = Math.Max(latestOut, ReadSeconds(GetIgnoreCase(layer, "cikis")));
+                latestIn = Math.Max(latestIn, GetTransitionTotalSeconds(GetIgnoreCase(layer, "giris")));
+                latestOut = Math.Max(latestOut, GetTransitionTotalSeconds(GetIgnoreCase(layer, "cikis")));
                 if (GetIgnoreCase(layer, "animasyon") is JsonObject anim)
                     foreach (var track in anim)
                         if (track.Value is JsonArray keys && keys.Count > 0)

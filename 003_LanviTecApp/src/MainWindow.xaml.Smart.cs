@@ -26,7 +26,6 @@ using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 using WpfToolTipService = System.Windows.Controls.ToolTipService;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using MediaBrush = System.Windows.Media.Brush;
-using MediaCharacterCasing = System.Windows.Media.TextFormatting.CharacterCasing;
 using MediaColor = System.Windows.Media.Color;
 using MediaColors = System.Windows.Media.Colors;
 using MediaImage = System.Windows.Controls.Image;

@@ -78,7 +78,7 @@ namespace LanviTec.App
         private readonly ObservableCollection<MediaBrowserItem> _mediaBrowserItems = new();
         private List<MediaFile> _allMediaFiles = new();
         private List<string> _mediaRootFolders = new();
-        private readonly List<(int From, int To)> _openedExternalExtraPorts = new();
+        private readonly List<(int Channel, int Device)> _openedExternalExtraPorts = new();
         private IntPtr _fullscreenWindow = IntPtr.Zero;
 
         private readonly HashSet<int> _multicorderChannels = new();

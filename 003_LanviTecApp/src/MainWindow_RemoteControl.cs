@@ -281,7 +281,7 @@ private static double ClampRemote(double v, double min, double max, double fallb
         try
         {
             var id = args["sablonId"]?.GetValue<string>() ?? "";
-            var item = GetOrCreateTemplateKj(id, args["sablonAdi"]?.GetValue<string>());
+            var item = GetOrCreateTemplateKj(id, args["ad"]?.GetValue<string>());
             string hata = ApplyRemoteKjColor(item, args["renk"]);
             if (hata != null)
                 return ControlResponse.Hatali(r.Id, hata);
