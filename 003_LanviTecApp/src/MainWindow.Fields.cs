@@ -29,7 +29,7 @@ public partial class MainWindow
     private DispatcherTimer? _fillerSequenceTimer;
     private long _playlistVersion;
     private int _positionWriteRunning, _vodPauseGeneration;
-    private bool _enginePositionSyncRunning, _isClosingApp, _isAppInitializing = true, _startupFailed;
+    private bool _enginePositionSyncRunning, _isClosingApp, _isAppInitializing, _startupFailed;
     private bool _allowSessionSave, _sessionLoadedSuccessfully, _allowCloseWithoutQuestion, _isCloseConfirmationOpen, _shutdownEngineCompleted;
     private LatestValueFileWriter? _sessionWriter;
     private bool _networkPlaybackFaultActive;

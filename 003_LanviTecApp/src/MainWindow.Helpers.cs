@@ -244,6 +244,7 @@ public partial class MainWindow
             if (!shown) continue;
             if (ModeForPanel(id) is { } mode) _leftPanelMode = mode == LeftPanelMode.Ndi && _inputsTab == InputsTab.Web ? LeftPanelMode.Web : mode;
             if (id is "liste-yap" or "yayin-listesi") UpdatePlaylistAddTarget(id);
+            if (id == "playlistler") LoadSavedPlaylists();
             try
             {
                 if (id == "ndi" && IsPreviewScreenSuspended(2)) await ResumePreviewScreenAsync(2);
@@ -598,7 +599,6 @@ public partial class MainWindow
         _currentPlayStartTime = null;
         _isPaused = true;
         SetPauseResumeButton(true);
-        InvalidatePreparedNext();
         SavePlayoutSessionState();
     }
 
@@ -640,20 +640,21 @@ public partial class MainWindow
     private async Task<bool> EnsureCleanProgramFeedAsync()
     {
         if (!_engine.IsConnected) return false;
-        if (await IsLayerRunningAsync(6, 10)) return true;
+        if (await LayerTimeAsync(6, 10) != null) return true;
         return IsEngineSuccess(await _engine.SendAsync("PLAY 6-10 route://1-10"));
     }
 
     // ---------------- Çıkışlar ----------------
     private async Task CloseExternalExtraPortsAsync()
     {
+        bool cleanUsed = CleanFeedUsedByExternal;
         foreach (var (channel, device) in _openedExternalExtraPorts.ToList())
         {
             try { await _engine.SendAsync($"REMOVE {channel} DECKLINK {device}"); }
             catch (Exception ex) { AppLog.Warn(ex, $"Ek çıkış portu {device} kapatılamadı."); }
         }
         _openedExternalExtraPorts.Clear();
-        if (!_multicorderActive && !_speechOn && !_planKayitlari.Values.Any(x => x.Temiz))
+        if (cleanUsed && !_multicorderActive && !_speechOn && !_planKayitlari.Values.Any(x => x.Temiz))
             await _engine.SendQuietAsync("CLEAR 6");
     }
 
@@ -727,12 +728,11 @@ public partial class MainWindow
     }
 
     // Çoklu kayıt bu sürümde pencereden başlatılmaz; açık kalmışsa kapatılır.
-    private async Task StopMulticorderAsync()
+    private Task StopMulticorderAsync()
     {
-        foreach (var channel in _multicorderChannels.ToList())
-            await _engine.SendQuietAsync($"REMOVE {channel}-{PlanKayitPortTaban + 99}");
         _multicorderChannels.Clear();
         _multicorderActive = false;
+        return Task.CompletedTask;
     }
 
     private Task RestartMulticorderAfterRecoveryAsync() => Task.CompletedTask;
