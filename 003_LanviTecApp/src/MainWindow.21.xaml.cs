@@ -3,7 +3,6 @@ using AvalonDock.Layout;
 using AvalonDock.Controls;
 using AvalonDock.Layout.Serialization;
 using LanviTec.App.Models;
-using LanviTec.App.Modals;
 using LanviTec.App.Controls;
 using LanviTec.App.Helpers;
 using LanviTec.App.Services;
