@@ -14,5 +14,6 @@ public class BaslangicTestleri
         Assert.False(oturum.GetProperty("girisYapildi").GetBoolean());
         Assert.True(oturum.GetProperty("ilkKurulumGerekli").GetBoolean());
         Assert.True(File.Exists(Path.Combine(sunucu.VeriKoku, "data", "web", "sertifika.pfx")));
+        Assert.Contains("js/app.js", await http.GetStringAsync("/"));
     }
 }
