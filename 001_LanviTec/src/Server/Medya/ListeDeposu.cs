@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using LanviTec.App.Models;
@@ -74,19 +75,25 @@ public sealed class ListeDeposu(SunucuAyarlari ayar)
         return (belge, dizi, Surum(icerik));
     }
 
-    string? MevcutSurum(string yol) => File.Exists(yol) ? Surum(File.ReadAllBytes(yol)) : null;
-
-    static void SurumDenetle(string? mevcut, string? beklenen)
+    /// <summary>
+    /// Var olan listenin içeriğini bir kez okur ve sürümünü denetler: yoksa 404, verilen sürüm
+    /// (varsa) güncel değilse 409.
+    /// </summary>
+    static byte[] SurumDenetleyerekOku(string yol, string? beklenen)
     {
-        if (mevcut == null) throw new ListeHatasi("Liste bulunamadı.", 404);
-        if (beklenen != null && beklenen != mevcut)
+        if (!File.Exists(yol)) throw new ListeHatasi("Liste bulunamadı.", 404);
+        var icerik = File.ReadAllBytes(yol);
+        if (beklenen != null && beklenen != Surum(icerik))
             throw new ListeHatasi("Liste başka biri tarafından değiştirilmiş; yeniden yükleyin.", 409);
+        return icerik;
     }
 
     static string Yaz(string yol, SavedPlaylistDocument belge)
     {
-        LanviTec.App.Core.IO.AtomicFile.WriteAllText(yol, JsonSerializer.Serialize(belge, PlayoutJson));
-        return Surum(File.ReadAllBytes(yol));
+        var metin = JsonSerializer.Serialize(belge, PlayoutJson);
+        LanviTec.App.Core.IO.AtomicFile.WriteAllText(yol, metin);
+        // AtomicFile writes the text as UTF-8 without a BOM, so these are the bytes on disk.
+        return Surum(Encoding.UTF8.GetBytes(metin));
     }
 
     /// <summary>
@@ -99,17 +106,15 @@ public sealed class ListeDeposu(SunucuAyarlari ayar)
         await Kilit.WaitAsync();
         try
         {
-            var mevcut = MevcutSurum(yol);
             SavedPlaylistDocument belge;
             if (yeni)
             {
-                if (mevcut != null) throw new ListeHatasi("Bu adda bir liste zaten var.", 409);
+                if (File.Exists(yol)) throw new ListeHatasi("Bu adda bir liste zaten var.", 409);
                 belge = new SavedPlaylistDocument { Name = AdDogrula(ad) };
             }
             else
             {
-                SurumDenetle(mevcut, surum);
-                belge = Coz(File.ReadAllBytes(yol)) ?? new SavedPlaylistDocument { Name = AdDogrula(ad) };
+                belge = Coz(SurumDenetleyerekOku(yol, surum)) ?? new SavedPlaylistDocument { Name = AdDogrula(ad) };
             }
             belge.Items = ogeler;
             return Yaz(yol, belge);
@@ -130,10 +135,10 @@ public sealed class ListeDeposu(SunucuAyarlari ayar)
         await Kilit.WaitAsync();
         try
         {
-            SurumDenetle(MevcutSurum(yol), surum);
+            var icerik = SurumDenetleyerekOku(yol, surum);
             if (File.Exists(hedef) && !string.Equals(yol, hedef, StringComparison.OrdinalIgnoreCase))
                 throw new ListeHatasi("Bu adda bir liste zaten var.", 409);
-            var belge = Coz(File.ReadAllBytes(yol)) ?? throw new ListeHatasi("Liste dosyası okunamadı (bozuk).", 422);
+            var belge = Coz(icerik) ?? throw new ListeHatasi("Liste dosyası okunamadı (bozuk).", 422);
             belge.Name = AdDogrula(yeniAd);
             var yeniSurum = Yaz(hedef, belge);
             if (!string.Equals(yol, hedef, StringComparison.Ordinal)) File.Delete(yol);
@@ -148,7 +153,7 @@ public sealed class ListeDeposu(SunucuAyarlari ayar)
         await Kilit.WaitAsync();
         try
         {
-            SurumDenetle(MevcutSurum(yol), surum);
+            SurumDenetleyerekOku(yol, surum);
             File.Delete(yol);
         }
         finally { Kilit.Release(); }
