@@ -52,10 +52,7 @@ public sealed class SunucuSureci : IDisposable
     {
         for (int deneme = 0; ; deneme++)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port + 1;
-            l.Stop();
+            int p = YerelHttp.BosPort() + 1;
             try
             {
                 var a = new TcpListener(IPAddress.Loopback, p); a.Start(); a.Stop();

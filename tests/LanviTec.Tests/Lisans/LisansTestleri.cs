@@ -1,7 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using LanviTec.Stubs;
 using Selvabex.Lisanslama;
@@ -64,7 +61,7 @@ public sealed class LisansTestleri : IDisposable
     [Fact]
     public async Task Yerine_gecen_sunucu_etkinlestirme_deneme_ve_birakmayi_reddeder()
     {
-        int port = BosPort();
+        int port = YerelHttp.BosPort();
         using var sunucu = LisansSunucusu.Baslat(port);
         var m = Motor(port);
         var s = await m.EtkinlestirAsync("ABCD-1234-EFGH-5678");
@@ -85,38 +82,12 @@ public sealed class LisansTestleri : IDisposable
             belirtec = new { a = "ABCD-1234-EFGH-5678", o = "Sahte", b = T0 + 365 * Gun, lb = 0, g = 0, y = false, u = "playout", m = m.MakineKimligi },
         });
         var sahte = JsonSerializer.Serialize(new { veri = Convert.ToBase64String(veri), imza = Convert.ToBase64String(RandomNumberGenerator.GetBytes(72)) });
-        int port = BosPort();
-        using var sunucu = Sunucu(port, sahte);
-        var s = await Motor(port).EtkinlestirAsync("ABCD-1234-EFGH-5678");
+        using var sunucu = new YerelHttp(_ => (200, sahte));
+        var s = await Motor(sunucu.Port).EtkinlestirAsync("ABCD-1234-EFGH-5678");
         Assert.Equal(("hata", "imza"), (s.Durum, s.Mesaj));
         Assert.False(File.Exists(LisansDosyasi));
         File.WriteAllText(LisansDosyasi, sahte);
         Assert.Equal(LisansDurumu.DenemeBitti, Motor().Durum);
-    }
-
-    static HttpListener Sunucu(int port, string yanit)
-    {
-        var l = new HttpListener();
-        l.Prefixes.Add($"http://127.0.0.1:{port}/");
-        l.Start();
-        _ = Task.Run(async () =>
-        {
-            while (l.IsListening)
-            {
-                try { var b = await l.GetContextAsync(); await b.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(yanit)); b.Response.Close(); }
-                catch { return; }
-            }
-        });
-        return l;
-    }
-
-    static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
     }
 
     public void Dispose() { try { Directory.Delete(_kok, true); } catch { } }

@@ -24,22 +24,13 @@ public sealed class BaslangicTestleri : IDisposable
     {
         Ortam("SELVABEX_DATA_ROOT", _kok);
         Ortam("SELVABEX_ENGINE_EXE", Motor);
-        Ortam("SELVABEX_AMCP_PORT", BosPort().ToString());
+        Ortam("SELVABEX_AMCP_PORT", YerelHttp.BosPort().ToString());
     }
 
     void Ortam(string ad, string deger)
     {
         _eski.TryAdd(ad, Environment.GetEnvironmentVariable(ad));
         Environment.SetEnvironmentVariable(ad, deger);
-    }
-
-    static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
     }
 
     EngineServerService YeniMotor()
@@ -125,7 +116,7 @@ public sealed class BaslangicTestleri : IDisposable
     [Fact]
     public async Task MariaDb_kurulur_sema_uygulanir_yeniden_acilista_veri_kalir()
     {
-        Ortam("SELVABEX_DB_PORT", BosPort().ToString());
+        Ortam("SELVABEX_DB_PORT", YerelHttp.BosPort().ToString());
         var db = YeniVeritabani();
         await db.StartAsync();
         Assert.Equal(RuntimeEnvironment.PreferredDbPort, RuntimeEnvironment.ActiveDbPort);

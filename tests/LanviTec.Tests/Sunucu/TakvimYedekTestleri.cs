@@ -19,7 +19,9 @@ public sealed class TakvimYedekOrtami : IDisposable
     public readonly string Posta = Directory.CreateTempSubdirectory("lanvitec-posta-").FullName;
     public readonly int SmtpPort;
     readonly CancellationTokenSource _iptal = new();
-    readonly HttpListener _telegram = new();
+    readonly YerelHttp _telegram = new(yol => yol == "/bot1:A/getUpdates"
+        ? (200, """{"ok":true,"result":[{"message":{"chat":{"id":-5,"title":"Reji"}}},{"message":{"chat":{"id":7,"first_name":"Ayşe","last_name":"Kaya"}}},{"channel_post":{"chat":{"id":-5,"title":"Başka"}}}]}""")
+        : (401, """{"ok":false,"description":"Unauthorized"}"""));
     public readonly SunucuSureci Sunucu;
     public readonly HttpClient Http;
 
@@ -29,26 +31,7 @@ public sealed class TakvimYedekOrtami : IDisposable
         smtp.Start();
         SmtpPort = ((IPEndPoint)smtp.LocalEndpoint).Port;
         _ = LanviTec.Stubs.SmtpAlici.Dinle(smtp, Posta, _iptal.Token);
-        var bos = new TcpListener(IPAddress.Loopback, 0);
-        bos.Start();
-        var tg = $"http://127.0.0.1:{((IPEndPoint)bos.LocalEndpoint).Port}/";
-        bos.Stop();
-        _telegram.Prefixes.Add(tg);
-        _telegram.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_telegram.IsListening)
-            {
-                var c = await _telegram.GetContextAsync();
-                var ok = c.Request.Url!.AbsolutePath == "/bot1:A/getUpdates";
-                c.Response.StatusCode = ok ? 200 : 401;
-                await c.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(ok
-                    ? """{"ok":true,"result":[{"message":{"chat":{"id":-5,"title":"Reji"}}},{"message":{"chat":{"id":7,"first_name":"Ayşe","last_name":"Kaya"}}},{"channel_post":{"chat":{"id":-5,"title":"Başka"}}}]}"""
-                    : """{"ok":false,"description":"Unauthorized"}"""));
-                c.Response.Close();
-            }
-        });
-        Environment.SetEnvironmentVariable("SELVABEX_TELEGRAM_API", tg);
+        Environment.SetEnvironmentVariable("SELVABEX_TELEGRAM_API", _telegram.Adres);
         Sunucu = new SunucuSureci();
         Http = Sunucu.Istemci();
         Http.PostAsJsonAsync("/api/kurulum", new { kullaniciAdi = "admin", adSoyad = "Yönetici", sifre = "Guclu.Sifre123" }).Result.EnsureSuccessStatusCode();
@@ -57,7 +40,7 @@ public sealed class TakvimYedekOrtami : IDisposable
     public void Dispose()
     {
         _iptal.Cancel();
-        _telegram.Close();
+        _telegram.Dispose();
         Sunucu.Dispose();
     }
 }

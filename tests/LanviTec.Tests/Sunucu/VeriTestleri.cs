@@ -19,35 +19,22 @@ public sealed class VeriOrtami : IDisposable
 {
     public SunucuSureci Sunucu { get; } = new();
     public HttpClient Http { get; }
-    readonly HttpListener _rss = new();
+    readonly YerelHttp _rss;
 
     public VeriOrtami()
     {
         Onbellek("piyasa", """{"kalemler":{"dolar":{"ad":"Dolar","satis":"34,5678","deger":"34,5678"},"gram":{"ad":"Gram Altın","satis":"2.345,99"}},"bant":"DOLAR 34,5678"}""");
         Onbellek("hava:MEKKE", """{"yer":"Mekke","derece":31,"bantIkonu":"01d"}""");
         Onbellek("hava:IZMIR", """{"yer":"İzmir","sicaklik":"18°","derece":18}""");
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        _rss.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _rss.Start();
-        _ = Task.Run(async () =>
-        {
-            var z = DateTime.UtcNow.ToString("R");
-            while (_rss.IsListening)
-            {
-                var c = await _rss.GetContextAsync();
-                var xml = c.Request.Url!.AbsolutePath == "/atom"
-                    ? $"<feed xmlns=\"http://www.w3.org/2005/Atom\"><title>K</title><entry><title>Atom haberi</title><updated>{DateTime.UtcNow:O}</updated></entry></feed>"
-                    : $"<rss><channel><title>Kanal</title><item><title>Park açıldı | yerel</title><pubDate>{z}</pubDate></item><item><title>Spor: takım kazandı</title><pubDate>{z}</pubDate></item></channel></rss>";
-                var b = Encoding.UTF8.GetBytes(xml);
-                await c.Response.OutputStream.WriteAsync(b);
-                c.Response.Close();
-            }
-        });
+        var z = DateTime.UtcNow.ToString("R");
+        _rss = new YerelHttp(yol => (200, yol == "/atom"
+            ? $"<feed xmlns=\"http://www.w3.org/2005/Atom\"><title>K</title><entry><title>Atom haberi</title><updated>{DateTime.UtcNow:O}</updated></entry></feed>"
+            : $"<rss><channel><title>Kanal</title><item><title>Park açıldı | yerel</title><pubDate>{z}</pubDate></item><item><title>Spor: takım kazandı</title><pubDate>{z}</pubDate></item></channel></rss>"));
         Http = Sunucu.Istemci();
         Gonder(HttpMethod.Post, "/api/kurulum", new { kullaniciAdi = "yonetici", adSoyad = "Yönetici", sifre = "Deneme-1234x" });
         Gonder(HttpMethod.Put, "/api/veri/namaz-ayarlari", NamazAyari(0));
         Gonder(HttpMethod.Put, "/api/veri/ayarlar", new { haberKaynaklari = new[] {
-            new { ad = "yerel", adres = $"http://127.0.0.1:{port}/rss" }, new { ad = "atom", adres = $"http://127.0.0.1:{port}/atom" } } });
+            new { ad = "yerel", adres = _rss.Adres + "rss" }, new { ad = "atom", adres = _rss.Adres + "atom" } } });
     }
 
     public static object NamazAyari(int duzeltme) => new
@@ -75,7 +62,7 @@ public sealed class VeriOrtami : IDisposable
 
     public JsonNode Al(string yol) { var (k, g) = Gonder(HttpMethod.Get, yol); Assert.Equal(HttpStatusCode.OK, k); return g!; }
 
-    public void Dispose() { _rss.Close(); Http.Dispose(); Sunucu.Dispose(); }
+    public void Dispose() { _rss.Dispose(); Http.Dispose(); Sunucu.Dispose(); }
 }
 
 public class VeriTestleri(VeriOrtami o) : IClassFixture<VeriOrtami>

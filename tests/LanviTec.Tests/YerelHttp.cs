@@ -1,22 +1,19 @@
 using System.Net;
 using System.Net.Sockets;
 
-namespace LanviTec.Tests.Playout;
+namespace LanviTec.Tests;
 
 /// <summary>127.0.0.1'de dinleyen küçük HTTP sunucusu: her isteği kaydeder, yanıtı verilen işlevden alır.</summary>
 sealed class YerelHttp : IDisposable
 {
     readonly HttpListener _dinleyici = new();
-    public int Port { get; }
+    public int Port { get; } = BosPort();
     public string Adres => $"http://127.0.0.1:{Port}/";
     public List<(string Yol, string? Jeton, string Govde)> Istekler { get; } = [];
 
+    /// <summary>yanit isteğin yolunu (sorgusuyla) alır, durum kodunu ve gövdeyi verir.</summary>
     public YerelHttp(Func<string, (int Durum, string Json)> yanit)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        Port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
         _dinleyici.Prefixes.Add(Adres);
         _dinleyici.Start();
         _ = Task.Run(async () =>
@@ -34,6 +31,16 @@ sealed class YerelHttp : IDisposable
                 c.Response.Close();
             }
         });
+    }
+
+    /// <summary>127.0.0.1'de şu an kimsenin dinlemediği bir port.</summary>
+    public static int BosPort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var p = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return p;
     }
 
     public void Dispose() => _dinleyici.Close();
