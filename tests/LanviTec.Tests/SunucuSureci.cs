@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 
 namespace LanviTec.Tests;
@@ -42,11 +43,35 @@ public sealed class SunucuSureci : IDisposable
         throw new TimeoutException("Sunucu yanıt vermedi.");
     }
 
-    /// <summary>Kendi çerez kabı olan, yerel porta giden bir istemci.</summary>
-    public HttpClient Istemci() => new(new HttpClientHandler { CookieContainer = new CookieContainer() })
+    /// <summary>Kendi çerez kabı (ya da verilen kap) olan, yerel porta giden bir istemci.</summary>
+    public HttpClient Istemci(CookieContainer? cerez = null) => new(new HttpClientHandler { CookieContainer = cerez ?? new CookieContainer() })
     {
         BaseAddress = new Uri($"http://127.0.0.1:{YerelPort}"),
     };
+
+    /// <summary>İlk kurulumu http ile yapar (şifre Guclu12345); http yönetici oturumunda kalır.</summary>
+    public async Task IlkKurulum(HttpClient http, string kullaniciAdi = "Admin")
+    {
+        var r = await http.PostAsJsonAsync("/api/kurulum", new { kullaniciAdi, adSoyad = "Ali Veli", sifre = "Guclu12345" });
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+    }
+
+    /// <summary>İlk kurulumu yapar; dönen istemci yönetici oturumundadır.</summary>
+    public async Task<HttpClient> Yonetici()
+    {
+        var http = Istemci();
+        await IlkKurulum(http);
+        return http;
+    }
+
+    /// <summary>Verilen hesapla giriş yapmış yeni bir istemci.</summary>
+    public async Task<HttpClient> Giris(string ad, string sifre)
+    {
+        var http = Istemci();
+        var r = await http.PostAsJsonAsync("/api/giris", new { kullaniciAdi = ad, sifre });
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        return http;
+    }
 
     static int BosPortCifti()
     {

@@ -22,8 +22,7 @@ public sealed class KjSunucusu : IDisposable
     public KjSunucusu()
     {
         Http = Sunucu.Istemci();
-        Http.PostAsJsonAsync("/api/kurulum", new { kullaniciAdi = "yonetici", adSoyad = "Yönetici", sifre = "Gizli-Parola-123" })
-            .Result.EnsureSuccessStatusCode();
+        Sunucu.IlkKurulum(Http, "yonetici").GetAwaiter().GetResult();
     }
 
     public void Dispose() { Http.Dispose(); Sunucu.Dispose(); }

@@ -60,8 +60,7 @@ public sealed class MedyaOrtami : IAsyncLifetime
             """);
         Yaz(Veri("data", "kj-studio", "sablonlar", "abcd1234ef.json"), """{"id":"abcd1234ef","ad":"Alt Bant","katmanlar":[{"tur":"yazi","alan":{"anahtar":"baslik"}}]}""");
         Yaz(Veri("SelvabexEngine", "template", "selvabex-kj", "abcd1234ef.html"), "<html></html>");
-        var kurulum = await Http.PostAsJsonAsync("/api/kurulum", new { kullaniciAdi = "yonetici", adSoyad = "Test", sifre = "Guclu.Sifre-2026" });
-        kurulum.EnsureSuccessStatusCode();
+        await Sunucu.IlkKurulum(Http, "yonetici");
     }
 
     public async Task DisposeAsync()

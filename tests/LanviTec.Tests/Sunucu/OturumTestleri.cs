@@ -9,23 +9,6 @@ namespace LanviTec.Tests.Sunucu;
 
 public class OturumTestleri
 {
-    /// <summary>İlk kurulumu yapar; dönen istemci yönetici oturumundadır.</summary>
-    internal static async Task<HttpClient> Yonetici(SunucuSureci s)
-    {
-        var http = s.Istemci();
-        var r = await http.PostAsJsonAsync("/api/kurulum", new { kullaniciAdi = "Admin", adSoyad = "Ali Veli", sifre = "Guclu12345" });
-        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-        return http;
-    }
-
-    internal static async Task<HttpClient> Giris(SunucuSureci s, string ad, string sifre)
-    {
-        var http = s.Istemci();
-        var r = await http.PostAsJsonAsync("/api/giris", new { kullaniciAdi = ad, sifre });
-        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-        return http;
-    }
-
     internal static async Task<JsonElement> Json(HttpResponseMessage r) => await r.Content.ReadFromJsonAsync<JsonElement>();
 
     static Task<HttpResponseMessage> Post(HttpClient h, string yol, object govde) => h.PostAsJsonAsync(yol, govde);
@@ -53,10 +36,10 @@ public class OturumTestleri
     public async Task Giris_sifre_degistirme_ve_cikis()
     {
         using var s = new SunucuSureci();
-        using var y = await Yonetici(s);
+        using var y = await s.Yonetici();
         var hatali = await Post(s.Istemci(), "/api/giris", new { kullaniciAdi = "admin", sifre = "Yanlis123" });
         Assert.Equal(HttpStatusCode.Unauthorized, hatali.StatusCode);
-        using var h = await Giris(s, " ADMIN ", "Guclu12345");
+        using var h = await s.Giris(" ADMIN ", "Guclu12345");
         Assert.True((await h.GetFromJsonAsync<JsonElement>("/api/oturum")).GetProperty("girisYapildi").GetBoolean());
 
         Assert.Equal(HttpStatusCode.Forbidden, (await Post(h, "/api/oturum/sifre", new { eskiSifre = "Yanlis999", yeniSifre = "Yeni12345" })).StatusCode);
@@ -70,14 +53,14 @@ public class OturumTestleri
         Assert.Equal(HttpStatusCode.OK, (await h.PostAsync("/api/cikis", null)).StatusCode);
         Assert.False((await h.GetFromJsonAsync<JsonElement>("/api/oturum")).GetProperty("girisYapildi").GetBoolean());
         Assert.Equal(HttpStatusCode.Unauthorized, (await Post(h, "/api/giris", new { kullaniciAdi = "admin", sifre = "Guclu12345" })).StatusCode);
-        (await Giris(s, "admin", "Yeni12345")).Dispose();
+        (await s.Giris("admin", "Yeni12345")).Dispose();
     }
 
     [Fact]
     public async Task Bes_hatali_giris_hesabi_ve_ipyi_dogru_sifreye_de_kilitler()
     {
         using var s = new SunucuSureci();
-        (await Yonetici(s)).Dispose();
+        (await s.Yonetici()).Dispose();
         using var h = s.Istemci();
         for (int i = 0; i < GirisKilidi.EnFazlaDeneme; i++)
             Assert.Equal(HttpStatusCode.Unauthorized, (await Post(h, "/api/giris", new { kullaniciAdi = "admin", sifre = "Yanlis123" })).StatusCode);
@@ -105,7 +88,7 @@ public class OturumTestleri
     public async Task Kullanicilar_eklenir_degisir_silinir_islem_kaydina_yazilir_yetkisize_kapali()
     {
         using var s = new SunucuSureci();
-        using var y = await Yonetici(s);
+        using var y = await s.Yonetici();
         Assert.Equal(HttpStatusCode.OK, (await Post(y, "/api/kullanicilar", new { kullaniciAdi = "Izci", adSoyad = "Ayşe", sifre = "Izle12345", yetkiler = new[] { "izle" } })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await Post(y, "/api/kullanicilar", new { kullaniciAdi = "yayinci", adSoyad = "Mehmet", sifre = "Yayin12345", yetkiler = new[] { "YAYIN", "bilinmez" } })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Post(y, "/api/kullanicilar", new { kullaniciAdi = "", adSoyad = "Boş", sifre = "Yayin12345" })).StatusCode);
@@ -115,7 +98,7 @@ public class OturumTestleri
         Assert.Equal(["izle", "yayin"], yayinci.GetProperty("yetkiler").EnumerateArray().Select(x => x.GetString()));
         Assert.Equal(3, liste.GetProperty("kullanicilar").GetArrayLength());
 
-        using var izci = await Giris(s, "izci", "Izle12345");
+        using var izci = await s.Giris("izci", "Izle12345");
         Assert.Equal(HttpStatusCode.Unauthorized, (await s.Istemci().GetAsync("/api/kullanicilar")).StatusCode);
         foreach (var yol in new[] { "/api/kullanicilar", "/api/islem-kaydi", "/api/sistem/saglik" })
             Assert.Equal(HttpStatusCode.Forbidden, (await izci.GetAsync(yol)).StatusCode);
@@ -153,7 +136,7 @@ public class OturumTestleri
         Assert.Equal(HttpStatusCode.OK, (await h.GetAsync("/api/ceviri/en")).StatusCode);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await h.GetAsync("/api/sistem/saglik")).StatusCode);
-        using var y = await Yonetici(s);
+        using var y = await s.Yonetici();
         var saglik = await y.GetFromJsonAsync<JsonElement>("/api/sistem/saglik");
         Assert.True(saglik.GetProperty("bellek").GetProperty("toplam").GetInt64() > 0);
         Assert.Contains(saglik.GetProperty("diskler").EnumerateArray(), d => d.GetProperty("kullanildigi").EnumerateArray().Any(x => x.GetString() == "Veri ve yedekler"));

@@ -34,7 +34,7 @@ public sealed class TakvimYedekOrtami : IDisposable
         Environment.SetEnvironmentVariable("SELVABEX_TELEGRAM_API", _telegram.Adres);
         Sunucu = new SunucuSureci();
         Http = Sunucu.Istemci();
-        Http.PostAsJsonAsync("/api/kurulum", new { kullaniciAdi = "admin", adSoyad = "Yönetici", sifre = "Guclu.Sifre123" }).Result.EnsureSuccessStatusCode();
+        Sunucu.IlkKurulum(Http, "admin").GetAwaiter().GetResult();
     }
 
     public void Dispose()

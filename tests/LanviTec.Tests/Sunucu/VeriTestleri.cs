@@ -31,7 +31,7 @@ public sealed class VeriOrtami : IDisposable
             ? $"<feed xmlns=\"http://www.w3.org/2005/Atom\"><title>K</title><entry><title>Atom haberi</title><updated>{DateTime.UtcNow:O}</updated></entry></feed>"
             : $"<rss><channel><title>Kanal</title><item><title>Park açıldı | yerel</title><pubDate>{z}</pubDate></item><item><title>Spor: takım kazandı</title><pubDate>{z}</pubDate></item></channel></rss>"));
         Http = Sunucu.Istemci();
-        Gonder(HttpMethod.Post, "/api/kurulum", new { kullaniciAdi = "yonetici", adSoyad = "Yönetici", sifre = "Deneme-1234x" });
+        Sunucu.IlkKurulum(Http, "yonetici").GetAwaiter().GetResult();
         Gonder(HttpMethod.Put, "/api/veri/namaz-ayarlari", NamazAyari(0));
         Gonder(HttpMethod.Put, "/api/veri/ayarlar", new { haberKaynaklari = new[] {
             new { ad = "yerel", adres = _rss.Adres + "rss" }, new { ad = "atom", adres = _rss.Adres + "atom" } } });

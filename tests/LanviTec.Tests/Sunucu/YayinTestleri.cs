@@ -18,7 +18,7 @@ public class YayinTestleri
     public async Task Playout_kapaliyken_yayin_uclari_kendi_hatasini_verir()
     {
         using var s = new SunucuSureci();
-        using var y = await Yonetici(s);
+        using var y = await s.Yonetici();
         foreach (var yol in new[] { "/api/yayin/durum", "/api/yayin/liste", "/api/yayin/oge?ref=3" })
         {
             var r = await y.GetAsync(yol);
@@ -39,9 +39,9 @@ public class YayinTestleri
     public async Task Komut_yetkisi_komut_basina_denetlenir()
     {
         using var s = new SunucuSureci();
-        using var y = await Yonetici(s);
+        using var y = await s.Yonetici();
         await y.PostAsJsonAsync("/api/kullanicilar", new { kullaniciAdi = "izci", adSoyad = "İz", sifre = "Izle12345", yetkiler = new[] { "izle" } });
-        using var izci = await Giris(s, "izci", "Izle12345");
+        using var izci = await s.Giris("izci", "Izle12345");
         foreach (var k in new[] { "sonraki", "cikis", "liste.kaydet", "kj.hepsini_kaldir" })
             Assert.Equal(HttpStatusCode.Forbidden, (await izci.PostAsJsonAsync("/api/yayin/komut", new { komut = k, args = new { } })).StatusCode);
         // "izle" ile okunabilen komut playout'a gider.
@@ -54,7 +54,7 @@ public class YayinTestleri
     public async Task Gunlukler_ve_kucuk_resim_veri_kokunden_okunur()
     {
         using var s = new SunucuSureci();
-        using var y = await Yonetici(s);
+        using var y = await s.Yonetici();
         var log = Path.Combine(s.VeriKoku, "data", "logs");
         var bugun = DateTime.Now;
         Yaz(Path.Combine(log, "yayin-kaydi", $"{bugun:yyyy-MM-dd}.tsv"), "Saat\tOlay\tÖğe\n10:00\tOYNADI\thaber.mp4\n10:30\tOYNADI\tfilm.mp4\n");
@@ -109,8 +109,8 @@ public class YayinTestleri
         using var playout = new ControlPipeServer(ControlProtocol.PipeNameFor(s.VeriKoku), r => PlayoutGibi(r, gelen));
         playout.Start();
         var cerez = new CookieContainer();
-        using var y = new HttpClient(new HttpClientHandler { CookieContainer = cerez }) { BaseAddress = new Uri($"http://127.0.0.1:{s.YerelPort}") };
-        await y.PostAsJsonAsync("/api/kurulum", new { kullaniciAdi = "admin", adSoyad = "A", sifre = "Guclu12345" });
+        using var y = s.Istemci(cerez);
+        await s.IlkKurulum(y, "admin");
 
         var durum = await y.GetFromJsonAsync<JsonElement>("/api/yayin/durum");
         Assert.True(durum.GetProperty("veri").GetProperty("engineBagli").GetBoolean());
