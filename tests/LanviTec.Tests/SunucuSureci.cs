@@ -11,7 +11,8 @@ namespace LanviTec.Tests;
 /// </summary>
 public sealed class SunucuSureci : IDisposable
 {
-    public string VeriKoku { get; } = Directory.CreateTempSubdirectory("lanvitec-test-").FullName;
+    readonly GeciciKlasor _veri = new();
+    public string VeriKoku => _veri.Yol;
     public int Port { get; }
     public int YerelPort => Port - 1;
     readonly Process _surec;
@@ -91,6 +92,6 @@ public sealed class SunucuSureci : IDisposable
     public void Dispose()
     {
         try { _surec.Kill(true); _surec.WaitForExit(5000); } catch { }
-        try { Directory.Delete(VeriKoku, true); } catch { }
+        _veri.Dispose();
     }
 }

@@ -317,26 +317,22 @@ public class MedyaKurallariTestleri
     [Fact]
     public async Task Liste_deposu_eski_surumu_dolu_adi_ve_olmayan_listeyi_reddeder()
     {
-        var kok = Directory.CreateTempSubdirectory("lanvitec-liste-").FullName;
-        try
-        {
-            var d = new ListeDeposu(new SunucuAyarlari { VeriKoku = kok });
-            async Task<int> Kod(Func<Task> is_) => (await Assert.ThrowsAsync<ListeHatasi>(is_)).Kod;
-            var s1 = await d.KaydetAsync("A", [new PlaylistItem { FilePath = "/m/a.mp4" }], null, true);
-            var s2 = await d.KaydetAsync("A", [], s1, false);
-            Assert.NotEqual(s1, s2);
-            Assert.Equal(409, await Kod(() => d.KaydetAsync("A", [], s1, false)));
-            Assert.Equal(409, await Kod(() => d.KaydetAsync("A", [], null, true)));
-            Assert.Equal(404, await Kod(() => d.KaydetAsync("Yok", [], null, false)));
-            await d.KaydetAsync("B", [], null, true);
-            Assert.Equal(409, await Kod(() => d.YenidenAdlandirAsync("A", "B", s2)));
-            Assert.Equal(409, await Kod(() => d.YenidenAdlandirAsync("A", "C", s1)));
-            var s3 = await d.YenidenAdlandirAsync("A", "C", null);
-            Assert.Equal(("C", s3), ((await d.GetirAsync("C")).belge.Name, (await d.GetirAsync("C")).surum));
-            Assert.Equal(404, await Kod(() => d.SilAsync("A", null)));
-            Assert.Equal(409, await Kod(() => d.SilAsync("C", s2)));
-        }
-        finally { Directory.Delete(kok, true); }
+        using var kok = new GeciciKlasor("lanvitec-liste-");
+        var d = new ListeDeposu(new SunucuAyarlari { VeriKoku = kok.Yol });
+        async Task<int> Kod(Func<Task> is_) => (await Assert.ThrowsAsync<ListeHatasi>(is_)).Kod;
+        var s1 = await d.KaydetAsync("A", [new PlaylistItem { FilePath = "/m/a.mp4" }], null, true);
+        var s2 = await d.KaydetAsync("A", [], s1, false);
+        Assert.NotEqual(s1, s2);
+        Assert.Equal(409, await Kod(() => d.KaydetAsync("A", [], s1, false)));
+        Assert.Equal(409, await Kod(() => d.KaydetAsync("A", [], null, true)));
+        Assert.Equal(404, await Kod(() => d.KaydetAsync("Yok", [], null, false)));
+        await d.KaydetAsync("B", [], null, true);
+        Assert.Equal(409, await Kod(() => d.YenidenAdlandirAsync("A", "B", s2)));
+        Assert.Equal(409, await Kod(() => d.YenidenAdlandirAsync("A", "C", s1)));
+        var s3 = await d.YenidenAdlandirAsync("A", "C", null);
+        Assert.Equal(("C", s3), ((await d.GetirAsync("C")).belge.Name, (await d.GetirAsync("C")).surum));
+        Assert.Equal(404, await Kod(() => d.SilAsync("A", null)));
+        Assert.Equal(409, await Kod(() => d.SilAsync("C", s2)));
     }
 
     [Theory]
@@ -365,14 +361,10 @@ public class MedyaKurallariTestleri
         Assert.False(YuklemeServisi.UzantiUygun("uzantisiz"));
         var uzun = YuklemeServisi.AdTemizle(new string('x', 200) + ".mp4");
         Assert.Equal((180, ".mp4"), (uzun.Length, Path.GetExtension(uzun)));
-        var klasor = Directory.CreateTempSubdirectory("lanvitec-yukle-").FullName;
-        try
-        {
-            File.WriteAllText(Path.Combine(klasor, "a.mp4"), "");
-            File.WriteAllText(Path.Combine(klasor, "a (2).mp4.part"), "");
-            Assert.Equal(Path.Combine(klasor, "a (3).mp4"), YuklemeServisi.BosAdBul(klasor, "a.mp4"));
-        }
-        finally { Directory.Delete(klasor, true); }
+        using var klasor = new GeciciKlasor("lanvitec-yukle-");
+        File.WriteAllText(Path.Combine(klasor.Yol, "a.mp4"), "");
+        File.WriteAllText(Path.Combine(klasor.Yol, "a (2).mp4.part"), "");
+        Assert.Equal(Path.Combine(klasor.Yol, "a (3).mp4"), YuklemeServisi.BosAdBul(klasor.Yol, "a.mp4"));
     }
 
     static MediaKjItem Kj(string tur, string kaynak, string ad = "") =>

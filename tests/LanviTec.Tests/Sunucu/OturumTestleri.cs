@@ -212,9 +212,8 @@ public class OturumTestleri
         c.Connection.RemoteIpAddress = IPAddress.Parse(ip);
         c.Connection.LocalPort = yerelPort;
         Assert.Equal(buBilgisayar, c.BuBilgisayardan());
-        var veri = Directory.CreateTempSubdirectory("lanvitec-test-").FullName;
-        try { Assert.Equal(masaustuKapisi, new MasaustuOturumu(new SunucuAyarlari { VeriKoku = veri, Port = 8750 }).YerelKapidan(c)); }
-        finally { Directory.Delete(veri, true); }
+        using var veri = new GeciciKlasor();
+        Assert.Equal(masaustuKapisi, new MasaustuOturumu(new SunucuAyarlari { VeriKoku = veri.Yol, Port = 8750 }).YerelKapidan(c));
     }
 
     [Fact]

@@ -240,7 +240,8 @@ public class TakvimYedekTestleri(TakvimYedekOrtami o) : IClassFixture<TakvimYede
     [Fact]
     public async Task Yedek_arsivi_dokum_hatasini_uyari_yapar_haric_klasorleri_almaz_ve_parolayi_denetler()
     {
-        var kok = Directory.CreateTempSubdirectory("lanvitec-arsiv-").FullName;
+        using var gecici = new GeciciKlasor("lanvitec-arsiv-");
+        var kok = gecici.Yol;
         foreach (var f in new[] { "data/a.json", "yedekler/eski.zip", "data/logs/x.log", "data/thumbnails/t.jpg" })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(kok, f))!);
@@ -258,7 +259,6 @@ public class TakvimYedekTestleri(TakvimYedekOrtami o) : IClassFixture<TakvimYede
         File.WriteAllText(Path.Combine(kok, "bos.zip"), "");
         Assert.ThrowsAny<InvalidDataException>(() => BackupArchive.StageRestore(Path.Combine(kok, "bos.zip"), kok, null));
         Assert.Equal(1, BackupArchive.StageRestore(zip, kok, "p").StagedFiles);
-        Directory.Delete(kok, true);
     }
 
     [Fact]

@@ -152,8 +152,8 @@ public class YayinTestleri
     [Fact]
     public async Task Kontrol_kanali_hata_yollari()
     {
-        var veri = Directory.CreateTempSubdirectory("lanvitec-test-").FullName;
-        var ayar = new SunucuAyarlari { VeriKoku = veri };
+        using var veri = new GeciciKlasor();
+        var ayar = new SunucuAyarlari { VeriKoku = veri.Yol };
         using var kanal = new PlayoutKanali(ayar);
         Assert.Equal(Kapali, (await kanal.GonderAsync("durum")).Hata);
         Assert.False(kanal.SonDurumBagli);
@@ -170,7 +170,6 @@ public class YayinTestleri
         Assert.Equal("Playout zamanında cevap vermedi.", (await kanal.GonderAsync("yavas", zamanAsimi: TimeSpan.FromSeconds(1))).Hata);
         // Zaman aşımında bağ kapanır; sıradaki komut yeniden bağlanıp kendi cevabını alır.
         Assert.Equal("sonra", (await kanal.GonderAsync("sonra")).Veri!["komut"]!.GetValue<string>());
-        Directory.Delete(veri, true);
     }
 
     [Fact]
