@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
@@ -29,14 +28,8 @@ public sealed class MedyaOrtami : IAsyncLifetime
     public string Veri(params string[] p) => Path.Combine([Sunucu.VeriKoku, .. p]);
     public void Yaz(string yol, string metin) { Directory.CreateDirectory(Path.GetDirectoryName(yol)!); File.WriteAllText(yol, metin); }
 
-    static void Ffmpeg(string kaynak, string cikti, params string[] kodek)
-    {
-        var b = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", kaynak }.Concat(kodek).Append(cikti)) b.ArgumentList.Add(a);
-        using var p = Process.Start(b)!;
-        p.StandardError.ReadToEnd();
-        p.WaitForExit();
-    }
+    static void Ffmpeg(string kaynak, string cikti, params string[] kodek) =>
+        Playout.TurTestleri.Ffmpeg(cikti, ["-f", "lavfi", "-i", kaynak, .. kodek]);
 
     public async Task InitializeAsync()
     {
