@@ -276,16 +276,19 @@ public sealed class YedekServisi : BackgroundService
             try
             {
                 var tam = Path.GetFullPath(a);
-                if (new[] { "mariadb-dump.exe", "mysqldump.exe", "mariadb-dump", "mysqldump" }.Any(n => File.Exists(Path.Combine(tam, n)))) return tam;
+                if (ProgramBul(tam, "mariadb-dump.exe", "mysqldump.exe") != null) return tam;
             }
             catch { }
         }
         return null;
     }
 
+    /// <summary>bin'deki ilk var olan program; her ad .exe'li ve uzantısız (Linux) denenir.</summary>
+    private static string? ProgramBul(string bin, params string[] adlar) =>
+        adlar.SelectMany(a => new[] { a, Path.GetFileNameWithoutExtension(a) }).Select(a => Path.Combine(bin, a)).FirstOrDefault(File.Exists);
+
     private static string Program(string bin, params string[] adlar) =>
-        adlar.SelectMany(a => new[] { a, Path.GetFileNameWithoutExtension(a) }).Select(a => Path.Combine(bin, a)).FirstOrDefault(File.Exists)
-        ?? throw new FileNotFoundException("MariaDB programı bulunamadı: " + adlar[0]);
+        ProgramBul(bin, adlar) ?? throw new FileNotFoundException("MariaDB programı bulunamadı: " + adlar[0]);
 
     /// <summary>Veritabanına bir kez bağlanarak etkin portun belirlenmesini sağlar.</summary>
     private async Task PortuOgrenAsync()
