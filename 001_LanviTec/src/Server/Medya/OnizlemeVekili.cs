@@ -33,18 +33,15 @@ public sealed class OnizlemeVekili
     {
         _klasor = Path.Combine(ayar.WebKlasoru, "onizleme-onbellek");
         Directory.CreateDirectory(_klasor);
-        var klasor = FfmpegKlasoru();
-        _ffmpeg = klasor is null ? null : Medya.FfmpegKlasoru.Arac(klasor, "ffmpeg");
-        _ffprobe = klasor is null ? null : Medya.FfmpegKlasoru.Arac(klasor, "ffprobe");
+        var klasor = FfmpegKlasoru.Bul();
+        _ffmpeg = klasor is null ? null : FfmpegKlasoru.Arac(klasor, "ffmpeg");
+        _ffprobe = klasor is null ? null : FfmpegKlasoru.Arac(klasor, "ffprobe");
         if (klasor is null)
         {
             // En onemli algi: onizleme Web (headless sunucu) uzerinde ffmpeg gerektirir.
             AppLog.Warn("Önizleme: ffmpeg bulunamadı; MOV / MXF gibi dosyalar tarayıcıda önizlenemeyecek.");
         }
     }
-
-    /// <summary>Ortam değişkeninde, uygulama klasöründe, repoda ya da PATH'te bulunan ffmpeg klasörü (FfmpegKlasoru.Bul).</summary>
-    public static string? FfmpegKlasoru() => Medya.FfmpegKlasoru.Bul();
 
     public async Task<Sonuc> HazirlaAsync(string kaynak, CancellationToken iptal)
     {
