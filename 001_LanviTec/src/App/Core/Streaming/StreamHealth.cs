@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
+using LanviTec.App.Services;
 
 namespace LanviTec.App.Core.Streaming;
 
@@ -59,22 +59,13 @@ public static class StreamHealth
                 return hls.Check(text, DateTime.UtcNow);
             }
 
-            var psi = new ProcessStartInfo(ffmpegPath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
-            foreach (var a in new[] { "-hide_banner", "-nostdin", "-loglevel", "error", "-t", readSeconds.ToString(), "-i", url, "-f", "null", "-" })
-                psi.ArgumentList.Add(a);
-            using var p = Process.Start(psi)!;
-            var err = p.StandardError.ReadToEndAsync();
-            using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
-            try { await p.WaitForExitAsync(wait.Token); }
-            catch (OperationCanceledException)
-            {
-                try { p.Kill(true); } catch { }
-                return (false, $"yayın {timeoutSeconds} sn'de okunamadı");
-            }
-            var last = (await err).Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
-            return p.ExitCode == 0 ? (true, "") : (false, Engine.Amcp.MaskSecrets(last ?? $"ffmpeg çıkış kodu {p.ExitCode}"));
+            var (code, _, err) = await FfmpegTools.RunAsync(ffmpegPath,
+                ["-hide_banner", "-nostdin", "-loglevel", "error", "-t", readSeconds.ToString(), "-i", url, "-f", "null", "-"], timeoutSeconds);
+            var last = err.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
+            return code == 0 ? (true, "") : (false, Engine.Amcp.MaskSecrets(last ?? $"ffmpeg çıkış kodu {code}"));
         }
-        catch (OperationCanceledException) { return (false, $"yayın {timeoutSeconds} sn'de okunamadı"); }
+        // RunAsync reports its timeout as TimeoutException; the HLS download's as cancellation.
+        catch (Exception ex) when (ex is OperationCanceledException or TimeoutException) { return (false, $"yayın {timeoutSeconds} sn'de okunamadı"); }
         catch (Exception ex) { return (false, ex.Message); }
     }
 }
