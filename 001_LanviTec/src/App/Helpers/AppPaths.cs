@@ -34,10 +34,13 @@ public static class AppPaths
     public static string EngineTemplateDirectory => Path.Combine(EngineDataDirectory, "template");
     public static string EngineMediaDirectory => Path.Combine(EngineDataDirectory, "media");
 
-    /// <summary>Videonun küçük resmi: web sunucusunun aradığı ad, dosya yolunun URL-temiz Base64'ü + ".jpg".</summary>
-    public static string GetThumbnailPathForVideo(string videoPath) =>
-        Path.Combine(ThumbnailsDirectory, Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(videoPath ?? ""))
-            .Replace("/", "_").Replace("+", "-").Replace("=", "") + ".jpg");
+    /// <summary>Videonun küçük resminin adı: dosya yolunun URL-temiz Base64'ü + ".jpg". Web sunucusu da bu adla arar.</summary>
+    public static string ThumbnailFileName(string videoPath) =>
+        Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(videoPath ?? ""))
+            .Replace("/", "_").Replace("+", "-").Replace("=", "") + ".jpg";
+
+    /// <summary>Videonun küçük resmi: küçük resim klasöründe <see cref="ThumbnailFileName"/>.</summary>
+    public static string GetThumbnailPathForVideo(string videoPath) => Path.Combine(ThumbnailsDirectory, ThumbnailFileName(videoPath));
 
     public static void EnsureDefaultFolders()
     {

@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using LanviTec.App.Core.Media;
 using LanviTec.App.Core.Remote;
+using LanviTec.App.Helpers;
 using LanviTec.App.Models;
 using LanviTec.Server.Altyapi;
 using LanviTec.Server.Guvenlik;
@@ -969,10 +970,8 @@ public static partial class MedyaUclari
         var adaylar = new List<string>();
         if (!string.IsNullOrWhiteSpace(m.FilePath))
         {
-            // Dosya yolunun URL-temiz Base64 anahtarı.
-            var anahtar = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(m.FilePath))
-                .Replace("/", "_").Replace("+", "-").Replace("=", "");
-            adaylar.Add(anahtar + ".jpg");
+            // Dosya yolunun URL-temiz Base64 anahtarı, playout'un yazdığı ad.
+            adaylar.Add(AppPaths.ThumbnailFileName(m.FilePath));
         }
         // Kayıtlı küçük resim yolunun dosya adı da denenir.
         if (!string.IsNullOrWhiteSpace(m.ThumbnailPath))
