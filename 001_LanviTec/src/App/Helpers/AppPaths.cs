@@ -26,11 +26,12 @@ public static class AppPaths
     public static string LastPlayoutSessionFile => Path.Combine(SessionDirectory, "last-playout-session.json");
     public static string SmartSymbolsDirectory => SmartSymbols.DefaultFolder(ProgramDataRoot);
 
-    /// <summary>Motorun veri klasörü; web sunucusuyla aynı kural: yalnız casparcg varsa o, yoksa SelvabexEngine.</summary>
-    static string EngineDataDirectory =>
-        Directory.Exists(Path.Combine(ProgramDataRoot, "SelvabexEngine")) || !Directory.Exists(Path.Combine(ProgramDataRoot, "casparcg"))
-            ? Path.Combine(ProgramDataRoot, "SelvabexEngine")
-            : Path.Combine(ProgramDataRoot, "casparcg");
+    /// <summary>Veri kökü altındaki motor veri klasörü: yalnız casparcg varsa o, yoksa SelvabexEngine. Web sunucusu da bunu kullanır.</summary>
+    public static string EngineDataDirectoryUnder(string root) =>
+        Directory.Exists(Path.Combine(root, "SelvabexEngine")) || !Directory.Exists(Path.Combine(root, "casparcg"))
+            ? Path.Combine(root, "SelvabexEngine")
+            : Path.Combine(root, "casparcg");
+    static string EngineDataDirectory => EngineDataDirectoryUnder(ProgramDataRoot);
     public static string EngineTemplateDirectory => Path.Combine(EngineDataDirectory, "template");
     public static string EngineMediaDirectory => Path.Combine(EngineDataDirectory, "media");
 

@@ -1,4 +1,5 @@
 using LanviTec.App.Core.Remote;
+using LanviTec.App.Helpers;
 
 namespace LanviTec.Server.Altyapi;
 
@@ -48,9 +49,7 @@ public sealed class SunucuAyarlari
     /// SelvabexEngine is preferred; casparcg is used only when it alone exists. With neither
     /// present, SelvabexEngine is chosen.
     /// </summary>
-    string EngineVeriKlasoru => Directory.Exists(Path.Combine(VeriKoku, "SelvabexEngine")) || !Directory.Exists(Path.Combine(VeriKoku, "casparcg"))
-        ? Path.Combine(VeriKoku, "SelvabexEngine")
-        : Path.Combine(VeriKoku, "casparcg");
+    string EngineVeriKlasoru => AppPaths.EngineDataDirectoryUnder(VeriKoku);
     public string EngineSablonKlasoru => Klasor(Path.Combine(EngineVeriKlasoru, "template"));
     /// <summary>
     /// Always under SelvabexEngine, even when the engine folder resolves to casparcg.
