@@ -49,7 +49,7 @@ public sealed class MediaScannerService
             try
             {
                 var info = await _ffprobe.AnalyzeAsync(file);
-                info.EngineName = BuildEngineName(file);
+                info.EngineName = MainWindow.BuildEngineName(rootFolder, file);
 
                 if (existing.TryGetValue(Path.GetFullPath(file), out var known) && !string.IsNullOrWhiteSpace(known.CategoryName))
                 {
@@ -80,14 +80,5 @@ public sealed class MediaScannerService
 
         progress?.Report((files.Count, files.Count, ""));
         return (success, failed);
-    }
-
-    // "D:\Media\News\clip.mp4" -> "D:/Media/News/clip": the engine name drops the extension.
-    private static string BuildEngineName(string filePath)
-    {
-        var full = Path.GetFullPath(filePath).Trim();
-        var directory = Path.GetDirectoryName(full);
-        var name = Path.GetFileNameWithoutExtension(full);
-        return (string.IsNullOrWhiteSpace(directory) ? name : Path.Combine(directory, name)).Replace("\\", "/");
     }
 }
