@@ -26,18 +26,22 @@ public static class AppPaths
     public static string LastPlayoutSessionFile => Path.Combine(SessionDirectory, "last-playout-session.json");
     public static string SmartSymbolsDirectory => SmartSymbols.DefaultFolder(ProgramDataRoot);
 
-    /// <summary>Motorun veri klasörü; web sunucusuyla aynı kural: yalnız casparcg varsa o, yoksa SelvabexEngine.</summary>
-    static string EngineDataDirectory =>
-        Directory.Exists(Path.Combine(ProgramDataRoot, "SelvabexEngine")) || !Directory.Exists(Path.Combine(ProgramDataRoot, "casparcg"))
-            ? Path.Combine(ProgramDataRoot, "SelvabexEngine")
-            : Path.Combine(ProgramDataRoot, "casparcg");
+    /// <summary>Veri kökü altındaki motor veri klasörü: yalnız casparcg varsa o, yoksa SelvabexEngine. Web sunucusu da bunu kullanır.</summary>
+    public static string EngineDataDirectoryUnder(string root) =>
+        Directory.Exists(Path.Combine(root, "SelvabexEngine")) || !Directory.Exists(Path.Combine(root, "casparcg"))
+            ? Path.Combine(root, "SelvabexEngine")
+            : Path.Combine(root, "casparcg");
+    static string EngineDataDirectory => EngineDataDirectoryUnder(ProgramDataRoot);
     public static string EngineTemplateDirectory => Path.Combine(EngineDataDirectory, "template");
     public static string EngineMediaDirectory => Path.Combine(EngineDataDirectory, "media");
 
-    /// <summary>Videonun küçük resmi: web sunucusunun aradığı ad, dosya yolunun URL-temiz Base64'ü + ".jpg".</summary>
-    public static string GetThumbnailPathForVideo(string videoPath) =>
-        Path.Combine(ThumbnailsDirectory, Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(videoPath ?? ""))
-            .Replace("/", "_").Replace("+", "-").Replace("=", "") + ".jpg");
+    /// <summary>Videonun küçük resminin adı: dosya yolunun URL-temiz Base64'ü + ".jpg". Web sunucusu da bu adla arar.</summary>
+    public static string ThumbnailFileName(string videoPath) =>
+        Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(videoPath ?? ""))
+            .Replace("/", "_").Replace("+", "-").Replace("=", "") + ".jpg";
+
+    /// <summary>Videonun küçük resmi: küçük resim klasöründe <see cref="ThumbnailFileName"/>.</summary>
+    public static string GetThumbnailPathForVideo(string videoPath) => Path.Combine(ThumbnailsDirectory, ThumbnailFileName(videoPath));
 
     public static void EnsureDefaultFolders()
     {
