@@ -90,7 +90,7 @@ namespace LanviTec.App
         /// Maps a UI percentage to the engine's multiplier and clamps it to 0..2. For example, -100
         /// gives 0.0, 0 gives 1.0, 50 gives 1.5, and 250 is clamped to 2.0.
         /// </summary>
-        private double PercentToEngineColorValue(int value)
+        internal static double PercentToEngineColorValue(int value)
         {
             // UI: 0%  = normal, -100% = darker/less saturated, +100% = stronger.
             // Engine: 1.0 = normal.

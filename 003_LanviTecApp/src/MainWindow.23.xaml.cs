@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     /// Lower-case letters and digits only, 8 to 32 characters, anchored at both ends so no other
     /// text can sit around the id.
     /// </summary>
-    private static readonly Regex TemplateIdPattern = new("^[a-z0-9]{8,32}$", RegexOptions.Compiled);
+    internal static readonly Regex TemplateIdPattern = new("^[a-z0-9]{8,32}$", RegexOptions.Compiled);
     /// <summary>
     /// Six-hour catch-up window for the automatic media scan.
     /// </summary>

@@ -822,7 +822,7 @@ private async void KjVideoPauseResumeButton_Click(object sender, RoutedEventArgs
         }
     }
 
-    private string NormalizeMediaKjEngineColor(string value)
+    internal static string NormalizeMediaKjEngineColor(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

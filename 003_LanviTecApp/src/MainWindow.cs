@@ -209,7 +209,7 @@ public partial class MainWindow
 
 
     // ===== Web şablon KJ'leri =====
-    private static string TemplateEngineName(string templateId) => "selvabex-kj/" + templateId;
+    internal static string TemplateEngineName(string templateId) => "selvabex-kj/" + templateId;
 
     private static void ValidateTemplateId(string templateId)
     {

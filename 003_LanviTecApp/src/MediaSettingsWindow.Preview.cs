@@ -18,29 +18,10 @@ public partial class MediaSettingsWindow
 {
     private static double ClampDouble(double value, double min, double max) => Math.Max(min, Math.Min(max, value));
 
-    /// <summary>
-    /// UI 0% = engine 1.0; -100% gives 0.0 and +100% gives 2.0 (clamped to 0..2).
-    /// </summary>
-    private static double PercentToEngineColorValue(int value) => ClampDouble(1.0 + (value / 100.0), 0, 2.0);
+    // The colour rules are the main window's, so the preview and the program agree.
+    private static double PercentToEngineColorValue(int value) => MainWindow.PercentToEngineColorValue(value);
 
-    /// <summary>
-    /// "#rrggbb" becomes "#ffrrggbb", an 8-digit value is lower-cased, anything else is opaque
-    /// black.
-    /// </summary>
-    private static string NormalizeMediaKjEngineColor(string? value)
-    {
-        if (string.IsNullOrWhiteSpace(value))
-            return "#ff000000";
-
-        value = value.Trim();
-        if (!value.StartsWith("#"))
-            value = "#" + value;
-
-        if (value.Length == 7)
-            return "#ff" + value.Substring(1);
-
-        return value.Length == 9 ? value.ToLowerInvariant() : "#ff000000";
-    }
+    private static string NormalizeMediaKjEngineColor(string? value) => MainWindow.NormalizeMediaKjEngineColor(value);
 
     private void SetMediaKjSelectedColorPreview(string color)
     {
@@ -80,11 +61,11 @@ public partial class MediaSettingsWindow
         {
             string templateId = item.Source?.Trim() ?? "";
             // The id becomes part of the engine name, so only the template id form is accepted.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(templateId, "^[a-z0-9]{8,32}$"))
+            if (!MainWindow.TemplateIdPattern.IsMatch(templateId))
                 return;
 
             string cg = await _engine.SendAsync(
-                $"CG {channelLayer} ADD 1 {Amcp.Quote("selvabex-kj/" + templateId)} 1 {Amcp.Quote(MainWindow.MediaKjTemplateDataForEngine(item))}");
+                $"CG {channelLayer} ADD 1 {Amcp.Quote(MainWindow.TemplateEngineName(templateId))} 1 {Amcp.Quote(MainWindow.MediaKjTemplateDataForEngine(item))}");
             if (!IsEngineSuccess(cg))
                 return;
         }
