@@ -1,9 +1,6 @@
-using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Threading;
 using LanviTec.App.Core;
 using LanviTec.App.Core.Dil;
 using LanviTec.App.Core.Media;
@@ -14,19 +11,14 @@ namespace LanviTec.App.Views.Common;
 /// <summary>Renk düzenleme paneli — ColorGrade ayarlarını tüm ekranlarda aynı şekilde
 /// düzenlemek için: parlaklık / kontrast / gama / doygunluk / ton / sıcaklık / renk tonu
 /// + LUT (profil dosyası) + yeşil/mavi perde (kromakey) ayarı.</summary>
-public sealed class ColorGradePanel : UserControl
+public sealed class ColorGradePanel : SliderPanel
 {
-    private readonly Dictionary<string, (Slider slider, TextBlock value)> _sliders = new();
     private readonly ComboBox _lutCombo = new() { Height = 28, Margin = new Thickness(0, 0, 6, 0) };
     private readonly CheckBox _chromaCheck = new() { Content = "Chroma key (arka planı sil)", Margin = new Thickness(0, 10, 0, 6) };
     private readonly RadioButton _chromaGreen = new() { Content = "Yeşil perde", GroupName = "", IsChecked = true, Margin = new Thickness(0, 0, 16, 0) };
     private readonly RadioButton _chromaBlue = new() { Content = "Mavi perde" };
     private readonly StackPanel _chromaSection = new();
     private readonly StackPanel _chromaBody = new();
-    private readonly DispatcherTimer _debounce;
-    private bool _updating;
-
-    public event EventHandler? ValuesChanged;
 
     /// <summary>Chroma key bölümünü gizle/göster.</summary>
     public bool ShowChroma
@@ -42,12 +34,6 @@ public sealed class ColorGradePanel : UserControl
         var groupChroma = "chroma-" + Guid.NewGuid().ToString("N");
         _chromaGreen.GroupName = groupChroma;
         _chromaBlue.GroupName = groupChroma;
-
-        // Slider drags fire many ValueChanged events; restarting this 90 ms timer on each one
-        // means listeners get a single ValuesChanged once input pauses for 90 ms.
-        _debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(90) };
-        // Stopping first makes each burst raise exactly one event instead of one every 90 ms.
-        _debounce.Tick += (_, _) => { _debounce.Stop(); ValuesChanged?.Invoke(this, EventArgs.Empty); };
 
         var stack = new StackPanel { Margin = new Thickness(0, 2, 0, 4) };
 
@@ -100,7 +86,7 @@ public sealed class ColorGradePanel : UserControl
         var reset = new Button { Content = "Renk ayarlarını sıfırla", Height = 30, Margin = new Thickness(0, 12, 0, 0) };
         // Raised directly because SetValues suppresses OnChanged; without this call a reset would
         // never be reported.
-        reset.Click += (_, _) => { SetValues(new ColorGradeValues()); ValuesChanged?.Invoke(this, EventArgs.Empty); };
+        reset.Click += (_, _) => { SetValues(new ColorGradeValues()); RaiseValuesChanged(); };
         stack.Children.Add(reset);
 
         Content = stack;
@@ -108,94 +94,10 @@ public sealed class ColorGradePanel : UserControl
         UpdateChromaEnabled();
     }
 
-    private static TextBlock Header(string text)
-    {
-        var header = new TextBlock
-        {
-            Text = text.ToUpper(new CultureInfo("tr-TR")),
-            FontSize = 11,
-            FontWeight = FontWeights.SemiBold,
-            Margin = new Thickness(0, 12, 0, 4),
-        };
-        header.SetResourceReference(TextBlock.ForegroundProperty, "Orange");
-        return header;
-    }
-
-    private FrameworkElement SliderRow(string key, string label, double min, double max, double def, string format)
-    {
-        var row = new Grid { Margin = new Thickness(0, 1, 0, 1) };
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(46) });
-
-        var lbl = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
-        lbl.SetResourceReference(TextBlock.ForegroundProperty, "TextMain");
-
-        var slider = new Slider
-        {
-            Minimum = min,
-            Maximum = max,
-            Value = def,
-            VerticalAlignment = VerticalAlignment.Center,
-            IsMoveToPointEnabled = true,
-            Tag = def, // geçersiz değer gelirse dönülecek varsayılan
-            ToolTip = "Çift tıklayınca sıfırlanır",
-        };
-        // Uygulama geneli kaydırma çubuğu stili.
-        if (TryFindResource("ModernHorizontalSliderStyle") is Style sliderStyle) slider.Style = sliderStyle;
-        var value = new TextBlock
-        {
-            VerticalAlignment = VerticalAlignment.Center,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            FontSize = 12,
-            FontFamily = new FontFamily("Consolas"),
-        };
-        value.SetResourceReference(TextBlock.ForegroundProperty, "TextMuted");
-
-        // Invariant culture and rounding keep the label identical everywhere, e.g. 12.6 shows as
-        // "+13" and a hue of 0 as "0°".
-        void Refresh() => value.Text = string.Format(CultureInfo.InvariantCulture, format, Math.Round(slider.Value));
-        slider.ValueChanged += (_, _) => { Refresh(); OnChanged(); };
-        // Double-click returns the slider to the default this row was built with, not to zero;
-        // lutStrength goes back to 100.
-        slider.MouseDoubleClick += (_, _) => slider.Value = def;
-        Refresh();
-
-        Grid.SetColumn(slider, 1);
-        Grid.SetColumn(value, 2);
-        row.Children.Add(lbl);
-        row.Children.Add(slider);
-        row.Children.Add(value);
-        _sliders[key] = (slider, value);
-        return row;
-    }
-
     private void UpdateChromaEnabled()
     {
         var on = _chromaCheck.IsChecked == true;
         _chromaBody.IsEnabled = on;
-    }
-
-    private void OnChanged()
-    {
-        // While SetValues or RefreshLutList are filling controls, programmatic changes must not
-        // look like user edits.
-        if (_updating) return;
-        _debounce.Stop();
-        _debounce.Start();
-    }
-
-    /// <summary>
-    /// Values are rounded to whole numbers so GetValues matches what the label shows.
-    /// </summary>
-    private double V(string key) => Math.Round(_sliders[key].slider.Value);
-
-    private void S(string key, double v)
-    {
-        var sl = _sliders[key].slider;
-        // Out-of-range values are clamped to the slider bounds, e.g. 250 on brightness becomes
-        // 100; non-finite values use the default.
-        sl.Value = double.IsFinite(v) ? Math.Clamp(v, sl.Minimum, sl.Maximum) : (double)sl.Tag;
     }
 
     // ---- LUT -------------------------------------------------------------------
@@ -261,7 +163,7 @@ public sealed class ColorGradePanel : UserControl
         catch { /* kopya alınamadıysa yolu olduğu gibi kullan */ }
         RefreshLutList(path);
         // Raised immediately because RefreshLutList suppresses the SelectionChanged path.
-        ValuesChanged?.Invoke(this, EventArgs.Empty);
+        RaiseValuesChanged();
     }
 
     // ---- API -------------------------------------------------------------------
