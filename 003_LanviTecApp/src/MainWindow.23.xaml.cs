@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Extensions are matched ignoring case, so ".MP4" counts as well.
     /// </summary>
-    private static readonly HashSet<string> SupportedVideoExtensions = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> SupportedVideoExtensions = new(StringComparer.OrdinalIgnoreCase)
     {
         ".mp4", ".mov", ".mxf", ".avi", ".mkv", ".ts", ".mpg", ".mpeg"
     };

@@ -14,8 +14,6 @@ namespace LanviTec.App.Services;
 /// </summary>
 public sealed class MediaScannerService
 {
-    private static readonly string[] AllowedExtensions = { ".mp4", ".mov", ".mxf", ".avi", ".mkv", ".ts", ".mpg", ".mpeg" };
-
     private readonly DatabaseService _database;
     private readonly FfprobeService _ffprobe = new();
 
@@ -28,7 +26,8 @@ public sealed class MediaScannerService
     public async Task<(int Success, int Failed)> ScanAsync(string rootFolder, IProgress<(int Done, int Total, string FileName)>? progress = null)
     {
         var files = Directory.EnumerateFiles(rootFolder, "*.*", SearchOption.AllDirectories)
-            .Where(file => AllowedExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()))
+            // The main window's media list and root refresh take the same files and engine names.
+            .Where(file => MainWindow.SupportedVideoExtensions.Contains(Path.GetExtension(file)))
             .ToList();
 
         var existing = new Dictionary<string, MediaFile>(StringComparer.OrdinalIgnoreCase);
@@ -49,7 +48,7 @@ public sealed class MediaScannerService
             try
             {
                 var info = await _ffprobe.AnalyzeAsync(file);
-                info.EngineName = BuildEngineName(file);
+                info.EngineName = MainWindow.BuildEngineName(rootFolder, file);
 
                 if (existing.TryGetValue(Path.GetFullPath(file), out var known) && !string.IsNullOrWhiteSpace(known.CategoryName))
                 {
@@ -80,14 +79,5 @@ public sealed class MediaScannerService
 
         progress?.Report((files.Count, files.Count, ""));
         return (success, failed);
-    }
-
-    // "D:\Media\News\clip.mp4" -> "D:/Media/News/clip": the engine name drops the extension.
-    private static string BuildEngineName(string filePath)
-    {
-        var full = Path.GetFullPath(filePath).Trim();
-        var directory = Path.GetDirectoryName(full);
-        var name = Path.GetFileNameWithoutExtension(full);
-        return (string.IsNullOrWhiteSpace(directory) ? name : Path.Combine(directory, name)).Replace("\\", "/");
     }
 }
