@@ -14,8 +14,6 @@ namespace LanviTec.App.Services;
 /// </summary>
 public sealed class MediaScannerService
 {
-    private static readonly string[] AllowedExtensions = { ".mp4", ".mov", ".mxf", ".avi", ".mkv", ".ts", ".mpg", ".mpeg" };
-
     private readonly DatabaseService _database;
     private readonly FfprobeService _ffprobe = new();
 
@@ -28,7 +26,8 @@ public sealed class MediaScannerService
     public async Task<(int Success, int Failed)> ScanAsync(string rootFolder, IProgress<(int Done, int Total, string FileName)>? progress = null)
     {
         var files = Directory.EnumerateFiles(rootFolder, "*.*", SearchOption.AllDirectories)
-            .Where(file => AllowedExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()))
+            // The main window's media list and root refresh take the same files and engine names.
+            .Where(file => MainWindow.SupportedVideoExtensions.Contains(Path.GetExtension(file)))
             .ToList();
 
         var existing = new Dictionary<string, MediaFile>(StringComparer.OrdinalIgnoreCase);
