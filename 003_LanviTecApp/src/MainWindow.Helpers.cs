@@ -62,7 +62,7 @@ public partial class MainWindow
     [DllImport("user32.dll")] private static extern bool GetClientRect(IntPtr hWnd, out NativeRect rect);
     [DllImport("user32.dll")] private static extern bool PrintWindow(IntPtr hWnd, IntPtr hdc, uint flags);
 
-    private static bool IsEngineSuccess(string? reply) => reply != null && reply.TrimStart().StartsWith("20", StringComparison.Ordinal);
+    private static bool IsEngineSuccess(string? reply) => Amcp.IsSuccess(reply ?? "");
 
     private static SolidColorBrush Frozen(byte r, byte g, byte b)
     {
