@@ -706,7 +706,7 @@ namespace LanviTec.App
             if (e.ChangedButton != MouseButton.Left) return;
             var source = e.OriginalSource as DependencyObject;
             if (IsInteractiveRowPart(source, PlaylistDataGrid)) return;
-            var row = FindVisualParent<DataGridRow>(source);
+            var row = FindVisualAncestor<DataGridRow>(source);
             if (row?.Item is not PlaylistItem item) return;
             e.Handled = true;
             await OpenMediaSettingsForItemAsync(item, false);
@@ -717,7 +717,7 @@ namespace LanviTec.App
             if (e.ChangedButton != MouseButton.Left) return;
             var source = e.OriginalSource as DependencyObject;
             if (IsInteractiveRowPart(source, PlaylistBuilderDataGrid)) return;
-            var row = FindVisualParent<DataGridRow>(source);
+            var row = FindVisualAncestor<DataGridRow>(source);
             if (row?.Item is not PlaylistBuilderRow builderRow || builderRow.Item == null) return;
             e.Handled = true;
             await OpenMediaSettingsForItemAsync(builderRow.Item, true);

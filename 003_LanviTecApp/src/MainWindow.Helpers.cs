@@ -84,12 +84,6 @@ public partial class MainWindow
         return null;
     }
 
-    private static T? FindVisualParent<T>(DependencyObject? d) where T : DependencyObject
-    {
-        while (d != null && d is not T) d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
-        return d as T;
-    }
-
     private static string GetComboBoxText(ComboBox box, string fallback)
     {
         var text = (box.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? box.Text;
@@ -287,9 +281,9 @@ public partial class MainWindow
         {
             list.PreviewMouseDown += (_, e) =>
             {
-                if (FindVisualParent<ListBoxItem>(e.OriginalSource as DependencyObject) == null
-                    && FindVisualParent<DataGridRow>(e.OriginalSource as DependencyObject) == null
-                    && FindVisualParent<ScrollBar>(e.OriginalSource as DependencyObject) == null)
+                if (FindVisualAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) == null
+                    && FindVisualAncestor<DataGridRow>(e.OriginalSource as DependencyObject) == null
+                    && FindVisualAncestor<ScrollBar>(e.OriginalSource as DependencyObject) == null)
                 {
                     if (list is MultiSelector m) m.UnselectAll(); else if (list is ListBox l) l.UnselectAll();
                 }
