@@ -738,17 +738,10 @@ public partial class MainWindow
         return File.Exists(bundled) ? bundled : "ffprobe";
     }
 
-    private static async Task<double> GetMediaDurationSecondsWithFfprobeAsync(string path)
-    {
-        var output = await RunCaptureAsync(GetRuntimeFfprobePath(),
-            new[] { "-v", "error", "-show_entries", "format=duration", "-of", "default=nw=1:nk=1", path }, 30, stderr: false);
-        return double.TryParse(output.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) ? seconds : 0;
-    }
-
     private async Task<double> GetPromoBaseMovDurationSecondsAsync()
     {
         var path = _promoOverlaySettings?.BaseMovPath;
-        return string.IsNullOrWhiteSpace(path) || !File.Exists(path) ? 0 : await GetMediaDurationSecondsWithFfprobeAsync(path);
+        return string.IsNullOrWhiteSpace(path) || !File.Exists(path) ? 0 : await Core.Media.YouTubeLive.ProbeDurationAsync(path) ?? 0;
     }
 
     private static async Task<bool> RunProcessWithTimeoutAsync(string exe, string arguments, int timeoutSeconds)

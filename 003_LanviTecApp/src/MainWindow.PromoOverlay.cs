@@ -518,7 +518,7 @@ namespace LanviTec.App
                 durationSeconds = item.ManualDurationSeconds;
 
             if (durationSeconds <= 0)
-                durationSeconds = await GetMediaDurationSecondsWithFfprobeAsync(inputPath);
+                durationSeconds = await Core.Media.YouTubeLive.ProbeDurationAsync(inputPath) ?? 0;
 
             if (durationSeconds <= 0)
                 durationSeconds = 30;
