@@ -196,7 +196,7 @@ public partial class MainWindow : Window
         }
 
         var output = await RunCaptureAsync(
-            GetRuntimeFfprobePath(),
+            FfmpegTools.Ffprobe,
             new[]
             {
                 "-v", "error", "-select_streams", "a",

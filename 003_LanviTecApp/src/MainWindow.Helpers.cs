@@ -732,12 +732,6 @@ public partial class MainWindow
     private Task RestartMulticorderAfterRecoveryAsync() => Task.CompletedTask;
 
     // ---------------- Dış süreçler ----------------
-    private static string GetRuntimeFfprobePath()
-    {
-        var bundled = Path.Combine(AppContext.BaseDirectory, "runtime", "ffmpeg", "ffprobe.exe");
-        return File.Exists(bundled) ? bundled : "ffprobe";
-    }
-
     private async Task<double> GetPromoBaseMovDurationSecondsAsync()
     {
         var path = _promoOverlaySettings?.BaseMovPath;

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace LanviTec.App.Services;
 
 /// <summary>ffmpeg/ffprobe'u bulur ve çalıştırır: Windows'ta uygulamayla gelen runtime\ffmpeg\*.exe, yoksa PATH'teki ad.</summary>
-internal static class FfmpegTools
+public static class FfmpegTools
 {
     public static string Ffmpeg => Tool("ffmpeg");
     public static string Ffprobe => Tool("ffprobe");
