@@ -119,10 +119,12 @@ public partial class MainWindow
             throw new InvalidOperationException(hata);
     }
 
+    /// <summary>Tek bir ref (RemoteItem'daki kimlik özeti) ile listedeki öğe; ref yoksa ya da öğe yoksa null.</summary>
+    private PlaylistItem? PlaylistItemByRef(JsonNode? node) =>
+        node is JsonValue v && v.TryGetValue<int>(out var r) ? _playlistItems.FirstOrDefault(x => RuntimeHelpers.GetHashCode(x) == r) : null;
+
     private List<PlaylistItem> PlaylistItemsByRefs(JsonNode? refs) =>
-        (refs as JsonArray ?? new JsonArray())
-            .Select(n => n is JsonValue v && v.TryGetValue<int>(out var r) ? _playlistItems.FirstOrDefault(x => RuntimeHelpers.GetHashCode(x) == r) : null)
-            .Where(x => x != null).Select(x => x!).Distinct().ToList();
+        (refs as JsonArray ?? new JsonArray()).Select(PlaylistItemByRef).OfType<PlaylistItem>().Distinct().ToList();
 
     private object? RemotePlaylistItemDetails(JsonObject args, out string? hata)
     {
@@ -169,7 +171,7 @@ public partial class MainWindow
         if (items.Count == 0) return "Yapıştırılacak öğe bulunamadı. Listeyi yenileyin.";
         bool kes = args["kes"]?.GetValue<bool>() == true;
         if (kes && _currentPlayingItem != null && items.Contains(_currentPlayingItem)) return "Yayındaki öğe taşınamaz.";
-        var hedef = PlaylistItemsByRefs(new JsonArray(args["hedef"]?.DeepClone())).FirstOrDefault();
+        var hedef = PlaylistItemByRef(args["hedef"]);
         if (kes)
             foreach (var item in items) _playlistItems.Remove(item);
         int currentIndex = _currentPlayingItem == null ? -1 : _playlistItems.IndexOf(_currentPlayingItem);
