@@ -802,7 +802,7 @@ public partial class MainWindow
             var name = GetPlaylistItemFullDisplayName(prev);
             LogAsRun("BİTTİ", name, prev.CategoryName, (now - _asRunOpenedAt).TotalSeconds, prev.FilePath,
                 _asRunLufsCount > 0 ? "Ortalama ses " + (_asRunLufsSum / _asRunLufsCount).ToString("0.0", CultureInfo.InvariantCulture) + " LUFS" : null);
-            var mode = string.IsNullOrWhiteSpace(prev.SubtitleMode) ? _appSettings.Subtitles?.Mode ?? "kapali" : prev.SubtitleMode;
+            var mode = SubtitleModeOf(prev);
             bool subtitled = mode != "kapali" && (!string.IsNullOrWhiteSpace(prev.SubtitlePath) || Subtitles.FindFor(prev.FilePath) != null);
             try
             {
@@ -818,6 +818,10 @@ public partial class MainWindow
     }
 
     // ---------------- Altyazı ----------------
+    /// <summary>Öğenin altyazı kipi; öğede yoksa ayarlardaki kip, o da yoksa "kapali".</summary>
+    private string SubtitleModeOf(PlaylistItem item) =>
+        string.IsNullOrWhiteSpace(item.SubtitleMode) ? _appSettings.Subtitles?.Mode ?? "kapali" : item.SubtitleMode;
+
     /// <summary>Canlı altyazıyı gösterir (null kaldırır); süre dolunca dosya altyazısı geri gelir.</summary>
     private void SetLiveCaption(string? text, double seconds, bool fromSpeech = true)
     {
@@ -835,7 +839,7 @@ public partial class MainWindow
         {
             _subCuesFor = item;
             _subCues = new List<SubtitleCue>();
-            _subMode = item == null ? "kapali" : string.IsNullOrWhiteSpace(item.SubtitleMode) ? _appSettings.Subtitles?.Mode ?? "kapali" : item.SubtitleMode;
+            _subMode = item == null ? "kapali" : SubtitleModeOf(item);
             var path = item == null || _subMode is not ("acik" or "ikisi") ? null
                 : !string.IsNullOrWhiteSpace(item.SubtitlePath) ? item.SubtitlePath
                 : _appSettings.Subtitles?.AutoFind != false ? Subtitles.FindFor(item.FilePath) : null;
