@@ -648,9 +648,14 @@ public partial class MainWindow
             catch (Exception ex) { AppLog.Warn(ex, $"Ek çıkış portu {device} kapatılamadı."); }
         }
         _openedExternalExtraPorts.Clear();
-        if (cleanUsed && !_multicorderActive && !_speechOn && !_planKayitlari.Values.Any(x => x.Temiz))
+        if (cleanUsed && !CleanFeedInUse)
             await _engine.SendQuietAsync("CLEAR 6");
     }
+
+    /// <summary>Temiz program beslemesini (kanal 6) kullanan biri kaldı mı: çoklu kayıt, ek dış port,
+    /// konuşma servisi ya da temiz bir plan kaydı.</summary>
+    private bool CleanFeedInUse =>
+        _multicorderActive || CleanFeedUsedByExternal || _speechOn || _planKayitlari.Values.Any(x => x.Temiz);
 
     private async Task OpenFullscreenOutputAsync(int monitor)
     {

@@ -122,8 +122,7 @@ public partial class MainWindow
             // Channel 6 is cleared only when no one else still uses the clean feed. That includes
             // the multicorder, external users, speech, and any other clean plan recording. The
             // recording being stopped was already removed above, so it is not counted.
-            if (acik.Temiz && !_multicorderActive && !CleanFeedUsedByExternal && !_speechOn
-                && !_planKayitlari.Values.Any(x => x.Temiz))
+            if (acik.Temiz && !CleanFeedInUse)
             {
                 try
                 {
