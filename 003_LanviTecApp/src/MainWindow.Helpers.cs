@@ -62,7 +62,7 @@ public partial class MainWindow
     [DllImport("user32.dll")] private static extern bool GetClientRect(IntPtr hWnd, out NativeRect rect);
     [DllImport("user32.dll")] private static extern bool PrintWindow(IntPtr hWnd, IntPtr hdc, uint flags);
 
-    private static bool IsEngineSuccess(string? reply) => reply != null && reply.TrimStart().StartsWith("20", StringComparison.Ordinal);
+    private static bool IsEngineSuccess(string? reply) => Amcp.IsSuccess(reply ?? "");
 
     private static SolidColorBrush Frozen(byte r, byte g, byte b)
     {
@@ -82,12 +82,6 @@ public partial class MainWindow
             if (FindVisualChild<T>(child) is { } deeper) return deeper;
         }
         return null;
-    }
-
-    private static T? FindVisualParent<T>(DependencyObject? d) where T : DependencyObject
-    {
-        while (d != null && d is not T) d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
-        return d as T;
     }
 
     private static string GetComboBoxText(ComboBox box, string fallback)
@@ -287,9 +281,9 @@ public partial class MainWindow
         {
             list.PreviewMouseDown += (_, e) =>
             {
-                if (FindVisualParent<ListBoxItem>(e.OriginalSource as DependencyObject) == null
-                    && FindVisualParent<DataGridRow>(e.OriginalSource as DependencyObject) == null
-                    && FindVisualParent<ScrollBar>(e.OriginalSource as DependencyObject) == null)
+                if (FindVisualAncestor<ListBoxItem>(e.OriginalSource as DependencyObject) == null
+                    && FindVisualAncestor<DataGridRow>(e.OriginalSource as DependencyObject) == null
+                    && FindVisualAncestor<ScrollBar>(e.OriginalSource as DependencyObject) == null)
                 {
                     if (list is MultiSelector m) m.UnselectAll(); else if (list is ListBox l) l.UnselectAll();
                 }
@@ -654,9 +648,14 @@ public partial class MainWindow
             catch (Exception ex) { AppLog.Warn(ex, $"Ek çıkış portu {device} kapatılamadı."); }
         }
         _openedExternalExtraPorts.Clear();
-        if (cleanUsed && !_multicorderActive && !_speechOn && !_planKayitlari.Values.Any(x => x.Temiz))
+        if (cleanUsed && !CleanFeedInUse)
             await _engine.SendQuietAsync("CLEAR 6");
     }
+
+    /// <summary>Temiz program beslemesini (kanal 6) kullanan biri kaldı mı: çoklu kayıt, ek dış port,
+    /// konuşma servisi ya da temiz bir plan kaydı.</summary>
+    private bool CleanFeedInUse =>
+        _multicorderActive || CleanFeedUsedByExternal || _speechOn || _planKayitlari.Values.Any(x => x.Temiz);
 
     private async Task OpenFullscreenOutputAsync(int monitor)
     {
@@ -738,23 +737,10 @@ public partial class MainWindow
     private Task RestartMulticorderAfterRecoveryAsync() => Task.CompletedTask;
 
     // ---------------- Dış süreçler ----------------
-    private static string GetRuntimeFfprobePath()
-    {
-        var bundled = Path.Combine(AppContext.BaseDirectory, "runtime", "ffmpeg", "ffprobe.exe");
-        return File.Exists(bundled) ? bundled : "ffprobe";
-    }
-
-    private static async Task<double> GetMediaDurationSecondsWithFfprobeAsync(string path)
-    {
-        var output = await RunCaptureAsync(GetRuntimeFfprobePath(),
-            new[] { "-v", "error", "-show_entries", "format=duration", "-of", "default=nw=1:nk=1", path }, 30, stderr: false);
-        return double.TryParse(output.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) ? seconds : 0;
-    }
-
     private async Task<double> GetPromoBaseMovDurationSecondsAsync()
     {
         var path = _promoOverlaySettings?.BaseMovPath;
-        return string.IsNullOrWhiteSpace(path) || !File.Exists(path) ? 0 : await GetMediaDurationSecondsWithFfprobeAsync(path);
+        return string.IsNullOrWhiteSpace(path) || !File.Exists(path) ? 0 : await Core.Media.YouTubeLive.ProbeDurationAsync(path) ?? 0;
     }
 
     private static async Task<bool> RunProcessWithTimeoutAsync(string exe, string arguments, int timeoutSeconds)
@@ -821,7 +807,7 @@ public partial class MainWindow
             var name = GetPlaylistItemFullDisplayName(prev);
             LogAsRun("BİTTİ", name, prev.CategoryName, (now - _asRunOpenedAt).TotalSeconds, prev.FilePath,
                 _asRunLufsCount > 0 ? "Ortalama ses " + (_asRunLufsSum / _asRunLufsCount).ToString("0.0", CultureInfo.InvariantCulture) + " LUFS" : null);
-            var mode = string.IsNullOrWhiteSpace(prev.SubtitleMode) ? _appSettings.Subtitles?.Mode ?? "kapali" : prev.SubtitleMode;
+            var mode = SubtitleModeOf(prev);
             bool subtitled = mode != "kapali" && (!string.IsNullOrWhiteSpace(prev.SubtitlePath) || Subtitles.FindFor(prev.FilePath) != null);
             try
             {
@@ -837,6 +823,10 @@ public partial class MainWindow
     }
 
     // ---------------- Altyazı ----------------
+    /// <summary>Öğenin altyazı kipi; öğede yoksa ayarlardaki kip, o da yoksa "kapali".</summary>
+    private string SubtitleModeOf(PlaylistItem item) =>
+        string.IsNullOrWhiteSpace(item.SubtitleMode) ? _appSettings.Subtitles?.Mode ?? "kapali" : item.SubtitleMode;
+
     /// <summary>Canlı altyazıyı gösterir (null kaldırır); süre dolunca dosya altyazısı geri gelir.</summary>
     private void SetLiveCaption(string? text, double seconds, bool fromSpeech = true)
     {
@@ -854,7 +844,7 @@ public partial class MainWindow
         {
             _subCuesFor = item;
             _subCues = new List<SubtitleCue>();
-            _subMode = item == null ? "kapali" : string.IsNullOrWhiteSpace(item.SubtitleMode) ? _appSettings.Subtitles?.Mode ?? "kapali" : item.SubtitleMode;
+            _subMode = item == null ? "kapali" : SubtitleModeOf(item);
             var path = item == null || _subMode is not ("acik" or "ikisi") ? null
                 : !string.IsNullOrWhiteSpace(item.SubtitlePath) ? item.SubtitlePath
                 : _appSettings.Subtitles?.AutoFind != false ? Subtitles.FindFor(item.FilePath) : null;
