@@ -79,7 +79,7 @@ public sealed class StudioAyarlari
         if (uygulama != "kj" && uygulama != "medya" && uygulama != "yayin") uygulama = "kj";
         veri = string.IsNullOrWhiteSpace(veri)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LanviTec")
-            : veri;
+            : Path.GetFullPath(veri);
         if (port == null && int.TryParse(Environment.GetEnvironmentVariable("SELVABEX_WEB_PORT"), out int ep)) port = ep;
         // Order of precedence: the command line, then SELVABEX_WEB_PORT, then WebServer.Port in
         // settings.json, then 8750.

@@ -66,7 +66,7 @@ public static class AcilisEkrani
         _adim = new TextBlock { Text = OrtakMetin.T("aciliyor"), Foreground = Brushes.Gray };
         _pencere = new Window
         {
-            Width = 460, Height = 220, WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false, Topmost = true,
+            Width = 460, Height = 220, WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterScreen, Background = new SolidColorBrush(Color.FromRgb(20, 20, 20)),
             Title = u?.Ad ?? "",
             Content = new StackPanel
