@@ -90,5 +90,23 @@ public sealed class LisansTestleri : IDisposable
         Assert.Equal(LisansDurumu.DenemeBitti, Motor().Durum);
     }
 
+    [Fact]
+    public void Suresi_dolmus_lisans_saat_bitisinden_once_geri_alininca_lisansli_acilmaz()
+    {
+        var makine = Motor().MakineKimligi;
+        var veri = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            durum = "tamam", an = T0, makine,
+            belirtec = new { a = "ABCD-1234-EFGH-5678", o = "Test", b = T0 + 30 * Gun, lb = T0 + 30 * Gun, g = 0, y = false, u = "playout", m = makine },
+        });
+        File.WriteAllText(LisansDosyasi, JsonSerializer.Serialize(new { veri = Convert.ToBase64String(veri), imza = Convert.ToBase64String(RandomNumberGenerator.GetBytes(72)) }));
+        // Lisans T0+30'da bitti; T0+40'ta görüldükten sonra saat bitişinden önceye alındı.
+        _simdi = T0 + 40 * Gun;
+        Assert.Equal(LisansDurumu.DenemeBitti, Motor().Durum);
+        _simdi = T0 + 10 * Gun;
+        var m = Motor();
+        Assert.Equal((LisansDurumu.DenemeBitti, DenemeEngeli.SaatYanlis), (m.Durum, m.Engel));
+    }
+
     public void Dispose() { try { Directory.Delete(_kok, true); } catch { } }
 }

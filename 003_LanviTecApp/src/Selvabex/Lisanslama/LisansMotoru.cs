@@ -39,7 +39,8 @@ public sealed record LisansBelirteci(string a, string o, long b, long lb, long g
 /// <summary>
 /// Lisans ve deneme durumu.
 /// Lisans: sunucunun imzalı yanıtı `&lt;veri&gt;/&lt;önek&gt;.lisans` dosyasında olduğu gibi saklanır, her yüklemede açık
-/// anahtarla yeniden doğrulanır; bu ürüne ve bu bilgisayara verilmiş, süresi dolmamış belirteç lisanslı sayılır.
+/// anahtarla yeniden doğrulanır; bu ürüne ve bu bilgisayara verilmiş, süresi dolmamış belirteç, saat son görülmeden
+/// (lisanslıyken de tutulur) geri alınmamışsa lisanslı sayılır.
 /// Deneme (30 gün): ilk açılış, son görülme ve sunucu onayı bu bilgisayarda üç yerde (veri kökü, kayıt defteri,
 /// yerel klasör) makineye bağlı HMAC ile tutulur; en eski başlangıç ve en geç görülme geçerlidir. Denemenin
 /// başlaması için sunucu bir kez onaylamalıdır.
@@ -97,23 +98,25 @@ public sealed class LisansMotoru
             try { if (File.Exists(LisansDosyasi)) y = Coz(File.ReadAllText(LisansDosyasi)); } catch { }
             Gecerli = y?.belirtec is { } b && b.u == _s.Urun && b.m == MakineKimligi ? b : null;
             _verildi = y?.an ?? 0;
-            if (Gecerli is { } l && l.b > simdi && (l.lb <= 0 || l.lb > simdi))
+            var d = DenemeOku(simdi);
+            // Sunucunun imzalı saati bu saati tutuyorsa saat doğrudur: ileride kalmış bir son görülme düzeltilir.
+            if (_sunucuAn is long an && Math.Abs(an - simdi) < SaatPayi) d = d with { son = simdi };
+            // Son görülmeden geri alınmış saat ne denemeyi ne saklanan lisansı geçerli kılar.
+            var saatYanlis = simdi + SaatPayi < d.son;
+            // Geri alınmış saat son görülmeyi geri çekmez.
+            DenemeYaz(d with { son = Math.Max(d.son, simdi) });
+            if (Gecerli is { } l && !saatYanlis && l.b > simdi && (l.lb <= 0 || l.lb > simdi))
             {
                 Durum = LisansDurumu.Lisansli; Engel = DenemeEngeli.Yok; DenemeKalanGun = 0;
                 return;
             }
-            var d = DenemeOku(simdi);
-            // Sunucunun imzalı saati bu saati tutuyorsa saat doğrudur: ileride kalmış bir son görülme düzeltilir.
-            if (_sunucuAn is long an && Math.Abs(an - simdi) < SaatPayi) d = d with { son = simdi };
             Engel = _izler.SanalMakine ? DenemeEngeli.SanalMakine
-                : simdi + SaatPayi < d.son ? DenemeEngeli.SaatYanlis
+                : saatYanlis ? DenemeEngeli.SaatYanlis
                 : simdi >= d.ilk + DenemeGun * Gun ? DenemeEngeli.SureDoldu
                 : !d.onay ? DenemeEngeli.InternetGerekli
                 : DenemeEngeli.Yok;
             Durum = Engel == DenemeEngeli.Yok ? LisansDurumu.Deneme : LisansDurumu.DenemeBitti;
             DenemeKalanGun = (int)Math.Clamp((d.ilk + DenemeGun * Gun - simdi + Gun - 1) / Gun, 0, DenemeGun);
-            // Geri alınmış saat son görülmeyi geri çekmez.
-            DenemeYaz(d with { son = Math.Max(d.son, simdi) });
         }
     }
 
@@ -138,7 +141,9 @@ public sealed class LisansMotoru
     public async Task<string?> YenileAsync(bool zorla = false)
     {
         var b = Gecerli;
-        if (b == null || !zorla && Simdi < _verildi + (b.b - _verildi) / 2) return null;
+        if (b == null) return null;
+        // Sunucuya gidilmese de yükleme son görülmeyi ileri taşır.
+        if (!zorla && Simdi < _verildi + (b.b - _verildi) / 2) { Yukle(); return null; }
         var (s, y) = await IstekAsync("yenile", b.a);
         if (y == null || y.durum == "tamam") { Yukle(); return null; }
         lock (_kilit) try { File.Delete(LisansDosyasi); } catch { }
