@@ -437,6 +437,8 @@ public partial class MainWindow : Window
         }
     }
 
+    private void ResetDockLayoutButton_Click(object sender, RoutedEventArgs e) => ResetDockLayout();
+
     private void ResetDockLayout()
     {
         try

@@ -39,7 +39,7 @@ public partial class MainWindow
     /// <summary>YouTube ısıtma havuzunun ilk katmanı; kısa beklemelerde ms olarak da kullanılır.</summary>
     private const int YouTubeWarmLayer = 200;
     private const int UnwarmedLayer = -1, StreamStallSeconds = 15, DubLayer = 75, FrostedGlassKjPoolStart = 630;
-    private const int PreviewScreenPort = 900, DetachedScreenPort = 901, VirtualCameraPort = 902, OmtOutputPort = 903, LivePreviewConsumer = 904, PlanKayitPortTaban = 1100;
+    private const int PreviewScreenPort = 900, DetachedScreenPort = 901, VirtualCameraPort = 902, OmtOutputPort = 903, LivePreviewConsumer = 904, PlanKayitPortTaban = 1100, MulticorderPort = 1200;
     private const int ProgramMediaAccessCheckIntervalMs = 1000, PromoCacheVideoWidth = 1920, PromoCacheVideoHeight = 1080;
     private const long MaxLogBytesToShow = 2 * 1024 * 1024;
     private const double PreparedSwitchLeadSeconds = 0.1, RedundancyStartLag = 0.3, SabitBaslangicOncuSn = 1;
@@ -433,24 +433,6 @@ public partial class MainWindow
     }
 
     // ---------------- Medya ve listeler ----------------
-    private static List<string>? GetSupportedMediaFilesFromRoot(string root)
-    {
-        try
-        {
-            if (!Directory.Exists(root)) return null;
-            return Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories)
-                .Where(f => SupportedVideoExtensions.Contains(Path.GetExtension(f))).ToList();
-        }
-        catch (Exception ex)
-        {
-            AppLog.Warn(ex, "Medya klasörü taranamadı: " + root);
-            return null;
-        }
-    }
-
-    private bool IsMediaInsideAnyRoot(string? path, List<string> roots) =>
-        !string.IsNullOrWhiteSpace(path) && roots.Any(r => IsPathInsideRoot(path, r));
-
     private static string GetPlaylistFolder()
     {
         Directory.CreateDirectory(AppPaths.PlaylistsDirectory);
@@ -726,15 +708,64 @@ public partial class MainWindow
         _extraStreams.Clear();
     }
 
-    // Çoklu kayıt bu sürümde pencereden başlatılmaz; açık kalmışsa kapatılır.
-    private Task StopMulticorderAsync()
+    private async void MulticorderButton_Click(object sender, RoutedEventArgs e)
     {
-        _multicorderChannels.Clear();
-        _multicorderActive = false;
-        return Task.CompletedTask;
+        try
+        {
+            if (_multicorderActive) await StopMulticorderAsync();
+            else await StartMulticorderAsync();
+        }
+        catch (Exception ex)
+        {
+            AppMessageBox.Show("Çoklu kayıt aç/kapat hatası:\n" + ex.Message, "Hata");
+        }
     }
 
-    private Task RestartMulticorderAfterRecoveryAsync() => Task.CompletedTask;
+    /// <summary>Çoklu kayıt: ayarlarda seçili her kaynağı (program 1, temiz program 6, kamera 3, NDI 2)
+    /// seçili klasörde ayrı bir dosyaya, ayarların codec / bit hızıyla kaydeder.</summary>
+    private async Task StartMulticorderAsync()
+    {
+        var m = _appSettings.Multicorder;
+        // Durum önce kapalıya çekilir; klasör hatasında (toparlanmadan yeniden kurulurken de) düğme açık kalmaz.
+        _multicorderChannels.Clear();
+        _multicorderActive = false;
+        SetTopButtonState(MulticorderButton, false);
+        if (string.IsNullOrWhiteSpace(m.OutputFolder)) throw new Exception("Çoklu kayıt klasörü seçilmemiş.");
+        Directory.CreateDirectory(m.OutputFolder);
+        // Kanalın kare hızı; yarım kare hızında bunun yarısı.
+        int fps = Math.Max(1, (int)Math.Round(_programChannelFps) / (m.HalfFrameRate ? 2 : 1));
+        var hatalar = new List<string>();
+        foreach (var (kanal, ad, secili) in new[] { (1, "Program", m.RecordProgram), (6, "TemizProgram", m.RecordCleanProgram), (3, "Kamera", m.RecordCamera), (2, "NDI", m.RecordNdi) })
+        {
+            if (!secili) continue;
+            if (kanal == 6 && !await EnsureCleanProgramFeedAsync()) { hatalar.Add(ad); continue; }
+            string yol = Path.Combine(m.OutputFolder, $"{ad}_{DateTime.Now:yyyyMMdd_HHmmss}.mp4");
+            string cevap = await _engine.SendAsync(BuildRecordFileCommand($"{kanal}-{MulticorderPort}", yol, m.Codec, m.BitrateKbps, fps));
+            if (IsEngineSuccess(cevap)) _multicorderChannels.Add(kanal);
+            else hatalar.Add($"{ad} ({cevap.Trim()})");
+        }
+        _multicorderActive = _multicorderChannels.Count > 0;
+        SetTopButtonState(MulticorderButton, _multicorderActive);
+        if (!_multicorderActive) throw new Exception("Hiçbir kaynak kaydedilemedi: " + (hatalar.Count > 0 ? string.Join(", ", hatalar) : "ayarlarda kaynak seçilmemiş."));
+        if (hatalar.Count > 0) ShowAlarm("Çoklu kayıt: kaydedilemeyen kaynak: " + string.Join(", ", hatalar), AlarmLevel.Warning);
+        AppLog.Info($"Çoklu kayıt başladı: kanal {string.Join(", ", _multicorderChannels)} → {m.OutputFolder}");
+    }
+
+    private async Task StopMulticorderAsync()
+    {
+        foreach (var kanal in _multicorderChannels.ToList())
+        {
+            try { await _engine.SendAsync($"REMOVE {kanal}-{MulticorderPort}"); } catch { }
+        }
+        bool temiz = _multicorderChannels.Contains(6);
+        _multicorderChannels.Clear();
+        _multicorderActive = false;
+        if (temiz && !CleanFeedInUse) await _engine.SendQuietAsync("CLEAR 6");
+        SetTopButtonState(MulticorderButton, false);
+    }
+
+    // Motor yeniden başlayınca eski FILE tüketicileri gitmiştir; açık olan çoklu kayıt yeni dosyalarla yeniden kurulur.
+    private Task RestartMulticorderAfterRecoveryAsync() => _multicorderActive ? StartMulticorderAsync() : Task.CompletedTask;
 
     // ---------------- Dış süreçler ----------------
     private async Task<double> GetPromoBaseMovDurationSecondsAsync()

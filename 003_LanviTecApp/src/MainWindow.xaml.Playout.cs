@@ -275,14 +275,14 @@ public partial class MainWindow
             return System.Text.RegularExpressions.Regex.IsMatch(trimmed, pattern) ? trimmed : fallback;
         }
 
-        private string BuildRecordFileCommand(string channelLayer, string outputPath)
+        private string BuildRecordFileCommand(string channelLayer, string outputPath, string? codecSetting = null, int? bitrateKbps = null, int fps = 25)
         {
             // Settings values go straight into an engine command line, so codec and resolution
             // must match a strict pattern. Anything else falls back to the default encoder or to
-            // 1920x1080.
-            string codec = SafeRtukToken(VideoEncoders.Resolve(_appSettings.RtukRecord.Codec), @"^[A-Za-z0-9_\-]{1,32}$", VideoEncoders.Resolve(null));
+            // 1920x1080. Codec and bitrate are the RTÜK settings' unless the caller gives its own.
+            string codec = SafeRtukToken(VideoEncoders.Resolve(codecSetting ?? _appSettings.RtukRecord.Codec), @"^[A-Za-z0-9_\-]{1,32}$", VideoEncoders.Resolve(null));
             string resolution = SafeRtukToken(_appSettings.RtukRecord.Resolution, @"^\d{2,5}x\d{2,5}$", "1920x1080");
-            int bitrate = _appSettings.RtukRecord.BitrateKbps;
+            int bitrate = bitrateKbps ?? _appSettings.RtukRecord.BitrateKbps;
             if (bitrate <= 0)
             {
                 // A zero or negative bitrate would produce an invalid -b:v argument, so 4000 kbps
@@ -294,18 +294,18 @@ public partial class MainWindow
             string hedef = outputPath.Replace("\\", "/");
 
             // NVENC encoders get their own argument set. Other codecs get a software chain that
-            // forces yuv422p, the chosen size, 25 fps and a 16:9 display aspect.
+            // forces yuv422p, the chosen size, the given frame rate (25 by default) and a 16:9 display aspect.
             if (!VideoEncoders.IsNvenc(codec))
             {
                 return $"ADD {channelLayer} FILE {Amcp.Quote(hedef)} " +
                        $"-codec:v {codec} " +
                        $"-codec:a aac -strict -2 -b:a 128k -ar:a 48000 " +
                        $"-b:v {bitrate}k " +
-                       $"-filter:v format=pix_fmts=yuv422p,scale={resolution},fps=25,setdar=16/9 " +
+                       $"-filter:v format=pix_fmts=yuv422p,scale={resolution},fps={fps},setdar=16/9 " +
                        "-filter:a \"pan=stereo|c0=c0|c1=c1\"";
             }
             return $"ADD {channelLayer} FILE {Amcp.Quote(hedef)} " +
-                   VideoEncoders.NvencRecordArgs(codec, bitrate, 25, resolution) +
+                   VideoEncoders.NvencRecordArgs(codec, bitrate, fps, resolution) +
                    "-codec:a aac -b:a 128k -ar:a 48000 " +
                    "-filter:a \"pan=stereo|c0=c0|c1=c1\"";
         }
