@@ -103,7 +103,13 @@ public class MedyaTestleri(MedyaOrtami o) : IClassFixture<MedyaOrtami>
         Assert.Equal(["tek.mp4", "yok.mp4"], Adlar(g["sonuclar"], "dosyaAdi"));
         var alt = await Al($"/api/medya/gezgin?yol={K(o.Yol("Haber"))}");
         Assert.Equal(["aksam.mpg", "sabah.mp4"], Adlar(alt["dosyalar"], "dosyaAdi"));
-        Assert.Equal(2, alt["parcalar"]!.AsArray().Count);
+        // Yollar ters bölü biçimindedir; üst klasör ve kök adı her işletim sisteminde ondan ayrılır.
+        var (kok, kokAdi) = (o.Kok.Replace('/', '\\'), Path.GetFileName(o.Kok));
+        Assert.Equal(kok, (string?)alt["ust"]);
+        Assert.Equal([kokAdi, "Haber"], Adlar(alt["parcalar"], "ad"));
+        var haber = (await Al($"/api/medya?dizin={K(o.Yol("Haber"))}"))["gezinme"]!;
+        Assert.Equal((kok, kokAdi), ((string?)haber["ust"], (string?)haber["parcalar"]![0]!["ad"]));
+        Assert.Equal([kokAdi], Adlar((await Al("/api/medya/gezgin?yol="))["altKlasorler"], "ad"));
         Assert.Equal(HttpStatusCode.BadRequest, (await Http.GetAsync($"/api/medya/gezgin?yol={K("/etc")}")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Http.GetAsync($"/api/medya?dizin={K(o.Kok + "/../etc")}")).StatusCode);
     }
@@ -135,7 +141,8 @@ public class MedyaTestleri(MedyaOrtami o) : IClassFixture<MedyaOrtami>
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/api/medya/oynat?yol={K("/etc/passwd")}")).StatusCode);
 
         o.Yaz(o.Veri("SelvabexEngine", "lut", "Sicak.cube"), "LUT_3D_SIZE 2");
-        Assert.Equal(["Sicak"], Adlar(await Al("/api/medya/lutlar"), "ad"));
+        o.Yaz(o.Veri("SelvabexEngine", "lut", "Gece.CUBE"), "LUT_3D_SIZE 2");
+        Assert.Equal(["Gece", "Sicak"], Adlar(await Al("/api/medya/lutlar"), "ad"));
     }
 
     [Fact]

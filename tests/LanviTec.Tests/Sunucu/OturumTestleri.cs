@@ -141,6 +141,9 @@ public class OturumTestleri
         Assert.True(saglik.GetProperty("bellek").GetProperty("toplam").GetInt64() > 0);
         Assert.Contains(saglik.GetProperty("diskler").EnumerateArray(), d => d.GetProperty("kullanildigi").EnumerateArray().Any(x => x.GetString() == "Veri ve yedekler"));
         Assert.False(saglik.GetProperty("yayinVar").GetBoolean());
+        // İlk sorgu ölçümü başlatır; 2 sn sonraki örnek işlemci payını (Windows dışında da) verir.
+        await Task.Delay(2500);
+        Assert.InRange((await y.GetFromJsonAsync<JsonElement>("/api/sistem/saglik")).GetProperty("cpu").GetDouble(), 0, 100);
     }
 
     [Theory]

@@ -45,7 +45,8 @@ public static partial class MedyaUclari
     private static readonly Regex RenkKurali = new("^#[0-9A-Fa-f]{6}$", RegexOptions.Compiled);
     /// <summary>
     /// Turns forward slashes into backslashes and drops trailing separators, so "D:/Media/" and
-    /// "D:\Media" compare as equal. A null input becomes "".
+    /// "D:\Media" compare as equal. A null input becomes "". Where Path splits such a path, it
+    /// gets the '/' form, since off Windows Path does not split on '\'.
     /// </summary>
     private static string DuzYol(string p) => (p ?? "").Trim().Replace('/', '\\').TrimEnd('\\');
 
@@ -165,7 +166,7 @@ public static partial class MedyaUclari
                     if (dizin.Length == 0)
                     {
                         foreach (var koK in kokler)
-                            klasorAna.Add(klasorKart(Path.GetFileName(koK) is { Length: > 0 } ko ? ko : koK,
+                            klasorAna.Add(klasorKart(Path.GetFileName(koK.Replace('\\', '/')) is { Length: > 0 } ko ? ko : koK,
                                 koK, tumu.Where(x => DuzYol(x.Medya.FilePath).StartsWith(koK + "\\",
                                     StringComparison.OrdinalIgnoreCase)).ToList(), adSirasi));
                         // At the root list there are no direct files, so the media list is emptied
@@ -215,11 +216,11 @@ public static partial class MedyaUclari
                 if (kok != null)
                     ust = string.Equals(dizin, kok, StringComparison.OrdinalIgnoreCase)
                         ? (kokler.Count > 1 ? "" : null)
-                        : Path.GetDirectoryName(dizin);
+                        : Path.GetDirectoryName(dizin.Replace('\\', '/'))?.Replace('/', '\\');
                 var parcalar = new List<object>();
                 if (kok != null)
                 {
-                    var kokAdi = Path.GetFileName(kok);
+                    var kokAdi = Path.GetFileName(kok.Replace('\\', '/'));
                     parcalar.Add(new { ad = kokAdi is { Length: > 0 } ? kokAdi : kok, yol = kok });
                     var birikim = kok;
                     // The crumbs are built from the text after the root, so each crumb path is a
@@ -330,7 +331,7 @@ public static partial class MedyaUclari
             var hedef = YolDuzelt(yol ?? "");
             if (hedef.Length == 0)
                 return Results.Json(new { ust = "", buBilgisayar = Array.Empty<object>(),
-                    altKlasorler = kokler.Select(k => new { ad = Path.GetFileName(k) is { Length: > 0 } ko ? ko : k, yol = k, sayi = tumu.Count(x => DuzYol(x.Medya.FilePath).StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase)) }),
+                    altKlasorler = kokler.Select(k => new { ad = Path.GetFileName(k.Replace('\\', '/')) is { Length: > 0 } ko ? ko : k, yol = k, sayi = tumu.Count(x => DuzYol(x.Medya.FilePath).StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase)) }),
                     dosyalar = Array.Empty<object>() });
             var kok = kokler.FirstOrDefault(k =>
                 string.Equals(hedef, k, StringComparison.OrdinalIgnoreCase)
@@ -358,7 +359,7 @@ public static partial class MedyaUclari
 
             // Kökten seçili klasöre kadar yol parçaları.
             var parcalar = new List<object>();
-            var kokAdi = Path.GetFileName(kok);
+            var kokAdi = Path.GetFileName(kok.Replace('\\', '/'));
             parcalar.Add(new { ad = kokAdi is { Length: > 0 } ? kokAdi : kok, yol = kok });
             var birikim = kok;
             foreach (var p in hedef[kok.Length..].Split('\\', StringSplitOptions.RemoveEmptyEntries))
@@ -371,7 +372,7 @@ public static partial class MedyaUclari
             return Results.Json(new
             {
                 dizin = hedef,
-                ust = string.Equals(hedef, kok, StringComparison.OrdinalIgnoreCase) ? "" : Path.GetDirectoryName(hedef),
+                ust = string.Equals(hedef, kok, StringComparison.OrdinalIgnoreCase) ? "" : Path.GetDirectoryName(hedef.Replace('\\', '/'))?.Replace('/', '\\'),
                 parcalar,
                 altKlasorler = altKlasorler.OrderBy(x => x.Key, karsilastirici)
                     .Select(x => new { ad = x.Key, yol = hedef + "\\" + x.Key, sayi = x.Value }),
@@ -801,7 +802,8 @@ public static partial class MedyaUclari
             var karsilastirici = StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), true);
             // The extension is checked again after the pattern match, so only files whose
             // extension really is ".cube" are listed.
-            return Directory.EnumerateFiles(klasor, "*.cube", SearchOption.TopDirectoryOnly)
+            return Directory.EnumerateFiles(klasor, "*.cube", new EnumerationOptions
+                    { MatchCasing = MatchCasing.CaseInsensitive, AttributesToSkip = 0, IgnoreInaccessible = false })
                 .Where(f => string.Equals(Path.GetExtension(f), ".cube", StringComparison.OrdinalIgnoreCase))
                 .Select(f => new { ad = Path.GetFileNameWithoutExtension(f), dosya = Path.GetFullPath(f) })
                 .OrderBy(x => x.ad, karsilastirici)

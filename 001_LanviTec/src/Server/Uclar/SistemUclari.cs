@@ -63,7 +63,7 @@ public sealed class SistemOlcer
     private Timer? _zamanlayici;
     private DateTime _sonIstek;
 
-    // Sistem geneli CPU: GetSystemTimes farkıyla yüzde
+    // Sistem geneli CPU: GetSystemTimes (Linux'ta /proc/stat) farkıyla yüzde
     private (ulong idle, ulong toplam)? _oncekiSistem; // önceki (idle, toplam)
     private DateTime _oncekiZaman;
 
@@ -119,12 +119,23 @@ public sealed class SistemOlcer
             double ritimSn = (simdi - _oncekiZaman).TotalSeconds;
 
             // Sistem geneli
-            // kernel32 is Windows' own; elsewhere the CPU share stays unmeasured (-1).
+            // kernel32 is Windows' own; on Linux the kernel's own counters in /proc/stat give the
+            // same two sums; elsewhere the CPU share stays unmeasured (-1).
+            ulong i = 0, toplam = 0;
             if (OperatingSystem.IsWindows() && GetSystemTimes(out var idle, out var kernel, out var user))
-            {
                 // Windows counts idle time inside kernel time, so kernel plus user is the whole
                 // elapsed CPU time across all cores. Adding idle again would double-count it.
-                ulong i = Ft(idle), toplam = Ft(kernel) + Ft(user); // kernel toplamı idle'ı da içerir
+                (i, toplam) = (Ft(idle), Ft(kernel) + Ft(user)); // kernel toplamı idle'ı da içerir
+            else if (OperatingSystem.IsLinux())
+            {
+                // First line: "cpu  user nice system idle iowait irq softirq steal guest guest_nice"
+                // in ticks across all cores. Guest time is already inside user, so the first eight
+                // make the whole; idle plus iowait is the idle time.
+                var d = File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries)[1..9].Select(ulong.Parse).ToArray();
+                (i, toplam) = (d[3] + d[4], d.Aggregate((a, b) => a + b));
+            }
+            if (toplam > 0)
+            {
                 // The first sample only stores a baseline. The check that the total has grown also
                 // skips zero or backward intervals, so there is never a division by zero.
                 if (_oncekiSistem is { } onceki && toplam > onceki.toplam)
