@@ -45,10 +45,14 @@ public static partial class MedyaUclari
     private static readonly Regex RenkKurali = new("^#[0-9A-Fa-f]{6}$", RegexOptions.Compiled);
     /// <summary>
     /// Turns forward slashes into backslashes and drops trailing separators, so "D:/Media/" and
-    /// "D:\Media" compare as equal. A null input becomes "". Where Path splits such a path, it
-    /// gets the '/' form, since off Windows Path does not split on '\'.
+    /// "D:\Media" compare as equal. A null input becomes "".
     /// </summary>
     private static string DuzYol(string p) => (p ?? "").Trim().Replace('/', '\\').TrimEnd('\\');
+
+    // Path splits such a path in its '/' form, since off Windows it does not split on '\'.
+    /// <summary>The folder's own name; a root without one ("D:") is named by its whole path.</summary>
+    private static string KlasorAdi(string p) => Path.GetFileName(p.Replace('\\', '/')) is { Length: > 0 } ad ? ad : p;
+    private static string? UstKlasor(string p) => Path.GetDirectoryName(p.Replace('\\', '/'))?.Replace('/', '\\');
 
     /// <summary>Medya klasör kökleri; yoksa sürücü köklerine düşer.</summary>
     private static async Task<List<string>> KoklerAsync(MedyaVeritabani db, List<MedyaKaydi> tumu)
@@ -166,7 +170,7 @@ public static partial class MedyaUclari
                     if (dizin.Length == 0)
                     {
                         foreach (var koK in kokler)
-                            klasorAna.Add(klasorKart(Path.GetFileName(koK.Replace('\\', '/')) is { Length: > 0 } ko ? ko : koK,
+                            klasorAna.Add(klasorKart(KlasorAdi(koK),
                                 koK, tumu.Where(x => DuzYol(x.Medya.FilePath).StartsWith(koK + "\\",
                                     StringComparison.OrdinalIgnoreCase)).ToList(), adSirasi));
                         // At the root list there are no direct files, so the media list is emptied
@@ -216,12 +220,11 @@ public static partial class MedyaUclari
                 if (kok != null)
                     ust = string.Equals(dizin, kok, StringComparison.OrdinalIgnoreCase)
                         ? (kokler.Count > 1 ? "" : null)
-                        : Path.GetDirectoryName(dizin.Replace('\\', '/'))?.Replace('/', '\\');
+                        : UstKlasor(dizin);
                 var parcalar = new List<object>();
                 if (kok != null)
                 {
-                    var kokAdi = Path.GetFileName(kok.Replace('\\', '/'));
-                    parcalar.Add(new { ad = kokAdi is { Length: > 0 } ? kokAdi : kok, yol = kok });
+                    parcalar.Add(new { ad = KlasorAdi(kok), yol = kok });
                     var birikim = kok;
                     // The crumbs are built from the text after the root, so each crumb path is a
                     // real prefix of dizin. Example: root "D:\M" and dizin "D:\M\A\B" give crumbs
@@ -331,7 +334,7 @@ public static partial class MedyaUclari
             var hedef = YolDuzelt(yol ?? "");
             if (hedef.Length == 0)
                 return Results.Json(new { ust = "", buBilgisayar = Array.Empty<object>(),
-                    altKlasorler = kokler.Select(k => new { ad = Path.GetFileName(k.Replace('\\', '/')) is { Length: > 0 } ko ? ko : k, yol = k, sayi = tumu.Count(x => DuzYol(x.Medya.FilePath).StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase)) }),
+                    altKlasorler = kokler.Select(k => new { ad = KlasorAdi(k), yol = k, sayi = tumu.Count(x => DuzYol(x.Medya.FilePath).StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase)) }),
                     dosyalar = Array.Empty<object>() });
             var kok = kokler.FirstOrDefault(k =>
                 string.Equals(hedef, k, StringComparison.OrdinalIgnoreCase)
@@ -359,8 +362,7 @@ public static partial class MedyaUclari
 
             // Kökten seçili klasöre kadar yol parçaları.
             var parcalar = new List<object>();
-            var kokAdi = Path.GetFileName(kok.Replace('\\', '/'));
-            parcalar.Add(new { ad = kokAdi is { Length: > 0 } ? kokAdi : kok, yol = kok });
+            parcalar.Add(new { ad = KlasorAdi(kok), yol = kok });
             var birikim = kok;
             foreach (var p in hedef[kok.Length..].Split('\\', StringSplitOptions.RemoveEmptyEntries))
             {
@@ -372,7 +374,7 @@ public static partial class MedyaUclari
             return Results.Json(new
             {
                 dizin = hedef,
-                ust = string.Equals(hedef, kok, StringComparison.OrdinalIgnoreCase) ? "" : Path.GetDirectoryName(hedef.Replace('\\', '/'))?.Replace('/', '\\'),
+                ust = string.Equals(hedef, kok, StringComparison.OrdinalIgnoreCase) ? "" : UstKlasor(hedef),
                 parcalar,
                 altKlasorler = altKlasorler.OrderBy(x => x.Key, karsilastirici)
                     .Select(x => new { ad = x.Key, yol = hedef + "\\" + x.Key, sayi = x.Value }),
