@@ -382,6 +382,10 @@ public class MedyaKurallariTestleri
         var kaldir = MediaKjDefaults.Merge(mevcut, [], MediaKjDefaults.ModeRemove, ["sablon:s1"]);
         Assert.Equal(["logo", "k1"], kaldir.Select(x => x.SourceKjId));
         Assert.Equal(["logo"], MediaKjDefaults.Merge(mevcut, [], MediaKjDefaults.ModeRemove).Select(x => x.SourceKjId));
+        // Aynı katmandaki şablon, sonraki bir KJ'nin katmanına değil boş katmana taşınır.
+        List<MediaKjItem> katmanli = [new() { Type = "text", Layer = 100, IsEnabled = true }, new() { Type = "sablon", Layer = 100, IsEnabled = true }, new() { Type = "text", Layer = 101, IsEnabled = true }];
+        MediaKjDefaults.ResolveLayerConflicts(katmanli);
+        Assert.Equal([100, 102, 101], katmanli.Select(x => x.Layer));
     }
 
     [Fact]

@@ -230,7 +230,7 @@ public sealed class MedyaKjUygulayici
         await DosyaKilidi.WaitAsync();
         try
         {
-            var mevcut = MediaKjDefaults.Load(VarsayilanDosyasi);
+            var mevcut = MediaKjDefaults.Load(VarsayilanDosyasi, true);
             var ayrilmis = KartKatmanlari();
             var sayi = 0;
             foreach (var (anahtar, (medya, taban)) in hedef)

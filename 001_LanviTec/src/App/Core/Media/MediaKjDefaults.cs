@@ -174,6 +174,7 @@ public static class MediaKjDefaults
     {
         var occupied = new HashSet<int>();
         var reserved = new HashSet<int>(reservedLayers ?? Enumerable.Empty<int>());
+        var used = new HashSet<int>(items.Where(x => x.IsEnabled && !IsFixedType(x.Type)).Select(x => x.Layer));
         foreach (MediaKjItem k in items.Where(x => x.IsEnabled && !IsFixedType(x.Type)))
         {
             // The first item on a layer keeps it; only later duplicates are moved, so list order
@@ -182,16 +183,16 @@ public static class MediaKjDefaults
             // Yalnızca şablon KJ'ler boş bir kullanıcı katmanına taşınır.
             if (string.Equals(k.Type, "sablon", StringComparison.OrdinalIgnoreCase))
             {
-                // Searches 100..579 (480 layers) for the first layer that is neither occupied nor
-                // reserved; FirstOrDefault returns 0 when none is found, which is why 0 means "no
+                // Searches 100..579 (480 layers) for the first layer that no enabled item uses and
+                // that is not reserved; FirstOrDefault returns 0 when none is found, which is why 0 means "no
                 // free layer".
                 int free = Enumerable.Range(FirstUserLayer, LastUserLayer - FirstUserLayer + 1)
-                                     .FirstOrDefault(l => !occupied.Contains(l) && !reserved.Contains(l));
-                // If every free layer is reserved, the reservation is ignored and any unoccupied
-                // user layer is taken.
+                                     .FirstOrDefault(l => !used.Contains(l) && !reserved.Contains(l));
+                // If every free layer is reserved, the reservation is ignored and any unused user
+                // layer is taken.
                 if (free == 0) free = Enumerable.Range(FirstUserLayer, LastUserLayer - FirstUserLayer + 1)
-                                                .FirstOrDefault(l => !occupied.Contains(l));
-                if (free != 0) { k.Layer = free; occupied.Add(free); }
+                                                .FirstOrDefault(l => !used.Contains(l));
+                if (free != 0) { k.Layer = free; occupied.Add(free); used.Add(free); }
             }
         }
     }
@@ -199,7 +200,8 @@ public static class MediaKjDefaults
     private static readonly object CacheLock = new();
     private static (string File, DateTime Modified, long Length, Dictionary<string, Entry> Map)? _cache;
 
-    public static Dictionary<string, Entry> Load(string filePath)
+    /// <summary>A read error gives an empty map, or with <paramref name="strict"/> is thrown, so a caller that saves the map back cannot wipe the file.</summary>
+    public static Dictionary<string, Entry> Load(string filePath, bool strict = false)
     {
         try
         {
@@ -239,7 +241,7 @@ public static class MediaKjDefaults
                 _cache = (filePath, fi.LastWriteTimeUtc, fi.Length, map);
             return Copy(map);
         }
-        catch
+        catch when (!strict)
         {
             return NewMap();
         }
@@ -354,7 +356,7 @@ public static class MediaKjDefaults
     public static int SetSymbols(string defaultsFile, IEnumerable<string> mediaPaths, MediaSymbolSettings? symbols, string updatedBy)
     {
         MediaSymbolSettings? clean = symbols?.Clean(); if (clean != null && clean.IsEmpty) clean = null;
-        Dictionary<string, Entry> map = Load(defaultsFile);
+        Dictionary<string, Entry> map = Load(defaultsFile, true);
         // Settings are compared by their serialized cleaned form, so only real changes count and
         // trigger a write.
         string after = clean == null ? "" : JsonSerializer.Serialize(clean);
