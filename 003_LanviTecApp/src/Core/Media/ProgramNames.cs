@@ -75,10 +75,11 @@ namespace LanviTec.App.Core.Media
 
         /// <summary>
         /// Dosya adı/KJ metinlerinden bölüm numarası. "1.bölüm"→"1",
-        /// "33. bolum"→"33", "30 BÖLÜM"→"30"; bulunamazsa metnin başındaki sayı.
+        /// "33. bolum"→"33", "30 BÖLÜM"→"30"; bulunamazsa metnin başındaki sayı. Without the dot
+        /// only when no number follows, so "Sezon 2 Bölüm 15" is left to "Bölüm 15".
         /// </summary>
         private static readonly Regex BolumDeseni = new Regex(
-            @"(\d{1,4})\s*\.?\s*(?:b[öo]l[üu]m|bolum)",
+            @"(\d{1,4})\s*(?:\.\s*(?:b[öo]l[üu]m|bolum)|(?:b[öo]l[üu]m|bolum)(?!\s*\d))",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>

@@ -91,9 +91,9 @@ public static class ProgramNames
         return null;
     }
 
-    /// <summary>"42. BÖLÜM" / "42.Bölüm" / "42. bolum".</summary>
+    /// <summary>"42. BÖLÜM" / "42.Bölüm" / "42. bolum"; without the dot only when no number follows, so "Sezon 2 Bölüm 15" is left to "Bölüm 15".</summary>
     private static readonly Regex BolumDeseni =
-        new(@"(\d{1,4})\s*\.?\s*(?:b[öo]l[üu]m|bolum)",
+        new(@"(\d{1,4})\s*(?:\.\s*(?:b[öo]l[üu]m|bolum)|(?:b[öo]l[üu]m|bolum)(?!\s*\d))",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>
