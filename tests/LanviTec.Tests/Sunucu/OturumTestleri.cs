@@ -198,6 +198,13 @@ public class OturumTestleri
         saat += TimeSpan.FromMinutes(16);
         k2.Hatali("can", "1.1.1.1");
         Assert.Null(k2.Kilitli("can", "1.1.1.1"));
+        // Kilit sürerken ilk hatadan 15 dakika geçmiş olsa da yeni hata kilidi uzatır, açmaz.
+        for (int i = 0; i < 3; i++) k2.Hatali("can", "1.1.1.1");
+        saat += TimeSpan.FromMinutes(14);
+        k2.Hatali("can", "1.1.1.1");
+        saat += TimeSpan.FromMinutes(2);
+        k2.Hatali("can", "1.1.1.1");
+        Assert.Equal(GirisKilidi.KilitSuresi, k2.Kilitli("can", "1.1.1.1"));
         for (int i = 0; i < 3; i++) k2.Hatali("can", "1.1.1.1");
         k2.Basarili("can", "1.1.1.1");
         k2.Hatali("can", "1.1.1.1");

@@ -48,8 +48,8 @@ public sealed class GirisKilidi
                 _ => (1, simdi, (DateTime?)null),
                 (_, k) =>
                 {
-                    // Eski sayaç: 15 dakikadan eskiyse ya da kilit süresi bitmişse sıfırdan.
-                    if (simdi - k.Ilk > TimeSpan.FromMinutes(15) || (k.KilitBitis is { } b && b <= simdi)) k = (0, simdi, null);
+                    // Eski sayaç: kilit yokken 15 dakikadan eskiyse ya da kilit süresi bitmişse sıfırdan.
+                    if ((k.KilitBitis is { } b && b <= simdi) || (k.KilitBitis is null && simdi - k.Ilk > TimeSpan.FromMinutes(15))) k = (0, simdi, null);
                     var n = k.Sayi + 1;
                     return (n, k.Ilk, n >= EnFazlaDeneme ? simdi + KilitSuresi : (DateTime?)null);
                 });
