@@ -147,8 +147,8 @@ public sealed class MedyaKjUygulayici
         // hiçbiri verilmemesi hatadır.
         var bantVar = i.Bant != null && !i.Bant.Clean().IsEmpty;
         var kaldirVar = (i.Kaldir?.Count ?? 0) > 0;
-        // Kaldırma listesi verildiyse kip "ekle" olur.
-        if (i.Kaldir != null)
+        // Kip verilmediyse ve kaldırma listesi verildiyse kip "ekle" olur.
+        if (i.Kaldir != null && i.Kip == null)
             kip = "ekle";
         // With no captions selected, picture, overlay or removal requests run in add mode; only an
         // explicit "remove" may proceed with nothing else given.
