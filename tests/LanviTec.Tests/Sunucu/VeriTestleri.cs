@@ -33,7 +33,7 @@ public sealed class VeriOrtami : IDisposable
         Http = Sunucu.Istemci();
         Sunucu.IlkKurulum(Http, "yonetici").GetAwaiter().GetResult();
         Gonder(HttpMethod.Put, "/api/veri/namaz-ayarlari", NamazAyari(0));
-        Gonder(HttpMethod.Put, "/api/veri/ayarlar", new { haberKaynaklari = new[] {
+        Gonder(HttpMethod.Put, "/api/veri/ayarlar", new { metnoIletisim = "Reji İletişim", haberKaynaklari = new[] {
             new { ad = "yerel", adres = _rss.Adres + "rss" }, new { ad = "atom", adres = _rss.Adres + "atom" } } });
     }
 

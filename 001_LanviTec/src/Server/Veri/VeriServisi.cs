@@ -251,7 +251,8 @@ public sealed class VeriServisi
     private async Task<string> MetinAlAsync(string adres, CancellationToken iptal, int enFazlaBayt = 4 * 1024 * 1024)
     {
         using var istek = new HttpRequestMessage(HttpMethod.Get, adres);
-        var iletisim = Ayarlar().MetnoIletisim;
+        // Non-ASCII letters in the contact note are percent-encoded, because header values must be ASCII.
+        var iletisim = Regex.Replace(Ayarlar().MetnoIletisim ?? "", @"[\uD800-\uDBFF][\uDC00-\uDFFF]|[^\x20-\x7E]", m => Uri.EscapeDataString(m.Value));
         istek.Headers.TryAddWithoutValidation("User-Agent", "LanviTec/" + Surum + (string.IsNullOrWhiteSpace(iletisim) ? "" : " (" + iletisim + ")"));
         istek.Headers.TryAddWithoutValidation("Accept", "application/json, application/xml, text/xml, */*");
         using var cevap = await _http.SendAsync(istek, HttpCompletionOption.ResponseHeadersRead, iptal);
