@@ -161,7 +161,7 @@ public sealed class YedekServisi : BackgroundService
             }
             return (hedef, bilgi, ekSonuc);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !iptal.IsCancellationRequested)
         {
             DurumYaz("HATA: " + ex.Message, false);
             AppLog.Warn("Yedek alınamadı: " + ex.Message);
@@ -418,7 +418,7 @@ public sealed class YedekServisi : BackgroundService
                 if (a.Periyot != "kapali" && Calisan == null && !tekrarDenemeYakin && ZamaniGeldi(a, DateTime.Now))
                     await YedekAlAsync("otomatik", true, iptal);
             }
-            catch (OperationCanceledException) { return; }
+            catch (OperationCanceledException) when (iptal.IsCancellationRequested) { return; }
             catch (Exception ex) { AppLog.Warn("Otomatik yedek: " + ex.Message); }
             try { await Task.Delay(TimeSpan.FromMinutes(1), iptal); } catch { return; }
         }
