@@ -149,7 +149,8 @@ public sealed class AnaPencere : Window
                 if (!yerel && u.Scheme != "about" && u.Scheme != "data")
                 {
                     e.Cancel = true;
-                    try { Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
+                    if (u.Scheme == "http" || u.Scheme == "https")
+                        try { Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
                 }
             }
         };
