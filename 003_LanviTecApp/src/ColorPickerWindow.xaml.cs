@@ -300,9 +300,9 @@ public partial class ColorPickerWindow : Window
 
     private void OkButton_Click(object sender, RoutedEventArgs e)
     {
-        SelectedHex = HexTextBox.Text?.Trim() ?? "#ff000000";
-        // The dialog result comes from the text box as typed, not from SelectedHex as RefreshUi
-        // built it.
+        if (TryParseHex(HexTextBox.Text, out _, out _, out _, out _)) SelectedHex = HexTextBox.Text!.Trim();
+        // The dialog result comes from the text box as typed when it parses; otherwise SelectedHex
+        // as RefreshUi built it is kept.
         if (!SelectedHex.StartsWith("#")) SelectedHex = "#" + SelectedHex;
         
         // Expand 7-digit #RRGGBB to 9-digit #FFRRGGBB (AARRGGBB)
