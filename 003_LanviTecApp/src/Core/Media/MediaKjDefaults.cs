@@ -158,6 +158,7 @@ public static class MediaKjDefaults
         const int first = FirstUserLayer, count = LastUserLayer - FirstUserLayer + 1;
         var dolu = new HashSet<int>();
         var ayrilmis = new HashSet<int>(reservedLayers ?? Enumerable.Empty<int>());
+        var kullanilan = new HashSet<int>(items.Where(x => x.IsEnabled && !IsFixedType(x.Type)).Select(x => x.Layer));
         foreach (var k in items.Where(x => x.IsEnabled && !IsFixedType(x.Type)))
         {
             // The first enabled item on a layer keeps it. Only later templates are moved; later
@@ -169,20 +170,21 @@ public static class MediaKjDefaults
             {
                 // FirstOrDefault returns 0 when no layer matches, and 0 lies outside 100..579, so
                 // 0 means "none found". The range holds 480 layers.
-                int g = Enumerable.Range(first, count).FirstOrDefault(l => !dolu.Contains(l) && !ayrilmis.Contains(l));
+                int g = Enumerable.Range(first, count).FirstOrDefault(l => !dolu.Contains(l) && !kullanilan.Contains(l) && !ayrilmis.Contains(l));
                 // If every free layer is reserved, a reserved one is still better than a shared
                 // one.
-                if (g == 0) g = Enumerable.Range(first, count).FirstOrDefault(l => !dolu.Contains(l));
+                if (g == 0) g = Enumerable.Range(first, count).FirstOrDefault(l => !dolu.Contains(l) && !kullanilan.Contains(l));
                 // If all 480 layers are taken, the item keeps its clashing layer.
-                if (g != 0) { k.Layer = g; dolu.Add(g); }
+                if (g != 0) { k.Layer = g; dolu.Add(g); kullanilan.Add(g); }
             }
         }
     }
 
     // ---- Dosya ----------------------------------------------------------------------------
 
-    // Dönen harita önbelleğin kopyasıdır; Save tam haritayı yazar.
-    public static Dictionary<string, Entry> Load(string filePath)
+    // Dönen harita önbelleğin kopyasıdır; Save tam haritayı yazar. A read error gives an empty
+    // map, or with strict is thrown, so a caller that saves the map back cannot wipe the file.
+    public static Dictionary<string, Entry> Load(string filePath, bool strict = false)
     {
         try
         {
@@ -223,7 +225,7 @@ public static class MediaKjDefaults
             // Callers get a deep copy, so editing the result never changes the cache.
             return Copy(map);
         }
-        catch { return NewMap(); }
+        catch when (!strict) { return NewMap(); }
     }
 
     public static void Save(string filePath, Dictionary<string, Entry> map)
@@ -309,7 +311,7 @@ public static class MediaKjDefaults
         var normalized = symbols?.Clean();
         if (normalized != null && normalized.IsEmpty) normalized = null;
 
-        var map = Load(defaultsFile);
+        var map = Load(defaultsFile, true);
         // An empty fingerprint stands for "no symbols". Comparing serialized cleaned forms skips
         // paths whose symbols would not change.
         string fingerprint = normalized == null ? "" : JsonSerializer.Serialize(normalized);
