@@ -171,7 +171,9 @@ public sealed class SpeechClient : IDisposable
         using var r = await _http.PostAsJsonAsync("seslendir", new { metin = text, dil = lang, ses = voice }, ct);
         // The body is read before the status check so a failed call can report the service's
         // "hata" message. Otherwise the message falls back to the HTTP code.
-        var j = await r.Content.ReadFromJsonAsync<System.Text.Json.Nodes.JsonObject>(ct);
+        System.Text.Json.Nodes.JsonObject? j = null;
+        try { j = await r.Content.ReadFromJsonAsync<System.Text.Json.Nodes.JsonObject>(ct); }
+        catch (System.Text.Json.JsonException) when (!r.IsSuccessStatusCode) { }
         if (!r.IsSuccessStatusCode)
             throw new InvalidOperationException(j?["hata"]?.GetValue<string>() ?? "HTTP " + (int)r.StatusCode);
         var wav = j?["wav"]?.GetValue<string>();
