@@ -158,11 +158,11 @@ public static class WeeklySchedule
     {
         try
         {
-            // A missing, unreadable or malformed file gives an empty document, so a bad file loses
-            // its entries when it is next saved.
+            // A missing file gives an empty document; an existing file that cannot be read or
+            // parsed raises the error so its entries are not overwritten by the next save.
             return File.Exists(yol) ? JsonSerializer.Deserialize<TakvimBelgesi>(File.ReadAllText(yol), Json) ?? new() : new();
         }
-        catch
+        catch when (!File.Exists(yol))
         {
             return new();
         }

@@ -124,9 +124,10 @@ public static class WeeklySchedule
 
     public static TakvimBelgesi Oku(string yol)
     {
-        // A missing, unreadable or malformed file gives an empty document, never an exception.
+        // A missing file gives an empty document; an existing file that cannot be read or parsed
+        // raises the error so its entries are not overwritten by the next save.
         try { if (File.Exists(yol)) return JsonSerializer.Deserialize<TakvimBelgesi>(File.ReadAllText(yol), Json) ?? new(); }
-        catch { }
+        catch when (!File.Exists(yol)) { }
         return new();
     }
 
