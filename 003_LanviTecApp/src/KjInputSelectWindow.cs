@@ -363,8 +363,7 @@ namespace LanviTec.App
             if (!IsColorUiReady())
                 return;
 
-            string color = NormalizeEngineColorCode(
-                ColorHexTextBox.Text);
+            string color = ColorHexTextBox.Text;
 
             int alpha;
             int red;
