@@ -154,7 +154,9 @@ public partial class MainWindow : Window
             {
                 return "Ayarlar › Ses Yüksekliği bölümünde anons mikrofonu (ses girişi) seçilmemiş.";
             }
-            var result = await _engine.SendAsync(cmd);
+            string result;
+            try { result = await _engine.SendAsync(cmd); }
+            catch (Exception ex) { return "\"" + audio.AnnouncerDevice + "\" açılamadı: " + ex.Message; }
             if (!IsEngineSuccess(result))
             {
                 return "\"" + audio.AnnouncerDevice + "\" açılamadı: " + result.Trim();
