@@ -269,9 +269,14 @@ namespace LanviTec.App
                     var problem = probeResult.Problem;
 
                     // A null signature means the file was missing or the probe timed out. Nothing
-                    // is cached, so the path stays unprobed and is picked again later.
-                    if (signature != null)
+                    // is cached; the path is deferred and retried after the other unprobed paths.
+                    if (signature == null)
                     {
+                        _deepProbeDeferred.Add(path);
+                    }
+                    else
+                    {
+                        _deepProbeDeferred.Remove(path);
                         _deepProbeCache[path] = new DeepProbeResult
                         {
                             Signature = signature,
@@ -298,10 +303,13 @@ namespace LanviTec.App
             }
         }
 
+        private readonly HashSet<string> _deepProbeDeferred = new();
+
         /// <summary>Önce öncelikli sıradaki öğe, yoksa yayın listesi ya da planlayıcıda henüz denetlenmemiş ilk öğe.</summary>
         private (string Path, PlaylistItem Item)? PickNextDeepProbe()
         {
             (string Path, PlaylistItem Item)? fallback = null;
+            (string Path, PlaylistItem Item)? deferred = null;
             // Both lists are copied with ToList, so edits on the UI thread during the scan cannot
             // break this enumeration.
             var items = _playlistItems.ToList().Concat(_builderItems.ToList());
@@ -335,11 +343,18 @@ namespace LanviTec.App
                         return (path, item);
                     }
 
-                    fallback ??= (path, item);
+                    if (_deepProbeDeferred.Contains(path))
+                    {
+                        deferred ??= (path, item);
+                    }
+                    else
+                    {
+                        fallback ??= (path, item);
+                    }
                 }
             }
 
-            return fallback;
+            return fallback ?? deferred;
         }
 
         /// <summary>Dosyanın gerçekten okunduğunu, bozuk olmadığını ve süresinin beklenen süreyle uyumlu olduğunu ffprobe ile denetler.</summary>
