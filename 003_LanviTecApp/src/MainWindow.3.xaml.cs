@@ -1121,8 +1121,7 @@ private async Task StopTemplateMediaKjLayerAnimatedAsync(int layer, string templ
     {
         await Task.Delay(outMs);
 
-        if (!_activeMediaKjProgramLayers.Contains(layer)
-            || !_mediaKjLayerGeneration.TryGetValue(layer, out int currentGen)
+        if (!_mediaKjLayerGeneration.TryGetValue(layer, out int currentGen)
             || currentGen != generation)
         {
             return;
