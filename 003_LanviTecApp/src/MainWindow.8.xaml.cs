@@ -685,8 +685,10 @@ public partial class MainWindow
         // Frosted glass is synced on every tick, even when promo checks are skipped further down.
         if (_engine.IsConnected && !_engineRecoveryInProgress)
         {
+            _isPromoOverlayChecking = true;
             try { await SyncFrostedGlassAsync(); }
             catch { }
+            finally { _isPromoOverlayChecking = false; }
         }
 
         if (!_engine.IsConnected)
