@@ -164,10 +164,13 @@ public partial class MainWindow
         string loadCommand = $"LOAD {channelLayer} {source}{loopPart}";
         string loadResponse = await _engine.SendAsync(loadCommand);
 
-        // When LOAD is not acknowledged, nothing else is sent and the item stays in its previous
-        // on-air state. No exception is raised, so the restore loop does not clear its flag.
+        // When LOAD is not acknowledged, nothing else is sent and the item is marked off air.
+        // No exception is raised, so the flag is cleared here.
         if (!IsEngineSuccess(loadResponse))
+        {
+            item.IsOnAir = false;
             return;
+        }
 
         // Waits before SEEK and RESUME, which are sent to the freshly loaded layer right after
         // this pause.
