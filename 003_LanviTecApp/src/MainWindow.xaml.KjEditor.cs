@@ -476,8 +476,11 @@ public partial class MainWindow
 			{
 				if (bothOnAir)
 				{
-					// On air: layers are swapped on channel 4. Channel 1 is then brought in step
-					// through the mixer re-apply below.
+					// On air: layers are swapped on channel 4; channel 1 routes follow it. Templates
+					// play on channel 1 itself, so two of them are swapped there too. Mixer
+					// settings are then re-applied below.
+					if (item.Type == "sablon" && swapItem.Type == "sablon")
+						await SwapEngineLayersAsync(1, itemOldLayer, swapOldLayer);
 					await SwapEngineLayersAsync(4, itemOldLayer, swapOldLayer);
 				}
 				else if (bothOffAir && (itemPreviewActive || swapPreviewActive))
