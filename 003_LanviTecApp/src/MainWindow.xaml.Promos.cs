@@ -621,7 +621,7 @@ DateTime targetStartTime)
     /// Estimates how long the template's out phase lasts, in milliseconds, from its JSON. Only
     /// visible layers count (a missing "gorunur" counts as visible). The result is the larger of
     /// the latest "cikis" value and the time animation keyframes run past the rest point. Example:
-    /// rest 3, last keyframe at 4.2, latest "cikis" 0.8 gives ceil(max(0.8, 1.2)) = 2. Any read or
+    /// rest 3, last keyframe at 4.2, latest "cikis" 0.8 gives about 1200 (1.2 s). Any read or
     /// parse error returns the fallback.
     /// </summary>
     private static int GetTemplateOutMs(string templateId, int fallback = 1500)
@@ -648,7 +648,7 @@ DateTime targetStartTime)
             // keyframe time is used instead.
             double rest = GetDouble(GetIgnoreCase(root, "zaman"), "durus", -1);
             if (rest < 0) rest = Math.Max(latestIn, latestAnim);
-            return (int)Math.Ceiling(Math.Max(0, Math.Max(latestOut, latestAnim - rest)));
+            return (int)Math.Ceiling(Math.Max(0, Math.Max(latestOut, latestAnim - rest)) * 1000.0);
         }
         catch { return fallback; }
     }
