@@ -180,6 +180,12 @@ public class EngineClient : IDisposable
                 // next command, so the socket is dropped.
                 throw new TimeoutException("Yayın motoru zamanında cevap vermedi: " + Amcp.MaskSecrets(clean));
             }
+            catch (OperationCanceledException)
+            {
+                // Çağıran iptal etti — geç gelen cevap sonraki komuta karışabilir: kır.
+                MarkBroken("AMCP işlemi iptal edildi: " + Amcp.MaskSecrets(clean));
+                throw;
+            }
             catch (IOException ioEx)
             {
                 MarkBroken("AMCP bağlantı hatası: " + ioEx.Message);
