@@ -422,6 +422,7 @@ public sealed class EnginePreviewWindow : IDisposable
         {
             int sw = Marshal.ReadInt32(view, 8);
             int sh = Marshal.ReadInt32(view, 12);
+            int pitch = Marshal.ReadInt32(view, 16);
             int offset = Marshal.ReadInt32(view, 24);
             int stride = Marshal.ReadInt32(view, 28);
             int budget = Marshal.ReadInt32(view, 32);
@@ -446,7 +447,7 @@ public sealed class EnginePreviewWindow : IDisposable
                 var bi = new BITMAPINFOHEADER
                 {
                     biSize = (uint)Marshal.SizeOf<BITMAPINFOHEADER>(),
-                    biWidth = sw,
+                    biWidth = Math.Max(sw, pitch / 4),
                     biHeight = -sh, // üstten aşağı
                     biPlanes = 1, biBitCount = 32, biCompression = 0
                 };
