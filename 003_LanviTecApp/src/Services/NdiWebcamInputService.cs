@@ -448,7 +448,9 @@ public sealed class NdiWebcamInputService : IDisposable
     {
         try
         {
-            return Process.GetProcessesByName(WebcamProcessName);
+            return Process.GetProcessesByName(WebcamProcessName)
+                .Concat(Process.GetProcessesByName("NDI Webcam Input"))
+                .ToArray();
         }
         catch
         {
