@@ -255,9 +255,9 @@ public static class WindowEmbedder
 
             var title = GetWindowTitle(hWnd);
 
-            if (title.Contains(
-                titleContains,
-                StringComparison.OrdinalIgnoreCase))
+            if (ContainsChannelNeedle(
+                title,
+                titleContains))
             {
                 foundHandle = hWnd;
                 return false;
@@ -372,11 +372,13 @@ public static class WindowEmbedder
             childWindowHandle,
             SW_SHOWNA);
 
-        // Each call adds another Resize handler and none is ever removed. Embedding into the same
-        // panel again therefore stacks handlers, and the handlers keep the child handle after it
-        // is detached.
+        // Each call adds another Resize handler and none is ever removed. A handler whose child is
+        // no longer in this panel does nothing.
         hostPanel.Resize += (_, _) =>
         {
+            if (!IsWindowEmbeddedInPanel(childWindowHandle, hostPanel))
+                return;
+
             ResizeEmbeddedWindow(
                 childWindowHandle,
                 hostPanel);
@@ -577,9 +579,9 @@ public static class WindowEmbedder
         if (string.IsNullOrWhiteSpace(title))
             return false;
 
-        // Prefix match on "[n" without the closing bracket, so channel 1 also matches titles for
-        // channels 10 to 19. The "channel n" forms have the same issue: channel 1 matches "channel
-        // 12".
+        // Prefix match on "[n" without the closing bracket. A digit right after n is rejected, so
+        // channel 1 does not match titles for channels 10 to 19. The "channel n" forms are checked
+        // the same way.
         var needles = new[]
         {
             $"selvabex Ekran [{channel}",
@@ -591,7 +593,20 @@ public static class WindowEmbedder
             $"Channel {channel}"
         };
 
-        return needles.Any(n => title.Contains(n, StringComparison.OrdinalIgnoreCase));
+        return needles.Any(n => ContainsChannelNeedle(title, n));
+    }
+
+    private static bool ContainsChannelNeedle(string title, string needle)
+    {
+        int index = title.IndexOf(needle, StringComparison.OrdinalIgnoreCase);
+        while (index >= 0)
+        {
+            int end = index + needle.Length;
+            if (end >= title.Length || !char.IsDigit(title[end]))
+                return true;
+            index = title.IndexOf(needle, index + 1, StringComparison.OrdinalIgnoreCase);
+        }
+        return false;
     }
 
     private static void ResizeEmbeddedWindow(
