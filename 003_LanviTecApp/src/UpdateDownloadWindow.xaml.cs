@@ -259,7 +259,7 @@ public partial class UpdateDownloadWindow : Window
 
         // Only a running, not yet cancelled download needs confirmation; every other close passes
         // through.
-        if (_downloadStarted && !_downloadCompleted && !_cancellationTokenSource.IsCancellationRequested)
+        if (_downloadStarted && !_downloadCompleted && !_downloadFailed && !_cancellationTokenSource.IsCancellationRequested)
         {
             var result = AppMessageBox.Show(
                 "Güncelleme indirmesi devam ediyor.\n\n" +
