@@ -310,10 +310,10 @@ public sealed class EnginePreviewWindow : IDisposable
                     var srcPitch = Marshal.ReadInt32(view, 16);
                     var offset = Marshal.ReadInt32(view, 24);
                     var stride = Marshal.ReadInt32(view, 28);
-                    var budget = Marshal.ReadInt32(view, 32);
+                    var bufferIndex = Marshal.ReadInt32(view, 32);
                     // The size must be positive and the buffer index must be 0, 1 or 2 before any
                     // address is computed.
-                    if (w > 0 && h > 0 && budget >= 0 && budget < 3)
+                    if (w > 0 && h > 0 && bufferIndex >= 0 && bufferIndex < 3)
                     {
                         // A source pitch smaller than a packed row is raised to w·4 so rows never
                         // overlap.
@@ -323,7 +323,7 @@ public sealed class EnginePreviewWindow : IDisposable
                         var bgra = new byte[w * 4 * h];
                         // The frame is one of three buffers. The buffer index at offset 32 must be
                         // 0–2, and the buffer starts at offset + index·stride.
-                        var src = view + offset + budget * stride;
+                        var src = view + offset + bufferIndex * stride;
                         for (var y = 0; y < h; y++)
                             Marshal.Copy(src + y * srcPitch, bgra, y * w * 4, w * 4);
                         _captureData = bgra; _captureW = w; _captureH = h;
@@ -425,13 +425,13 @@ public sealed class EnginePreviewWindow : IDisposable
             int pitch = Marshal.ReadInt32(view, 16);
             int offset = Marshal.ReadInt32(view, 24);
             int stride = Marshal.ReadInt32(view, 28);
-            int budget = Marshal.ReadInt32(view, 32);
+            int bufferIndex = Marshal.ReadInt32(view, 32);
             long seen = Marshal.ReadInt64(view, 40);
 
             // Repaints that are not forced are skipped when the frame counter at offset 40 has not
             // changed since the last draw.
             if (!force && seen == _lastFrameNumber) { return; }
-            if (budget >= 0 && budget < 3 && sw > 0 && sh > 0)
+            if (bufferIndex >= 0 && bufferIndex < 3 && sw > 0 && sh > 0)
             {
                 _lastFrameNumber = seen;
 
@@ -456,7 +456,7 @@ public sealed class EnginePreviewWindow : IDisposable
                 // follows.
                 SetStretchBltMode(dc, (dw < sw || dh < sh) ? HALFTONE : COLORONCOLOR);
                 SetBrushOrgEx(dc, 0, 0, 0);
-                var firstScan = view + offset + budget * stride;
+                var firstScan = view + offset + bufferIndex * stride;
                 StretchDIBits(dc, dx, dy, dw, dh, 0, 0, sw, sh, firstScan, ref bi, 0, SRCCOPY);
                 drawn = true;
             }
@@ -1407,7 +1407,7 @@ public sealed class EnginePreviewWindow : IDisposable
         // The buffer follows the DWM_TIMING_INFO layout: the size must be written first, and the
         // refresh rate numerator and denominator are at 4 and 8. For example, 60/1 gives 16.67 ms.
         // The result is clamped to 4–34 ms.
-        const int SIZE = 292, OFF_REFRESH = 4, OFF_RATE = 8;
+        const int SIZE = 292, OFF_NUMERATOR = 4, OFF_DENOMINATOR = 8;
         var dti = Marshal.AllocHGlobal(SIZE);
         try
         {
@@ -1415,8 +1415,8 @@ public sealed class EnginePreviewWindow : IDisposable
             Marshal.WriteInt32(dti, 0, SIZE);
             if (DwmGetCompositionTimingInfo(0, dti) >= 0)
             {
-                var num = unchecked((uint)Marshal.ReadInt32(dti, OFF_REFRESH));
-                var den = unchecked((uint)Marshal.ReadInt32(dti, OFF_RATE));
+                var num = unchecked((uint)Marshal.ReadInt32(dti, OFF_NUMERATOR));
+                var den = unchecked((uint)Marshal.ReadInt32(dti, OFF_DENOMINATOR));
                 if (num > 0 && den > 0) return Math.Clamp(1000.0 * den / num, 4, 34);
             }
         }
