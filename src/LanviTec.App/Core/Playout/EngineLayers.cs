@@ -58,8 +58,8 @@ public static class EngineLayers
         }
         // Duplicates are reported separately, so a layer both fixed-clashing and shared produces
         // two messages.
-        foreach (var i in layers.GroupBy(x => x.Value).Where(g => g.Count() > 1))
-            errors.Add($"{string.Join(" ve ", i.Select(x => x.Key))} aynı katmanı ({i.Key}) kullanıyor.");
+        foreach (var group in layers.GroupBy(x => x.Value).Where(g => g.Count() > 1))
+            errors.Add($"{string.Join(" ve ", group.Select(x => x.Key))} aynı katmanı ({group.Key}) kullanıyor.");
         return errors;
     }
 }

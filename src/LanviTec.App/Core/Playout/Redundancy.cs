@@ -22,7 +22,7 @@ public static class Redundancy
     /// <summary>20 karakterlik eşleştirme anahtarı; karışabilecek karakterler (I, O, 0, 1) alfabede yok, her 5 karakterde bir tire.</summary>
     public static string NewPairingKey()
     {
-        const string yuva = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+        const string alfabe = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         var b = RandomNumberGenerator.GetBytes(20);
         var sb = new StringBuilder();
         for (int i = 0; i < b.Length; i++)
@@ -32,7 +32,7 @@ public static class Redundancy
             if (i > 0 && i % 5 == 0) sb.Append('-');
             // Taking the remainder by 32 leaves no bias, since 256 divides evenly; each character
             // carries 5 bits, or 100 bits for the whole key.
-            sb.Append(yuva[b[i] % yuva.Length]);
+            sb.Append(alfabe[b[i] % alfabe.Length]);
         }
         return sb.ToString();
     }

@@ -185,12 +185,12 @@ public sealed class SpeechClient : IDisposable
     /// <summary>Servisten gelen altyazı satırı ({no|id, metin, ceviri}) → SpeechLine.</summary>
     internal static SpeechLine ParseLine(System.Text.Json.Nodes.JsonNode s, string idAdi)
     {
-        var tr = new Dictionary<string, string>();
+        var translations = new Dictionary<string, string>();
         if (s["ceviri"] is System.Text.Json.Nodes.JsonObject o)
-            foreach (var kv in o) tr[kv.Key] = kv.Value?.GetValue<string>() ?? "";
+            foreach (var kv in o) translations[kv.Key] = kv.Value?.GetValue<string>() ?? "";
         // A missing id becomes 0 and missing text becomes an empty string, so parsing does not
         // fail on partial objects.
-        return new SpeechLine(s[idAdi]?.GetValue<long>() ?? 0, s["metin"]?.GetValue<string>() ?? "", tr);
+        return new SpeechLine(s[idAdi]?.GetValue<long>() ?? 0, s["metin"]?.GetValue<string>() ?? "", translations);
     }
 
     public void Dispose() => _http.Dispose();

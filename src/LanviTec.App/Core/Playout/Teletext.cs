@@ -44,10 +44,10 @@ public static class Teletext
         p[0] = 0x55;
         p[1] = 0x55;
         p[2] = 0x27;                                            // framing kodu
-        int gm = magazine & 0x07;
+        int mag = magazine & 0x07;
         // The low three bits hold the magazine and bit 3 the low bit of the row; the next byte
         // holds row bits 1-4, so rows go up to 31.
-        p[3] = Ham84[gm | (row & 0x01) << 3];                   // magazin + satır no'nun alt biti
+        p[3] = Ham84[mag | (row & 0x01) << 3];                  // magazin + satır no'nun alt biti
         p[4] = Ham84[(row >> 1) & 0x0F];
         // data40 must have at least 40 bytes or Array.Copy throws.
         Array.Copy(data40, 0, p, 5, 40);
