@@ -30,7 +30,7 @@ public static class PanelDuzeniGocu
         foreach (var silinen in silinenler)
         {
             var parent = silinen.Parent;
-            bool seciliydi = EstSecili(silinen);
+            bool seciliydi = SeciliMi(silinen);
             silinen.Remove();
             if (!seciliydi || parent == null) continue;
 
@@ -38,7 +38,7 @@ public static class PanelDuzeniGocu
                 .Where(e => e.Name.LocalName == "LayoutAnchorable")
                 .ToList();
             // Nothing is changed when the group is now empty or another panel is already selected.
-            if (kardesler.Count == 0 || kardesler.Any(EstSecili)) continue;
+            if (kardesler.Count == 0 || kardesler.Any(SeciliMi)) continue;
 
             // Seçili panel silindiyse kalan kardeşlerden biri seçili yapılır.
             var yeni = kardesler.FirstOrDefault(e =>
@@ -53,6 +53,6 @@ public static class PanelDuzeniGocu
             : doc.Declaration + Environment.NewLine + doc.Root;
     }
 
-    internal static bool EstSecili(XElement e) =>
+    internal static bool SeciliMi(XElement e) =>
         string.Equals((string?)e.Attribute("IsSelected"), "True", StringComparison.OrdinalIgnoreCase);
 }
