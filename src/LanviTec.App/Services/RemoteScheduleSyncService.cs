@@ -113,7 +113,7 @@ namespace LanviTec.App.Services
                         end = endTime.ToString("yyyy-MM-dd HH:mm:ss"),
                         duration_seconds = durationSeconds,
                         media_type = NormalizeText(item.MediaType.ToString()),
-                        source_type = NormalizeText(item.SourceType?.ToString()),
+                        source_type = NormalizeText(item.SourceType),
                         is_live = IsLiveSource(item)
                     };
                 })

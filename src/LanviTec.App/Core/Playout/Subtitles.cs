@@ -285,7 +285,7 @@ public static class Subtitles
                 continue;
             }
             // Remaining bytes map to the same-numbered Unicode code point (Latin-1 range).
-            satir.Append((char)(c < 0x80 ? c : c));
+            satir.Append((char)c);
         }
         return satir.ToString();
     }
