@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using LanviTec.App.Core.Engine;
 using LanviTec.App.Core.Logging;
+using LanviTec.App.Core.Runtime;
 
 namespace LanviTec.App.Services;
 
@@ -32,7 +33,7 @@ public class EngineClient : IDisposable
     private volatile bool _broken = false;
 
     public string Host { get; private set; } = "127.0.0.1";
-    public int Port { get; private set; } = 5250;
+    public int Port { get; private set; } = RuntimeEnvironment.DefaultAmcpPort;
 
     /// <summary>Tek AMCP transaction için varsayılan zaman aşımı.</summary>
     public TimeSpan DefaultTimeout { get; set; } = TimeSpan.FromSeconds(8);
@@ -58,7 +59,7 @@ public class EngineClient : IDisposable
     /// <summary>
     /// CasparCG AMCP bağlantısı açar. Eski bağlantı varsa önce kapatır.
     /// </summary>
-    public async Task ConnectAsync(string host = "127.0.0.1", int port = 5250)
+    public async Task ConnectAsync(string host = "127.0.0.1", int port = RuntimeEnvironment.DefaultAmcpPort)
     {
         await _gate.WaitAsync().ConfigureAwait(false);
         try

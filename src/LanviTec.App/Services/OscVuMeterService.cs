@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Windows.Threading;
+using LanviTec.App.Core.Runtime;
 
 namespace LanviTec.App.Services;
 
@@ -31,7 +32,7 @@ public class OscVuMeterService : IDisposable
     public event Action<string>? DebugMessage;
     public event Action<string, double>? HealthValue;
 
-    public void Start(int port = 6250)
+    public void Start(int port = RuntimeEnvironment.DefaultOscPort)
     {
         Stop();
         try
