@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using LanviTec.App.Core.Playout;
 
 namespace LanviTec.App.Models;
 
@@ -337,7 +338,7 @@ public class LogoSettings
 
     public string? ReklamLogoPath { get; set; }
 
-    public int Layer { get; set; } = 580;
+    public int Layer { get; set; } = EngineLayers.Logo;
 
     public int FadeFrames { get; set; } = 10;
 }
@@ -403,7 +404,7 @@ public class AutoBannerOverlaySettings
 
     public int MinRemainingSeconds { get; set; } = 60;
 
-    public int Layer { get; set; } = 610;
+    public int Layer { get; set; } = EngineLayers.AutoBanner;
 
     public bool RandomPlay { get; set; } = true;
 
@@ -420,9 +421,9 @@ public class PromoOverlaySettings
     /// The base MOV and the HTML text sit on adjacent layers 620 and 621, so the text is drawn
     /// above the MOV.
     /// </summary>
-    public int BaseMovLayer { get; set; } = 620;
+    public int BaseMovLayer { get; set; } = EngineLayers.PromoMov;
 
-    public int HtmlLayer { get; set; } = 621;
+    public int HtmlLayer { get; set; } = EngineLayers.PromoHtml;
 
     public List<string> EnabledOnAirCategories { get; set; } = new();
 
