@@ -272,7 +272,7 @@ public class AppSettingsService
         // Blank or whitespace template ids are replaced, not just null ones.
         if (string.IsNullOrWhiteSpace(s.PromoOverlay.KjTemplateId))
         {
-            s.PromoOverlay.KjTemplateId = "ikrapromo";
+            s.PromoOverlay.KjTemplateId = PromoOverlaySettings.DefaultKjTemplateId;
         }
         s.RemoteScheduleSync ??= new RemoteScheduleSyncSettings();
         s.UiCustomization ??= new UiCustomizationSettings();
