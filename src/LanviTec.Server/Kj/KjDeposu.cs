@@ -105,13 +105,13 @@ public sealed class KjDeposu
             // A file that exists but cannot be read falls through and is rebuilt from the source.
             if (File.Exists(SablonYolu(id)))
             {
-                var var = Sablon(id);
-                if (var != null)
+                var mevcut = Sablon(id);
+                if (mevcut != null)
                 {
-                    if (var.Ad.StartsWith("Calsafen ", StringComparison.Ordinal))
+                    if (mevcut.Ad.StartsWith("Calsafen ", StringComparison.Ordinal))
                     {
-                        var.Ad = "selvabex " + var.Ad["Calsafen ".Length..];
-                        Yaz(var);
+                        mevcut.Ad = "selvabex " + mevcut.Ad["Calsafen ".Length..];
+                        Yaz(mevcut);
                     }
                     return;
                 }

@@ -458,7 +458,7 @@ public static class KjDogrulama
         Yumusatma = Secim(g?.Yumusatma, Yumusatmalar, "yumusak"),
     };
 
-    private static string YeniKatmanKimligi(HashSet<string> var)
+    private static string YeniKatmanKimligi(HashSet<string> kullanilan)
     {
         string k;
         do
@@ -467,7 +467,7 @@ public static class KjDogrulama
             // KatmanKimligi. The loop repeats until the id is unused here; the caller adds it to
             // the set.
             k = "k" + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
-        } while (var.Contains(k));
+        } while (kullanilan.Contains(k));
         return k;
     }
 

@@ -143,7 +143,7 @@ public sealed class OgeKjKaynagi
             return (null, "Şablonun yayın dosyası bulunamadı. KJ Studio'da şablonu bir kez kaydedin.");
 
         var kartlar = Kartlar();
-        var var = kartlar.FirstOrDefault(k =>
+        var sablonKarti = kartlar.FirstOrDefault(k =>
             Metin(k, "Type") == "sablon" && Metin(k, "Source") == sablonId);
 
         // Şablonun bir kartı varsa ve katmanı boşsa o katman kullanılır;
@@ -152,9 +152,9 @@ public sealed class OgeKjKaynagi
         var aktifOgeKatmanlari = new HashSet<int>(ogeninKatmanlari ?? Array.Empty<int>());
         // The template card's saved layer is reused only while no other item on the source holds
         // it. Otherwise the item gets a fresh free layer rather than sharing one.
-        if (var != null && !aktifOgeKatmanlari.Contains(Tam(var, "Layer", 100)))
+        if (sablonKarti != null && !aktifOgeKatmanlari.Contains(Tam(sablonKarti, "Layer", 100)))
         {
-            katman = Tam(var, "Layer", 100);
+            katman = Tam(sablonKarti, "Layer", 100);
         }
         else
         {

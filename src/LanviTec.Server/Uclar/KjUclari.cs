@@ -252,16 +252,16 @@ public static class KjUclari
 
         g.MapDelete("/sablonlar/{id}", (HttpContext c, string id, KjDeposu d, KjDisaAktarim cikis, IslemKaydi kayit) =>
         {
-            KjSablon? var = d.Sablon(id);
+            KjSablon? silinecek = d.Sablon(id);
             // Short-circuit: Sil is only attempted when the template exists, and the name is read
             // beforehand for the audit entry.
-            if (var == null || !d.Sil(id))
+            if (silinecek == null || !d.Sil(id))
             {
                 return Yok();
             }
             // The engine export is removed only after the stored template is deleted.
             cikis.Sil(id);
-            kayit.Yaz(OturumYardimcilari.KullaniciAdi(c), OturumYardimcilari.Ip(c), "KJ şablonu sil", var.Ad + " (" + id + ")", "Tamam");
+            kayit.Yaz(OturumYardimcilari.KullaniciAdi(c), OturumYardimcilari.Ip(c), "KJ şablonu sil", silinecek.Ad + " (" + id + ")", "Tamam");
             return Results.Json(new { ok = true });
         }).Yetki("kj_tasarim");
 
