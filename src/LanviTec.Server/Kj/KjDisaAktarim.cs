@@ -61,7 +61,7 @@ public sealed class KjDisaAktarim
         {
             var kok = VarlikKlasoru;
 
-            var yakalardakiler = new StringBuilder();
+            var fontCss = new StringBuilder();
             foreach (var varlik in s.Katmanlar.Select(k => k.Medya?.Varlik).Where(a => !string.IsNullOrEmpty(a)).Distinct()!)
                 Kopyala(_varliklar.Yol(varlik!), Path.Combine(kok, varlik!));
 
@@ -74,19 +74,19 @@ public sealed class KjDisaAktarim
             var dosyaKok = Directory.CreateDirectory(Path.Combine(kok, "fontlar")).FullName;
             foreach (var blok in KjFontlar.YerlesikBloklar().Where(b => aileler.Contains(b.Aile.ToLowerInvariant())))
                 Kopyala(Path.Combine(KjFontlar.YerlesikKlasor ?? "", blok.Dosya), Path.Combine(dosyaKok, blok.Dosya));
-            yakalardakiler.Append(KjFontlar.YerlesikCss("varliklar/fontlar/", aileler));
+            fontCss.Append(KjFontlar.YerlesikCss("varliklar/fontlar/", aileler));
             foreach (var f in _fontlar.Tumu().Where(f => aileler.Contains(f.Aile.ToLowerInvariant())))
             {
                 var uzanti = Path.GetExtension(f.Yol).ToLowerInvariant();
                 var dosyaAd = f.Id + uzanti;
                 var gomulu = new FileInfo(f.Yol).Length <= 40L * 1024 * 1024 && uzanti != ".ttc"
                     && Kopyala(f.Yol, Path.Combine(dosyaKok, dosyaAd));
-                yakalardakiler.Append($"@font-face{{font-family:\"{KjFontlar.CssAd(f.Aile)}\";src:local(\"{KjFontlar.CssAd(f.TamAd)}\")");
-                if (gomulu) yakalardakiler.Append($",url(\"varliklar/fontlar/{dosyaAd}\")");
-                yakalardakiler.Append($";font-weight:{f.Agirlik};font-style:{(f.Italik ? "italic" : "normal")};font-display:block}}\n");
+                fontCss.Append($"@font-face{{font-family:\"{KjFontlar.CssAd(f.Aile)}\";src:local(\"{KjFontlar.CssAd(f.TamAd)}\")");
+                if (gomulu) fontCss.Append($",url(\"varliklar/fontlar/{dosyaAd}\")");
+                fontCss.Append($";font-weight:{f.Agirlik};font-style:{(f.Italik ? "italic" : "normal")};font-display:block}}\n");
             }
 
-            var html = Html(s, yakalardakiler.ToString());
+            var html = Html(s, fontCss.ToString());
             var hedef = HtmlYolu(s.Id);
             File.WriteAllText(hedef + ".tmp", html, new UTF8Encoding(false));
             File.Move(hedef + ".tmp", hedef, overwrite: true);

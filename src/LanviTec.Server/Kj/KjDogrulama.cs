@@ -147,7 +147,7 @@ public static class KjDogrulama
             var id = k.Id is not null && KatmanKimligi.IsMatch(k.Id) && !idler.Contains(k.Id) ? k.Id : YeniKatmanKimligi(idler);
             idler.Add(id);
             var tur = Secim(k.Tur, Turler, "kutu");
-            var ok = new KjKatman
+            var temiz = new KjKatman
             {
                 Id = id,
                 Ad = TekSatir(k.Ad, 60, tur),
@@ -201,38 +201,38 @@ public static class KjDogrulama
                 // field from that layer.
                 if (AlanAnahtari.IsMatch(ad)
                     && (alanAdlari.TryAdd(ad, tur) || (tur == "video" && alanAdlari[ad] == tur)))
-                    ok.Alan = new KjAlan { Anahtar = ad, Etiket = TekSatir(k.Alan.Etiket, 60, ad) };
+                    temiz.Alan = new KjAlan { Anahtar = ad, Etiket = TekSatir(k.Alan.Etiket, 60, ad) };
             }
             // Only text-bearing types get a Yazi block, and a missing one is filled with defaults.
             // Every other type ends up with null.
-            var ilk = tur is "yazi" or "kayan" or "saat" or "bant" or "donen" or "sonDakika" ? (k.Yazi ?? new()) : null;
-            if (ilk is not null)
+            var yazi = tur is "yazi" or "kayan" or "saat" or "bant" or "donen" or "sonDakika" ? (k.Yazi ?? new()) : null;
+            if (yazi is not null)
             {
-                ok.Yazi = new KjYazi
+                temiz.Yazi = new KjYazi
                 {
-                    Metin = Metin(ilk.Metin, EnFazlaMetin, ""),
-                    Font = FontAdi(ilk.Font),
-                    Boyut = Sinir(ilk.Boyut, 1, 1000, 48),
-                    Kalinlik = (int)Math.Round(Sinir(ilk.Kalinlik, 100, 900, 400) / 100) * 100,
-                    Italik = ilk.Italik,
-                    HarfAraligi = Sinir(ilk.HarfAraligi, -50, 200, 0),
-                    SatirYuksekligi = Sinir(ilk.SatirYuksekligi, 0.5, 5, 1.2),
-                    Hizalama = Secim(ilk.Hizalama, new() { "sol", "orta", "sag" }, "sol"),
-                    DikeyHizalama = Secim(ilk.DikeyHizalama, new() { "ust", "orta", "alt" }, "orta"),
-                    BuyukHarf = ilk.BuyukHarf,
-                    EsitRakam = ilk.EsitRakam,
-                    Sigdir = ilk.Sigdir,
-                    ArkaPlan = string.IsNullOrEmpty(ilk.ArkaPlan) ? "" : Renk(ilk.ArkaPlan, ""),
-                    YonRengi = ilk.YonRengi,
-                    YukselisRengi = Renk(ilk.YukselisRengi, "#2ecc71"),
-                    DususRengi = Renk(ilk.DususRengi, "#ff4d4f"),
-                    OtomatikYukseklik = tur == "yazi" && ilk.OtomatikYukseklik,
+                    Metin = Metin(yazi.Metin, EnFazlaMetin, ""),
+                    Font = FontAdi(yazi.Font),
+                    Boyut = Sinir(yazi.Boyut, 1, 1000, 48),
+                    Kalinlik = (int)Math.Round(Sinir(yazi.Kalinlik, 100, 900, 400) / 100) * 100,
+                    Italik = yazi.Italik,
+                    HarfAraligi = Sinir(yazi.HarfAraligi, -50, 200, 0),
+                    SatirYuksekligi = Sinir(yazi.SatirYuksekligi, 0.5, 5, 1.2),
+                    Hizalama = Secim(yazi.Hizalama, new() { "sol", "orta", "sag" }, "sol"),
+                    DikeyHizalama = Secim(yazi.DikeyHizalama, new() { "ust", "orta", "alt" }, "orta"),
+                    BuyukHarf = yazi.BuyukHarf,
+                    EsitRakam = yazi.EsitRakam,
+                    Sigdir = yazi.Sigdir,
+                    ArkaPlan = string.IsNullOrEmpty(yazi.ArkaPlan) ? "" : Renk(yazi.ArkaPlan, ""),
+                    YonRengi = yazi.YonRengi,
+                    YukselisRengi = Renk(yazi.YukselisRengi, "#2ecc71"),
+                    DususRengi = Renk(yazi.DususRengi, "#ff4d4f"),
+                    OtomatikYukseklik = tur == "yazi" && yazi.OtomatikYukseklik,
                 };
             }
             if (tur == "kayan")
             {
                 var x = k.Kayan ?? new();
-                ok.Kayan = new KjKayan
+                temiz.Kayan = new KjKayan
                 {
                     Metin = Metin(x.Metin, EnFazlaMetin, ""),
                     Hiz = Sinir(x.Hiz, 5, 2000, 120),
@@ -247,7 +247,7 @@ public static class KjDogrulama
                 var bolumAnahtarlari = new HashSet<string> { "haber", "hava", "namaz", "yol" };
                 // Only the four known section keys are kept, and a duplicate key keeps only its
                 // first occurrence in input order.
-                var ch = (x.Bolumler ?? new())
+                var bolumler = (x.Bolumler ?? new())
                     .Where(b => b is not null && bolumAnahtarlari.Contains(b.Anahtar ?? ""))
                     .GroupBy(b => b!.Anahtar)
                     .Select(g => g.First())
@@ -259,7 +259,7 @@ public static class KjDogrulama
                         YaziRengi = Renk(b.YaziRengi, "#000000"),
                         Acik = b.Acik,
                     }).ToList();
-                ok.Bant = new KjBant
+                temiz.Bant = new KjBant
                 {
                     Hiz = Sinir(x.Hiz, 0, 1000, 0),
                     EtiketGenislik = Sinir(x.EtiketGenislik, 0, 2000, 200),
@@ -269,13 +269,13 @@ public static class KjDogrulama
                     EtiketYaziRengi = Renk(x.EtiketYaziRengi, "#ffffff"),
                     Ayirac = TekSatir(x.Ayirac, 8, ""),
                     AyiracBosluk = Sinir(x.AyiracBosluk, 0, 400, 45),
-                    Bolumler = ch,
+                    Bolumler = bolumler,
                 };
             }
             if (tur == "donen")
             {
                 var x = k.Donen ?? new();
-                ok.Donen = new KjDonen
+                temiz.Donen = new KjDonen
                 {
                     Kaynak = Secim(x.Kaynak, new() { "doviz", "iletisim", "metin" }, "doviz"),
                     Metin = Metin(x.Metin, EnFazlaMetin, ""),
@@ -291,7 +291,7 @@ public static class KjDogrulama
             if (tur == "sonDakika")
             {
                 var x = k.SonDakika ?? new();
-                ok.SonDakika = new KjSonDakika
+                temiz.SonDakika = new KjSonDakika
                 {
                     Etiket = TekSatir(x.Etiket, 40, ""),
                     EtiketGenislik = Sinir(x.EtiketGenislik, 0, 2000, 370),
@@ -309,7 +309,7 @@ public static class KjDogrulama
             }
             if (tur == "saat")
             {
-                ok.Saat = new KjSaat
+                temiz.Saat = new KjSaat
                 {
                     Bicim = TekSatir(k.Saat?.Bicim, 40, "HH:mm"),
                     Tur = Secim(k.Saat?.Tur, new() { "saat", "geriSayim", "ileriSayim" }, "saat"),
@@ -318,13 +318,13 @@ public static class KjDogrulama
                 };
             }
             if (tur == "ikon")
-                ok.Ikon = new KjIkon
+                temiz.Ikon = new KjIkon
                 {
                     Ad = TekSatir(k.Ikon?.Ad, 200, "star"),
                     Kalinlik = Sinir(k.Ikon?.Kalinlik ?? 2, 0.5, 4, 2),
                 };
             if (tur == "qr")
-                ok.Qr = new KjQr
+                temiz.Qr = new KjQr
                 {
                     Metin = TekSatir(k.Qr?.Metin, 1200, ""),
                     OnRenk = Renk(k.Qr?.OnRenk, "#000000"),
@@ -334,7 +334,7 @@ public static class KjDogrulama
             if (tur is "resim" or "resimAlani" or "video")
             {
                 var x = k.Medya ?? new();
-                ok.Medya = new KjMedya
+                temiz.Medya = new KjMedya
                 {
                     Varlik = Varlik(x.Varlik),
                     Sigdirma = Secim(x.Sigdirma, new() { "contain", "cover", "fill", "none" }, "contain"),
@@ -344,7 +344,7 @@ public static class KjDogrulama
             // The same precedence applies here. Only "klasik" is tied to kutu and a non-null Cam.
             // A "buzlu" glass on any layer type passes this check.
             if (tur == "kutu" && k.Cam is not null && k.Cam.Tur is "klasik" or "buzlu")
-                ok.Cam = new KjCam
+                temiz.Cam = new KjCam
                 {
                     Tur = k.Cam.Tur,
                     Renk = Renk(k.Cam.Renk, k.Cam.Tur == "buzlu" ? "#ffffff14" : "#878787b0"),
@@ -352,7 +352,7 @@ public static class KjDogrulama
                     Bulanik = Sinir(k.Cam.Bulanik, 0, 100, 18),
                 };
             if ((tur == "kutu" || tur == "elips") && (k.Isik?.Acik ?? false))
-                ok.Isik = new KjIsik
+                temiz.Isik = new KjIsik
                 {
                     Acik = true,
                     Renk1 = Renk(k.Isik.Renk1, "#f5c676"),
@@ -366,23 +366,23 @@ public static class KjDogrulama
                 };
             // Akış bağı: hedef katman kimliği biçimce doğrulanır.
             if (k.Akis is not null && k.Akis.Hedef is not null && KatmanKimligi.IsMatch(k.Akis.Hedef))
-                ok.Akis = new KjAkis { Hedef = k.Akis.Hedef, Kenar = k.Akis.Kenar == "ust" ? "ust" : "alt",
+                temiz.Akis = new KjAkis { Hedef = k.Akis.Hedef, Kenar = k.Akis.Kenar == "ust" ? "ust" : "alt",
                     Bosluk = Sinir(k.Akis.Bosluk, -5000, 5000, 0) };
             // Dikey ölçü bağı (kutu/elips/video/resim).
             if (tur is "kutu" or "elips" or "video" or "resim" && k.DikeyBoyut is not null
                 && k.DikeyBoyut.Hedef is not null && KatmanKimligi.IsMatch(k.DikeyBoyut.Hedef))
-                ok.DikeyBoyut = new KjDikeyBoyut { Hedef = k.DikeyBoyut.Hedef,
+                temiz.DikeyBoyut = new KjDikeyBoyut { Hedef = k.DikeyBoyut.Hedef,
                     Bosluk = Sinir(k.DikeyBoyut.Bosluk, -5000, 5000, 0), Ortala = k.DikeyBoyut.Ortala };
             // Otomatik arka kutu yükseklik bağı (kutu/elips).
             if ((tur is "kutu" or "elips") && k.OtomatikBoyut is not null && !string.IsNullOrEmpty(k.OtomatikBoyut.Hedef))
-                ok.OtomatikBoyut = new KjOtomatikBoyut
+                temiz.OtomatikBoyut = new KjOtomatikBoyut
                 {
                     Hedef = KatmanKimligi.IsMatch(k.OtomatikBoyut.Hedef) ? k.OtomatikBoyut.Hedef : "",
                     Bosluk = Sinir(k.OtomatikBoyut.Bosluk, 0, 2000, 24),
                     EnAz = Sinir(k.OtomatikBoyut.EnAz, 0, 20000, 0),
                     Sabit = Secim(k.OtomatikBoyut.Sabit, new() { "sol", "orta", "sag" }, "sol"),
                 };
-            cikti.Katmanlar.Add(ok);
+            cikti.Katmanlar.Add(temiz);
         }
 
         // Hedefi bir yazı katmanı olmayan otomatik boyut bağı kaldırılır.

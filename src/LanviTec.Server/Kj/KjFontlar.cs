@@ -216,10 +216,10 @@ public sealed class KjFontlar
         if (ad < 0) return null;
         // Name table layout: the record count is at +2 and the string storage offset at +4.
         // Records are 12 bytes each from +6.
-        var adaAdet = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(ad + 2));
+        var kayitAdet = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(ad + 2));
         var yigin = ad + System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(ad + 4));
         var adlar = new Dictionary<int, (int Oncelik, string Deger)>();
-        for (var i = 0; i < adaAdet; i++)
+        for (var i = 0; i < kayitAdet; i++)
         {
             var yazici = ad + 6 + i * 12;
             var platform = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(yazici));
@@ -243,9 +243,9 @@ public sealed class KjFontlar
         }
         // Name ID 16 is preferred over 1 for the family, and 17 over 2 for the style. Fonts with
         // no family name are dropped.
-        var aile = adlar.TryGetValue(16, out var el) ? el.Deger : adlar.TryGetValue(1, out var e1) ? e1.Deger : null;
+        var aile = adlar.TryGetValue(16, out var e16) ? e16.Deger : adlar.TryGetValue(1, out var e1) ? e1.Deger : null;
         if (string.IsNullOrWhiteSpace(aile)) return null;
-        var yazitipiAde = adlar.TryGetValue(4, out var e4) ? e4.Deger : aile;
+        var yazitipiAdi = adlar.TryGetValue(4, out var e4) ? e4.Deger : aile;
         var altAile = adlar.TryGetValue(17, out var e17) ? e17.Deger : adlar.TryGetValue(2, out var e2) ? e2.Deger : "";
         var agirlik = 400; var italik = altAile.Contains("Italic", StringComparison.OrdinalIgnoreCase) || altAile.Contains("Oblique", StringComparison.OrdinalIgnoreCase);
         // OS/2 weight class is at +4 and fsSelection at +62; bit 0 of fsSelection marks italic.
@@ -260,6 +260,6 @@ public sealed class KjFontlar
         // "#" plus the collection index. It stays the same across rescans while the path is
         // unchanged.
         var kimlik = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(yol.ToLowerInvariant() + "#" + sira))[..8]).ToLowerInvariant();
-        return new KjFontStili(kimlik, aile.Trim(), yazitipiAde.Trim(), agirlik, italik, yol, sira, varlik);
+        return new KjFontStili(kimlik, aile.Trim(), yazitipiAdi.Trim(), agirlik, italik, yol, sira, varlik);
     }
 }

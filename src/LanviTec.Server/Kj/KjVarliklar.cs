@@ -84,8 +84,8 @@ public sealed class KjVarliklar
                     File.Move(donusturulen, gecici);
                     uzanti = "webm";
                     boyut = new FileInfo(gecici).Length;
-                    await using (var h2 = File.OpenRead(gecici))
-                        ozet = await System.Security.Cryptography.SHA256.HashDataAsync(h2, iptal);
+                    await using (var akis = File.OpenRead(gecici))
+                        ozet = await System.Security.Cryptography.SHA256.HashDataAsync(akis, iptal);
                 }
             }
             // The name is the first 16 hash bytes as 32 lowercase hex characters plus the

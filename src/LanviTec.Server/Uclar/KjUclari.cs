@@ -92,21 +92,21 @@ public static class KjUclari
             // Set before any template is exported below, so the built-in font folder is known when
             // the exports run.
             KjFontlar.YerlesikKlasor = Path.Combine(app.Environment.WebRootPath, "kj-yazi-tipleri");
-            KjDeposu d0 = app.Services.GetRequiredService<KjDeposu>();
-            KjDisaAktarim c0 = app.Services.GetRequiredService<KjDisaAktarim>();
-            d0.HazirSablonuGarantile("ikrahaberbandi", Path.Combine(app.Environment.WebRootPath, "kj-hazir", "selvabex-haber-bandi.json"));
+            KjDeposu depo = app.Services.GetRequiredService<KjDeposu>();
+            KjDisaAktarim cikis = app.Services.GetRequiredService<KjDisaAktarim>();
+            depo.HazirSablonuGarantile("ikrahaberbandi", Path.Combine(app.Environment.WebRootPath, "kj-hazir", "selvabex-haber-bandi.json"));
             foreach ((string id, string dosya) h in PromoSablonlari.Hazirlar)
             {
-                d0.HazirSablonuGarantile(h.id, Path.Combine(app.Environment.WebRootPath, "kj-hazir", h.dosya));
+                depo.HazirSablonuGarantile(h.id, Path.Combine(app.Environment.WebRootPath, "kj-hazir", h.dosya));
             }
             // Each template is exported inside its own try, so one failing template is only logged
             // and the rest are still written. The outer catch keeps a failure in the ready-made
             // template setup from stopping startup; the routes below are still mapped.
-            foreach (KjSablon s in d0.Sablonlar())
+            foreach (KjSablon s in depo.Sablonlar())
             {
                 try
                 {
-                    c0.Yaz(s);
+                    cikis.Yaz(s);
                 }
                 catch (Exception ex)
                 {
@@ -296,25 +296,25 @@ public static class KjUclari
 
         g.MapPost("/ice-aktar", async (HttpContext c, KjDeposu d, KjVarliklar v, KjDisaAktarim cikis, KjFontlar f, IslemKaydi kayit) =>
         {
-            IkrakjDosyasi? g;
+            IkrakjDosyasi? paket;
             try
             {
-                g = await JsonSerializer.DeserializeAsync<IkrakjDosyasi>(c.Request.Body, KjDeposu.Json);
+                paket = await JsonSerializer.DeserializeAsync<IkrakjDosyasi>(c.Request.Body, KjDeposu.Json);
             }
             catch
             {
                 return OturumYardimcilari.Hata("Dosya okunamadı. Geçerli bir .ikrakj dosyası seçin.", 400);
             }
 
-            // When deserialisation yields null, g?.Bicim is null and fails this check too.
-            if (g?.Bicim != "ikrakj" || g.Sablon == null)
+            // When deserialisation yields null, paket?.Bicim is null and fails this check too.
+            if (paket?.Bicim != "ikrakj" || paket.Sablon == null)
             {
                 return OturumYardimcilari.Hata("Bu bir selvabex KJ şablon dosyası (.ikrakj) değil.", 400);
             }
 
             int atlanan = 0;
             // A missing asset map is treated as empty.
-            foreach ((string ad, string icerik) in g.Varliklar ?? new Dictionary<string, string>())
+            foreach ((string ad, string icerik) in paket.Varliklar ?? new Dictionary<string, string>())
             {
                 // A bad base64 string or a rejected asset only increments the skipped count; the
                 // import goes on. The count is reported to the caller and in the audit log.
@@ -325,7 +325,7 @@ public static class KjUclari
 
             // The template is always added as a new one, with an id from Ekle, not overwriting an
             // existing template.
-            KjSablon s = d.Ekle(g.Sablon, OturumYardimcilari.KullaniciAdi(c));
+            KjSablon s = d.Ekle(paket.Sablon, OturumYardimcilari.KullaniciAdi(c));
             DisaAktar(cikis, s);
             kayit.Yaz(OturumYardimcilari.KullaniciAdi(c), OturumYardimcilari.Ip(c), "KJ şablonu içe aktar",
                 s.Ad + " (" + s.Id + ")", atlanan == 0 ? "Tamam" : $"{atlanan} varlık atlandı");
@@ -667,17 +667,17 @@ public static class KjUclari
 
         // The argument object is built by the caller's lambda. Its renk is null when the request
         // carried no colour settings.
-        ControlResponse r2 = await k.GonderAsync(komut, argumanlar(s, veri, renk),
+        ControlResponse cevap = await k.GonderAsync(komut, argumanlar(s, veri, renk),
             OturumYardimcilari.KullaniciAdi(c), OturumYardimcilari.Ip(c), TimeSpan.FromSeconds(30));
 
         // The audit detail holds the first non-blank field value, cut to 60 characters. For
         // example, a 75 character title is logged as its first 60 characters. When every value is
         // blank, only the template name is logged.
-        string izlek = veri.Values.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
+        string ilkDeger = veri.Values.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
         kayit.Yaz(OturumYardimcilari.KullaniciAdi(c), OturumYardimcilari.Ip(c), islemAdi,
-            s.Ad + (izlek.Length == 0 ? "" : " — " + (izlek.Length > 60 ? izlek[..60] : izlek)),
-            r2.Ok ? "Tamam" : "Hata: " + r2.Hata);
-        return YayinUclari.Cevap(r2);
+            s.Ad + (ilkDeger.Length == 0 ? "" : " — " + (ilkDeger.Length > 60 ? ilkDeger[..60] : ilkDeger)),
+            cevap.Ok ? "Tamam" : "Hata: " + cevap.Hata);
+        return YayinUclari.Cevap(cevap);
     }
 
     /// <summary>Şablonun çıkış süresinden çıkış beklemesi.</summary>
