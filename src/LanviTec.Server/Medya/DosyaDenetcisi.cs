@@ -85,7 +85,7 @@ public sealed class DosyaDenetcisi
     {
         try
         {
-            var metin = Task.Run(() =>
+            var sorgu = Task.Run(() =>
             {
                 var fi = new FileInfo(yol);
                 return fi.Exists
@@ -94,7 +94,7 @@ public sealed class DosyaDenetcisi
             });
             // After 3 s the wait throws and we return "missing", but the file query may still run
             // in the background.
-            var sonuc = await metin.WaitAsync(TimeSpan.FromSeconds(3));
+            var sonuc = await sorgu.WaitAsync(TimeSpan.FromSeconds(3));
             // Also refreshes the shared cache, so VarMi sees this answer too.
             _sonuc[yol] = sonuc.Item1;
             return sonuc;

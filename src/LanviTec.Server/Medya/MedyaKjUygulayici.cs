@@ -126,7 +126,7 @@ public sealed class MedyaKjUygulayici
     /// kimliklerini ve kipi üretir. Hata durumunda listeler boş döner, son öğe
     /// hatanın açıklamasını taşır.
     /// </summary>
-    public (List<MediaKjItem> kjler, List<string> yedek, string kip, string? hata) Hazirla(KjUygulaIstegi i)
+    public (List<MediaKjItem> kjler, List<string> kimlikler, string kip, string? hata) Hazirla(KjUygulaIstegi i)
     {
         var kip = (i.Kip ?? "ekle").Trim().ToLowerInvariant();
         if (kip != "ekle" && kip != "degistir" && kip != "kaldir")
@@ -183,10 +183,10 @@ public sealed class MedyaKjUygulayici
         // Duplicates are detected by caption identity, not by object, so the same card chosen
         // twice is rejected. The distinct identity list is returned for use in replace and remove
         // modes.
-        var tekrar = kjler.Select(MediaKjDefaults.Identity).Distinct().ToList();
-        if (tekrar.Count != kjler.Count)
+        var kimlikler = kjler.Select(MediaKjDefaults.Identity).Distinct().ToList();
+        if (kimlikler.Count != kjler.Count)
             return (new List<MediaKjItem>(), new List<string>(), kip, "Aynı KJ iki kez seçilmiş.");
-        return (kjler, tekrar, kip, null);
+        return (kjler, kimlikler, kip, null);
     }
 
     /// <summary>
@@ -412,7 +412,7 @@ public sealed class MedyaKjUygulayici
         var kayitlar = Varsayilanlar();
         var kjSayisi = new Dictionary<string, int>(StringComparer.Ordinal);
         // Şablon kimliği → ad, veri, adet ve katman.
-        var sablonlarisim = new Dictionary<string, (string Ad, string Veri, int Adet, int Layer)>(StringComparer.Ordinal);
+        var sablonSayilari = new Dictionary<string, (string Ad, string Veri, int Adet, int Layer)>(StringComparer.Ordinal);
         var toplam = 0;
         // KJ'si olan program kuralları, klasör anahtarına göre.
         var kurallar = new Dictionary<string, ProgramNames.Rule>(StringComparer.Ordinal);
@@ -428,7 +428,7 @@ public sealed class MedyaKjUygulayici
         MediaVideoSettings? gorunumSablon = null;
         string? gorunumJson = null;
         var gorunumAdedi = 0;
-        var gorunumTutarli = false;
+        var gorunumTutarsiz = false;
         foreach (var oge in medyalar)
         {
             toplam++;
@@ -455,7 +455,7 @@ public sealed class MedyaKjUygulayici
                 // Media without a stored entry lacks the picture setting, so once at least one
                 // earlier media had it, the set is mixed. The flag is set only from the second
                 // media onward, because the first one has nothing to differ from.
-                gorunumTutarli |= gorunumAdedi > 0;
+                gorunumTutarsiz |= gorunumAdedi > 0;
                 continue;
             }
             if (kayit.Video is { IsDefault: false } v)
@@ -464,10 +464,10 @@ public sealed class MedyaKjUygulayici
                 // The first non-default picture setting becomes the reference; later ones are
                 // compared by their serialized JSON, so any differing field sets the flag.
                 if (gorunumAdedi == 0) { gorunumSablon = v; gorunumJson = json; }
-                else if (json != gorunumJson) gorunumTutarli = true;
+                else if (json != gorunumJson) gorunumTutarsiz = true;
                 gorunumAdedi++;
             }
-            else gorunumTutarli |= gorunumAdedi > 0;
+            else gorunumTutarsiz |= gorunumAdedi > 0;
             foreach (var k in kayit.KjItems.Where(x => x.IsEnabled))
             {
                 if (string.Equals(k.Type, "sablon", StringComparison.OrdinalIgnoreCase))
@@ -476,7 +476,7 @@ public sealed class MedyaKjUygulayici
                     // The stored pattern is preferred over the resolved data, so personalized
                     // values are grouped under their template.
                     var veri = k.TemplateDataPattern ?? k.TemplateData ?? "";
-                    sablonlarisim[anahtar] = sablonlarisim.TryGetValue(anahtar, out var eski)
+                    sablonSayilari[anahtar] = sablonSayilari.TryGetValue(anahtar, out var eski)
                         ? (eski.Ad, eski.Veri, eski.Adet + 1, eski.Layer)
                         : (k.Name ?? "", veri, 1, k.Layer);
                 }
@@ -490,8 +490,8 @@ public sealed class MedyaKjUygulayici
             kjSayisi,
             goruntuVarsayilani = gorunumSablon,
             goruntuAdedi = gorunumAdedi,
-            goruntuTutarli = gorunumTutarli || gorunumAdedi > 0 && gorunumAdedi < toplam,
-            SablonSayisi = sablonlarisim.Select(x => new { kimlik = x.Key, ad = x.Value.Ad, veri = VeriyiCoz(x.Value.Veri), adet = x.Value.Adet, layer = x.Value.Layer }),
+            goruntuTutarli = gorunumTutarsiz || gorunumAdedi > 0 && gorunumAdedi < toplam,
+            SablonSayisi = sablonSayilari.Select(x => new { kimlik = x.Key, ad = x.Value.Ad, veri = VeriyiCoz(x.Value.Veri), adet = x.Value.Adet, layer = x.Value.Layer }),
             KjKumeleri = kjKumeleri.Select(x => new { kimlik = x.Key, ad = x.Value.Ad, veri = VeriyiCoz(x.Value.Veri), adet = x.Value.Adet, layer = x.Value.Layer, programlar = x.Value.Programlar.ToList() }),
         };
     }

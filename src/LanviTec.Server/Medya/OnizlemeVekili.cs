@@ -48,11 +48,11 @@ public sealed class OnizlemeVekili
         var file = new FileInfo(kaynak);
         if (!file.Exists) return new Sonuc(SonucTuru.Hata, Mesaj: "Dosya diskte bulunamadı.");
         var uzanti = file.Extension.ToLowerInvariant();
-        var donem = Uclar.MedyaUclari.OynatmaTuru(kaynak);
+        var icerikTuru = Uclar.MedyaUclari.OynatmaTuru(kaynak);
         // Non-video types are served as they are; MXF and octet-stream still go on to be probed.
-        if (!donem.StartsWith("video/", StringComparison.Ordinal)
-            && donem != "application/mxf" && donem != "application/octet-stream")
-            return new Sonuc(SonucTuru.Dosya, kaynak, donem);
+        if (!icerikTuru.StartsWith("video/", StringComparison.Ordinal)
+            && icerikTuru != "application/mxf" && icerikTuru != "application/octet-stream")
+            return new Sonuc(SonucTuru.Dosya, kaynak, icerikTuru);
 
         var anahtar = Anahtar(file);
         foreach (var uz in new[] { ".mp4", ".webm" })
@@ -84,7 +84,7 @@ public sealed class OnizlemeVekili
         {
             // ffmpeg yok: tarayıcı dostu uzantılar doğrudan verilir; diğerleri için hata döner.
             return uzanti is ".mp4" or ".m4v" or ".webm"
-                ? new Sonuc(SonucTuru.Dosya, kaynak, donem)
+                ? new Sonuc(SonucTuru.Dosya, kaynak, icerikTuru)
                 : new Sonuc(SonucTuru.Hata, Mesaj: "Bu video biçimi tarayıcıda önizlenemiyor (ffmpeg bulunamadı).");
         }
         var ince = await Incele(kaynak, anahtar, iptal);
@@ -165,32 +165,32 @@ public sealed class OnizlemeVekili
                 var kok = belge.RootElement;
                 var kap = kok.TryGetProperty("format", out var format) && format.TryGetProperty("format_name", out var kapAd) ? kapAd.GetString() : null;
                 var sure = 0d;
-                if (format.ValueKind == JsonValueKind.Object && format.TryGetProperty("duration", out var duzun))
-                    double.TryParse(duzun.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out sure);
+                if (format.ValueKind == JsonValueKind.Object && format.TryGetProperty("duration", out var sureEl))
+                    double.TryParse(sureEl.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out sure);
                 string? goruntu = null, piksel = null, ses = null;
                 var taramali = false;
                 var genislik = 0;
                 var yukseklik = 0;
                 if (kok.TryGetProperty("streams", out var akislar))
-                    foreach (var ch in akislar.EnumerateArray())
+                    foreach (var akis in akislar.EnumerateArray())
                     {
-                        var tip = ch.TryGetProperty("codec_type", out var tipEl) ? tipEl.GetString() : null;
+                        var tip = akis.TryGetProperty("codec_type", out var tipEl) ? tipEl.GetString() : null;
                         // Attached pictures such as cover art are skipped, so a still image is not
                         // taken as the video stream.
-                        var kapak = ch.TryGetProperty("disposition", out var dis) && dis.TryGetProperty("attached_pic", out var ap) && ap.GetInt32() == 1;
+                        var kapak = akis.TryGetProperty("disposition", out var dis) && dis.TryGetProperty("attached_pic", out var ap) && ap.GetInt32() == 1;
                         if (tip == "video" && goruntu is null && !kapak)
                         {
-                            goruntu = ch.TryGetProperty("codec_name", out var ce) ? ce.GetString() : null;
-                            piksel = ch.TryGetProperty("pix_fmt", out var pe) ? pe.GetString() : null;
-                            genislik = ch.TryGetProperty("width", out var ge) ? ge.GetInt32() : 0;
-                            yukseklik = ch.TryGetProperty("height", out var ye) ? ye.GetInt32() : 0;
-                            var alan = ch.TryGetProperty("field_order", out var alanEl) ? alanEl.GetString() : null;
+                            goruntu = akis.TryGetProperty("codec_name", out var ce) ? ce.GetString() : null;
+                            piksel = akis.TryGetProperty("pix_fmt", out var pe) ? pe.GetString() : null;
+                            genislik = akis.TryGetProperty("width", out var ge) ? ge.GetInt32() : 0;
+                            yukseklik = akis.TryGetProperty("height", out var ye) ? ye.GetInt32() : 0;
+                            var alan = akis.TryGetProperty("field_order", out var alanEl) ? alanEl.GetString() : null;
                             // Any other or missing field order is treated as progressive, and no
                             // deinterlacing filter is added.
                             taramali = alan is "tt" or "bb" or "tb" or "bt";
                         }
                         else if (tip == "audio" && ses is null)
-                            ses = ch.TryGetProperty("codec_name", out var se) ? se.GetString() : "bilinmiyor";
+                            ses = akis.TryGetProperty("codec_name", out var se) ? se.GetString() : "bilinmiyor";
                     }
                 if (goruntu is not null)
                     sonuc = new Inceleme(kap, goruntu, piksel, ses, sure, taramali, genislik, yukseklik);
