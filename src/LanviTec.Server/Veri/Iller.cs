@@ -18,11 +18,11 @@ public static class Iller
         if (string.IsNullOrWhiteSpace(s)) return "";
         // Capacity is the untrimmed length; each input character maps to exactly one output
         // character, so the result is never longer.
-        var kisaltma = new System.Text.StringBuilder(s.Length);
+        var sonuc = new System.Text.StringBuilder(s.Length);
         string metin = s.Trim();
         for (int i = 0; i < metin.Length; i++)
         {
-            kisaltma.Append(metin[i] switch
+            sonuc.Append(metin[i] switch
             {
                 'Ç' or 'ç' => 'C',
                 'Ğ' or 'ğ' => 'G',
@@ -36,7 +36,7 @@ public static class Iller
                 _ => char.ToUpperInvariant(metin[i])
             });
         }
-        return kisaltma.ToString();
+        return sonuc.ToString();
     }
 
     /// <summary>Vilayet adına göre şehri bulur (aksan/büyük-küçük harfe duyarsız).</summary>

@@ -56,18 +56,18 @@ public sealed class NamazServisi
     {
         // TR is always first because it has a built-in fallback list. Only two-character file
         // names count, and TR is skipped so it is not listed twice.
-        var kesin = new List<string> { "TR" };
+        var kodlar = new List<string> { "TR" };
         try
         {
             var klas = Path.Combine(_veriKlasoru, "ulkeler");
             if (Directory.Exists(klas))
-                kesin.AddRange(Directory.EnumerateFiles(klas, "??.json")
+                kodlar.AddRange(Directory.EnumerateFiles(klas, "??.json")
                     .Select(d => Path.GetFileNameWithoutExtension(d).ToUpperInvariant())
                     .Where(k => k != "TR")
                     .OrderBy(k => k, StringComparer.Ordinal));
         }
         catch (Exception hata) { AppLog.Warn("Namaz: ülke listesi okunamadı: " + hata.Message); }
-        return kesin;
+        return kodlar;
     }
 
     public IReadOnlyList<Bolge> Ulke(string kod)
@@ -242,10 +242,10 @@ public sealed class NamazServisi
             // Places beyond the first 40 are dropped without a message.
             foreach (var y in (gelen.BantYerleri ?? new()).Take(40))
             {
-                var d2 = YerDogrula(y);
+                var dogrulanan = YerDogrula(y);
                 // Duplicates are compared after folding, so "Mekke" and "MEKKE" collide.
-                if (!gorulen.Add(Katla(d2.Ad))) return "Haber bandı yerlerinde aynı ad iki kez var: " + d2.Ad;
-                a.BantYerleri.Add(d2);
+                if (!gorulen.Add(Katla(dogrulanan.Ad))) return "Haber bandı yerlerinde aynı ad iki kez var: " + dogrulanan.Ad;
+                a.BantYerleri.Add(dogrulanan);
             }
         }
         catch (VeriHatasi ex) { return ex.Message; }
@@ -322,9 +322,9 @@ public sealed class NamazServisi
             // province, taking the first match. For example, "Üsküdar" alone finds İstanbul /
             // Üsküdar.
             if (ilceK.Length == 0)
-                foreach (var bb in liste)
-                    if (bb.Ilceler.FirstOrDefault(s => Katla(s.Ad) == ilK) is { } hedef)
-                        return Yer(ulke, bb, hedef);
+                foreach (var bolge in liste)
+                    if (bolge.Ilceler.FirstOrDefault(s => Katla(s.Ad) == ilK) is { } hedef)
+                        return Yer(ulke, bolge, hedef);
             throw new VeriHatasi((ulke == "TR" ? "İl bulunamadı: " : "Yer bulunamadı: ") + il);
         }
         // A district equal to the province name, or "MERKEZ", means the province centre.
@@ -456,7 +456,7 @@ public sealed class NamazServisi
         var yontem = NamazHesabi.Sec(yontemKodu ?? ayar.Yontem, y.Ulke);
         var bugunD = Gun(y, bugun, yontem.Kod, hanefi, duzeltme);
         // Tomorrow is computed only for imsak (index 0) and akşam (index 4).
-        var yariD = Gun(y, bugun.AddDays(1), yontem.Kod, hanefi, duzeltme);
+        var yarinD = Gun(y, bugun.AddDays(1), yontem.Kod, hanefi, duzeltme);
         var vakitler = new System.Text.Json.Nodes.JsonArray();
         var sonuc = new System.Text.Json.Nodes.JsonObject
         {
@@ -471,8 +471,8 @@ public sealed class NamazServisi
             vakitler.Add(new System.Text.Json.Nodes.JsonObject { ["ad"] = VakitAdlari[i].Ad, ["saat"] = saat });
         }
         sonuc["vakitler"] = vakitler;
-        sonuc["yarinImsak"] = SaatMetni(yariD[0]);
-        sonuc["yarinAksam"] = SaatMetni(yariD[4]);
+        sonuc["yarinImsak"] = SaatMetni(yarinD[0]);
+        sonuc["yarinAksam"] = SaatMetni(yarinD[4]);
         sonuc["yontem"] = yontem.Kod;
         sonuc["yontemAdi"] = yontem.Ad;
         // Offset in minutes, for example 180 for İstanbul.

@@ -99,7 +99,7 @@ public static class NamazHesabi
         h.sabit = y.GunlukKonum ? GunesKonumu(jd) : null;
 
         double[] saat = [05.0, 06.0, 12.0, 13.0, 18.0, 18.0];
-        const int DEGIS = 1, ATLA = 2;
+        const int SAFII = 1, HANEFI = 2;
 
         // Two passes: the first uses the fixed guess hours above, and the second recomputes each
         // time from the sun's position at the first pass's result.
@@ -119,22 +119,22 @@ public static class NamazHesabi
                 var gece = 24 - (u - n);
                 // With an 18° angle, imsak may be at most 18/60 = 0.3 of the night before sunrise,
                 // which is 2.1 hours for a 7-hour night.
-                var gerisayim = y.ImsakAci / 60.0 * gece;
-                var yatsiAdet = y.YatsiAci / 60.0 * gece;
-                if (n - i > gerisayim)
+                var imsakPayi = y.ImsakAci / 60.0 * gece;
+                var yatsiPayi = y.YatsiAci / 60.0 * gece;
+                if (n - i > imsakPayi)
                 {
-                    i = n - gerisayim;
+                    i = n - imsakPayi;
                 }
                 // A fixed-minute isha (YatsiDk) is never capped by the night share.
-                if (y.YatsiDk == 0 && a - u > yatsiAdet)
+                if (y.YatsiDk == 0 && a - u > yatsiPayi)
                 {
-                    a = u + yatsiAdet;
+                    a = u + yatsiPayi;
                 }
             }
 
             // Asr uses factor 2 for Hanafi and 1 otherwise; a positive AksamAci puts maghrib at
             // that depression instead of at sunset.
-            saat = [i, n, Ogle(d[2], ref h), IkindiSaati(d[3], hanefi ? ATLA : DEGIS, ref h),
+            saat = [i, n, Ogle(d[2], ref h), IkindiSaati(d[3], hanefi ? HANEFI : SAFII, ref h),
                 y.AksamAci > 0 ? AciSaati(d[4], y.AksamAci, false, ref h) : u, a];
         }
 
@@ -187,7 +187,7 @@ public static class NamazHesabi
     /// <summary>
     /// Güneşin sapması (derece) ve zaman denklemi (saat).
     /// </summary>
-    private static (double Declination, double UtcHours) GunesKonumu(double jd)
+    private static (double Declination, double EquationOfTime) GunesKonumu(double jd)
     {
         var d = jd - 2451545.0;
         var g = Aci(357.529 + 0.98560028 * d);
@@ -235,15 +235,15 @@ public static class NamazHesabi
     [StructLayout(LayoutKind.Auto)]
     private struct Durum
     {
-        public (double Declination, double UtcHours)? sabit;
+        public (double Declination, double EquationOfTime)? sabit;
         public double jd;
         public double enlem;
     }
 
-    private static (double Declination, double UtcHours) GunesDurumu(double kesir, ref Durum a) =>
+    private static (double Declination, double EquationOfTime) GunesDurumu(double kesir, ref Durum a) =>
         a.sabit ?? GunesKonumu(a.jd + kesir);
 
-    private static double Ogle(double kesir, ref Durum a) => Saat(12 - GunesDurumu(kesir, ref a).UtcHours);
+    private static double Ogle(double kesir, ref Durum a) => Saat(12 - GunesDurumu(kesir, ref a).EquationOfTime);
 
     /// <summary>
     /// Güneşin <paramref name="aci"/> derece aşağı girdiği/ufuktan kalktığı anı.

@@ -495,11 +495,11 @@ public sealed class VeriServisi
         // which it also starts with.
         foreach (var k in HavaKodlari.OrderByDescending(k => k.kok.Length))
             if (ana == k.kok || ana.StartsWith(k.kok, StringComparison.Ordinal))
-                return (k.gundez, gece ? k.gece : k.gunduz);
+                return (k.durum, gece ? k.gece : k.gunduz);
         return ("—", "cloud");
     }
 
-    private static readonly (string kok, string gundez, string gunduz, string gece)[] HavaKodlari =
+    private static readonly (string kok, string durum, string gunduz, string gece)[] HavaKodlari =
     [
         ("clearsky", "Açık", "sun", "moon"), ("fair", "Az bulutlu", "cloud-sun", "cloud-moon"),
         ("partlycloudy", "Parçalı bulutlu", "cloud-sun", "cloud-moon"), ("cloudy", "Bulutlu", "cloud", "cloud"), ("fog", "Sisli", "cloud-fog", "cloud-fog"),
@@ -586,14 +586,14 @@ public sealed class VeriServisi
                 var ogle = g.OrderBy(x => Math.Abs(x.zaman.Hour - 13)).First().n; // ikon için öğleye en yakın kayıt
                 var sembolG = ogle["data"]?["next_6_hours"]?["summary"]?["symbol_code"]?.GetValue<string>()
                               ?? ogle["data"]?["next_1_hours"]?["summary"]?["symbol_code"]?.GetValue<string>();
-                var (gundez, ikonG) = HavaKodu(sembolG?.Replace("_night", "_day"));
+                var (durumG, ikonG) = HavaKodu(sembolG?.Replace("_night", "_day"));
                 sonuc["gun" + gun] = new JsonObject
                 {
                     ["ad"] = gun == 0 ? "Bugün" : gun == 1 ? "Yarın" : g.Key.ToString("dddd", Tr),
                     ["kisaAd"] = g.Key.ToString("ddd", Tr),
                     ["enYuksek"] = Math.Round(degerler.Max()).ToString(Tr) + "°",
                     ["enDusuk"] = Math.Round(degerler.Min()).ToString(Tr) + "°",
-                    ["durum"] = gundez,
+                    ["durum"] = durumG,
                     ["ikon"] = ikonG,
                 };
                 gun++;
@@ -687,8 +687,8 @@ public sealed class VeriServisi
                 var zTarih = AltMetin(e, "pubDate", "published", "updated", "date");
                 // A date without an offset is taken as UTC; an unreadable date gives a null
                 // "zaman" instead of dropping the item.
-                var zAyar = DateTimeOffset.TryParse(zTarih, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var z);
-                ogeler.Add(new JsonObject { ["baslik"] = dus.Length > 300 ? dus.Substring(0, 300) : dus, ["zaman"] = zAyar ? z.ToString("o") : null });
+                var zOkundu = DateTimeOffset.TryParse(zTarih, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var z);
+                ogeler.Add(new JsonObject { ["baslik"] = dus.Length > 300 ? dus.Substring(0, 300) : dus, ["zaman"] = zOkundu ? z.ToString("o") : null });
             }
             if (ogeler.Count == 0) throw new VeriHatasi("Haber kaynağında başlık bulunamadı.");
             return new JsonObject { ["kaynak"] = kaynak.ad, ["ogeler"] = ogeler };
