@@ -159,10 +159,10 @@ public static class AkilliIsaretUclari
             if (File.Exists(dosya))
                 return dosya;
             // Yedek — bu sürümle gelen dosya.
-            var wwwroot = Path.GetFullPath(
+            var paketDosyasi = Path.GetFullPath(
                 Path.Combine(AppContext.BaseDirectory, "..", "Assets", "akilli-isaretler", ad + ".png")
             );
-            return File.Exists(wwwroot) ? wwwroot : null;
+            return File.Exists(paketDosyasi) ? paketDosyasi : null;
         }
         catch
         {

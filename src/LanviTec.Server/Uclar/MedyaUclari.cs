@@ -19,7 +19,7 @@ namespace LanviTec.Server.Uclar;
 /// </summary>
 public static partial class MedyaUclari
 {
-    private static (DateTime sonuc, HashSet<string> kume)? _yayinOnbellek;
+    private static (DateTime bitis, HashSet<string> kume)? _yayinOnbellek;
 
     public static void ServisleriEkle(IServiceCollection s)
     {
@@ -152,7 +152,7 @@ public static partial class MedyaUclari
                     || dizin.Split('\\').Any(p => p is "." or "..")))
                     return OturumYardimcilari.Hata("Bu klasör medya klasörlerinin içinde değil.", 400);
                 var adSirasi = StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), true);
-                var klasorAna = new List<object>();   // klasör kartları: {ad, yol, sayi, sure, ilkId}
+                var klasorKartlari = new List<object>();   // klasör kartları: {ad, yol, sayi, sure, ilkId}
 
                 static object klasorKart(string ad, string yol, List<MedyaKaydi> icindekiler, StringComparer adSirasi) => new
                 {
@@ -169,9 +169,9 @@ public static partial class MedyaUclari
                     // klasörün medyaları. Arama/filtre varsa sonuçlar düz liste gelir (kart yok).
                     if (dizin.Length == 0)
                     {
-                        foreach (var koK in kokler)
-                            klasorAna.Add(klasorKart(KlasorAdi(koK),
-                                koK, tumu.Where(x => DuzYol(x.Medya.FilePath).StartsWith(koK + "\\",
+                        foreach (var kokYolu in kokler)
+                            klasorKartlari.Add(klasorKart(KlasorAdi(kokYolu),
+                                kokYolu, tumu.Where(x => DuzYol(x.Medya.FilePath).StartsWith(kokYolu + "\\",
                                     StringComparison.OrdinalIgnoreCase)).ToList(), adSirasi));
                         // At the root list there are no direct files, so the media list is emptied
                         // and only root cards are returned.
@@ -201,7 +201,7 @@ public static partial class MedyaUclari
                             }
                         }
                         foreach (var alt in altKlasorler.OrderBy(x => x.Key, adSirasi))
-                            klasorAna.Add(klasorKart(alt.Key, dizin + "\\" + alt.Key, alt.Value, adSirasi));
+                            klasorKartlari.Add(klasorKart(alt.Key, dizin + "\\" + alt.Key, alt.Value, adSirasi));
                         // Direct files were already selected by prefix, so the folder prefix
                         // filter in the else branch below is not needed here.
                         sorgu = dogrudan;   // kart varken medyalarda gezinti filtresi gerekmez
@@ -236,7 +236,7 @@ public static partial class MedyaUclari
                     }
                 }
                 gezinmeBilgisi = new { dizin, ust, parcalar,
-                    kokler = kokler.Count > 1, klasorler = klasorAna };
+                    kokler = kokler.Count > 1, klasorler = klasorKartlari };
             }
             if (ara.Length > 0)
             {
@@ -261,7 +261,7 @@ public static partial class MedyaUclari
                 return v == false;
             });   // kayıt var dosya yok
 
-            var i = StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), true);
+            var karsilastirici = StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), true);
             // "yeni" is reversed compared with the other keys. Descending id (newest first) is the
             // default, and "azalan" gives oldest first. An unknown sort key falls back to sorting
             // by name.
@@ -269,14 +269,14 @@ public static partial class MedyaUclari
             {
                 ("sure", true) => sorgu.OrderByDescending(x => x.Medya.DurationSeconds),
                 ("sure", false) => sorgu.OrderBy(x => x.Medya.DurationSeconds),
-                ("kategori", true) => sorgu.OrderByDescending(x => x.Medya.CategoryName ?? "", i).ThenBy(x => x.SiralamaAdi, i),
-                ("kategori", false) => sorgu.OrderBy(x => x.Medya.CategoryName ?? "", i).ThenBy(x => x.SiralamaAdi, i),
-                ("klasor", true) => sorgu.OrderByDescending(x => x.Klasor, i).ThenBy(x => x.SiralamaAdi, i),
-                ("klasor", false) => sorgu.OrderBy(x => x.Klasor, i).ThenBy(x => x.SiralamaAdi, i),
+                ("kategori", true) => sorgu.OrderByDescending(x => x.Medya.CategoryName ?? "", karsilastirici).ThenBy(x => x.SiralamaAdi, karsilastirici),
+                ("kategori", false) => sorgu.OrderBy(x => x.Medya.CategoryName ?? "", karsilastirici).ThenBy(x => x.SiralamaAdi, karsilastirici),
+                ("klasor", true) => sorgu.OrderByDescending(x => x.Klasor, karsilastirici).ThenBy(x => x.SiralamaAdi, karsilastirici),
+                ("klasor", false) => sorgu.OrderBy(x => x.Klasor, karsilastirici).ThenBy(x => x.SiralamaAdi, karsilastirici),
                 ("yeni", true) => sorgu.OrderBy(x => x.Medya.Id),          // eski → yeni
                 ("yeni", false) => sorgu.OrderByDescending(x => x.Medya.Id),
-                (_, true) => sorgu.OrderByDescending(x => x.SiralamaAdi, i),
-                _ => sorgu.OrderBy(x => x.SiralamaAdi, i),
+                (_, true) => sorgu.OrderByDescending(x => x.SiralamaAdi, karsilastirici),
+                _ => sorgu.OrderBy(x => x.SiralamaAdi, karsilastirici),
             };
             var sonuc = sorgu.ToList();
             // Returns every matching id without paging, so a selection can cover items beyond the
@@ -304,12 +304,12 @@ public static partial class MedyaUclari
         OturumYardimcilari.Yetki(app.MapGet("/api/medya/klasorler", async (MedyaVeritabani db) => await Guvenli(async () =>
         {
             var tumu = await db.MedyalarAsync();
-            var ad = StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), true);
+            var adSirasi = StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), true);
             return Results.Json(tumu
                 .GroupBy(x => x.Klasor, StringComparer.OrdinalIgnoreCase)
                 .Select(g => new { ad = g.Key, sayi = g.Count() })
                 .Where(x => x.ad.Length > 0)
-                .OrderBy(x => x.ad, ad));
+                .OrderBy(x => x.ad, adSirasi));
         })), "izle");
 
         // LUT listesi yalnızca oturum açmış kullanıcılara döner.
@@ -348,9 +348,9 @@ public static partial class MedyaUclari
             var dogrudan = new List<MedyaKaydi>();
             foreach (var m in tumu)
             {
-                var yol0 = DuzYol(m.Medya.FilePath);
-                if (!yol0.StartsWith(hedef + "\\", StringComparison.OrdinalIgnoreCase)) continue;
-                var kalan = yol0[(hedef.Length + 1)..];
+                var medyaYolu = DuzYol(m.Medya.FilePath);
+                if (!medyaYolu.StartsWith(hedef + "\\", StringComparison.OrdinalIgnoreCase)) continue;
+                var kalan = medyaYolu[(hedef.Length + 1)..];
                 var ilkEk = kalan.IndexOf('\\');
                 if (ilkEk < 0) dogrudan.Add(m);
                 else
@@ -841,7 +841,7 @@ public static partial class MedyaUclari
         // The result is held in one static field shared by all requests, so within its validity
         // window every caller gets the same set instance; callers only read it and must not add to
         // it.
-        if (_yayinOnbellek is { } onb && DateTime.UtcNow < onb.sonuc) return onb.kume;
+        if (_yayinOnbellek is { } onb && DateTime.UtcNow < onb.bitis) return onb.kume;
         var kume = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Starts at 30 seconds and drops to 5 only when the list read succeeds, so a closed or
         // failing Playout is asked again at most every 30 seconds while a healthy one is refreshed
@@ -864,7 +864,7 @@ public static partial class MedyaUclari
                     var yol = Metin(o?["dosyaYolu"]) ?? Metin(o?["filePath"]);
                     if (string.IsNullOrEmpty(yol)) continue;
                     kume.Add(yol);
-                    if (o?["yayinda"] is JsonValue jv && jv.TryGetValue<bool>(out var siradaki) && siradaki)
+                    if (o?["yayinda"] is JsonValue jv && jv.TryGetValue<bool>(out var yayinda) && yayinda)
                         kume.Add("\u0001" + yol);
                 }
         }

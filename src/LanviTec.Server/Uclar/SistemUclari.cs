@@ -168,8 +168,8 @@ public sealed class SistemOlcer
                 // A usage value needs a previous sample and at least half a second since it, and
                 // the CPU time must not have dropped. A drop happens when a process in the group
                 // exits or restarts. Otherwise the value stays null.
-                if (_oncekiSurec.TryGetValue(ad, out var onceki2) && ritimSn > 0.5 && cpuSure >= onceki2)
-                    kullanim = Math.Round((cpuSure - onceki2).TotalSeconds / ritimSn, 2); // kullanılan çekirdek eşdeğeri
+                if (_oncekiSurec.TryGetValue(ad, out var oncekiCpu) && ritimSn > 0.5 && cpuSure >= oncekiCpu)
+                    kullanim = Math.Round((cpuSure - oncekiCpu).TotalSeconds / ritimSn, 2); // kullanılan çekirdek eşdeğeri
                 _oncekiSurec[ad] = cpuSure;
 
                 surecler.Add(new { ad, calisiyor = sayi > 0, sayi, cpu = kullanim, ramBayt = ram });
@@ -243,8 +243,8 @@ public sealed class SistemOlcer
                 var anahtar = d.Name.ToUpperInvariant();
                 // Bu sürücüdeki kökler listeden çıkarılır; kalanlar aşağıda ayrıca denetlenir.
                 anahtarlar.Remove(anahtar, out var kullanan);
-                // Despite the name, this is the free share of the drive in percent.
-                double doluYuzde = d.TotalSize > 0 ? 100.0 * d.AvailableFreeSpace / d.TotalSize : 0;
+                // The free share of the drive in percent.
+                double bosYuzde = d.TotalSize > 0 ? 100.0 * d.AvailableFreeSpace / d.TotalSize : 0;
                 // Drives that hold data or media warn below 50 GiB free, and other drives below 20
                 // GiB. For example, 50L << 30 is 53,687,091,200 bytes.
                 var eşik = kullanan != null ? 50L : 20L; // veri/medya doluluğu → daha erken uyar
@@ -256,8 +256,8 @@ public sealed class SistemOlcer
                     toplam = d.TotalSize,
                     bos = d.AvailableFreeSpace,
                     kullanildigi = kullanan ?? new List<string>(), // örn. ["Veri ve yedekler","Medya"]; boşsa boş dizi
-                    durum = doluYuzde < 5 || d.AvailableFreeSpace < 5L << 30 ? "kritik"
-                          : doluYuzde < 10 || d.AvailableFreeSpace < eşik << 30 ? "uyari" : "iyi"
+                    durum = bosYuzde < 5 || d.AvailableFreeSpace < 5L << 30 ? "kritik"
+                          : bosYuzde < 10 || d.AvailableFreeSpace < eşik << 30 ? "uyari" : "iyi"
                 });
             }
             catch { }
@@ -268,14 +268,14 @@ public sealed class SistemOlcer
         {
             // Remaining keys are roots such as UNC shares, and they are queried directly. A failed
             // query or a zero size is reported as unreachable and critical.
-            if (OperatingSystem.IsWindows() && GetDiskFreeSpaceEx(unc, out var toplamBos, out var tt, out _) && tt > 0)
+            if (OperatingSystem.IsWindows() && GetDiskFreeSpaceEx(unc, out var bosAlan, out var toplamAlan, out _) && toplamAlan > 0)
             {
-                double y = 100.0 * toplamBos / tt;
+                double bosYuzde = 100.0 * bosAlan / toplamAlan;
                 sonuc.Add(new
                 {
                     anahtar = unc, etiket = "", tur = "ag",
-                    toplam = (long)tt, bos = (long)toplamBos, kullanildigi = kullanan,
-                    durum = y < 5 || toplamBos < 5L << 30 ? "kritik" : y < 10 || toplamBos < 50L << 30 ? "uyari" : "iyi"
+                    toplam = (long)toplamAlan, bos = (long)bosAlan, kullanildigi = kullanan,
+                    durum = bosYuzde < 5 || bosAlan < 5L << 30 ? "kritik" : bosYuzde < 10 || bosAlan < 50L << 30 ? "uyari" : "iyi"
                 });
             }
             else

@@ -53,26 +53,26 @@ public static class TakvimUclari
             // validation.
             var mevcutListeler = new HashSet<string>(Listeler(ayar), StringComparer.OrdinalIgnoreCase);
 
-            foreach (var kayit2 in kayitlar)
+            foreach (var takvimKaydi in kayitlar)
             {
-                kayit2.Ad = (kayit2.Ad ?? "").Trim();
-                kayit2.Liste = (kayit2.Liste ?? "").Trim();
+                takvimKaydi.Ad = (takvimKaydi.Ad ?? "").Trim();
+                takvimKaydi.Liste = (takvimKaydi.Liste ?? "").Trim();
                 // Days are deduplicated and sorted, so [3,1,3] is stored as [1,3].
-                kayit2.Gunler = (kayit2.Gunler ?? new()).Distinct().OrderBy(x => x).ToList();
+                takvimKaydi.Gunler = (takvimKaydi.Gunler ?? new()).Distinct().OrderBy(x => x).ToList();
                 // An empty id, one over 40 characters or one with anything but letters and digits
                 // is replaced by a new 32-character hex id.
-                if (string.IsNullOrWhiteSpace(kayit2.Id) || kayit2.Id.Length > 40
-                    || !kayit2.Id.All(char.IsLetterOrDigit))
-                    kayit2.Id = Guid.NewGuid().ToString("N");
+                if (string.IsNullOrWhiteSpace(takvimKaydi.Id) || takvimKaydi.Id.Length > 40
+                    || !takvimKaydi.Id.All(char.IsLetterOrDigit))
+                    takvimKaydi.Id = Guid.NewGuid().ToString("N");
 
-                var zaman = WeeklySchedule.SaatCoz(kayit2.Saat);
+                var zaman = WeeklySchedule.SaatCoz(takvimKaydi.Saat);
                 // A time that parses is rewritten as hh:mm:ss, so "9:5" would be stored as
                 // "09:05:00"; one that does not parse is kept as sent and left to validation.
-                if (zaman is { } z) kayit2.Saat = z.ToString(@"hh\:mm\:ss");
+                if (zaman is { } z) takvimKaydi.Saat = z.ToString(@"hh\:mm\:ss");
 
-                var hata = WeeklySchedule.Dogrula(kayit2, mevcutListeler.Contains);
+                var hata = WeeklySchedule.Dogrula(takvimKaydi, mevcutListeler.Contains);
                 // The first invalid entry rejects the whole request and nothing is written.
-                if (hata != null) return OturumYardimcilari.Hata($"\"{kayit2.Ad}\": {hata}", 400);
+                if (hata != null) return OturumYardimcilari.Hata($"\"{takvimKaydi.Ad}\": {hata}", 400);
             }
 
             // Checked after regeneration, because two entries can still send the same valid id.

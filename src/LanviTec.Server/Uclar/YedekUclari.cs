@@ -30,9 +30,9 @@ public static class YedekUclari
     /// <summary>Yedek ve bildirim uçlarını bağlar.</summary>
     public static void Esle(WebApplication app)
     {
-        var y = app.MapGroup("/api/yedek");
+        var g = app.MapGroup("/api/yedek");
 
-        y.MapGet("", (YedekServisi y) =>
+        g.MapGet("", (YedekServisi y) =>
         {
             var a = y.Ayarlar();
             // A pending restore is detected through this marker file under the data root; its raw
@@ -53,7 +53,7 @@ public static class YedekUclari
             });
         }).Yetki("yonetici");
 
-        y.MapPut("/ayarlar", (HttpContext c, AyarIstegi i, YedekServisi y, IslemKaydi kayit) =>
+        g.MapPut("/ayarlar", (HttpContext c, AyarIstegi i, YedekServisi y, IslemKaydi kayit) =>
         {
             try
             {
@@ -70,7 +70,7 @@ public static class YedekUclari
             }
         }).Yetki("yonetici");
 
-        y.MapPost("/al", async (HttpContext c, YedekServisi y, IslemKaydi kayit) =>
+        g.MapPost("/al", async (HttpContext c, YedekServisi y, IslemKaydi kayit) =>
         {
             try
             {
@@ -92,7 +92,7 @@ public static class YedekUclari
             }
         }).Yetki("yonetici");
 
-        y.MapGet("/indir", (HttpContext c, string ad, YedekServisi y, IslemKaydi kayit) =>
+        g.MapGet("/indir", (HttpContext c, string ad, YedekServisi y, IslemKaydi kayit) =>
         {
             // Every download and delete resolves the client-supplied name through Yol; a null
             // result means no such backup and gives 404.
@@ -103,7 +103,7 @@ public static class YedekUclari
             return Results.File(yol, "application/zip", ad, enableRangeProcessing: true);
         }).Yetki("yonetici");
 
-        y.MapDelete("", (HttpContext c, string ad, YedekServisi y, IslemKaydi kayit) =>
+        g.MapDelete("", (HttpContext c, string ad, YedekServisi y, IslemKaydi kayit) =>
         {
             var yol = y.Yol(ad ?? "");
             if (yol is null) return OturumYardimcilari.Hata("Yedek bulunamadı.", StatusCodes.Status404NotFound);
@@ -114,7 +114,7 @@ public static class YedekUclari
 
         // Geri yükleme iki yoldan gelebilir: sunucudaki bir yedeğin adı JSON ile ya da
         // yüklenen zip çok biçimli form ile. Yüklenen dosya geçici olarak saklanır ve iş bitince silinir.
-        y.MapPost("/geri-yukle", async (HttpContext c, YedekServisi y, IslemKaydi kayit) =>
+        g.MapPost("/geri-yukle", async (HttpContext c, YedekServisi y, IslemKaydi kayit) =>
         {
             string? gecici = null;
             try
@@ -202,7 +202,7 @@ public static class YedekUclari
         }).Yetki("yonetici");
 
         // Bekleyen geri yüklemeyi iptal eder.
-        y.MapPost("/geri-yukle/iptal", (HttpContext c, YedekServisi y, IslemKaydi kayit) =>
+        g.MapPost("/geri-yukle/iptal", (HttpContext c, YedekServisi y, IslemKaydi kayit) =>
         {
             // The data root is passed so the pending-restore marker read by the GET endpoint is
             // the one cleared.
