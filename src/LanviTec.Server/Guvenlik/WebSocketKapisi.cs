@@ -24,7 +24,7 @@ public static class WebSocketKapisi
     /// <summary>
     /// A missing Origin is refused here because bosKabul is false.
     /// </summary>
-    public static bool AyniSitedenHttp2WebSocket(HttpContext c) => Http2WebSocket(c) && AyniKoken((string?)c.Request.Headers.Origin, c.Request.Host.Value, false);
+    public static bool AyniSitedenHttp2WebSocket(HttpContext c) => Http2WebSocket(c) && AyniKoken(c.Request.Headers.Origin, c.Request.Host.Value, false);
 
     /// <summary>CSP connect-src için host başlığından ws/wss kaynağı üretir. Host izin verilmeyen bir karakter
     /// içeriyorsa kaynak hiç yazılmaz.</summary>

@@ -124,7 +124,7 @@ public static class KjUclari
         // --- Şablonlar ---
         g.MapGet("/sablonlar", (KjDeposu d) => Results.Json(new
         {
-            sablonlar = d.Sablonlar().Select(s => (object)Ozet(s, d)),
+            sablonlar = d.Sablonlar().Select(s => Ozet(s, d)),
             alanTurleri = KjDogrulama.Kategoriler
         })).KjOkuma();
 

@@ -576,7 +576,7 @@ public sealed class VeriServisi
                 .Select(n => (n, zaman: TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(n["time"]!.GetValue<string>(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal), tz)))
                 .GroupBy(x => x.zaman.Date).OrderBy(grup => grup.Key).Take(4).ToList())
             {
-                var degerler = g.Select(x => (double)(x.n["data"]?["instant"]?["details"]?["air_temperature"]?.GetValue<double>() ?? double.NaN))
+                var degerler = g.Select(x => x.n["data"]?["instant"]?["details"]?["air_temperature"]?.GetValue<double>() ?? double.NaN)
                                 .Where(double.IsFinite).ToList();
                 // A day with no temperature values is skipped without increasing gun, so the
                 // gun0..gun3 keys stay continuous.
