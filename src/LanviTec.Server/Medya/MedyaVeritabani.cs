@@ -163,8 +163,7 @@ public sealed class MedyaVeritabani
     {
         // This goes through the cache, so a lookup may miss a row added within the last 60
         // seconds.
-        var liste = await MedyalarAsync();
-        return liste.FirstOrDefault(x => x.Medya.Id == id);
+        return (await MedyalarAsync()).FirstOrDefault(x => x.Medya.Id == id);
     }
 
     public static string Kucuk(string? s) => (s ?? "").ToLower(Tr);

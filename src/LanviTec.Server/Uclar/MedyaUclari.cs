@@ -255,11 +255,7 @@ public static partial class MedyaUclari
             if (enCok >= 0) sorgu = sorgu.Where(x => x.Medya.DurationSeconds <= enCok);
             // Only media known to be missing are kept. VarMi can also return null when the state
             // is not yet known, and those items are left out.
-            if (kayip) sorgu = sorgu.Where(x =>
-            {
-                var v = denetci.VarMi(x.Medya.FilePath);
-                return v == false;
-            });   // kayıt var dosya yok
+            if (kayip) sorgu = sorgu.Where(x => denetci.VarMi(x.Medya.FilePath) == false);   // kayıt var dosya yok
 
             var karsilastirici = StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), true);
             // "yeni" is reversed compared with the other keys. Descending id (newest first) is the

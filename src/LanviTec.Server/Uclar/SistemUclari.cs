@@ -210,8 +210,7 @@ public sealed class SistemOlcer
     {
         try
         {
-            var kok = Path.GetPathRoot(Path.GetFullPath(yol));
-            return kok?.ToUpperInvariant() ?? "";
+            return Path.GetPathRoot(Path.GetFullPath(yol))?.ToUpperInvariant() ?? "";
         }
         catch { return ""; }
     }
