@@ -68,7 +68,7 @@ public static class HaberBandiUclari
         {
             belge = depo.Belge(),
             dovizTurleri = HaberBandiDeposu.DovizTurleri,
-            azamiUzunluk = 400,
+            azamiUzunluk = HaberBandiDeposu.EnUzunMetin,
             tekSatir = HaberBandiSablonu.Secili(ayar),
             haberKaynaklari = veriServisi.HaberKaynaklariListesi().Select(k => new { ad = k.Item1, url = k.Item2 }),
             yolNedenleri = YolNedenleri,

@@ -384,7 +384,7 @@ public static class KjUclari
                 // The limit is 500 MiB plus 1 MiB, which is 524,288,000 + 1,048,576 = 525,336,576
                 // bytes. It can only be changed while the feature is not read-only, so this has to
                 // run before anything reads the body.
-                e.MaxRequestBodySize = 500L * 1024 * 1024 + 1024 * 1024;
+                e.MaxRequestBodySize = KjVarliklar.EnBuyukYukleme + 1024 * 1024;
             }
             // 500 MB'a kadar dosya; istek sınırı form sınırının biraz üstünde tutulur.
             if (!c.Request.HasFormContentType)
@@ -397,7 +397,7 @@ public static class KjUclari
             {
                 // The multipart limit is exactly 524,288,000 bytes. A larger file, an aborted
                 // request or any other read failure throws, and the catch below reports it as 413.
-                form = await c.Request.ReadFormAsync(new FormOptions { MultipartBodyLengthLimit = 500L * 1024 * 1024 }, c.RequestAborted);
+                form = await c.Request.ReadFormAsync(new FormOptions { MultipartBodyLengthLimit = KjVarliklar.EnBuyukYukleme }, c.RequestAborted);
             }
             catch (Exception)
             {

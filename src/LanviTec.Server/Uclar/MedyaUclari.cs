@@ -558,7 +558,7 @@ public static partial class MedyaUclari
             if (medyalar.Count == 0)
                 return OturumYardimcilari.Hata("Bu klasörde medya kütüphanesinde kayıtlı medya bulunamadı.", 404);
             // No more than 20,000 media are changed in one call.
-            if (medyalar.Count > 20000)
+            if (medyalar.Count > MedyaKjUygulayici.EnFazlaMedya)
                 return OturumYardimcilari.Hata("Klasörde çok fazla medya var (en fazla 20.000).", 400);
             // Yalnızca görüntü ayarı uygulanır; KJ kümesine dokunulmaz.
             var hedef = MedyaKjUygulayici.Kisisellestir(medyalar, [], null);
