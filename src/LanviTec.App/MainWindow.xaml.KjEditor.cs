@@ -23,34 +23,34 @@ public partial class MainWindow
 	private string BuildKjActionSafeHtml(string mode)
 	{
 		// Modes ending in "_43" add the 4:3 guides; the base mode sets the percentages.
-		bool flag = mode == "smpte_ebu_43" || mode == "safe_90_80_43";
-		double percent;
-		double percent2;
+		bool withFourByThree = mode == "smpte_ebu_43" || mode == "safe_90_80_43";
+		double actionPercent;
+		double titlePercent;
 		string label;
 		if (mode == "smpte_ebu" || mode == "smpte_ebu_43")
 		{
 			// SMPTE/EBU mode: action safe 93%, title safe 90%.
-			percent = 93.0;
-			percent2 = 90.0;
-			label = (flag ? "SMPTE/EBU + 4:3" : "SMPTE/EBU");
+			actionPercent = 93.0;
+			titlePercent = 90.0;
+			label = (withFourByThree ? "SMPTE/EBU + 4:3" : "SMPTE/EBU");
 		}
 		else
 		{
-			percent = 90.0;
-			percent2 = 80.0;
-			label = (flag ? "90% / 80% + 4:3" : "90% / 80%");
+			actionPercent = 90.0;
+			titlePercent = 80.0;
+			label = (withFourByThree ? "90% / 80% + 4:3" : "90% / 80%");
 		}
-		string text = BuildSafeRectCss("action", percent, "#00ff66", "Action Safe");
-		string text2 = BuildSafeRectCss("title", percent2, "#ffcc00", "Title Safe");
-		string text3 = "";
-		if (flag)
+		string actionRect = BuildSafeRectCss("action", actionPercent, "#00ff66", "Action Safe");
+		string titleRect = BuildSafeRectCss("title", titlePercent, "#ffcc00", "Title Safe");
+		string fourByThreeRects = "";
+		if (withFourByThree)
 		{
-			text3 = BuildFourByThreeSafeRects(percent, percent2);
+			fourByThreeRects = BuildFourByThreeSafeRects(actionPercent, titlePercent);
 		}
 		// The label and rect fragments are concatenated into the markup unescaped. The CSS
 		// left:12.5%/width:75% for .four-three-main must match the constants in
 		// BuildFourByThreeSafeRects.
-		return "\n<!DOCTYPE html>\n<html>\n<head>\n<meta charset='utf-8'>\n<style>\nhtml, body {\n    margin:0;\n    padding:0;\n    width:100%;\n    height:100%;\n    overflow:hidden;\n    background:transparent;\n    font-family:Arial, sans-serif;\n}\n\n.safe-root {\n    position:absolute;\n    left:0;\n    top:0;\n    width:100%;\n    height:100%;\n    pointer-events:none;\n}\n\n.safe-label {\n    position:absolute;\n    left:8px;\n    top:6px;\n    color:rgba(255,255,255,0.90);\n    font-size:22px;\n    background:rgba(0,0,0,0.42);\n    padding:4px 9px;\n    border-radius:4px;\n}\n\n.safe-rect {\n    position:absolute;\n    box-sizing:border-box;\n    pointer-events:none;\n}\n\n.safe-rect span {\n    position:absolute;\n    left:6px;\n    top:4px;\n    font-size:18px;\n    font-weight:bold;\n    text-shadow:1px 1px 2px black;\n}\n\n.action {\n    border:3px solid rgba(0,255,102,0.95);\n}\n\n.action span {\n    color:rgba(0,255,102,0.95);\n}\n\n.title {\n    border:3px dashed rgba(255,204,0,0.95);\n}\n\n.title span {\n    color:rgba(255,204,0,0.95);\n}\n\n.four-three-main {\n    position:absolute;\n    left:12.5%;\n    top:0%;\n    width:75%;\n    height:100%;\n    box-sizing:border-box;\n    border-left:3px solid rgba(0,180,255,0.95);\n    border-right:3px solid rgba(0,180,255,0.95);\n}\n\n.four-three-main span {\n    position:absolute;\n    right:8px;\n    top:6px;\n    color:rgba(0,180,255,0.95);\n    font-size:18px;\n    font-weight:bold;\n    text-shadow:1px 1px 2px black;\n}\n\n.four-three-action {\n    border:2px solid rgba(0,180,255,0.88);\n}\n\n.four-three-title {\n    border:2px dashed rgba(255,80,210,0.90);\n}\n</style>\n</head>\n<body>\n<div class='safe-root'>\n    <div class='safe-label'>" + label + "</div>\n\n    " + text + "\n    " + text2 + "\n    " + text3 + "\n</div>\n</body>\n</html>";
+		return "\n<!DOCTYPE html>\n<html>\n<head>\n<meta charset='utf-8'>\n<style>\nhtml, body {\n    margin:0;\n    padding:0;\n    width:100%;\n    height:100%;\n    overflow:hidden;\n    background:transparent;\n    font-family:Arial, sans-serif;\n}\n\n.safe-root {\n    position:absolute;\n    left:0;\n    top:0;\n    width:100%;\n    height:100%;\n    pointer-events:none;\n}\n\n.safe-label {\n    position:absolute;\n    left:8px;\n    top:6px;\n    color:rgba(255,255,255,0.90);\n    font-size:22px;\n    background:rgba(0,0,0,0.42);\n    padding:4px 9px;\n    border-radius:4px;\n}\n\n.safe-rect {\n    position:absolute;\n    box-sizing:border-box;\n    pointer-events:none;\n}\n\n.safe-rect span {\n    position:absolute;\n    left:6px;\n    top:4px;\n    font-size:18px;\n    font-weight:bold;\n    text-shadow:1px 1px 2px black;\n}\n\n.action {\n    border:3px solid rgba(0,255,102,0.95);\n}\n\n.action span {\n    color:rgba(0,255,102,0.95);\n}\n\n.title {\n    border:3px dashed rgba(255,204,0,0.95);\n}\n\n.title span {\n    color:rgba(255,204,0,0.95);\n}\n\n.four-three-main {\n    position:absolute;\n    left:12.5%;\n    top:0%;\n    width:75%;\n    height:100%;\n    box-sizing:border-box;\n    border-left:3px solid rgba(0,180,255,0.95);\n    border-right:3px solid rgba(0,180,255,0.95);\n}\n\n.four-three-main span {\n    position:absolute;\n    right:8px;\n    top:6px;\n    color:rgba(0,180,255,0.95);\n    font-size:18px;\n    font-weight:bold;\n    text-shadow:1px 1px 2px black;\n}\n\n.four-three-action {\n    border:2px solid rgba(0,180,255,0.88);\n}\n\n.four-three-title {\n    border:2px dashed rgba(255,80,210,0.90);\n}\n</style>\n</head>\n<body>\n<div class='safe-root'>\n    <div class='safe-label'>" + label + "</div>\n\n    " + actionRect + "\n    " + titleRect + "\n    " + fourByThreeRects + "\n</div>\n</body>\n</html>";
 	}
 
 	/// <summary>
@@ -59,10 +59,10 @@ public partial class MainWindow
 	/// </summary>
 	private string BuildSafeRectCss(string className, double percent, string color, string label)
 	{
-		double num = (100.0 - percent) / 2.0;
+		double margin = (100.0 - percent) / 2.0;
 		// Invariant culture keeps a dot decimal separator, because a comma from some locales would
 		// break the CSS values.
-		return "\n<div class='safe-rect " + className + "'\n     style='left:" + num.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            top:" + num.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            width:" + percent.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            height:" + percent.ToString("0.###", CultureInfo.InvariantCulture) + "%;'>\n    <span>" + label + " " + percent.ToString("0.#", CultureInfo.InvariantCulture) + "%</span>\n</div>";
+		return "\n<div class='safe-rect " + className + "'\n     style='left:" + margin.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            top:" + margin.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            width:" + percent.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            height:" + percent.ToString("0.###", CultureInfo.InvariantCulture) + "%;'>\n    <span>" + label + " " + percent.ToString("0.#", CultureInfo.InvariantCulture) + "%</span>\n</div>";
 	}
 
 	/// <summary>
@@ -71,17 +71,17 @@ public partial class MainWindow
 	/// </summary>
 	private string BuildFourByThreeSafeRects(double actionPercent, double titlePercent)
 	{
-		double num = 12.5;
-		double num2 = 75.0;
+		double columnLeft = 12.5;
+		double columnWidth = 75.0;
 		// Action left edge is the column start plus the scaled margin. For example, at 93%: 12.5 +
 		// 75*3.5/100 = 15.125%, and the width is 75*0.93 = 69.75%.
-		double num3 = num + num2 * ((100.0 - actionPercent) / 2.0) / 100.0;
-		double num4 = num2 * actionPercent / 100.0;
-		double num5 = (100.0 - actionPercent) / 2.0;
-		double num6 = num + num2 * ((100.0 - titlePercent) / 2.0) / 100.0;
-		double num7 = num2 * titlePercent / 100.0;
-		double num8 = (100.0 - titlePercent) / 2.0;
-		return "\n<div class='four-three-main'>\n    <span>4:3</span>\n</div>\n\n<div class='safe-rect four-three-action'\n     style='left:" + num3.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            top:" + num5.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            width:" + num4.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            height:" + actionPercent.ToString("0.###", CultureInfo.InvariantCulture) + "%;'>\n</div>\n\n<div class='safe-rect four-three-title'\n     style='left:" + num6.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            top:" + num8.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            width:" + num7.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            height:" + titlePercent.ToString("0.###", CultureInfo.InvariantCulture) + "%;'>\n</div>";
+		double actionLeft = columnLeft + columnWidth * ((100.0 - actionPercent) / 2.0) / 100.0;
+		double actionWidth = columnWidth * actionPercent / 100.0;
+		double actionTop = (100.0 - actionPercent) / 2.0;
+		double titleLeft = columnLeft + columnWidth * ((100.0 - titlePercent) / 2.0) / 100.0;
+		double titleWidth = columnWidth * titlePercent / 100.0;
+		double titleTop = (100.0 - titlePercent) / 2.0;
+		return "\n<div class='four-three-main'>\n    <span>4:3</span>\n</div>\n\n<div class='safe-rect four-three-action'\n     style='left:" + actionLeft.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            top:" + actionTop.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            width:" + actionWidth.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            height:" + actionPercent.ToString("0.###", CultureInfo.InvariantCulture) + "%;'>\n</div>\n\n<div class='safe-rect four-three-title'\n     style='left:" + titleLeft.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            top:" + titleTop.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            width:" + titleWidth.ToString("0.###", CultureInfo.InvariantCulture) + "%;\n            height:" + titlePercent.ToString("0.###", CultureInfo.InvariantCulture) + "%;'>\n</div>";
 	}
 
 	/// <summary>
@@ -176,12 +176,12 @@ public partial class MainWindow
 		}
 		ColorGradeValues values = LanviTec.App.Views.Common.ColorGradeValues.From(item);
 		// Chroma controls are shown only for video-like and image-like cards.
-		bool flag = IsVideoLikeKj(item) || IsImageLikeKj(item);
+		bool showChroma = IsVideoLikeKj(item) || IsImageLikeKj(item);
 		_isSyncingKjColorGrade = true;
 		try
 		{
-			_kjColorGradePanel.ShowChroma = flag;
-			_kjVideoColorGradePanel.ShowChroma = flag;
+			_kjColorGradePanel.ShowChroma = showChroma;
+			_kjVideoColorGradePanel.ShowChroma = showChroma;
 			_kjColorGradePanel.SetValues(values);
 			_kjVideoColorGradePanel.SetValues(values);
 		}
@@ -211,13 +211,13 @@ public partial class MainWindow
 		}
 		ColorGradeValues values = source.GetValues();
 		values.ApplyTo(selected);
-		ColorGradePanel colorGradePanel = ((source == _kjColorGradePanel) ? _kjVideoColorGradePanel : _kjColorGradePanel);
-		if (colorGradePanel != null)
+		ColorGradePanel otherPanel = ((source == _kjColorGradePanel) ? _kjVideoColorGradePanel : _kjColorGradePanel);
+		if (otherPanel != null)
 		{
 			_isSyncingKjColorGrade = true;
 			try
 			{
-				colorGradePanel.SetValues(values);
+				otherPanel.SetValues(values);
 			}
 			finally
 			{
@@ -447,12 +447,12 @@ public partial class MainWindow
 			{
 				return;
 			}
-			int num = index + direction;
-			if (num < 0 || num >= reorderable.Count)
+			int swapIndex = index + direction;
+			if (swapIndex < 0 || swapIndex >= reorderable.Count)
 			{
 				return;
 			}
-			KjItem swapItem = reorderable[num];
+			KjItem swapItem = reorderable[swapIndex];
 			int itemOldLayer = item.Layer;
 			int swapOldLayer = swapItem.Layer;
 			// Equal layers have nothing to swap; the move is dropped.
@@ -507,11 +507,11 @@ public partial class MainWindow
 			// SWAP failure throws before this, leaving the model untouched.
 			item.Layer = swapOldLayer;
 			swapItem.Layer = itemOldLayer;
-			int num2 = _kjItems.IndexOf(item);
-			int num3 = _kjItems.IndexOf(swapItem);
-			if (num2 >= 0 && num3 >= 0)
+			int itemListIndex = _kjItems.IndexOf(item);
+			int swapListIndex = _kjItems.IndexOf(swapItem);
+			if (itemListIndex >= 0 && swapListIndex >= 0)
 			{
-				_kjItems.Move(num2, num3);
+				_kjItems.Move(itemListIndex, swapListIndex);
 			}
 			_activeKjPreviewLayers.Remove(itemOldLayer);
 			_activeKjPreviewLayers.Remove(swapOldLayer);
@@ -708,9 +708,9 @@ public partial class MainWindow
 		{
 			KjColorGeneralPanel.Visibility = Visibility.Visible;
 			// BackgroundColor wins when present; otherwise Source is read as the colour.
-			string text = NormalizeKjEngineColor((!string.IsNullOrWhiteSpace(item.BackgroundColor)) ? item.BackgroundColor : item.Source);
-			KjSelectedColorTextBox.Text = text;
-			SetKjSelectedColorPreview(text);
+			string color = NormalizeKjEngineColor((!string.IsNullOrWhiteSpace(item.BackgroundColor)) ? item.BackgroundColor : item.Source);
+			KjSelectedColorTextBox.Text = color;
+			SetKjSelectedColorPreview(color);
 		}
 		else if (IsWebLikeKj(item))
 		{
@@ -729,13 +729,13 @@ public partial class MainWindow
 		{
 			return false;
 		}
-		string text = item.Type ?? "";
-		if (text == "video")
+		string type = item.Type ?? "";
+		if (type == "video")
 		{
 			return true;
 		}
 		// Logo types count as video only when the source has a video file extension.
-		return (text == "live_logo" || text == "normal_logo" || text == "ad_logo") && IsVideoFileSource(item.Source);
+		return (type == "live_logo" || type == "normal_logo" || type == "ad_logo") && IsVideoFileSource(item.Source);
 	}
 
 	private bool IsImageLikeKj(KjItem item)
@@ -744,12 +744,12 @@ public partial class MainWindow
 		{
 			return false;
 		}
-		string text = item.Type ?? "";
-		if (text == "image")
+		string type = item.Type ?? "";
+		if (type == "image")
 		{
 			return true;
 		}
-		return (text == "live_logo" || text == "normal_logo" || text == "ad_logo") && IsImageFileSource(item.Source);
+		return (type == "live_logo" || type == "normal_logo" || type == "ad_logo") && IsImageFileSource(item.Source);
 	}
 
 	private bool IsWebLikeKj(KjItem item)
@@ -779,8 +779,8 @@ public partial class MainWindow
 		{
 			return false;
 		}
-		string text = item.Type?.Trim().ToLowerInvariant() ?? "";
-		if (!(text == "live_logo" || text == "normal_logo" || text == "ad_logo"))
+		string type = item.Type?.Trim().ToLowerInvariant() ?? "";
+		if (!(type == "live_logo" || type == "normal_logo" || type == "ad_logo"))
 		{
 			return false;
 		}
@@ -794,10 +794,10 @@ public partial class MainWindow
 			return false;
 		}
 		// Extensions are compared lower-cased, so ".MP4" matches.
-		string text = Path.GetExtension(source).ToLowerInvariant();
-		if (!(text == ".mp4") && !(text == ".mov") && !(text == ".mxf") && !(text == ".avi") && !(text == ".mkv") && !(text == ".ts") && !(text == ".mpg") && !(text == ".mpeg") && !(text == ".webm"))
+		string extension = Path.GetExtension(source).ToLowerInvariant();
+		if (!(extension == ".mp4") && !(extension == ".mov") && !(extension == ".mxf") && !(extension == ".avi") && !(extension == ".mkv") && !(extension == ".ts") && !(extension == ".mpg") && !(extension == ".mpeg") && !(extension == ".webm"))
 		{
-			return text == ".m4v";
+			return extension == ".m4v";
 		}
 		return true;
 	}
@@ -808,10 +808,10 @@ public partial class MainWindow
 		{
 			return false;
 		}
-		string text = Path.GetExtension(source).ToLowerInvariant();
-		if (!(text == ".png") && !(text == ".jpg") && !(text == ".jpeg") && !(text == ".webp"))
+		string extension = Path.GetExtension(source).ToLowerInvariant();
+		if (!(extension == ".png") && !(extension == ".jpg") && !(extension == ".jpeg") && !(extension == ".webp"))
 		{
-			return text == ".bmp";
+			return extension == ".bmp";
 		}
 		return true;
 	}
@@ -820,9 +820,9 @@ public partial class MainWindow
 	{
 		try
 		{
-			string color2 = NormalizeKjEngineColor(color);
+			string normalized = NormalizeKjEngineColor(color);
 			// Colours that cannot be parsed show as opaque black instead of throwing.
-			KjSelectedColorPreview.Background = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color2));
+			KjSelectedColorPreview.Background = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(normalized));
 		}
 		catch
 		{
@@ -850,9 +850,9 @@ public partial class MainWindow
 			{
 				// Only an accepted dialog changes the colour; the result is normalized before
 				// display.
-				string text = NormalizeKjEngineColor(window.SelectedHex);
-				KjSelectedColorTextBox.Text = text;
-				SetKjSelectedColorPreview(text);
+				string color = NormalizeKjEngineColor(window.SelectedHex);
+				KjSelectedColorTextBox.Text = color;
+				SetKjSelectedColorPreview(color);
 			}
 		}
 	}

@@ -71,25 +71,25 @@ public partial class MainWindow
 		// The maximized player wins only when its version matches the current one and is non-zero,
 		// so version 0 always maps to PreviewVideoZero. Any version other than 0, 1 or 2 gives
 		// null.
-		MediaElementControl mediaElementControl = ((_previewVersion == _maximizedPreviewVersion && _maximizedPreviewVersion != 0) ? _maximizedVideoPlayer : (_previewVersion switch
+		MediaElementControl player = ((_previewVersion == _maximizedPreviewVersion && _maximizedPreviewVersion != 0) ? _maximizedVideoPlayer : (_previewVersion switch
 		{
 			1 => PreviewVideoOne,
 			2 => PreviewVideoTwo,
 			_ => (!(_previewVersion == 0)) ? null : PreviewVideoZero,
 		}));
 		// With no player, the last smoothed value is held instead of reporting zero.
-		if (mediaElementControl == null)
+		if (player == null)
 		{
 			return Math.Max(0.0, _previewSmoothTimeSeconds);
 		}
 		// The offset must be chosen by the same rule as the player above, or the time would be
 		// shifted by another player's offset.
-		double num = ((_previewVersion == _maximizedPreviewVersion && _maximizedPreviewVersion != 0) ? _maximizedHostVideoOffsetSeconds : (_previewVersion switch
+		double hostOffsetSeconds = ((_previewVersion == _maximizedPreviewVersion && _maximizedPreviewVersion != 0) ? _maximizedHostVideoOffsetSeconds : (_previewVersion switch
 		{
 			1 => _previewHostVideoOffsetOne, 
 			2 => _previewHostVideoOffsetTwo, 
 			_ => (!(_previewVersion == 0)) ? 0.0 : _previewHostVideoOffsetZero, 
 		}));
-		return GetRawPreviewPlayerTimeSeconds(mediaElementControl, num);
+		return GetRawPreviewPlayerTimeSeconds(player, hostOffsetSeconds);
 	}
 }

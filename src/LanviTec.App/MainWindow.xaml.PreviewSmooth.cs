@@ -75,28 +75,28 @@ public partial class MainWindow
 	{
 		double rawPreviewPlaybackTimeSeconds = GetPreviewPlaybackTimeSeconds();
 		// A negative target reads as zero, so a zero target means "no target" in the checks below.
-		double num = (_previewSmoothTargetIsVisible ? ReadPreviewTargetTimeSeconds() : 0.0);
-		if (num < 0.0)
+		double targetSeconds = (_previewSmoothTargetIsVisible ? ReadPreviewTargetTimeSeconds() : 0.0);
+		if (targetSeconds < 0.0)
 		{
-			num = 0.0;
+			targetSeconds = 0.0;
 		}
 		// Not playing, paused, audio-only, no frame yet, or both times at zero: reseed and return
 		// without advancing.
-		if (!(_isVideoPlaying || _isPreviewPlaying) || !_previewSmoothHasFrame || _isPreviewPaused || _previewSmoothTargetIsAudioOnly || (num <= 0.0 && rawPreviewPlaybackTimeSeconds <= 0.0))
+		if (!(_isVideoPlaying || _isPreviewPlaying) || !_previewSmoothHasFrame || _isPreviewPaused || _previewSmoothTargetIsAudioOnly || (targetSeconds <= 0.0 && rawPreviewPlaybackTimeSeconds <= 0.0))
 		{
-			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, num, num);
+			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, targetSeconds, targetSeconds);
 			// A visible target with no positive smoothed time returns exactly zero; otherwise the
 			// smoothed time clamped at zero.
 			return (_previewSmoothTargetIsVisible && _previewSmoothTimeSeconds <= 0.0) ? 0.0 : Math.Max(0.0, _previewSmoothTimeSeconds);
 		}
 		if (!_previewSmoothStopwatch.IsRunning)
 		{
-			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, num, num);
+			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, targetSeconds, targetSeconds);
 			return (_previewSmoothTargetIsVisible && _previewSmoothTimeSeconds <= 0.0) ? 0.0 : Math.Max(0.0, _previewSmoothTimeSeconds);
 		}
 		if (!_previewSmoothInitialized)
 		{
-			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, num, num);
+			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, targetSeconds, targetSeconds);
 			return (_previewSmoothTargetIsVisible && _previewSmoothTimeSeconds <= 0.0) ? 0.0 : Math.Max(0.0, _previewSmoothTimeSeconds);
 		}
 		// With the target hidden and nothing smoothed yet, report zero without touching the
@@ -110,14 +110,14 @@ public partial class MainWindow
 		_previewSmoothStopwatch.Restart();
 		// The delta is clamped to 0 to 1/30 s, so a stall such as a 200 ms UI freeze advances the
 		// time by at most one 30 fps frame.
-		double num2 = Math.Max(0.0, Math.Min(0.0333333333333333, elapsed.TotalSeconds));
+		double deltaSeconds = Math.Max(0.0, Math.Min(0.0333333333333333, elapsed.TotalSeconds));
 		// Backward jumps in the raw time beyond 0.25 s, or in the target beyond 0.05 s, are seeks:
 		// reseed at once instead of easing backwards.
-		if (rawPreviewPlaybackTimeSeconds + 0.25 < _previewSmoothLastActualSeconds || num + 0.05 < _previewSmoothLastTargetSeconds)
+		if (rawPreviewPlaybackTimeSeconds + 0.25 < _previewSmoothLastActualSeconds || targetSeconds + 0.05 < _previewSmoothLastTargetSeconds)
 		{
-			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, num, num);
+			ResetPreviewSmoothState(syncTarget: true, rawPreviewPlaybackTimeSeconds, targetSeconds, targetSeconds);
 			return Math.Max(0.0, _previewSmoothTimeSeconds);
 		}
-		return StepPreviewSmoothTimeSeconds(num2, rawPreviewPlaybackTimeSeconds, num);
+		return StepPreviewSmoothTimeSeconds(deltaSeconds, rawPreviewPlaybackTimeSeconds, targetSeconds);
 	}
 }
