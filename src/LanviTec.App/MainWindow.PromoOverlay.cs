@@ -614,7 +614,7 @@ namespace LanviTec.App
             {
                 var folder = GetPromoCacheFolder();
                 var days = Math.Max(1, _promoOverlaySettings.CacheDeleteAfterDays);
-                var border = DateTime.Now.AddDays(-days);
+                var cutoff = DateTime.Now.AddDays(-days);
 
                 foreach (var file in Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly))
                 {
@@ -628,7 +628,7 @@ namespace LanviTec.App
                             continue;
                         }
 
-                        if (File.GetLastWriteTime(file) < border)
+                        if (File.GetLastWriteTime(file) < cutoff)
                         {
                             File.Delete(file);
                         }
@@ -885,10 +885,10 @@ namespace LanviTec.App
 
             // A duration of zero or less becomes 8 s, written in invariant culture with an "s"
             // suffix for CSS, e.g. 30 becomes "30s".
-            var durationText = promoDurationSeconds <= 0 ? 8 : promoDurationSeconds;
+            var durationSeconds = promoDurationSeconds <= 0 ? 8 : promoDurationSeconds;
 
             var finalDurationText =
-                durationText.ToString("0.###", CultureInfo.InvariantCulture) +
+                durationSeconds.ToString("0.###", CultureInfo.InvariantCulture) +
                 "s";
 
             // Every value is HTML-encoded before it replaces its placeholder, so titles with

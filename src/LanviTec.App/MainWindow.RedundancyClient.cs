@@ -160,13 +160,13 @@ public partial class MainWindow : Window
 			if (idx >= 0 && idx < ogeler.Count && string.Equals(ogeler[idx].FilePath, curr!.FilePath, StringComparison.OrdinalIgnoreCase)
 				&& Math.Abs(ogeler[idx].TrimStartSeconds - curr.TrimStartSeconds) < 0.01)
 			{
-				var odenek = ogeler[idx];
-				curr.MediaKjItems = odenek.MediaKjItems;
-				curr.AudioStream = odenek.AudioStream;
-				curr.AudioMap = odenek.AudioMap;
-				curr.TrimEndSeconds = odenek.TrimEndSeconds;
-				curr.StartMode = odenek.StartMode;
-				curr.FixedStart = odenek.FixedStart;
+				var gelen = ogeler[idx];
+				curr.MediaKjItems = gelen.MediaKjItems;
+				curr.AudioStream = gelen.AudioStream;
+				curr.AudioMap = gelen.AudioMap;
+				curr.TrimEndSeconds = gelen.TrimEndSeconds;
+				curr.StartMode = gelen.StartMode;
+				curr.FixedStart = gelen.FixedStart;
 				ogeler[idx] = curr;
 			}
 			_playlistItems.Clear();

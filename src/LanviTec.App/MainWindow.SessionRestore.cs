@@ -32,8 +32,8 @@ public partial class MainWindow
     {
         // The item that was on air is dropped from the list, so when the gap ends the waiting
         // fixed-time item sits at index 0 and the schedule timer picks it up from there.
-        var olduklarımı = _currentPlayingItem;
-        if (olduklarımı != null) _playlistItems.Remove(olduklarımı);
+        var onAirItem = _currentPlayingItem;
+        if (onAirItem != null) _playlistItems.Remove(onAirItem);
 
         // All playback clocks are reset so elapsed time and the saved session show nothing as
         // playing during the gap.

@@ -844,8 +844,8 @@ namespace LanviTec.App
 
                 if (IsLiveSourceItem(item))
                 {
-                    string variable = (item.EngineName ?? item.SourceName ?? "").Trim();
-                    return variable.Length > 0 && currentInfo.IndexOf(variable, StringComparison.OrdinalIgnoreCase) >= 0;
+                    string sourceName = (item.EngineName ?? item.SourceName ?? "").Trim();
+                    return sourceName.Length > 0 && currentInfo.IndexOf(sourceName, StringComparison.OrdinalIgnoreCase) >= 0;
                 }
 
                 // Slashes are normalized so the file name is split off correctly whichever

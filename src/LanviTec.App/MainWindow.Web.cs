@@ -672,7 +672,7 @@ namespace LanviTec.App
         }
 
         /// <summary>Web girişindeki (ya da verilen hedefteki) sayfanın adresini ve başlığını CALL PAGE ile okur; okunamazsa (null, null).</summary>
-        private async Task<(string Loader, string Title)> GetWebPageInfoAsync(string target = null)
+        private async Task<(string PageUrl, string Title)> GetWebPageInfoAsync(string target = null)
         {
             try
             {
@@ -684,10 +684,10 @@ namespace LanviTec.App
                 if (lines.Length >= 2 && lines[0].StartsWith("201", StringComparison.Ordinal))
                 {
                     string[] fields = lines[1].Split('\t');
-                    string loader = fields[0].Trim();
+                    string pageUrl = fields[0].Trim();
                     string title = fields.Length > 1 ? fields[1].Trim() : null;
                     // Empty fields become null, so callers can fall back with ??.
-                    return (loader.Length > 0 ? loader : null, string.IsNullOrWhiteSpace(title) ? null : title);
+                    return (pageUrl.Length > 0 ? pageUrl : null, string.IsNullOrWhiteSpace(title) ? null : title);
                 }
             }
             catch
@@ -735,11 +735,11 @@ namespace LanviTec.App
             WebYouTubeLiveButton.Content = "Video alınıyor…";
             try
             {
-                (string Loader, string Title) snapshot = await GetWebPageInfoAsync();
-                string loader = snapshot.Loader, pageTitle = snapshot.Title;
+                (string PageUrl, string Title) snapshot = await GetWebPageInfoAsync();
+                string pageUrl = snapshot.PageUrl, pageTitle = snapshot.Title;
                 // The page address falls back from what the engine reports, to the last loaded
                 // URL, to the typed text.
-                string page = loader ?? _webLoadedUrl ?? NormalizeWebUrl(WebUrlTextBox.Text);
+                string page = pageUrl ?? _webLoadedUrl ?? NormalizeWebUrl(WebUrlTextBox.Text);
                 if (page == null)
                 {
                     Views.Common.AppMessageBox.Show("Önce bir sayfa açın ve videoyu başlatın.", "Videoyu Doğrudan Al");

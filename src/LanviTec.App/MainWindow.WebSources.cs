@@ -665,7 +665,7 @@ public partial class MainWindow : Window
             int newLayer;
             lock (YouTubeWarm)
             {
-                newLayer = YouTubeWarm.TryGetValue(key, out int current2) ? current2 : -1;
+                newLayer = YouTubeWarm.TryGetValue(key, out int reopenedLayer) ? reopenedLayer : -1;
             }
 
             // Program is re-pointed only when the source moved to another layer or had none

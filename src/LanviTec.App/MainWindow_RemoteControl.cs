@@ -48,8 +48,8 @@ public partial class MainWindow
         // time are current.
         RecalculatePlaylist();
 
-        int baslik = _currentPlayingItem == null ? -1 : _playlistItems.IndexOf(_currentPlayingItem);
-        int ekleme = baslik + 1; // oynayanın hemen arkasına (oynayan yoksa listenin başına)
+        int oynayanSira = _currentPlayingItem == null ? -1 : _playlistItems.IndexOf(_currentPlayingItem);
+        int ekleme = oynayanSira + 1; // oynayanın hemen arkasına (oynayan yoksa listenin başına)
         // An item with no StartTime counts as DateTime.MaxValue, so the search stops there. For
         // example, with the current item at 0, items 1 and 2 starting before the event and item 3
         // unscheduled, the new list goes in at index 3.
@@ -73,7 +73,7 @@ public partial class MainWindow
 
         // If older items stayed between the playing item and the insertion point, the prepared
         // next item is unchanged and stays valid.
-        if (ekleme == baslik + 1)
+        if (ekleme == oynayanSira + 1)
             InvalidatePreparedNext(); // öğe tam oynayanın arkasına girdi; hazırlanan sonraki öğe artık geçersiz
         RecalculatePlaylist();
         SavePlayoutSessionState();
