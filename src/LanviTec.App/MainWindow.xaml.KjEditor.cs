@@ -286,7 +286,7 @@ public partial class MainWindow
 		{
 			return 100.0;
 		}
-		return Math.Round(ClampDouble((double)alpha, 0.0, 255.0) / 255.0 * 100.0);
+		return Math.Round(ClampDouble(alpha, 0.0, 255.0) / 255.0 * 100.0);
 	}
 
 	/// <summary>
@@ -380,7 +380,7 @@ public partial class MainWindow
 		{
 			return;
 		}
-		((System.Windows.Controls.Primitives.Selector)KjItemsListBox).SelectedItem = selected;
+		KjItemsListBox.SelectedItem = selected;
 		LoadKjItemToEditor(selected);
 		ShowKjEditorPanel("general");
 		await System.Threading.Tasks.Task.CompletedTask;
@@ -533,9 +533,9 @@ public partial class MainWindow
 				await ApplyKjMixerSettingsToChannelAsync(swapItem, 4);
 			}
 			_selectedKjItem = item;
-			((System.Windows.Controls.Primitives.Selector)KjItemsListBox).SelectedItem = item;
+			KjItemsListBox.SelectedItem = item;
 			LoadKjItemToEditor(item);
-			((System.Windows.Data.CollectionView)((System.Windows.Controls.ItemsControl)KjItemsListBox).Items).Refresh();
+			KjItemsListBox.Items.Refresh();
 			await SaveKjItemsAsync();
 		}
 		catch (Exception ex)
@@ -572,7 +572,7 @@ public partial class MainWindow
 		{
 			return;
 		}
-		if (!(((System.Windows.Controls.Primitives.Selector)KjItemsListBox).SelectedItem is KjItem selected))
+		if (!(KjItemsListBox.SelectedItem is KjItem selected))
 		{
 			return;
 		}
