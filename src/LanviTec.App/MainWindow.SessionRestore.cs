@@ -377,9 +377,7 @@ public partial class MainWindow
                     filePath,
                     text =>
                     {
-                        var parsed = JsonSerializer.Deserialize<PlayoutSessionState>(text);
-
-                        return parsed != null;
+                        return JsonSerializer.Deserialize<PlayoutSessionState>(text) != null;
                     }));
 
             var state = string.IsNullOrWhiteSpace(json)

@@ -126,9 +126,7 @@ public partial class MainWindow
         if (seconds < 0)
             seconds = 0;
 
-        const double fps = KjVideoPreviewFps;
-
-        return Math.Max(0, (int)Math.Floor(seconds * fps));
+        return Math.Max(0, (int)Math.Floor(seconds * KjVideoPreviewFps));
     }
 
     private string GetPlaylistItemProgramSource(PlaylistItem? item)
