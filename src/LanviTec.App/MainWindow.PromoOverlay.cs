@@ -254,8 +254,8 @@ namespace LanviTec.App
                     ? CreatePromoHtmlFile(candidate, cacheVideoPath, promoDurationSeconds)
                     : TemplateEngineName(templateId);
 
-                var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, 620);
-                var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, 621);
+                var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, Core.Playout.EngineLayers.PromoMov);
+                var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, Core.Playout.EngineLayers.PromoHtml);
 
                 var hasBaseMov =
                     !string.IsNullOrWhiteSpace(_promoOverlaySettings.BaseMovPath) &&
@@ -408,8 +408,8 @@ namespace LanviTec.App
         /// </summary>
         private async Task StopPromoOverlayAsync()
         {
-            var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, 620);
-            var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, 621);
+            var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, Core.Playout.EngineLayers.PromoMov);
+            var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, Core.Playout.EngineLayers.PromoHtml);
 
             var hasBaseMov =
                 !string.IsNullOrWhiteSpace(_promoOverlaySettings.BaseMovPath) &&

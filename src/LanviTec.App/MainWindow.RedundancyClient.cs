@@ -90,7 +90,7 @@ public partial class MainWindow : Window
 					if (satir == null) break;
 					// Rejects any line longer than 32 MiB (33,554,432 characters) by dropping the
 					// connection.
-					if (satir.Length > 32 * 1024 * 1024) throw new IOException("İleti çok büyük.");
+					if (satir.Length > Redundancy.MaxLineBytes) throw new IOException("İleti çok büyük.");
 					_redLastMessage = DateTime.UtcNow;
 					if (JsonNode.Parse(satir) is not JsonObject mesaj) continue;
 					var t = mesaj["t"]?.GetValue<string>() ?? "";

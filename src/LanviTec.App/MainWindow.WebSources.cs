@@ -665,7 +665,7 @@ public partial class MainWindow : Window
             int newLayer;
             lock (YouTubeWarm)
             {
-                newLayer = YouTubeWarm.TryGetValue(key, out int reopenedLayer) ? reopenedLayer : -1;
+                newLayer = YouTubeWarm.TryGetValue(key, out int reopenedLayer) ? reopenedLayer : UnwarmedLayer;
             }
 
             // Program is re-pointed only when the source moved to another layer or had none

@@ -238,25 +238,25 @@ public partial class MainWindow
             "live_logo",
             "Canlı Logo",
             _appSettings.LiveLogo.LogoPath,
-            80);
+            Core.Playout.EngineLayers.LiveLogo);
 
         AddOrUpdateSystemKjItem(
             "news_ticker",
             "Haber Bandı",
             _appSettings.NewsTicker.ResolveSource(AppPaths.EngineTemplateDirectory),
-            90);
+            Core.Playout.EngineLayers.NewsTicker);
 
         AddOrUpdateSystemKjItem(
             "normal_logo",
             "Normal Logo",
             _appSettings.Logos.NormalLogoPath,
-            580);
+            Core.Playout.EngineLayers.Logo);
 
         AddOrUpdateSystemKjItem(
             "ad_logo",
             "Reklam Logo",
             _appSettings.Logos.ReklamLogoPath,
-            580);
+            Core.Playout.EngineLayers.Logo);
     }
 
     /// <summary>

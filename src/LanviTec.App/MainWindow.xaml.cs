@@ -237,8 +237,8 @@ namespace LanviTec.App
         private DateTime _lastRemoteScheduleSuccess = DateTime.MinValue;
         private string _defaultLayoutXml = "";
         private readonly Dictionary<string, bool> _panelShownState = new();
-        private double _desiredTopRowHeight = 317;
-        private double _desiredTimelineHeight = 170;
+        private double _desiredTopRowHeight = TopRowDefaultHeight;
+        private double _desiredTimelineHeight = TimelineDefaultHeight;
         private readonly DispatcherTimer _systemPanelTimer = new() { Interval = TimeSpan.FromSeconds(5) };
         private string _systemLoadedSignature = "";
         private List<SystemLogLine> _systemLogLines = new();
