@@ -169,11 +169,11 @@ public partial class MainWindow
             frame = 0;
         }
 
-        // The frame number is capped at RedetectLayer so rounding can never show a frame past the
+        // The frame number is capped at 24 so rounding can never show a frame past the
         // last one in the second.
-        if (frame > RedetectLayer)
+        if (frame > 24)
         {
-            frame = RedetectLayer;
+            frame = 24;
         }
 
         return $"{(int)time.TotalHours:00}:{time.Minutes:00}:{time.Seconds:00}:{frame:00}";

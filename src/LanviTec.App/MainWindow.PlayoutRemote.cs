@@ -380,9 +380,9 @@ public partial class MainWindow
                     var list = (node == null ? null : JsonSerializer.Deserialize<List<MediaKjItem>>(node, options))
                                ?? new List<MediaKjItem>();
                     // Keys are normalized the same way as item.FilePath below so paths match
-                    // without regard to case or form; extra graphics beyond WebInputLayer are
+                    // without regard to case or form; extra graphics beyond MaxKjPerMedia are
                     // dropped. A repeated key keeps the last list.
-                    byMedia[MediaKjDefaults.NormalizeKey(path)] = list.Where(k => k != null).Take(WebInputLayer).ToList();
+                    byMedia[MediaKjDefaults.NormalizeKey(path)] = list.Where(k => k != null).Take(MediaKjDefaults.MaxKjPerMedia).ToList();
                 }
             }
         }

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             _ => Color.FromRgb(216, 149, 73)
         });
         SystemAlarmText.ToolTip = "Son uyarılar (tıklayınca hepsi açılır):\n\n"
-            + string.Join("\n", _alarmHistory.AsEnumerable().Reverse().Take(StreamStallSeconds));
+            + string.Join("\n", _alarmHistory.AsEnumerable().Reverse().Take(15));
         OnAlarmShown(level);
     }
 
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
                 int width, height;
                 var preview = EnginePreviewWindow.FromHandle(hwnd);
                 if (preview != null
-                    && preview.TryCaptureFrame(out var pixels, out var frameWidth, out var frameHeight, ProgramMediaAccessCheckIntervalMs)
+                    && preview.TryCaptureFrame(out var pixels, out var frameWidth, out var frameHeight, 1000)
                     && pixels != null)
                 {
                     width = frameWidth;
@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         }
 
         if (AppMessageBox.Show($"'{item.SafeName}' adlı KJ kartını silmek istediğinize emin misiniz?", "KJ Sil",
-                MessageBoxButton.YesNo, (MessageBoxImage)LiveProbeLayer) != MessageBoxResult.Yes)
+                MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
         }

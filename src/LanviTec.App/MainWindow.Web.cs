@@ -207,7 +207,7 @@ namespace LanviTec.App
                 EnginePreviewWindow.ForChannel(5).Interactive = on;
             }
             Controls.Icon.SetGlyph(WebInteractToggle, on ? "\uE785" : "\uE72E");
-            WebInteractToggle.Foreground = on ? new SolidColorBrush(Color.FromRgb(201, 201, 201)) : new SolidColorBrush(Color.FromRgb(240, 160, (byte)LiveProbeLayer));
+            WebInteractToggle.Foreground = on ? new SolidColorBrush(Color.FromRgb(201, 201, 201)) : new SolidColorBrush(Color.FromRgb(240, 160, 48));
             WebInteractToggle.ToolTip = on
                 ? "Fare / klavye etkileşimi AÇIK (kilitlemek için tıklayın: yanlışlıkla tıklama sayfaya gitmez)"
                 : "Etkileşim KİLİTLİ: önizlemeye tıklamak sayfayı etkilemez (açmak için tıklayın)";

@@ -430,7 +430,7 @@ public partial class MainWindow
         var frame = (int)Math.Floor((seconds - Math.Floor(seconds)) * KjVideoPreviewFps);
 
         if (frame < 0) frame = 0;
-        if (frame >= KjVideoPreviewFps) frame = RedetectLayer;
+        if (frame >= KjVideoPreviewFps) frame = 24;
 
         return $"{(int)totalSeconds.TotalHours:00}:{totalSeconds.Minutes:00}:{totalSeconds.Seconds:00}:{frame:00}";
     }
@@ -623,7 +623,7 @@ public partial class MainWindow
             return;
         }
 
-        await Task.Delay(KjUserLayerStart);
+        await Task.Delay(100);
 
         // Önce PAUSE verip SEEK yapıyoruz.
         // Böylece önizleme her zaman timeline'daki seçilen saniyeden başlar.

@@ -172,7 +172,7 @@ public partial class MainWindow
 
         // Waits before SEEK and RESUME, which are sent to the freshly loaded layer right after
         // this pause.
-        await Task.Delay(KjUserLayerStart);
+        await Task.Delay(100);
 
         await _engine.SendAsync($"CALL {channelLayer} SEEK {frame}");
         await _engine.SendAsync($"RESUME {channelLayer}");
