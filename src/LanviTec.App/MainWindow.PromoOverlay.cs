@@ -495,7 +495,7 @@ namespace LanviTec.App
                 "|" +
                 item.DurationSeconds.ToString(CultureInfo.InvariantCulture) +
                 "|" +
-                30.ToString() +
+                "30" +
                 "|" +
                 PromoCacheVideoWidth.ToString() +
                 "x" +
@@ -523,7 +523,7 @@ namespace LanviTec.App
             if (durationSeconds <= 0)
                 durationSeconds = 30;
 
-            var cacheDurationSeconds = Math.Max(5, 30);
+            var cacheDurationSeconds = 30;
             // The clip is cut from the middle of the source. For a 600 s item and a 30 s clip it
             // starts at 285 s; a source shorter than the clip starts at 0.
             var startSeconds = durationSeconds / 2.0 - cacheDurationSeconds / 2.0;

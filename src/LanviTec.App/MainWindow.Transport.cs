@@ -814,7 +814,7 @@ namespace LanviTec.App
                 if (!played)
                 {
                     await PlayFillerAsync(
-                        "Art arda " + 10 + " öğe oynatılamadı");
+                        "Art arda 10 öğe oynatılamadı");
                 }
             }
             else if (!played && automatic)
