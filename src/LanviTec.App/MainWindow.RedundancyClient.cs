@@ -21,7 +21,7 @@ public partial class MainWindow : Window
 	{
 		var key = s.PairingKey;
 		var port = Math.Clamp(s.Port, 1024, 65535);
-		// Connection-failure warnings are shown once per outage. The flag is re-armed at 72 after
+		// Connection-failure warnings are shown once per outage. The flag is re-armed after
 		// a successful pairing.
 		var ilkHata = true;
 		while (!ct.IsCancellationRequested)
@@ -64,8 +64,7 @@ public partial class MainWindow : Window
 					var neden = tamam?["mesaj"]?.GetValue<string>() ?? "ana bilgisayarın kimliği doğrulanamadı";
 					await Dispatcher.InvokeAsync(() => ShowAlarm("Ana / yedek: eşleme reddedildi (" + neden + "). İki bilgisayarda eşleme anahtarı aynı olmalı.", AlarmLevel.Error));
 					tcp.Close();
-					// A rejected pairing waits 15 s before retrying, instead of the usual 3 s at
-					// 115.
+					// A rejected pairing waits 15 s before retrying, instead of the usual 3 s.
 					await Task.Delay(TimeSpan.FromSeconds(15), ct);
 					continue;
 				}

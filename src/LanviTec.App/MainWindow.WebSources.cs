@@ -38,7 +38,7 @@ namespace LanviTec.App;
 
 public partial class MainWindow : Window
 {
-    // BÖLÜM 9: NDI otomatik keşif ve listesi.
+    // NDI otomatik keşif ve listesi.
     private List<NdiSourceItem> ParseNdiListResponse(string response)
     {
         var items = new List<NdiSourceItem>();

@@ -169,7 +169,7 @@ private static double ClampRemote(double v, double min, double max, double fallb
         // allowed or still exists.
         if (previous != null && string.Equals(istenen, previous.Trim(), StringComparison.OrdinalIgnoreCase))
             return previous;
-        // Accepted paths are stored in full form, so a later comparison at 149 matches the same
+        // Accepted paths are stored in full form, so a later comparison matches the same
         // text.
         return IsAllowedRemoteLut(istenen) ? System.IO.Path.GetFullPath(istenen) : previous;
     }
