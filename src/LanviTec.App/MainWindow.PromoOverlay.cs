@@ -254,8 +254,8 @@ namespace LanviTec.App
                     ? CreatePromoHtmlFile(candidate, cacheVideoPath, promoDurationSeconds)
                     : TemplateEngineName(templateId);
 
-                var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, 620);
-                var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, 621);
+                var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, Core.Playout.EngineLayers.PromoMov);
+                var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, Core.Playout.EngineLayers.PromoHtml);
 
                 var hasBaseMov =
                     !string.IsNullOrWhiteSpace(_promoOverlaySettings.BaseMovPath) &&
@@ -408,8 +408,8 @@ namespace LanviTec.App
         /// </summary>
         private async Task StopPromoOverlayAsync()
         {
-            var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, 620);
-            var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, 621);
+            var movLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, Core.Playout.EngineLayers.PromoMov);
+            var htmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, Core.Playout.EngineLayers.PromoHtml);
 
             var hasBaseMov =
                 !string.IsNullOrWhiteSpace(_promoOverlaySettings.BaseMovPath) &&
@@ -495,7 +495,7 @@ namespace LanviTec.App
                 "|" +
                 item.DurationSeconds.ToString(CultureInfo.InvariantCulture) +
                 "|" +
-                30.ToString() +
+                "30" +
                 "|" +
                 PromoCacheVideoWidth.ToString() +
                 "x" +
@@ -523,7 +523,7 @@ namespace LanviTec.App
             if (durationSeconds <= 0)
                 durationSeconds = 30;
 
-            var cacheDurationSeconds = Math.Max(5, 30);
+            var cacheDurationSeconds = 30;
             // The clip is cut from the middle of the source. For a 600 s item and a 30 s clip it
             // starts at 285 s; a source shorter than the clip starts at 0.
             var startSeconds = durationSeconds / 2.0 - cacheDurationSeconds / 2.0;
@@ -614,7 +614,7 @@ namespace LanviTec.App
             {
                 var folder = GetPromoCacheFolder();
                 var days = Math.Max(1, _promoOverlaySettings.CacheDeleteAfterDays);
-                var border = DateTime.Now.AddDays(-days);
+                var cutoff = DateTime.Now.AddDays(-days);
 
                 foreach (var file in Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly))
                 {
@@ -628,7 +628,7 @@ namespace LanviTec.App
                             continue;
                         }
 
-                        if (File.GetLastWriteTime(file) < border)
+                        if (File.GetLastWriteTime(file) < cutoff)
                         {
                             File.Delete(file);
                         }
@@ -885,10 +885,10 @@ namespace LanviTec.App
 
             // A duration of zero or less becomes 8 s, written in invariant culture with an "s"
             // suffix for CSS, e.g. 30 becomes "30s".
-            var durationText = promoDurationSeconds <= 0 ? 8 : promoDurationSeconds;
+            var durationSeconds = promoDurationSeconds <= 0 ? 8 : promoDurationSeconds;
 
             var finalDurationText =
-                durationText.ToString("0.###", CultureInfo.InvariantCulture) +
+                durationSeconds.ToString("0.###", CultureInfo.InvariantCulture) +
                 "s";
 
             // Every value is HTML-encoded before it replaces its placeholder, so titles with

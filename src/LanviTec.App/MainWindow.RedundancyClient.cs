@@ -21,7 +21,7 @@ public partial class MainWindow : Window
 	{
 		var key = s.PairingKey;
 		var port = Math.Clamp(s.Port, 1024, 65535);
-		// Connection-failure warnings are shown once per outage. The flag is re-armed at 72 after
+		// Connection-failure warnings are shown once per outage. The flag is re-armed after
 		// a successful pairing.
 		var ilkHata = true;
 		while (!ct.IsCancellationRequested)
@@ -64,8 +64,7 @@ public partial class MainWindow : Window
 					var neden = tamam?["mesaj"]?.GetValue<string>() ?? "ana bilgisayarın kimliği doğrulanamadı";
 					await Dispatcher.InvokeAsync(() => ShowAlarm("Ana / yedek: eşleme reddedildi (" + neden + "). İki bilgisayarda eşleme anahtarı aynı olmalı.", AlarmLevel.Error));
 					tcp.Close();
-					// A rejected pairing waits 15 s before retrying, instead of the usual 3 s at
-					// 115.
+					// A rejected pairing waits 15 s before retrying, instead of the usual 3 s.
 					await Task.Delay(TimeSpan.FromSeconds(15), ct);
 					continue;
 				}
@@ -90,7 +89,7 @@ public partial class MainWindow : Window
 					if (satir == null) break;
 					// Rejects any line longer than 32 MiB (33,554,432 characters) by dropping the
 					// connection.
-					if (satir.Length > 32 * 1024 * 1024) throw new IOException("İleti çok büyük.");
+					if (satir.Length > Redundancy.MaxLineBytes) throw new IOException("İleti çok büyük.");
 					_redLastMessage = DateTime.UtcNow;
 					if (JsonNode.Parse(satir) is not JsonObject mesaj) continue;
 					var t = mesaj["t"]?.GetValue<string>() ?? "";
@@ -160,13 +159,13 @@ public partial class MainWindow : Window
 			if (idx >= 0 && idx < ogeler.Count && string.Equals(ogeler[idx].FilePath, curr!.FilePath, StringComparison.OrdinalIgnoreCase)
 				&& Math.Abs(ogeler[idx].TrimStartSeconds - curr.TrimStartSeconds) < 0.01)
 			{
-				var odenek = ogeler[idx];
-				curr.MediaKjItems = odenek.MediaKjItems;
-				curr.AudioStream = odenek.AudioStream;
-				curr.AudioMap = odenek.AudioMap;
-				curr.TrimEndSeconds = odenek.TrimEndSeconds;
-				curr.StartMode = odenek.StartMode;
-				curr.FixedStart = odenek.FixedStart;
+				var gelen = ogeler[idx];
+				curr.MediaKjItems = gelen.MediaKjItems;
+				curr.AudioStream = gelen.AudioStream;
+				curr.AudioMap = gelen.AudioMap;
+				curr.TrimEndSeconds = gelen.TrimEndSeconds;
+				curr.StartMode = gelen.StartMode;
+				curr.FixedStart = gelen.FixedStart;
 				ogeler[idx] = curr;
 			}
 			_playlistItems.Clear();

@@ -38,7 +38,7 @@ namespace LanviTec.App;
 
 public partial class MainWindow : Window
 {
-    // BÖLÜM 9: NDI otomatik keşif ve listesi.
+    // NDI otomatik keşif ve listesi.
     private List<NdiSourceItem> ParseNdiListResponse(string response)
     {
         var items = new List<NdiSourceItem>();
@@ -665,7 +665,7 @@ public partial class MainWindow : Window
             int newLayer;
             lock (YouTubeWarm)
             {
-                newLayer = YouTubeWarm.TryGetValue(key, out int current2) ? current2 : -1;
+                newLayer = YouTubeWarm.TryGetValue(key, out int reopenedLayer) ? reopenedLayer : UnwarmedLayer;
             }
 
             // Program is re-pointed only when the source moved to another layer or had none

@@ -126,9 +126,7 @@ public partial class MainWindow
         if (seconds < 0)
             seconds = 0;
 
-        const double fps = KjVideoPreviewFps;
-
-        return Math.Max(0, (int)Math.Floor(seconds * fps));
+        return Math.Max(0, (int)Math.Floor(seconds * KjVideoPreviewFps));
     }
 
     private string GetPlaylistItemProgramSource(PlaylistItem? item)
@@ -174,7 +172,7 @@ public partial class MainWindow
 
         // Waits before SEEK and RESUME, which are sent to the freshly loaded layer right after
         // this pause.
-        await Task.Delay(KjUserLayerStart);
+        await Task.Delay(100);
 
         await _engine.SendAsync($"CALL {channelLayer} SEEK {frame}");
         await _engine.SendAsync($"RESUME {channelLayer}");
@@ -240,25 +238,25 @@ public partial class MainWindow
             "live_logo",
             "Canlı Logo",
             _appSettings.LiveLogo.LogoPath,
-            80);
+            Core.Playout.EngineLayers.LiveLogo);
 
         AddOrUpdateSystemKjItem(
             "news_ticker",
             "Haber Bandı",
             _appSettings.NewsTicker.ResolveSource(AppPaths.EngineTemplateDirectory),
-            90);
+            Core.Playout.EngineLayers.NewsTicker);
 
         AddOrUpdateSystemKjItem(
             "normal_logo",
             "Normal Logo",
             _appSettings.Logos.NormalLogoPath,
-            580);
+            Core.Playout.EngineLayers.Logo);
 
         AddOrUpdateSystemKjItem(
             "ad_logo",
             "Reklam Logo",
             _appSettings.Logos.ReklamLogoPath,
-            580);
+            Core.Playout.EngineLayers.Logo);
     }
 
     /// <summary>
