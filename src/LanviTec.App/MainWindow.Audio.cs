@@ -185,7 +185,7 @@ public partial class MainWindow : Window
     internal async Task<List<string>> ListAudioInputDevicesAsync()
     {
         var ffmpeg = GetFfmpegPath();
-        var output = await RunCaptureAsync(ffmpeg, new[] { "-hide_banner", "-list_devices", "true", "-f", "dshow", "-i", "dummy" }, StreamStallSeconds, stderr: true);
+        var output = await RunCaptureAsync(ffmpeg, new[] { "-hide_banner", "-list_devices", "true", "-f", "dshow", "-i", "dummy" }, 15, stderr: true);
         return AudioRouting.ParseDshowAudioDevices(output);
     }
 

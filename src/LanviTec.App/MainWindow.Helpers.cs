@@ -36,7 +36,7 @@ public partial class MainWindow
     private const int LiveProbeLayer = 48;
     /// <summary>Web girişinin 7. kanaldaki katmanı (7-20).</summary>
     private const int WebInputLayer = 20;
-    /// <summary>YouTube ısıtma havuzunun ilk katmanı; kısa beklemelerde ms olarak da kullanılır.</summary>
+    /// <summary>YouTube ısıtma havuzunun ilk katmanı.</summary>
     private const int YouTubeWarmLayer = 200;
     private const int UnwarmedLayer = -1, StreamStallSeconds = 15, DubLayer = 75, FrostedGlassKjPoolStart = 630;
     private const int PreviewScreenPort = 900, DetachedScreenPort = 901, VirtualCameraPort = 902, OmtOutputPort = 903, LivePreviewConsumer = 904, PlanKayitPortTaban = 1100, MulticorderPort = 1200;

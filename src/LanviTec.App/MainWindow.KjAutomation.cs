@@ -391,9 +391,9 @@ namespace LanviTec.App
                 return "scale=384:216";
 
             // The sigma is a fifth of the blur in px, on the 384x216 downscale. For example, 18 px
-            // gives sigma 3.6, clamped between 0.3 and KjVideoFps. Below 1 px only the downscale
+            // gives sigma 3.6, clamped between 0.3 and 25. Below 1 px only the downscale
             // is applied.
-            double sigma = Math.Clamp(blurPx / 5.0, 0.3, KjVideoFps);
+            double sigma = Math.Clamp(blurPx / 5.0, 0.3, 25.0);
             return "scale=384:216,gblur=sigma=" + sigma.ToString("0.##", CultureInfo.InvariantCulture);
         }
 

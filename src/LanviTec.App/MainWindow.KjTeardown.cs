@@ -136,7 +136,7 @@ public partial class MainWindow : Window
             Gdi.Bitmap bitmap;
             int width, height;
             var preview = EnginePreviewWindow.FromHandle(hwnd);
-            if (preview != null && preview.TryCaptureFrame(out var frame, out var frameWidth, out var frameHeight, ProgramMediaAccessCheckIntervalMs) && frame != null)
+            if (preview != null && preview.TryCaptureFrame(out var frame, out var frameWidth, out var frameHeight, 1000) && frame != null)
             {
                 width = frameWidth;
                 height = frameHeight;
@@ -326,10 +326,9 @@ public partial class MainWindow : Window
             }
         }
 
-        // The wait is the out-transition clamped to 0–10000 ms plus YouTubeWarmLayer. For example,
-        // outMs 12000 gives 10000 + YouTubeWarmLayer, and a negative outMs gives YouTubeWarmLayer
-        // alone.
-        await Task.Delay(Math.Clamp(outMs, 0, 10000) + YouTubeWarmLayer);
+        // The wait is the out-transition clamped to 0–10000 ms plus 200 ms. For example, outMs
+        // 12000 gives 10000 + 200, and a negative outMs gives 200 alone.
+        await Task.Delay(Math.Clamp(outMs, 0, 10000) + 200);
         await Dispatcher.InvokeAsync(async () =>
         {
             // The check runs on the UI thread after the wait. If another session in

@@ -143,12 +143,12 @@ namespace LanviTec.App
 
                 // Waits at most 30 polls for the file to appear and gives up without a thumbnail
                 // if it does not.
-                for (int i = 0; i < 30 && !File.Exists(png); i++) await System.Threading.Tasks.Task.Delay(KjUserLayerStart);
+                for (int i = 0; i < 30 && !File.Exists(png); i++) await System.Threading.Tasks.Task.Delay(100);
                 if (!File.Exists(png)) return;
 
-                await System.Threading.Tasks.Task.Delay(YouTubeWarmLayer);
+                await System.Threading.Tasks.Task.Delay(200);
                 string output = NewThumbnailPath();
-                var ok = await System.Threading.Tasks.Task.Run(() => RunFfmpegFrameAsync(png, output, 0, timeoutSeconds: StreamStallSeconds));
+                var ok = await System.Threading.Tasks.Task.Run(() => RunFfmpegFrameAsync(png, output, 0, timeoutSeconds: 15));
                 if (ok) ApplyThumbnail(item, output);
             }
             catch (Exception ex) { AppLog.Debug("WEB kart resmi alınamadı: " + ex.Message); }
@@ -262,7 +262,7 @@ namespace LanviTec.App
                     await process.WaitForExitAsync();
                 }
 
-                await Task.Delay(ProgramMediaAccessCheckIntervalMs);
+                await Task.Delay(1000);
 
                 if (!IsNdiRuntimeInstalled())
                 {
@@ -371,7 +371,7 @@ namespace LanviTec.App
                 // the older saved playlist is kept rather than replaced by a half-loaded state.
                 if (_allowSessionSave && _sessionLoadedSuccessfully && !_startupFailed)
                 {
-                    UpdateGlobalBusy("Playlist oturumu kaydediliyor...", KjVideoFps);
+                    UpdateGlobalBusy("Playlist oturumu kaydediliyor...", 25);
                     SavePlayoutSessionState();
                     // Saving only updates the pending state; the flush writes it out before the
                     // engine and database are stopped.
@@ -382,7 +382,7 @@ namespace LanviTec.App
                 }
                 else
                 {
-                    UpdateGlobalBusy("Açılış tamamlanmadığı için eski kayıtlar korunuyor...", KjVideoFps);
+                    UpdateGlobalBusy("Açılış tamamlanmadığı için eski kayıtlar korunuyor...", 25);
                 }
 
                 StopWebServer();

@@ -231,7 +231,7 @@ public partial class MainWindow
         while (state.Value.Time + 0.5 > state.Value.Duration - 0.2
                && wait.Elapsed.TotalSeconds < 3)     // 3 sn sonra yine de dener
         {
-            await Task.Delay(KjUserLayerStart);
+            await Task.Delay(100);
             state = await GetLayerFileStateAsync(1, layer);
             if (state == null) return;
         }
