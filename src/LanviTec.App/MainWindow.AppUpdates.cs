@@ -66,6 +66,7 @@ using LanviTec.App.Core.Runtime;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Core.Lisanslama;
 using LanviTec.App.Core.Notifications;
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Helpers;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
@@ -174,12 +175,12 @@ public partial class MainWindow
         {
             // A banner layer of 10 or below, or a missing one, falls back to 610, so a stored 3
             // uses 610.
-            var currentBannerLayer = _autoBannerSettings?.Layer is > 10 and var l ? l : 610;
+            var currentBannerLayer = _autoBannerSettings?.Layer is > EngineLayers.ProgramVideo and var l ? l : EngineLayers.AutoBanner;
             if (currentBannerLayer != oldBannerLayer && _isAutoBannerOverlayPlaying)
                 await StopAutoBannerOverlayAsync(oldBannerLayer);
 
-            int newMovLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, 620);
-            int newHtmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, 621);
+            int newMovLayer = GetSafePromoLayer(_promoOverlaySettings.BaseMovLayer, EngineLayers.PromoMov);
+            int newHtmlLayer = GetSafePromoLayer(_promoOverlaySettings.HtmlLayer, EngineLayers.PromoHtml);
             // While promo was playing both old layers are always stopped, even when the layer
             // numbers are unchanged, because the runtime state is reset right after. HTML is
             // stopped before the movie layer in both branches.
@@ -219,9 +220,9 @@ public partial class MainWindow
             // changed-layer cleanup could not find what is still on screen. The layer rule must
             // match the one in ClearOverlaysOnChangedLayersAsync, for example a stored 5 counts as
             // 610.
-            var oldBannerLayer = _autoBannerSettings?.Layer is > 10 and var bl ? bl : 610;
-            var oldPromoMovLayer = GetSafePromoLayer(_promoOverlaySettings?.BaseMovLayer ?? 620, 620);
-            var oldPromoHtmlLayer = GetSafePromoLayer(_promoOverlaySettings?.HtmlLayer ?? 621, 621);
+            var oldBannerLayer = _autoBannerSettings?.Layer is > EngineLayers.ProgramVideo and var bl ? bl : EngineLayers.AutoBanner;
+            var oldPromoMovLayer = GetSafePromoLayer(_promoOverlaySettings?.BaseMovLayer ?? EngineLayers.PromoMov, EngineLayers.PromoMov);
+            var oldPromoHtmlLayer = GetSafePromoLayer(_promoOverlaySettings?.HtmlLayer ?? EngineLayers.PromoHtml, EngineLayers.PromoHtml);
             var oldLogoLayer = GetLogoLayer();
 
             var w = new GlobalSettingsWindow(_database, _mediaRootFolder)

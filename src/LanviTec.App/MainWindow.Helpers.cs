@@ -616,7 +616,7 @@ public partial class MainWindow
     private async Task<bool> EnsureCleanProgramFeedAsync()
     {
         if (!_engine.IsConnected) return false;
-        if (await LayerTimeAsync(6, 10) != null) return true;
+        if (await LayerTimeAsync(6, EngineLayers.ProgramVideo) != null) return true;
         return IsEngineSuccess(await _engine.SendAsync("PLAY 6-10 route://1-10"));
     }
 

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using LanviTec.App.Core.Kj;
 using LanviTec.App.Core.Logging;
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Helpers;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
@@ -781,10 +782,10 @@ html, body {{
     {
         return item.Type switch
         {
-            "live_logo" => 80,
-            "news_ticker" => 90,
-            "normal_logo" => 580,
-            "ad_logo" => 580,
+            "live_logo" => EngineLayers.LiveLogo,
+            "news_ticker" => EngineLayers.NewsTicker,
+            "normal_logo" => EngineLayers.Logo,
+            "ad_logo" => EngineLayers.Logo,
             _ => item.Layer
         };
     }
@@ -808,7 +809,7 @@ html, body {{
         var userStart = KjUserLayerStart;
         // Layers at 580 and above belong to fixed cards, such as the logos at 580, so user cards
         // must stay at or below 579.
-        var userEnd = 579;
+        var userEnd = EngineLayers.UserKjEnd;
 
         var maxUiUserLayer = usedLayers
             .Where(x => x >= userStart && x <= userEnd)
@@ -874,7 +875,7 @@ html, body {{
         var top = KjUserLayerStart + userItems.Count - 1;
         if (top >= 580)
         {
-            top = 579;
+            top = EngineLayers.UserKjEnd;
         }
 
         var hasActiveUserLayerMismatch = false;

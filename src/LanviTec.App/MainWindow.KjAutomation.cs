@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Controls;
 using LanviTec.App.Core.Engine;
 using LanviTec.App.Core.Logging;
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Helpers;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
@@ -41,7 +42,7 @@ namespace LanviTec.App
 
             // Layers 10 and below are refused and replaced by 610, so the banner never replaces
             // the program on layer 10 or below.
-            int overlayLayer = _autoBannerSettings.Layer <= 10 ? 610 : _autoBannerSettings.Layer;
+            int overlayLayer = _autoBannerSettings.Layer <= EngineLayers.ProgramVideo ? EngineLayers.AutoBanner : _autoBannerSettings.Layer;
             string playTarget = $"1-{overlayLayer}";
             string safePath = Amcp.Quote(filePath.Replace("\\", "/"));
 
@@ -98,9 +99,9 @@ namespace LanviTec.App
 
         private async Task StopAutoBannerOverlayAsync()
         {
-            int overlayLayer = 610;
+            int overlayLayer = EngineLayers.AutoBanner;
 
-            if (_autoBannerSettings != null && _autoBannerSettings.Layer > 10)
+            if (_autoBannerSettings != null && _autoBannerSettings.Layer > EngineLayers.ProgramVideo)
                 overlayLayer = _autoBannerSettings.Layer;
 
             await StopAutoBannerOverlayAsync(overlayLayer);
@@ -111,8 +112,8 @@ namespace LanviTec.App
             if (!_engine.IsConnected)
                 return;
 
-            if (layer <= 10)
-                layer = 610;
+            if (layer <= EngineLayers.ProgramVideo)
+                layer = EngineLayers.AutoBanner;
 
             try
             {
@@ -544,7 +545,7 @@ namespace LanviTec.App
 
                 // Layer 10 is read as the program layer. When the engine gives no time, the
                 // locally tracked elapsed time is used instead.
-                double? engineSeconds = await GetEngineLayerSecondsAsync(s.Channel, 10);
+                double? engineSeconds = await GetEngineLayerSecondsAsync(s.Channel, EngineLayers.ProgramVideo);
                 double programSeconds = engineSeconds ?? GetCurrentElapsed().TotalSeconds;
                 double halfQueryMs = clock.Elapsed.TotalMilliseconds / 2.0;
                 clock.Restart();
@@ -643,7 +644,7 @@ namespace LanviTec.App
 
         private async Task LogFrostedGlassOffsetAsync(FrostedGlassSession s)
         {
-            double? programSeconds = await GetEngineLayerSecondsAsync(s.Channel, 10);
+            double? programSeconds = await GetEngineLayerSecondsAsync(s.Channel, EngineLayers.ProgramVideo);
             double? blurSeconds = await GetEngineLayerSecondsAsync(s.Channel, s.KeyLayer + 1);
 
             if (programSeconds.HasValue && blurSeconds.HasValue)
@@ -694,7 +695,7 @@ namespace LanviTec.App
 
             // The key layer must be above 10 (the program layer). Its blur layer, key + 1, must
             // sit strictly below the template layer, or the mask would not lie under the template.
-            if (!resolvedKeyLayer.HasValue || resolvedKeyLayer.Value <= 10 || resolvedKeyLayer.Value + 1 >= templateLayer)
+            if (!resolvedKeyLayer.HasValue || resolvedKeyLayer.Value <= EngineLayers.ProgramVideo || resolvedKeyLayer.Value + 1 >= templateLayer)
                 return false;
 
             var s = new FrostedGlassSession

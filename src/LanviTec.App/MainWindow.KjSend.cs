@@ -1,5 +1,6 @@
 using LanviTec.App.Core.Engine;
 using LanviTec.App.Core.Media;
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
 using LanviTec.App.Views.Common;
@@ -246,7 +247,7 @@ namespace LanviTec.App
 
                 // Layer 580 on program is tracked as the on-air logo. If no optimised route was
                 // available yet, a background swap to one is started without awaiting it.
-                if (targetChannel == 1 && item.Layer == 580)
+                if (targetChannel == 1 && item.Layer == EngineLayers.Logo)
                 {
                     _logoOnAirSource = item.Source;
                     _logoOnAirOptimized = extraResult.Length > 0;

@@ -564,7 +564,7 @@ namespace LanviTec.App
                 _streamLastProgress = now;
                 localOk = true;
             }
-            else if ((now - _streamLastProgress).TotalSeconds > 15)
+            else if ((now - _streamLastProgress).TotalSeconds > StreamStallSeconds)
             {
                 problem = $"Stream çıkışı {StreamStallSeconds} sn'dir görüntü göndermiyor";
             }

@@ -19,6 +19,7 @@ using Dapper;
 using LanviTec.App.Core.Engine;
 using LanviTec.App.Core.Logging;
 using LanviTec.App.Core.Media;
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Helpers;
 using LanviTec.App.Models;
 
@@ -94,14 +95,14 @@ public partial class MainWindow
         var layer = _appSettings?.Logos?.Layer ?? 0;
         // The logo layer is always forced to 580, whatever the setting says. A positive setting is
         // warned about only once per run; zero or an unset value is replaced silently.
-        if (layer != 580)
+        if (layer != EngineLayers.Logo)
         {
             if (layer > 0 && !_logoLayerWarningLogged)
             {
                 _logoLayerWarningLogged = true;
-                AppLog.Warn($"Logo katmanı ayarı {layer}; KJ logo kartlarıyla çift logo olmaması için {580} kullanılıyor.");
+                AppLog.Warn($"Logo katmanı ayarı {layer}; KJ logo kartlarıyla çift logo olmaması için {EngineLayers.Logo} kullanılıyor.");
             }
-            layer = 580;
+            layer = EngineLayers.Logo;
         }
         return layer;
     }

@@ -70,7 +70,7 @@ namespace LanviTec.App
 
             // Checks are throttled to at most one per second. This keeps a fast playback timer
             // from flooding storage with existence probes.
-            if ((DateTime.Now - _lastProgramMediaAccessCheckTime).TotalMilliseconds < 1000)
+            if ((DateTime.Now - _lastProgramMediaAccessCheckTime).TotalMilliseconds < ProgramMediaAccessCheckIntervalMs)
             {
                 return false;
             }

@@ -1,5 +1,6 @@
 using LanviTec.App.Core.Engine;
 using LanviTec.App.Core.Media;
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
 using LanviTec.App.Views;
@@ -588,7 +589,7 @@ private async void KjVideoPauseResumeButton_Click(object sender, RoutedEventArgs
         }
 
         // Layer 10 is moved to KjUserLayerStart before the channel-layer string is built.
-        if (item.Layer == 10)
+        if (item.Layer == EngineLayers.ProgramVideo)
         {
             item.Layer = KjUserLayerStart;
         }
@@ -794,7 +795,7 @@ private async void KjVideoPauseResumeButton_Click(object sender, RoutedEventArgs
 
         // Layers 80, 90 and 580 are never tracked, so they are never stopped or cleared by the
         // user-layer cleanup.
-        if (item.Layer == 80 || item.Layer == 90 || item.Layer == 580)
+        if (item.Layer == EngineLayers.LiveLogo || item.Layer == EngineLayers.NewsTicker || item.Layer == EngineLayers.Logo)
         {
             return;
         }
@@ -1051,7 +1052,7 @@ private async Task ClearActiveUserMediaKjProgramLayersAsync()
     foreach (int layer in layers)
     {
         // 80, 90 ve 580 sabit layer'lardır; bunlara STOP gönderilmez, yalnızca takipten çıkarılır.
-                    if (layer == 80 || layer == 90 || layer == 580)
+                    if (layer == EngineLayers.LiveLogo || layer == EngineLayers.NewsTicker || layer == EngineLayers.Logo)
         {
             _activeMediaKjProgramLayers.Remove(layer);
             _activeMediaKjTemplateLayers.Remove(layer);
