@@ -243,7 +243,7 @@ public partial class MainWindow
             await _engine.SendAsync("MIXER 1-10 SATURATION " + FormatEngineColorValue((int)item.VideoSaturation));
             // Blue is applied through the LEVELS command, while red, green and saturation go
             // through separate MIXER commands. All of them target layer 1-10.
-            await _engine.SendAsync($"MIXER {"1-10"} LEVELS 0 1 {FormatEngineColorValue((int)item.VideoBlue)} 0 1");
+            await _engine.SendAsync($"MIXER 1-10 LEVELS 0 1 {FormatEngineColorValue((int)item.VideoBlue)} 0 1");
             await SendColorGradeCommandsAsync("1-10", ColorExtras.From(item));
         }
         catch (Exception ex)
@@ -382,7 +382,7 @@ public partial class MainWindow
             _openMediaSettingsAddMode = addToPlaylistMode;
 
             // Web girdisi: önizleme hedefi web katmanıdır ve önizleme ekranına bağlanır.
-            string webTarget = $"{7}-{WebInputLayer}";
+            string webTarget = $"7-{WebInputLayer}";
             var webEditCopy = false;
             if (webItem)
             {
@@ -390,14 +390,14 @@ public partial class MainWindow
                 {
                     await EnsureWebItemWarmAsync(item, false);
 
-                    webTarget = $"{8}-{WebLayerFor(item)}";
+                    webTarget = $"8-{WebLayerFor(item)}";
                     // Öğe o an yayındaysa düzenleme ayrı bir kopya katmanında yapılır.
                     if (ReferenceEquals(item, _currentPlayingItem))
                     {
                         var editCopyLayer = await OpenWebEditCopyAsync(item);
                         if (editCopyLayer != null)
                         {
-                            webTarget = $"{8}-{editCopyLayer.Value}";
+                            webTarget = $"8-{editCopyLayer.Value}";
                             webEditCopy = true;
                         }
                     }
