@@ -657,10 +657,7 @@ namespace LanviTec.App
 
                     AppLog.Info("Stream yeniden başladı ve doğrulandı (" + verifiedBy + ").");
 
-                    const string kind = "TOPARLANDI";
-                    const string what = "Stream";
-                    string reason = "Yeniden başlatıldı, " + verifiedBy;
-                    LogAsRun(kind, what, null, null, null, reason);
+                    LogAsRun("TOPARLANDI", "Stream", null, null, null, "Yeniden başlatıldı, " + verifiedBy);
 
                     ShowAlarm(
                         "Canlı yayın (stream) yeniden başladı ve doğrulandı (" + verifiedBy + ").",
@@ -688,9 +685,7 @@ namespace LanviTec.App
             // alarms but add no log rows until a verified recovery resets the count.
             if (_streamRestartAttempt == 1)
             {
-                const string kind = "ARIZA";
-                const string what = "Stream";
-                LogAsRun(kind, what, null, null, null, reason);
+                LogAsRun("ARIZA", "Stream", null, null, null, reason);
             }
 
             SetStreamFault(true);
