@@ -104,7 +104,7 @@ namespace LanviTec.App
             item.ThumbnailPath = path;
             try
             {
-                ((ICollectionView)PlaylistDataGrid.Items).Refresh();
+                PlaylistDataGrid.Items.Refresh();
                 SavePlayoutSessionState();
             }
             catch { }
