@@ -591,10 +591,10 @@ public partial class MainWindow
         // when its message changes, for example from "ready" to "downloaded"; a repeat with the
         // same text is shown only once per run.
         var key = (version ?? "") + "|" + message.Length;
-        if (string.Equals(_lastNotifiedUpdateVersion, key, StringComparison.Ordinal))
+        if (string.Equals(_lastUpdateNotificationKey, key, StringComparison.Ordinal))
             return;
 
-        _lastNotifiedUpdateVersion = key;
+        _lastUpdateNotificationKey = key;
 
         ShowAlarm(message, AlarmLevel.Info);
         AppToast.Show(message, "Güncelleme", ToastKind.Info);

@@ -55,7 +55,7 @@ public partial class MainWindow
     private int _unreadAlarmCount;
     private bool _watchAlarmShown;
     private string? _lastSnapshot;
-    private string? _lastNotifiedUpdateVersion;
+    private string? _lastUpdateNotificationKey;
     private bool _updateCheckBusy;
 
     // Çıkışlar.
