@@ -389,10 +389,10 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("Kayıtlı düzende bazı paneller eksik.");
         }
         // İçeriği olmayan ya da kaldırılmış kimliğe sahip paneller düzenden çıkarılır.
-        var retiredInEmptyShell = AllPanels()
+        var emptyOrRetiredPanels = AllPanels()
             .Where(a => a.Content == null || RetiredPanelIds.Contains(a.ContentId))
             .ToList();
-        foreach (var panel in retiredInEmptyShell)
+        foreach (var panel in emptyOrRetiredPanels)
         {
             panel.Parent?.RemoveChild(panel);
             Core.Logging.AppLog.Info("Düzenden içeriksiz panel çıkarıldı: " + panel.ContentId);

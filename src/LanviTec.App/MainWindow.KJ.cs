@@ -811,7 +811,7 @@ html, body {{
         // must stay at or below 579.
         var userEnd = EngineLayers.UserKjEnd;
 
-        var maxUiUserLayer = usedLayers
+        var highestUserLayer = usedLayers
             .Where(x => x >= userStart && x <= userEnd)
             .DefaultIfEmpty(userStart - 1)
             .Max();
@@ -819,7 +819,7 @@ html, body {{
         // New cards prefer the slot just above the highest user layer. Example: if the start is
         // 100 and layers 100 to 103 are used, the next is 104. Gaps below that are only filled
         // once the top reaches 579.
-        var next = maxUiUserLayer + 1;
+        var next = highestUserLayer + 1;
 
         if (next <= userEnd && !usedLayers.Contains(next))
         {

@@ -26,16 +26,16 @@ namespace LanviTec.App
             try
             {
                 string reply = await _engine.SendAsync($"INFO {channel}-{layer}");
-                int li = reply.IndexOf($"<layer_{layer}>", StringComparison.Ordinal);
-                if (li < 0) return null;
-                string rest = reply.Substring(li);
-                int le = rest.IndexOf($"</layer_{layer}>", StringComparison.Ordinal);
+                int layerStart = reply.IndexOf($"<layer_{layer}>", StringComparison.Ordinal);
+                if (layerStart < 0) return null;
+                string rest = reply.Substring(layerStart);
+                int layerEnd = rest.IndexOf($"</layer_{layer}>", StringComparison.Ordinal);
                 // The layer block is cut at its closing tag so the foreground search cannot run
-                // into the next layer's XML; le of 0 or less keeps the rest as is.
-                if (le > 0) rest = rest.Substring(0, le);
-                int fi = rest.IndexOf("<foreground>", StringComparison.Ordinal);
-                if (fi < 0) return null;                 // foreground yoksa layer boş kabul edilir
-                string fg = rest.Substring(fi);
+                // into the next layer's XML; layerEnd of 0 or less keeps the rest as is.
+                if (layerEnd > 0) rest = rest.Substring(0, layerEnd);
+                int foregroundStart = rest.IndexOf("<foreground>", StringComparison.Ordinal);
+                if (foregroundStart < 0) return null;                 // foreground yoksa layer boş kabul edilir
+                string fg = rest.Substring(foregroundStart);
                 if (fg.Contains("<producer>empty</producer>", StringComparison.Ordinal)) return null;  // layer tamamen boş
                 var m = Regex.Match(fg, @"<time>([\d.]+)</time>");
                 // A foreground without a readable time yields 0 rather than null, so callers can
@@ -191,7 +191,7 @@ namespace LanviTec.App
 
                 List<string> stale;
                 lock (YouTubeWarm) stale = YouTubeWarm.Keys.Where(k => !needed.Contains(k)).ToList();
-                foreach (string stale1 in stale) await StopYouTubeWarmAsync(stale1);
+                foreach (string staleKey in stale) await StopYouTubeWarmAsync(staleKey);
 
                 // Yayında, sırada ya da düzenlenmekte olmayan web katmanlarını duraklat ve gizle.
                 List<KeyValuePair<string, int>> idle;
