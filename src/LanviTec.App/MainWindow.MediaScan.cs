@@ -474,7 +474,7 @@ namespace LanviTec.App
                 // A root goes into this list only after its file listing was fully returned.
                 // Deletion candidates are limited to these roots, so a record is never removed
                 // because its drive was unreachable.
-                var fullyScannedRoots = new List<string>();   // ISL-065: sadece tamamlanabilen kökler silinebilir
+                var fullyScannedRoots = new List<string>();   // sadece tamamlanabilen kökler silinebilir
 
                 foreach (var root in roots)
                 {
@@ -512,7 +512,7 @@ namespace LanviTec.App
                     .Select(x => x.Value)
                     .ToList();
 
-                // ISL-065: Silme yalnızca tamamen taranabilen kökler için düşünülür.
+                // Silme yalnızca tamamen taranabilen kökler için düşünülür.
                 // Karar katmanı: Core/Media/MediaLibraryDiff.
                 var deletedDbFiles = LanviTec.App.Core.Media.MediaLibraryDiff.FindDeleted(
                     databaseFilesUnderRoots,
@@ -526,7 +526,7 @@ namespace LanviTec.App
                 // skipped roots cannot lower the mass-deletion ratio.
                 var databaseInScope = databaseFilesUnderRoots
                     .Count(h => fullyScannedRoots.Any(r => IsPathInsideRoot(h.FilePath!, r)));
-                // ISL-065: Toplu silme kullanıcı onayı olmadan yapılmaz;
+                // Toplu silme kullanıcı onayı olmadan yapılmaz;
                 // otomatik taramada silme iptal edilir.
                 if (deletedDbFiles.Count > 20 && deletedDbFiles.Count * 2 > databaseInScope && silent)
                 {
