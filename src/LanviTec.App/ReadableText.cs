@@ -4,7 +4,7 @@ using System.Windows.Media;
 namespace LanviTec.App;
 
 /// <summary>
-/// Readability math (F-33). All WCAG contrast reasoning lives here so the
+/// Readability math. All WCAG contrast reasoning lives here so the
 /// converters stay glue. Pure functions only — no WPF application state.
 /// </summary>
 public static class ReadableText
