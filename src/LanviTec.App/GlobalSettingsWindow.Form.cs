@@ -518,8 +518,8 @@ public partial class GlobalSettingsWindow
     /// </summary>
     private void LoadNewsTickerTemplates(string? selectedId)
     {
-        var options = new List<(string Id, string Name)>();
-        var templateCategories = new List<(string Id, string Name)>();
+        var bandTemplates = new List<(string Id, string Name)>();
+        var otherTemplates = new List<(string Id, string Name)>();
         var defaultName = "selvabex Haber Bandı";
         var dir = Path.Combine(AppPaths.DataRoot, "kj-studio", "sablonlar");
 
@@ -544,8 +544,8 @@ public partial class GlobalSettingsWindow
                         }
 
                         var target = templateCategory.Equals("Bant", StringComparison.OrdinalIgnoreCase)
-                            ? options
-                            : templateCategories;
+                            ? bandTemplates
+                            : otherTemplates;
                         // A non-blank template category is appended to the display name so that
                         // entries from different categories can be told apart.
                         target.Add((id, string.IsNullOrWhiteSpace(templateCategory)
@@ -568,8 +568,8 @@ public partial class GlobalSettingsWindow
         {
             new PromoTemplateOption { Id = "ikrahaberbandi", Name = defaultName + " (varsayılan)" }
         };
-        sorted.AddRange(options.OrderBy(x => x.Name, cmp).Select(x => new PromoTemplateOption { Id = x.Id, Name = x.Name }));
-        sorted.AddRange(templateCategories.OrderBy(x => x.Name, cmp).Select(x => new PromoTemplateOption { Id = x.Id, Name = x.Name }));
+        sorted.AddRange(bandTemplates.OrderBy(x => x.Name, cmp).Select(x => new PromoTemplateOption { Id = x.Id, Name = x.Name }));
+        sorted.AddRange(otherTemplates.OrderBy(x => x.Name, cmp).Select(x => new PromoTemplateOption { Id = x.Id, Name = x.Name }));
 
         var want = string.IsNullOrWhiteSpace(selectedId) ? "ikrahaberbandi" : selectedId.Trim();
         if (!sorted.Any(x => x.Id == want))

@@ -36,7 +36,7 @@ public static class WindowTheme
         var resizable = window.ResizeMode is ResizeMode.CanResize or ResizeMode.CanResizeWithGrip;
         // Minimize is tied to any ResizeMode except NoResize, while maximize needs a resizable
         // mode, so CanMinimize windows get a minimize button only.
-        var canMaximize = window.ResizeMode != ResizeMode.NoResize;
+        var canMinimize = window.ResizeMode != ResizeMode.NoResize;
 
         // Content must be detached before it is re-parented into the DockPanel, because an element
         // can have only one logical parent.
@@ -69,7 +69,7 @@ public static class WindowTheme
         Grid.SetColumn(buttons, 1);
         titleLayout.Children.Add(buttons);
 
-        if (canMaximize)
+        if (canMinimize)
         {
             var minimize = new Button { Content = "\uE921" };
             minimize.SetResourceReference(FrameworkElement.StyleProperty, "TitleBarButtonStyle");
