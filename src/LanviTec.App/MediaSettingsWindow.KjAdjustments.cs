@@ -107,7 +107,7 @@ namespace LanviTec.App
                 _selectedMediaKjItem.Source = _selectedMediaKjItem.TextLine1;
                 if (MediaKjTextFontSizeSlider.IsKeyboardFocusWithin || MediaKjTextFontSizeSlider.IsMouseCaptureWithin || MediaKjTextFontSizeSlider.IsMouseOver)
                 {
-                    _selectedMediaKjItem.TextFontSize = ClampDouble(MediaKjTextFontSizeSlider.Value, TimelineHandleWidth, 180.0);
+                    _selectedMediaKjItem.TextFontSize = ClampDouble(MediaKjTextFontSizeSlider.Value, 12.0, 180.0);
                     MediaKjTextFontSizeTextBox.Text = _selectedMediaKjItem.TextFontSize.ToString("0", CultureInfo.InvariantCulture);
                 }
                 else if (double.TryParse(
@@ -116,12 +116,12 @@ namespace LanviTec.App
                     CultureInfo.InvariantCulture,
                     out var textFontSize))
                 {
-                    _selectedMediaKjItem.TextFontSize = ClampDouble(textFontSize, TimelineHandleWidth, 180.0);
+                    _selectedMediaKjItem.TextFontSize = ClampDouble(textFontSize, 12.0, 180.0);
                     MediaKjTextFontSizeSlider.Value = _selectedMediaKjItem.TextFontSize;
                 }
                 else
                 {
-                    _selectedMediaKjItem.TextFontSize = ClampDouble(MediaKjTextFontSizeSlider.Value, TimelineHandleWidth, 180.0);
+                    _selectedMediaKjItem.TextFontSize = ClampDouble(MediaKjTextFontSizeSlider.Value, 12.0, 180.0);
                     MediaKjTextFontSizeTextBox.Text = _selectedMediaKjItem.TextFontSize.ToString("0", CultureInfo.InvariantCulture);
                 }
                 _selectedMediaKjItem.TextFontFamily = GetComboBoxText(MediaKjTextFontFamilyComboBox, "Arial");
