@@ -542,7 +542,7 @@ public partial class MediaSettingsWindow : Window
                 int.TryParse(parts[3], out f);
             }
 
-            seconds = h * 3600 + m * 60 + s + f / (double)PreviewFps;
+            seconds = h * 3600 + m * 60 + s + f / PreviewFps;
             return true;
         }
 
