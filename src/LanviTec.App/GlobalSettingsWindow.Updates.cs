@@ -208,8 +208,7 @@ public partial class GlobalSettingsWindow : Window
     {
         try
         {
-            var channel = GetSelectedUpdateChannel();
-            _updateService = new Services.UpdateService(channel);
+            _updateService = new Services.UpdateService(GetSelectedUpdateChannel());
             if (_updateService.HasPendingUpdate)
             {
                 var ver = _updateService.PendingUpdateVersion ?? "-";
@@ -284,8 +283,7 @@ public partial class GlobalSettingsWindow : Window
     private async void CheckUpdatesNowButton_Click(object sender, RoutedEventArgs e)
     {
         _settings.Updates ??= new UpdateSettings();
-        var channel = GetSelectedUpdateChannel();
-        _updateService = new Services.UpdateService(channel);
+        _updateService = new Services.UpdateService(GetSelectedUpdateChannel());
         // Cleared first so a failed check does not leave the previous result for the download
         // step.
         _lastUpdateCheckResult = null;

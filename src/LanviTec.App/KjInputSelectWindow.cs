@@ -389,9 +389,7 @@ namespace LanviTec.App
             {
                 var window = new ColorPickerWindow(ColorHexTextBox.Text);
                 window.Owner = this;
-                bool? result = window.ShowDialog();
-
-                if (result == true)
+                if (window.ShowDialog() == true)
                 {
                     string selected = NormalizeEngineColorCode(window.SelectedHex);
 

@@ -670,8 +670,7 @@ public partial class MediaSettingsWindow : Window
     {
         _isDraggingTimeline = false;
 
-        double seconds = FrameToSeconds(TimelineSlider.Value);
-        await SeekPreviewAsync(seconds);
+        await SeekPreviewAsync(FrameToSeconds(TimelineSlider.Value));
     }
 
     private async Task SeekPreviewAsync(double seconds)
@@ -1022,8 +1021,7 @@ public partial class MediaSettingsWindow : Window
     // ============================================================
     private async void MediaKjCardsListBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        var selected = MediaKjCardsListBox.SelectedItem;
-        if (selected is not MediaKjItem item)
+        if (MediaKjCardsListBox.SelectedItem is not MediaKjItem item)
             return;
 
         _selectedMediaKjItem = item;

@@ -21,8 +21,7 @@ namespace LanviTec.App
             if (item == null)
                 return "";
 
-            double seconds = GetPlayableSeconds(item);
-            return FormatSeconds(seconds);
+            return FormatSeconds(GetPlayableSeconds(item));
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -19,13 +19,11 @@ namespace LanviTec.App
 
             if (value is double)
             {
-                var d = (double)value;
-                seconds = d;
+                seconds = (double)value;
             }
             else if (value is int)
             {
-                var i = (int)value;
-                seconds = i;
+                seconds = (int)value;
             }
             else if (value != null)
             {

@@ -72,11 +72,8 @@ public partial class GlobalSettingsWindow : Window
                 return;
             }
 
-            var categoryName =
-                clickedCategory.Name?.Trim() ?? "";
-
             var realCategoryName =
-                categoryName;
+                clickedCategory.Name?.Trim() ?? "";
 
             // A saved category is matched in the database by its stored name, so an unsaved rename
             // in the grid does not change which videos get cleared.

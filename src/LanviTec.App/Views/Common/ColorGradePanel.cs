@@ -96,8 +96,7 @@ public sealed class ColorGradePanel : SliderPanel
 
     private void UpdateChromaEnabled()
     {
-        var on = _chromaCheck.IsChecked == true;
-        _chromaBody.IsEnabled = on;
+        _chromaBody.IsEnabled = _chromaCheck.IsChecked == true;
     }
 
     // ---- LUT -------------------------------------------------------------------
