@@ -165,9 +165,9 @@ public partial class GlobalSettingsWindow : Window
 
         _settings.UiCustomization ??= new UiCustomizationSettings();
         _settings.UiCustomization.ShowMilliseconds = UiShowMillisecondsCheckBox.IsChecked == true;
-        _settings.UiCustomization.MainFontScale = ClampDouble(UiMainFontScaleSlider.Value, 0.9, 1.2);
-        _settings.UiCustomization.MediaCardScale = ClampDouble(UiMediaCardScaleSlider.Value, 0.8, 1.4);
-        _settings.UiCustomization.PlaylistRowHeight = ClampDouble(UiPlaylistRowHeightSlider.Value, 40, 80);
+        _settings.UiCustomization.MainFontScale = ClampDouble(UiMainFontScaleSlider.Value, UiLimits.FontMin, UiLimits.FontMax);
+        _settings.UiCustomization.MediaCardScale = ClampDouble(UiMediaCardScaleSlider.Value, UiLimits.CardMin, UiLimits.CardMax);
+        _settings.UiCustomization.PlaylistRowHeight = ClampDouble(UiPlaylistRowHeightSlider.Value, UiLimits.RowMin, UiLimits.RowMax);
         _settings.UiCustomization.CompactMode = UiCompactModeCheckBox.IsChecked == true;
         _settings.UiCustomization.MonitorAudioDelayMs = Math.Clamp(ToInt(UiMonitorAudioDelayTextBox.Text, 0), 0, 500);
         // The clamped value is written back into the text box so the operator sees what was
