@@ -427,11 +427,11 @@ namespace LanviTec.App
                     {
                         ["Logo katmanı"] = _settings.Logos.Layer,
                         ["Bant reklam katmanı"] = _settings.AutoBannerOverlay?.Layer
-                                                    ?? 610,
+                                                    ?? EngineLayers.AutoBanner,
                         ["Promo MOV katmanı"] = _settings.PromoOverlay?.BaseMovLayer
-                                                    ?? 620,
+                                                    ?? EngineLayers.PromoMov,
                         ["Promo HTML katmanı"] = _settings.PromoOverlay?.HtmlLayer
-                                                    ?? 621
+                                                    ?? EngineLayers.PromoHtml
                     });
 
                 if (layerIssues.Count > 0)

@@ -10,6 +10,7 @@ using LanviTec.App.Core.Devices;
 using LanviTec.App.Core.Dil;
 using LanviTec.App.Core.Lisanslama;
 using LanviTec.App.Core.Logging;
+using LanviTec.App.Core.Playout;
 using LanviTec.App.Helpers;
 using LanviTec.App.Models;
 using LanviTec.App.Services;
@@ -211,7 +212,7 @@ public partial class GlobalSettingsWindow
         b.FirstDelaySeconds = ToInt(AutoBannerFirstDelayTextBox.Text, 90);
         b.IntervalSeconds = ToInt(AutoBannerIntervalTextBox.Text, 420);
         b.MinRemainingSeconds = ToInt(AutoBannerMinRemainingTextBox.Text, 60);
-        b.Layer = ToInt(AutoBannerLayerTextBox.Text, 610);
+        b.Layer = ToInt(AutoBannerLayerTextBox.Text, EngineLayers.AutoBanner);
         b.RandomPlay = AutoBannerRandomPlayCheckBox.IsChecked == true;
         b.PreventSameAdBackToBack = AutoBannerPreventSameCheckBox.IsChecked == true;
         b.EnabledCategories = _autoBannerCategoryItems.Where(x => x.IsEnabled).Select(x => x.Name).ToList();
@@ -259,8 +260,8 @@ public partial class GlobalSettingsWindow
         p.Enabled = PromoEnabledCheckBox.IsChecked == true;
         p.BaseMovPath = PromoBaseMovPathTextBox.Text.Trim();
         p.KjTemplateId = PromoTemplateComboBox.SelectedValue as string ?? PromoOverlaySettings.DefaultKjTemplateId;
-        p.BaseMovLayer = ToInt(PromoBaseMovLayerTextBox.Text, 620);
-        p.HtmlLayer = ToInt(PromoHtmlLayerTextBox.Text, 621);
+        p.BaseMovLayer = ToInt(PromoBaseMovLayerTextBox.Text, EngineLayers.PromoMov);
+        p.HtmlLayer = ToInt(PromoHtmlLayerTextBox.Text, EngineLayers.PromoHtml);
         p.RepeatPromoAfterStartSeconds = ToInt(PromoRepeatAfterStartTextBox.Text, 30);
         p.RepeatPromoBeforeEndSeconds = ToInt(PromoRepeatBeforeEndTextBox.Text, 30);
         p.UpNextBeforeEndSeconds = ToInt(PromoUpNextBeforeEndTextBox.Text, 20);

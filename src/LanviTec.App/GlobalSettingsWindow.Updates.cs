@@ -160,7 +160,7 @@ public partial class GlobalSettingsWindow : Window
         _settings.NewsTicker.KjTemplateId = selKj != null && selKj != "ikrahaberbandi" ? selKj : null;
         _settings.Logos.NormalLogoPath = NormalLogoPathTextBox.Text;
         _settings.Logos.ReklamLogoPath = ReklamLogoPathTextBox.Text;
-        _settings.Logos.Layer = ToInt(LogoLayerTextBox.Text, 580);
+        _settings.Logos.Layer = ToInt(LogoLayerTextBox.Text, Core.Playout.EngineLayers.Logo);
         _settings.Logos.FadeFrames = Math.Clamp(ToInt(LogoFadeFramesTextBox.Text, 10), 0, 250);
 
         _settings.UiCustomization ??= new UiCustomizationSettings();
