@@ -16,6 +16,7 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using LanviTec.App.Core.Media;
+using LanviTec.App.Core.Playout;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -845,15 +846,15 @@ html, body {{
 
         // Custom cards take the highest free layer from 579 down to 100; if all are taken, 579 is
         // reused and shares a layer with an existing card.
-        for (int layer = 579;
-             layer >= 100;
+        for (int layer = EngineLayers.UserKjEnd;
+             layer >= EngineLayers.UserKjStart;
              layer--)
         {
             if (!usedLayers.Contains(layer))
                 return layer;
         }
 
-        return 579;
+        return EngineLayers.UserKjEnd;
     }
 
     private async void SendToAirButton_Click(object sender, RoutedEventArgs e)

@@ -26,7 +26,7 @@ namespace LanviTec.App
         /// <summary>
         /// This is the layer used for the action-safe guide drawn over the overlay preview.
         /// </summary>
-        private const int MediaKjPreviewActionSafeLayer = 599;
+        private const int MediaKjPreviewActionSafeLayer = EngineLayers.ActionSafePreview;
 
         public Func<string, System.Threading.Tasks.Task> WebCommand { get; set; }
         public bool WebInteractionInitial { get; set; } = true;
