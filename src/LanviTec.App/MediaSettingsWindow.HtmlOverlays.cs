@@ -58,8 +58,7 @@ public partial class MediaSettingsWindow : Window
 
         UpdateMediaKjVideoTimelineTexts();
 
-        var engineChannel = 5;
-        var channelLayer = $"{engineChannel}-{_selectedMediaKjItem.Layer}";
+        var channelLayer = $"{PreviewChannel}-{_selectedMediaKjItem.Layer}";
 
         try
         {
@@ -94,8 +93,7 @@ public partial class MediaSettingsWindow : Window
         if (!_engine.IsConnected)
             return;
 
-        var engineChannel = 5;
-        var channelLayer = $"{engineChannel}-{PreviewLayer}";
+        var channelLayer = $"{PreviewChannel}-{PreviewLayer}";
 
         double opacity = 1.0;
 
@@ -454,7 +452,7 @@ html, body {{
             // an earlier overlay does not remain.
             if (IsWebItem || IsYouTubeLiveItem || string.IsNullOrWhiteSpace(mode) || mode == "off")
             {
-                await _engine.SendAsync($"STOP 5-{MediaKjPreviewActionSafeLayer}");
+                await _engine.SendAsync($"STOP {PreviewChannel}-{MediaKjPreviewActionSafeLayer}");
                 return;
             }
 
@@ -469,13 +467,13 @@ html, body {{
             var htmlUrlQuoted = Amcp.Quote(htmlUrl);
 
             await _engine.SendAsync(
-                $"PLAY 5-{MediaKjPreviewActionSafeLayer} [HTML] {htmlUrlQuoted}");
+                $"PLAY {PreviewChannel}-{MediaKjPreviewActionSafeLayer} [HTML] {htmlUrlQuoted}");
 
             await _engine.SendAsync(
-                $"MIXER 5-{MediaKjPreviewActionSafeLayer} FILL 0 0 1 1");
+                $"MIXER {PreviewChannel}-{MediaKjPreviewActionSafeLayer} FILL 0 0 1 1");
 
             await _engine.SendAsync(
-                $"MIXER 5-{MediaKjPreviewActionSafeLayer} OPACITY 1");
+                $"MIXER {PreviewChannel}-{MediaKjPreviewActionSafeLayer} OPACITY 1");
         }
         catch
         {

@@ -509,7 +509,7 @@ namespace LanviTec.App
 
             try
             {
-                await _engine.SendAsync($"STOP 5-{item.Layer}");
+                await _engine.SendAsync($"STOP {PreviewChannel}-{item.Layer}");
             }
             catch
             {
@@ -562,7 +562,7 @@ namespace LanviTec.App
 
                 try
                 {
-                    await _engine.SendAsync($"STOP 5-{item.Layer}");
+                    await _engine.SendAsync($"STOP {PreviewChannel}-{item.Layer}");
                 }
                 catch
                 {

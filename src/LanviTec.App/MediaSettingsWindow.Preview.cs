@@ -43,7 +43,7 @@ public partial class MediaSettingsWindow
         if (!_engine.IsConnected || item == null || IsMainVideoVirtualItem(item))
             return;
 
-        string channelLayer = $"5-{item.Layer}";
+        string channelLayer = $"{PreviewChannel}-{item.Layer}";
         string type = item.Type?.Trim().ToLowerInvariant() ?? "";
 
         // Source-based types with no source have nothing to show.
@@ -157,7 +157,7 @@ public partial class MediaSettingsWindow
     {
         // A positive Alpha (0-255) wins over Opacity.
         double opacity = item.Alpha > 0 ? item.Alpha / 255.0 : item.Opacity;
-        await _engine.SendAsync($"MIXER 5-{item.Layer} OPACITY {Num(ClampDouble(opacity, 0, 1))}");
+        await _engine.SendAsync($"MIXER {PreviewChannel}-{item.Layer} OPACITY {Num(ClampDouble(opacity, 0, 1))}");
     }
 
     private async Task ApplyMediaKjFillToPreviewAsync(MediaKjItem item)
@@ -167,20 +167,20 @@ public partial class MediaSettingsWindow
         double zoom = item.Zoom <= 0 ? 1.0 : item.Zoom;
         double width = zoom * (item.ZoomX <= 0 ? 1.0 : item.ZoomX);
         double height = zoom * (item.ZoomY <= 0 ? 1.0 : item.ZoomY);
-        await _engine.SendAsync($"MIXER 5-{item.Layer} ANCHOR 0.5 0.5");
-        await _engine.SendAsync($"MIXER 5-{item.Layer} FILL {Num(0.5 + item.PanX)} {Num(0.5 + item.PanY)} {Num(width)} {Num(height)}");
+        await _engine.SendAsync($"MIXER {PreviewChannel}-{item.Layer} ANCHOR 0.5 0.5");
+        await _engine.SendAsync($"MIXER {PreviewChannel}-{item.Layer} FILL {Num(0.5 + item.PanX)} {Num(0.5 + item.PanY)} {Num(width)} {Num(height)}");
     }
 
     private Task ApplyMediaKjRotationToPreviewAsync(MediaKjItem item)
-        => _engine.SendAsync($"MIXER 5-{item.Layer} ROTATION {Num(item.Rotation)}");
+        => _engine.SendAsync($"MIXER {PreviewChannel}-{item.Layer} ROTATION {Num(item.Rotation)}");
 
     private Task ApplyMediaKjCropToPreviewAsync(MediaKjItem item)
-        => _engine.SendAsync($"MIXER 5-{item.Layer} CROP {Num(item.CropX1)} {Num(item.CropY1)} {Num(item.CropX2)} {Num(item.CropY2)}");
+        => _engine.SendAsync($"MIXER {PreviewChannel}-{item.Layer} CROP {Num(item.CropX1)} {Num(item.CropY1)} {Num(item.CropX2)} {Num(item.CropY2)}");
 
     private async Task ApplyMediaKjColorToPreviewAsync(MediaKjItem item)
     {
         // Red, Green and Blue hold brightness, contrast and gamma; Blue is the gamma of LEVELS.
-        string channelLayer = $"5-{item.Layer}";
+        string channelLayer = $"{PreviewChannel}-{item.Layer}";
         await _engine.SendAsync($"MIXER {channelLayer} BRIGHTNESS {Num(PercentToEngineColorValue(item.Red))}");
         await _engine.SendAsync($"MIXER {channelLayer} CONTRAST {Num(PercentToEngineColorValue(item.Green))}");
         await _engine.SendAsync($"MIXER {channelLayer} SATURATION {Num(PercentToEngineColorValue(item.Saturation))}");
@@ -296,7 +296,7 @@ public partial class MediaSettingsWindow
             return;
         }
 
-        string channelLayer = $"5-{_selectedMediaKjItem.Layer}";
+        string channelLayer = $"{PreviewChannel}-{_selectedMediaKjItem.Layer}";
         _isMediaKjVideoPreviewPlaying = !_isMediaKjVideoPreviewPlaying;
         if (_isMediaKjVideoPreviewPlaying)
         {
@@ -384,7 +384,7 @@ public partial class MediaSettingsWindow
             _isMediaKjVideoPreviewLoaded = true;
         }
 
-        string channelLayer = $"5-{item.Layer}";
+        string channelLayer = $"{PreviewChannel}-{item.Layer}";
         await _engine.SendAsync($"CALL {channelLayer} SEEK {SecondsToFrame(seconds)}");
         if (!_isMediaKjVideoPreviewPlaying)
             await _engine.SendAsync($"PAUSE {channelLayer}");

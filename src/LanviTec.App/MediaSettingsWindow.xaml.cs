@@ -56,8 +56,8 @@ public partial class MediaSettingsWindow : Window
                 await ClearMediaKjPreviewLayersAsync();
 
                 // Pencere kapanırken bu pencereyle açılmış önizleme oynatmalarını durdur.
-                await _engine.SendAsync($"STOP 5-{MediaKjPreviewActionSafeLayer}");
-                await _engine.SendAsync($"STOP 5-{PreviewLayer}");
+                await _engine.SendAsync($"STOP {PreviewChannel}-{MediaKjPreviewActionSafeLayer}");
+                await _engine.SendAsync($"STOP {PreviewChannel}-{PreviewLayer}");
             }
         }
         catch
@@ -187,7 +187,7 @@ public partial class MediaSettingsWindow : Window
     /// </summary>
     private string BuildPreviewPlayCommand()
     {
-        string channelLayer = $"5-{PreviewLayer}";
+        string channelLayer = $"{PreviewChannel}-{PreviewLayer}";
 
         if (IsWebItem)
         {
@@ -471,7 +471,7 @@ public partial class MediaSettingsWindow : Window
         {
             LoadingOverlay.Visibility = Visibility.Visible;
 
-            string channelLayer = $"5-{PreviewLayer}";
+            string channelLayer = $"{PreviewChannel}-{PreviewLayer}";
 
             // The layer is stopped before loading, and the short delay gives the engine time to
             // release it before the next command.
@@ -542,7 +542,7 @@ public partial class MediaSettingsWindow : Window
         if (!_engine.IsConnected)
             return;
 
-        string channelLayer = $"5-{PreviewLayer}";
+        string channelLayer = $"{PreviewChannel}-{PreviewLayer}";
 
         if (IsLiveSourceItem())
         {
@@ -696,7 +696,7 @@ public partial class MediaSettingsWindow : Window
 
         int frame = SecondsToFrame(seconds);
 
-        string channelLayer = $"5-{PreviewLayer}";
+        string channelLayer = $"{PreviewChannel}-{PreviewLayer}";
 
         string response = await _engine.SendAsync(
             $"CALL {channelLayer} SEEK {frame}");
@@ -761,7 +761,7 @@ public partial class MediaSettingsWindow : Window
         // stopped; in both cases the counters reset to the full duration.
         if (_remaining <= 0)
         {
-            string channelLayer = $"5-{PreviewLayer}";
+            string channelLayer = $"{PreviewChannel}-{PreviewLayer}";
 
             _timer.Stop();
 
@@ -991,7 +991,7 @@ public partial class MediaSettingsWindow : Window
                 Type = "__main_video__",
                 Name = "Ana Video",
                 Source = _item.FilePath ?? _item.EngineName ?? "",
-                Channel = 5,
+                Channel = PreviewChannel,
                 Layer = PreviewLayer,
                 IsEnabled = true,
                 IsLoop = false
