@@ -160,14 +160,14 @@ public partial class GlobalSettingsWindow : Window
         _settings.NewsTicker.KjTemplateId = selKj != null && selKj != "ikrahaberbandi" ? selKj : null;
         _settings.Logos.NormalLogoPath = NormalLogoPathTextBox.Text;
         _settings.Logos.ReklamLogoPath = ReklamLogoPathTextBox.Text;
-        _settings.Logos.Layer = ToInt(LogoLayerTextBox.Text, 580);
+        _settings.Logos.Layer = ToInt(LogoLayerTextBox.Text, Core.Playout.EngineLayers.Logo);
         _settings.Logos.FadeFrames = Math.Clamp(ToInt(LogoFadeFramesTextBox.Text, 10), 0, 250);
 
         _settings.UiCustomization ??= new UiCustomizationSettings();
         _settings.UiCustomization.ShowMilliseconds = UiShowMillisecondsCheckBox.IsChecked == true;
-        _settings.UiCustomization.MainFontScale = ClampDouble(UiMainFontScaleSlider.Value, 0.9, 1.2);
-        _settings.UiCustomization.MediaCardScale = ClampDouble(UiMediaCardScaleSlider.Value, 0.8, 1.4);
-        _settings.UiCustomization.PlaylistRowHeight = ClampDouble(UiPlaylistRowHeightSlider.Value, 40, 80);
+        _settings.UiCustomization.MainFontScale = ClampDouble(UiMainFontScaleSlider.Value, UiLimits.FontMin, UiLimits.FontMax);
+        _settings.UiCustomization.MediaCardScale = ClampDouble(UiMediaCardScaleSlider.Value, UiLimits.CardMin, UiLimits.CardMax);
+        _settings.UiCustomization.PlaylistRowHeight = ClampDouble(UiPlaylistRowHeightSlider.Value, UiLimits.RowMin, UiLimits.RowMax);
         _settings.UiCustomization.CompactMode = UiCompactModeCheckBox.IsChecked == true;
         _settings.UiCustomization.MonitorAudioDelayMs = Math.Clamp(ToInt(UiMonitorAudioDelayTextBox.Text, 0), 0, 500);
         // The clamped value is written back into the text box so the operator sees what was
@@ -208,8 +208,7 @@ public partial class GlobalSettingsWindow : Window
     {
         try
         {
-            var channel = GetSelectedUpdateChannel();
-            _updateService = new Services.UpdateService(channel);
+            _updateService = new Services.UpdateService(GetSelectedUpdateChannel());
             if (_updateService.HasPendingUpdate)
             {
                 var ver = _updateService.PendingUpdateVersion ?? "-";
@@ -284,8 +283,7 @@ public partial class GlobalSettingsWindow : Window
     private async void CheckUpdatesNowButton_Click(object sender, RoutedEventArgs e)
     {
         _settings.Updates ??= new UpdateSettings();
-        var channel = GetSelectedUpdateChannel();
-        _updateService = new Services.UpdateService(channel);
+        _updateService = new Services.UpdateService(GetSelectedUpdateChannel());
         // Cleared first so a failed check does not leave the previous result for the download
         // step.
         _lastUpdateCheckResult = null;

@@ -16,6 +16,7 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using LanviTec.App.Core.Media;
+using LanviTec.App.Core.Playout;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -57,8 +58,7 @@ public partial class MediaSettingsWindow : Window
 
         UpdateMediaKjVideoTimelineTexts();
 
-        var engineChannel = 5;
-        var channelLayer = $"{engineChannel}-{_selectedMediaKjItem.Layer}";
+        var channelLayer = $"{PreviewChannel}-{_selectedMediaKjItem.Layer}";
 
         try
         {
@@ -93,8 +93,7 @@ public partial class MediaSettingsWindow : Window
         if (!_engine.IsConnected)
             return;
 
-        var engineChannel = 5;
-        var channelLayer = $"{engineChannel}-{PreviewLayer}";
+        var channelLayer = $"{PreviewChannel}-{PreviewLayer}";
 
         double opacity = 1.0;
 
@@ -453,7 +452,7 @@ html, body {{
             // an earlier overlay does not remain.
             if (IsWebItem || IsYouTubeLiveItem || string.IsNullOrWhiteSpace(mode) || mode == "off")
             {
-                await _engine.SendAsync($"STOP 5-{MediaKjPreviewActionSafeLayer}");
+                await _engine.SendAsync($"STOP {PreviewChannel}-{MediaKjPreviewActionSafeLayer}");
                 return;
             }
 
@@ -468,13 +467,13 @@ html, body {{
             var htmlUrlQuoted = Amcp.Quote(htmlUrl);
 
             await _engine.SendAsync(
-                $"PLAY 5-{MediaKjPreviewActionSafeLayer} [HTML] {htmlUrlQuoted}");
+                $"PLAY {PreviewChannel}-{MediaKjPreviewActionSafeLayer} [HTML] {htmlUrlQuoted}");
 
             await _engine.SendAsync(
-                $"MIXER 5-{MediaKjPreviewActionSafeLayer} FILL 0 0 1 1");
+                $"MIXER {PreviewChannel}-{MediaKjPreviewActionSafeLayer} FILL 0 0 1 1");
 
             await _engine.SendAsync(
-                $"MIXER 5-{MediaKjPreviewActionSafeLayer} OPACITY 1");
+                $"MIXER {PreviewChannel}-{MediaKjPreviewActionSafeLayer} OPACITY 1");
         }
         catch
         {
@@ -845,15 +844,15 @@ html, body {{
 
         // Custom cards take the highest free layer from 579 down to 100; if all are taken, 579 is
         // reused and shares a layer with an existing card.
-        for (int layer = 579;
-             layer >= 100;
+        for (int layer = EngineLayers.UserKjEnd;
+             layer >= EngineLayers.UserKjStart;
              layer--)
         {
             if (!usedLayers.Contains(layer))
                 return layer;
         }
 
-        return 579;
+        return EngineLayers.UserKjEnd;
     }
 
     private async void SendToAirButton_Click(object sender, RoutedEventArgs e)
