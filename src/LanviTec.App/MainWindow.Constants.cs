@@ -100,7 +100,7 @@ public partial class MainWindow : Window
     private static readonly TimeSpan UpdateCheckInterval = TimeSpan.FromHours(6);
 
     // YouTube ön-ısıtma katmanları (200-299).
-    private static readonly int[] YouTubeWarmLayers = Enumerable.Range(200, 100).ToArray();
+    private static readonly int[] YouTubeWarmLayers = Enumerable.Range(YouTubeWarmLayer, 100).ToArray();
     /// <summary>
     /// Layers 100 to 199, next to the YouTube range with no overlap.
     /// </summary>

@@ -30,7 +30,7 @@ public partial class MainWindow
     // ---------------- Sabitler ----------------
     private const int KjPreviewActionSafeLayer = EngineLayers.ActionSafePreview, KjUserLayerStart = EngineLayers.UserKjStart;
     private const double KjVideoFps = 25, KjVideoPreviewFps = 25, KjVideoEndMarginSeconds = 0.2;
-    /// <summary>Son kare numarası (25 fps'te 0..24); 8. kanalda yeniden algılama katmanı da budur.</summary>
+    /// <summary>8. kanalda yeniden algılama katmanı (8-24).</summary>
     private const int RedetectLayer = 24;
     /// <summary>Canlı kaynak deneme katmanı (8-48).</summary>
     private const int LiveProbeLayer = 48;
