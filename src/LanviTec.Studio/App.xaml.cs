@@ -97,8 +97,8 @@ public sealed class StudioAyarlari
             var yol = Path.Combine(veriKoku, "data", "settings.json");
             if (!File.Exists(yol)) return null;
             using var belge = System.Text.Json.JsonDocument.Parse(File.ReadAllText(yol));
-            if (belge.RootElement.TryGetProperty("WebServer", out var istemci)
-                && istemci.TryGetProperty("Port", out var p)
+            if (belge.RootElement.TryGetProperty("WebServer", out var webSunucu)
+                && webSunucu.TryGetProperty("Port", out var p)
                 && p.TryGetInt32(out var port)
                 && port is > 1 and < 65536)
             {
