@@ -125,13 +125,13 @@ public static class Ceviri
             oneksiz.Sort((a, b) => b.Uzunluk - a.Uzunluk);
 
             // Büyük harfle yazılmış metinler için ayrı tablo.
-            foreach (var (ad, al) in tam)
+            foreach (var (ad, karsilik) in tam)
             {
                 // Upper-cased Turkish keys use tr-TR casing so i becomes İ; an upper-case key
                 // already present in the full table keeps its own entry.
                 var b = ad.ToUpper(Tr);
                 if (b != ad && !tam.ContainsKey(b))
-                    buyuk.TryAdd(b, al.ToUpper(CultureInfo.InvariantCulture));
+                    buyuk.TryAdd(b, karsilik.ToUpper(CultureInfo.InvariantCulture));
             }
         }
 
@@ -312,7 +312,7 @@ public static class Ceviri
         var degerler = new string[parca.Length - 1];
         // In short templates (fixed text under 10) without a "label:" lead, captured values may
         // not contain words, so a template like "{0} dk" does not swallow a sentence.
-        bool s2SabitTam = sb.Uzunluk < 10 && !parca[0].TrimEnd().EndsWith(':');
+        bool kisaSablon = sb.Uzunluk < 10 && !parca[0].TrimEnd().EndsWith(':');
 
         int p = parca[0].Length;
         int ss = s.Length - parca[^1].Length;
@@ -332,7 +332,7 @@ public static class Ceviri
                 if (j < 0) return null;
             }
             degerler[i - 1] = s[p..j];
-            if (s2SabitTam && HarfVar(degerler[i - 1])) return null;
+            if (kisaSablon && HarfVar(degerler[i - 1])) return null;
             p = j + parca[i].Length;
         }
         return degerler;
