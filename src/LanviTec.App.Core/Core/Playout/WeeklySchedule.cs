@@ -204,12 +204,12 @@ public static class RecordingPlan
         {
             var gun = simdi.Date.AddDays(-g);
             if (!p.Gunler.Contains(IsoGun(gun))) continue;
-            var pB = gun + bas.Value;
+            var pencereBas = gun + bas.Value;
             // If the end is before the start, the window ends on the next day: 22:00–02:00 on
             // Monday covers until Tuesday 02:00.
-            var pF = (bit.Value > bas.Value ? gun : gun.AddDays(1)) + bit.Value;
+            var pencereBit = (bit.Value > bas.Value ? gun : gun.AddDays(1)) + bit.Value;
             // The start is inclusive and the end exclusive, so back-to-back plans do not overlap.
-            if (simdi >= pB && simdi < pF) return (pB, pF);
+            if (simdi >= pencereBas && simdi < pencereBit) return (pencereBas, pencereBit);
         }
         return null;
     }
