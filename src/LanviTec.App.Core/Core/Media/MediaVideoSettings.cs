@@ -40,8 +40,8 @@ public sealed class MediaVideoSettings
     /// Clamps a value to its range, but NaN and infinities fall back to the field default rather
     /// than to a range edge.
     /// </summary>
-    static double Sinirla(double v, double en, double cok, double varsayilan) =>
-        double.IsFinite(v) ? Math.Clamp(v, en, cok) : varsayilan;
+    static double Sinirla(double v, double enAz, double enCok, double varsayilan) =>
+        double.IsFinite(v) ? Math.Clamp(v, enAz, enCok) : varsayilan;
 
     /// <summary>Tüm alanları geçerli aralığa sıkıştırır; <see cref="VideoLut"/> yalnız
     /// ".cube" ile bitiyorsa kırpılmış haliyle kalır, aksi halde null olur.</summary>
