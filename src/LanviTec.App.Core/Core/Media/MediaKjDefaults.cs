@@ -216,9 +216,9 @@ public static class MediaKjDefaults
                     return Copy(c.Map);
             // The validator accepts a candidate only if it parses as a Document, letting the
             // backup be used when the main file is unreadable.
-            string? json = AtomicFile.ReadAllTextWithBackup(filePath, ok =>
+            string? json = AtomicFile.ReadAllTextWithBackup(filePath, candidate =>
             {
-                try { return JsonSerializer.Deserialize<Document>(ok, Json) != null; } catch { return false; }
+                try { return JsonSerializer.Deserialize<Document>(candidate, Json) != null; } catch { return false; }
             });
             var map = NewMap();
             if (json != null)
@@ -292,14 +292,14 @@ public static class MediaKjDefaults
             var items = For(defaultsFile, item.FilePath);
             // 2b) Varsayılanlar dosyasının yanındaki program adı tanımında bu dosyaya uyan KJ şablonları varsa
             //     içeriğe göre doldurulup eklenir; aynı kimlik tekrar eklenmez.
-            var dat = ProgramNames.Find(ProgramNames.FileNextTo(defaultsFile), item.FilePath);
-            if (dat != null && dat.KjItems.Count > 0)
+            var rule = ProgramNames.Find(ProgramNames.FileNextTo(defaultsFile), item.FilePath);
+            if (rule != null && rule.KjItems.Count > 0)
             {
-                string prog = dat.Name.Length > 0 ? dat.Name : ProgramNames.FolderOf(item.FilePath);
+                string prog = rule.Name.Length > 0 ? rule.Name : ProgramNames.FolderOf(item.FilePath);
                 // Personalized templates are skipped when their identity is already among the
                 // media's own KJs, so stored defaults take precedence.
                 var seen = new HashSet<string>(items.Select(Identity), StringComparer.Ordinal);
-                foreach (var tmpl in dat.KjItems)
+                foreach (var tmpl in rule.KjItems)
                 {
                     var k = Personalize(tmpl, item, prog);
                     if (seen.Add(Identity(k))) items.Add(k);
