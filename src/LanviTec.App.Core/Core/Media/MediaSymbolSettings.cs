@@ -69,8 +69,8 @@ public sealed class MediaSymbolSettings
             // An unknown global position falls back to top-left, unlike media settings, which fall
             // back to top-right.
             var pos = Positions.Contains(globalPosition ?? "") ? globalPosition! : "sol-ust";
-            var tgt = fromStart ? globalStartSeconds : globalReturnSeconds;
-            return new Plan(auto, pos, Math.Clamp(tgt, MinSeconds, MaxSeconds));
+            var seconds = fromStart ? globalStartSeconds : globalReturnSeconds;
+            return new Plan(auto, pos, Math.Clamp(seconds, MinSeconds, MaxSeconds));
         }
 
         if (media is null) return null;
