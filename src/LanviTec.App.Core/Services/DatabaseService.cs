@@ -529,17 +529,14 @@ namespace LanviTec.App.Services
             OR REPLACE(file_path, '\\', '/') LIKE CONCAT(@FolderPath, '/%');
     ";
 
-            var affectedRows =
-                await connection.ExecuteAsync(
-                    sql,
-                    new
-                    {
-                        FolderPath = normalizedFolderPath,
-                        CategoryName = categoryName,
-                        CategoryColor = categoryColor
-                    });
-
-            return affectedRows;
+            return await connection.ExecuteAsync(
+                sql,
+                new
+                {
+                    FolderPath = normalizedFolderPath,
+                    CategoryName = categoryName,
+                    CategoryColor = categoryColor
+                });
         }
 
 
