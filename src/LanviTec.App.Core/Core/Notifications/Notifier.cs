@@ -89,7 +89,7 @@ public static class Notifier
         kayit.TelegramJeton = SecretProtector.Protect(kayit.TelegramJeton);
         kayit.SmtpSifre = SecretProtector.Protect(kayit.SmtpSifre);
         // The quiet period is limited to 0 to 1440 minutes. Zero turns throttling off entirely, as
-        // shown by the check on line 158.
+        // shown by the quiet-period check in SendCoreAsync.
         kayit.SessizDakika = Math.Clamp(kayit.SessizDakika, 0, 24 * 60);
         // Any port outside 1 to 65535 falls back to 587.
         kayit.SmtpPort = kayit.SmtpPort is > 0 and < 65536 ? kayit.SmtpPort : 587;
@@ -157,7 +157,7 @@ public static class Notifier
 
     /// <summary>
     /// A fresh GUID key together with ignoreQuiet means tests are never throttled. The "deneme"
-    /// event also skips the per-event enable check on line 153.
+    /// event also skips the per-event enable check in SendCoreAsync.
     /// </summary>
     public static Task<List<string>> SendTestAsync(
         string dataRoot, NotificationSettings? settings = null, CancellationToken cancel = default) =>
@@ -227,8 +227,8 @@ public static class Notifier
                                 ["disable_web_page_preview"] = "true"
                             };
                             using var form = new FormUrlEncodedContent(alanlar);
-                            // The token is placed in the URL path, so the exception message on
-                            // line 204 can include the request URL depending on the handler.
+                            // The token is placed in the URL path, so the exception message caught
+                            // below can include the request URL depending on the handler.
                             using var r = await Http.PostAsync(TelegramApiBase + "/bot" + token + "/sendMessage", form, cancel);
                             var body = await r.Content.ReadAsStringAsync(cancel);
                             results.Add(r.IsSuccessStatusCode
