@@ -50,13 +50,13 @@ namespace AvalonDock
 
         private void DuzenDegisti(LayoutRoot? eski)
         {
-            if (eski != null) eski.Updated -= Yapi;
-            if (Layout != null) Layout.Updated += Yapi;
+            if (eski != null) eski.Updated -= YapiDegisti;
+            if (Layout != null) Layout.Updated += YapiDegisti;
             Kur();
         }
 
         // Art arda değişiklikler tek kuruluşta birleşir.
-        private void Yapi(object? sender, EventArgs e)
+        private void YapiDegisti(object? sender, EventArgs e)
         {
             if (_kurulacak) return;
             _kurulacak = true;
