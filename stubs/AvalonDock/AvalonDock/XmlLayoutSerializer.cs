@@ -37,7 +37,7 @@ public class XmlLayoutSerializer
         var kok = new LayoutRoot { RootPanel = x.Element("RootPanel") is { } r ? (LayoutPanel)Oku(r, bolmeler, icerik) : null };
         foreach (var h in x.Element("Hidden")?.Elements() ?? Enumerable.Empty<XElement>())
         {
-            var a = Paneli(h, icerik);
+            var a = PaneliOku(h, icerik);
             a.PreviousContainer = bolmeler.GetValueOrDefault((string?)h.Attribute("PreviousContainerId") ?? "");
             a.PreviousContainerIndex = (int?)h.Attribute("PreviousContainerIndex") ?? 0;
             kok.Hidden.Add(a);
@@ -65,7 +65,7 @@ public class XmlLayoutSerializer
 
     private static ILayoutElement Oku(XElement x, Dictionary<string, LayoutAnchorablePane> bolmeler, Dictionary<string, object?> icerik)
     {
-        if (x.Name.LocalName == "LayoutAnchorable") return Paneli(x, icerik);
+        if (x.Name.LocalName == "LayoutAnchorable") return PaneliOku(x, icerik);
         ILayoutPositionableElement g;
         if (x.Name.LocalName == "LayoutAnchorablePane")
         {
@@ -73,7 +73,7 @@ public class XmlLayoutSerializer
             bolmeler[(string?)x.Attribute("Id") ?? ""] = p;
             foreach (var c in x.Elements("LayoutAnchorable"))
             {
-                p.Children.Add(Paneli(c, icerik));
+                p.Children.Add(PaneliOku(c, icerik));
                 if (string.Equals((string?)c.Attribute("IsSelected"), "True", StringComparison.OrdinalIgnoreCase)) p.SelectedContentIndex = p.Children.Count - 1;
             }
             g = p;
@@ -91,7 +91,7 @@ public class XmlLayoutSerializer
         return g;
     }
 
-    private static LayoutAnchorable Paneli(XElement x, Dictionary<string, object?> icerik)
+    private static LayoutAnchorable PaneliOku(XElement x, Dictionary<string, object?> icerik)
     {
         var id = (string?)x.Attribute("ContentId");
         return new LayoutAnchorable { Title = (string?)x.Attribute("Title"), ContentId = id, Content = id != null ? icerik.GetValueOrDefault(id) : null };
