@@ -340,7 +340,7 @@ public static class Ceviri
 
     private static string Doldur(Sablon sb, string[] v, int derinlik)
     {
-        var sb2 = new StringBuilder(sb.Karsilik.Length + 32);
+        var sonuc = new StringBuilder(sb.Karsilik.Length + 32);
         var k = sb.Karsilik;
         for (int i = 0; i < k.Length; i++)
         {
@@ -352,14 +352,14 @@ public static class Ceviri
                 // captured value is itself translated before insertion.
                 if (j > i + 1 && j < k.Length && k[j] == '}' && n < v.Length)
                 {
-                    sb2.Append(Cevir(v[n], derinlik + 1));
+                    sonuc.Append(Cevir(v[n], derinlik + 1));
                     i = j;
                     continue;
                 }
             }
-            sb2.Append(k[i]);
+            sonuc.Append(k[i]);
         }
-        return sb2.ToString();
+        return sonuc.ToString();
     }
 
     /// <summary>
