@@ -71,8 +71,8 @@ public static class KjDogrulama
     /// NaN and infinity return the default and are not clamped, because Math.Clamp would let NaN
     /// through.
     /// </summary>
-    private static double Sinir(double v, double en, double cok, double varsayilan)
-        => double.IsFinite(v) ? Math.Clamp(v, en, cok) : varsayilan;
+    private static double Sinir(double v, double enAz, double enCok, double varsayilan)
+        => double.IsFinite(v) ? Math.Clamp(v, enAz, enCok) : varsayilan;
 
     private static string Renk(string? s, string varsayilan)
     {

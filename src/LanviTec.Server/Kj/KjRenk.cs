@@ -55,10 +55,10 @@ public sealed class KjRenk
     /// finite values are clamped, then rounded to a whole number, e.g. 12.6 with range -100..100
     /// gives 13.
     /// </summary>
-    private static double S(double v, double en, double cok, double varsayilan)
+    private static double S(double v, double enAz, double enCok, double varsayilan)
     {
         if (!double.IsFinite(v)) return varsayilan;
-        return Math.Round(Math.Clamp(v, en, cok));
+        return Math.Round(Math.Clamp(v, enAz, enCok));
     }
 
     /// <summary>Değerleri aralıklarına sıkıştırılmış bir kopya döner; LUT yolu geçersizse hata metni döner.</summary>

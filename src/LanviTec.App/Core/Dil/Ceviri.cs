@@ -316,7 +316,7 @@ public static class Ceviri
 
     private static string Doldur(Sablon sb, string[] v, int derinlik)
     {
-        var sb2 = new StringBuilder(sb.Karsilik.Length + 32);
+        var sonuc = new StringBuilder(sb.Karsilik.Length + 32);
         var k = sb.Karsilik;
         for (int i = 0; i < k.Length; i++)
         {
@@ -330,13 +330,13 @@ public static class Ceviri
                 {
                     // Placeholder values are translated too, so "{0} hazır" with "Kamera 1"
                     // becomes "Camera 1 ready".
-                    sb2.Append(Cevir(v[n], derinlik + 1));
+                    sonuc.Append(Cevir(v[n], derinlik + 1));
                     i = j; continue;
                 }
             }
-            sb2.Append(k[i]);
+            sonuc.Append(k[i]);
         }
-        return sb2.ToString();
+        return sonuc.ToString();
     }
 
     /// <summary>Çevrilmiş metinlerin önbelleği. Dil değişince Yukle temizler.</summary>
