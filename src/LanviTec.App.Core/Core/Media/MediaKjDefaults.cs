@@ -184,8 +184,8 @@ public static class MediaKjDefaults
             if (string.Equals(k.Type, "sablon", StringComparison.OrdinalIgnoreCase))
             {
                 // Searches 100..579 (480 layers) for the first layer that no enabled item uses and
-                // that is not reserved; FirstOrDefault returns 0 when none is found, which is why 0 means "no
-                // free layer".
+                // that is not reserved; FirstOrDefault returns 0 when none is found, which is why 0
+                // means "no free layer".
                 int free = Enumerable.Range(FirstUserLayer, LastUserLayer - FirstUserLayer + 1)
                                      .FirstOrDefault(l => !used.Contains(l) && !reserved.Contains(l));
                 // If every free layer is reserved, the reservation is ignored and any unused user

@@ -170,10 +170,10 @@ public static class MediaKjDefaults
             {
                 // FirstOrDefault returns 0 when no layer matches, and 0 lies outside 100..579, so
                 // 0 means "none found". The range holds 480 layers.
-                int g = Enumerable.Range(first, count).FirstOrDefault(l => !dolu.Contains(l) && !kullanilan.Contains(l) && !ayrilmis.Contains(l));
+                int g = Enumerable.Range(first, count).FirstOrDefault(l => !kullanilan.Contains(l) && !ayrilmis.Contains(l));
                 // If every free layer is reserved, a reserved one is still better than a shared
                 // one.
-                if (g == 0) g = Enumerable.Range(first, count).FirstOrDefault(l => !dolu.Contains(l) && !kullanilan.Contains(l));
+                if (g == 0) g = Enumerable.Range(first, count).FirstOrDefault(l => !kullanilan.Contains(l));
                 // If all 480 layers are taken, the item keeps its clashing layer.
                 if (g != 0) { k.Layer = g; dolu.Add(g); kullanilan.Add(g); }
             }
