@@ -57,11 +57,12 @@ namespace LanviTec.App
             }
 
             // Both paths are made full and stripped of trailing separators, so "D:\Media\" and
-            // "D:\Media" compare equal and the relative split has no empty part.
-            var normalizedRoot = Path.GetFullPath(rootFolder).TrimEnd('\\', '/');
+            // "D:\Media" compare equal and the relative split has no empty part. A drive root
+            // keeps its separator ("D:\", not the drive-relative "D:") and is named by itself.
+            var normalizedRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootFolder));
             var normalizedCurrent = Path.GetFullPath(_currentMediaFolder).TrimEnd('\\', '/');
 
-            items.Add(new BreadcrumbItem { Name = Path.GetFileName(normalizedRoot), FullPath = normalizedRoot });
+            items.Add(new BreadcrumbItem { Name = Path.GetFileName(normalizedRoot) is { Length: > 0 } name ? name : normalizedRoot, FullPath = normalizedRoot });
 
             if (!PathsEqual(normalizedRoot, normalizedCurrent))
             {
@@ -338,9 +339,11 @@ namespace LanviTec.App
                 ".mp4", ".mov", ".mxf", ".avi", ".mkv", ".ts", ".mpg", ".mpeg"
             };
 
-            var files = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories)
+            // Folders that cannot be read (a drive root's System Volume Information) are skipped,
+            // and the walk runs off the UI thread.
+            var files = await Task.Run(() => Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(file => allowedExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()))
-                .ToArray();
+                .ToArray());
 
             int success = 0;
             int failed = 0;

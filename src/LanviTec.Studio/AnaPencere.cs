@@ -300,8 +300,8 @@ public sealed class AnaPencere : Window
             si.ArgumentList.Add("--veri");
             si.ArgumentList.Add(_ayar.VeriKoku);
             si.ArgumentList.Add("--port");
-            // The server gets Port, while the window connects to YerelPort, which is Port minus
-            // one.
+            // The server gets Port and also serves this machine over HTTP on Port minus one,
+            // YerelPort, where the window connects.
             si.ArgumentList.Add(_ayar.Port.ToString());
             // Sunucuya bu sürecin kimliği verilir.
             si.ArgumentList.Add("--playout-pid");

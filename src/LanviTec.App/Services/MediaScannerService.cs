@@ -25,7 +25,7 @@ public sealed class MediaScannerService
     /// <summary>Başarılı ve hatalı dosya sayısını döndürür.</summary>
     public async Task<(int Success, int Failed)> ScanAsync(string rootFolder, IProgress<(int Done, int Total, string FileName)>? progress = null)
     {
-        var files = Directory.EnumerateFiles(rootFolder, "*.*", SearchOption.AllDirectories)
+        var files = Directory.EnumerateFiles(rootFolder, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
             // The main window's media list and root refresh take the same files and engine names.
             .Where(file => MainWindow.SupportedVideoExtensions.Contains(Path.GetExtension(file)))
             .ToList();
